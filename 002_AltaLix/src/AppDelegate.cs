@@ -1,5 +1,4 @@
 using Foundation;
-using AltaLix.Views;
 using System.Runtime.InteropServices;
 using UIKit;
 

@@ -204,7 +204,7 @@ public sealed class ContextPage : ContentPage
                 Spacing = 8,
                 Children =
                 {
-                    new Label { Text = $"{proposal.From} · {proposal.At:d MMM, HH:mm}", FontSize = 13, FontAttributes = FontAttributes.Bold, FontFamily = null }.Fg(Theme.For(proposal.From, MessageKind.Ai)),
+                    new Label { Text = $"{proposal.From} · {proposal.At:d MMM, HH:mm}", FontSize = 13, FontAttributes = FontAttributes.Bold, FontFamily = null }.Fg(Theme.For(proposal.From, MessageKind.Chat)),
                     text,
                     buttons,
                 }

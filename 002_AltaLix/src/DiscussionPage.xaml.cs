@@ -417,7 +417,7 @@ public sealed partial class DiscussionPage : ContentPage
         {
             // Only the user's own messages restart the countdown; each restart pushes the reload
             // 1.5 s further.
-            if (m.Kind != MessageKind.Mention) return;
+            if (m.Kind != MessageKind.Human) return;
             _sidebarSoon ??= Dispatcher.CreateTimer();
             _sidebarSoon.Interval = TimeSpan.FromSeconds(1.5);
             _sidebarSoon.IsRepeating = false;
@@ -1244,6 +1244,25 @@ public sealed partial class DiscussionPage : ContentPage
         if (choice is not null and not "Cancel") await AddFromAsync(choice);
     }
 
+    /// <summary>Adds from the source chosen: each picture or file goes through Allowed, then Add.</summary>
+    private async Task AddFromAsync(string source)
+    {
+        switch (source)
+        {
+            case FromLibrary:
+                foreach (var (name, bytes) in await Attach.PickPhotosOnMacAsync(10 - _attached.Count(a => a.Picture)))
+                    if (await Allowed(Attachments.Kind.Picture, name)) await Add(() => Attach.SaveBytesAsync(name, bytes));
+                break;
+            case FromFiles:
+                foreach (var file in await Attach.PickFilesOnMacAsync())
+                    if (await Allowed(Attachments.Of(file.FileName), file.FileName)) await Add(() => Attach.SaveFileAsync(file));
+                break;
+            case FromClipboard:
+                await PasteAsync();
+                break;
+        }
+    }
+
     /// <summary>Whatever another app sent in through Share: the discussion is
     /// brought to the front and each file is added as a picture or a file.</summary>
     private bool _takingShared;
@@ -1464,7 +1483,7 @@ public sealed partial class DiscussionPage : ContentPage
                 break;
             case "share":
                 await ShareSheet.TextAsync(Attach.Words(r.Text),
-                    r.Kind == MessageKind.Mention ? "Your message" : $"{r.Who}'s reply");
+                    r.Kind == MessageKind.Human ? "Your message" : $"{r.Who}'s reply");
                 break;
             default:
                 if (action.StartsWith("into:"))
@@ -1486,7 +1505,7 @@ public sealed partial class DiscussionPage : ContentPage
                             // The user's last message in this room before the reply; Take excludes
                             // the reply itself.
                             var prompt = log.Take(Math.Min(r.Number, log.Count))
-                                .LastOrDefault(m => m.Kind == MessageKind.Mention && m.Room == _shown);
+                                .LastOrDefault(m => m.Kind == MessageKind.Human && m.Room == _shown);
                             // Its tags are swapped for the replier's alone: "@A @B why?" answered
                             // by C becomes "@C why?". Nothing is sent when there's no such
                             // message.
@@ -1509,7 +1528,7 @@ public sealed partial class DiscussionPage : ContentPage
             return;
         }
         // Asked only once the user has written something in this discussion.
-        bool has = Engine.Symposium.Messages.Any(m => m.Kind == MessageKind.Mention);
+        bool has = Engine.Symposium.Messages.Any(m => m.Kind == MessageKind.Human);
         // Any user message in any room of the discussion counts.
         if (has && await DisplayAlertAsync("Start a new discussion?", "This one is saved: you can open it again from Discussions.", "New discussion", "Cancel") != true)
             return;

@@ -278,8 +278,8 @@ public sealed class DiscussionsView : ContentView
         {
             case "rename":
                 var rename = new RenamePage(item.File, item.Title);
-                rename.On<Microsoft.Maui.Controls.PlatformConfiguration.iOS>()
-                      .SetModalPresentationStyle(Microsoft.Maui.Controls.PlatformConfiguration.iOSSpecific.UIModalPresentationStyle.PageSheet);
+                Microsoft.Maui.Controls.PlatformConfiguration.iOSSpecific.Page.SetModalPresentationStyle(rename.On<Microsoft.Maui.Controls.PlatformConfiguration.iOS>(),
+                      Microsoft.Maui.Controls.PlatformConfiguration.iOSSpecific.UIModalPresentationStyle.PageSheet);
                 // Reloading when the sheet disappears picks up the new title however the sheet is
                 // closed.
                 rename.Disappearing += (_, _) => Reload();

@@ -25,7 +25,7 @@ public static partial class Icons
 
     private static ImageSource DrawBadged(string name, double size, Color color, bool withDot)
     {
-        var style = UIImageSymbolConfiguration.Create(size, UIImageSymbolWeight.Semibold);
+        var style = UIImageSymbolConfiguration.Create((nfloat)size, UIImageSymbolWeight.Semibold);
         var symbol = UIImage.GetSystemImage(name, style);
         // An unknown symbol falls back to the plain path, so the badge dot is dropped.
         if (symbol == null) return Draw(name, size, color);
@@ -47,7 +47,7 @@ public static partial class Icons
 
     private static ImageSource Draw(string name, double size, Color color)
     {
-        var style = UIImageSymbolConfiguration.Create(size, UIImageSymbolWeight.Semibold);
+        var style = UIImageSymbolConfiguration.Create((nfloat)size, UIImageSymbolWeight.Semibold);
         var image = UIImage.GetSystemImage(name, style);
         if (image == null) return new FontImageSource { Glyph = "?", Size = size };
         image = color == null

@@ -78,7 +78,7 @@ public sealed class KeysPage : ContentPage
     private View Card(Engine.Vendor v)
     {
         var where = For(v);
-        var p = Theme.For(v.AiName, MessageKind.Gpt);
+        var p = Theme.For(v.AiName, MessageKind.Chat);
 
         var status = new Label { FontSize = 13, LineBreakMode = LineBreakMode.TailTruncation };
 

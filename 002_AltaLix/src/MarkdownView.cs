@@ -103,6 +103,30 @@ public static class MarkdownView
         }
 
         public VerticalStackLayout View { get; }
+
+        /// <summary>
+        /// Shows the reply written so far, re-rendering only the blocks whose markdown changed. While
+        /// live, a trailing table that hasn't settled is held back; the final update (hide) shows all.
+        /// </summary>
+        public void Update(string markdown, bool hide)
+        {
+            var text = hide ? markdown ?? "" : HoldBackTable(markdown ?? "");
+            MarkdownDocument document;
+            try { document = Markdig.Markdown.Parse(text, Pipeline); }
+            catch (Exception) { document = new MarkdownDocument(); }
+            int i = 0;
+            foreach (var block in document)
+            {
+                var cut = text.Substring(block.Span.Start, Math.Clamp(block.Span.Length, 0, text.Length - block.Span.Start));
+                if (i < _blocks.Count && _blocks[i].Cut == cut) { i++; continue; }
+                if (Block(block, _color, 0) is not { } view) continue;
+                if (i < _blocks.Count) { View.Children[i] = view; _blocks[i] = (cut, view); }
+                else { View.Children.Add(view); _blocks.Add((cut, view)); }
+                i++;
+            }
+            // Blocks past the end (a held-back table, or a shorter text) are taken away.
+            while (_blocks.Count > i) { View.Children.RemoveAt(i); _blocks.RemoveAt(i); }
+        }
     }
 
     /// <summary>

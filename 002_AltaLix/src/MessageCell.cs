@@ -57,7 +57,7 @@ public sealed partial class MessageCell : ContentView
         // Cleared first so a non-live Build leaves no stale growing view. BuildLive sets it again.
         _growing = null;
         Content = _row is null ? null
-            : _row.Live && _row.Kind == MessageKind.Guest ? BuildLive(_row)
+            : _row.Live && _row.Kind == MessageKind.Chat ? BuildLive(_row)
             : Build(_row);
     }
 
@@ -68,7 +68,7 @@ public sealed partial class MessageCell : ContentView
         if (r is null) return;
         // The in-place path needs the live view and a Guest row. A finished answer that says
         // nothing new falls through to a full rebuild, which gives it the folded form.
-        if (_growing is not null && _meta is not null && r.Kind == MessageKind.Guest)
+        if (_growing is not null && _meta is not null && r.Kind == MessageKind.Chat)
             if (r.Live || !Symposium.NothingNew(r.Text))
             {
                 // The final update, when the answer is no longer live, passes hide: true.
@@ -93,7 +93,7 @@ public sealed partial class MessageCell : ContentView
         _growing = null;
         _meta = null;
         // A full rebuild drops any live state; BuildLive sets it again if the row still streams.
-        Content = r.Live && r.Kind == MessageKind.Guest ? BuildLive(r) : Build(r);
+        Content = r.Live && r.Kind == MessageKind.Chat ? BuildLive(r) : Build(r);
     }
 
     /// <summary>
@@ -103,7 +103,7 @@ public sealed partial class MessageCell : ContentView
     static string Meta(MessageRow r)
         => string.Join(" · ", new[]
             { r.Model, r.Live ? "writing…" : $"{r.At:HH:mm}",
-              r.Kind == MessageKind.Err ? "couldn't answer" : null }
+              r.Kind == MessageKind.Error ? "couldn't answer" : null }
             .Where(x => x is not null));
 
     /// <summary>
@@ -155,14 +155,14 @@ public sealed partial class MessageCell : ContentView
                     Margin = new Thickness(32, 8),
                 }.Fg(Theme.Muted);
 
-            // This case must stay above "case MessageKind.Mine", because the switch takes the
-            // first match. A Mine row from someone else uses the left-hand guest layout.
-            case var k when k == MessageKind.Mine && !Engine.IsMine(r.Who):
+            // This case must stay above "case MessageKind.Human", because the switch takes the
+            // first match. A Human row from someone else uses the left-hand guest layout.
+            case var k when k == MessageKind.Human && !Engine.IsMine(r.Who):
                 // Someone else at the table: on the left, under their name.
                 view = GuestMessage(r);
                 break;
 
-            case MessageKind.Mine:
+            case MessageKind.Human:
                 var answer = new VerticalStackLayout
                 {
                     Spacing = 6, HorizontalOptions = LayoutOptions.End,
@@ -211,7 +211,7 @@ public sealed partial class MessageCell : ContentView
                     Span.TextColorProperty, Theme.Muted));
                 // A finished answer that says nothing new is folded into a
                 // smaller, dimmed entry.
-                if (r.Kind == MessageKind.Guest && !r.Live && Symposium.NothingNew(r.Text))
+                if (r.Kind == MessageKind.Chat && !r.Live && Symposium.NothingNew(r.Text))
                 {
                     // Spans[0] is the name and Spans[1] is the meta, in the order they were added
                     // above.
@@ -230,7 +230,7 @@ public sealed partial class MessageCell : ContentView
                     break;
                 }
                 // Error text skips Steps.ForChat and is drawn in the error color.
-                View body = r.Kind == MessageKind.Err
+                View body = r.Kind == MessageKind.Error
                     ? MarkdownView.Text(r.Text, Theme.Error, 16)
                     : MarkdownView.Render(Steps.ForChat(r.Text, Engine.Symposium.UserName), Theme.Text);
                 var v = new VerticalStackLayout

@@ -107,12 +107,12 @@ public sealed partial class MessageCell
             actions.Add(Action(actions.Count > 0 ? "Copy message" : "Copy", "doc.on.doc", "copy"));
             actions.Add(Action("Share", "square.and.arrow.up", "share"));
             // An answer, or one that failed, can be asked again.
-            if (r.Kind is MessageKind.Guest or MessageKind.Err)
+            if (r.Kind is MessageKind.Chat or MessageKind.Error)
                 actions.Add(Action("Ask " + r.Who + " again", "arrow.clockwise", "again"));
             if (Report.Offered(r))
                 actions.Add(Action("Report…", "exclamationmark.bubble", "report"));
             // Messages and answers can be shared into another room.
-            if (r.Kind is MessageKind.Guest or MessageKind.Mine)
+            if (r.Kind is MessageKind.Chat or MessageKind.Human)
             {
                 // No ShareTargets callback, or an empty list, means no "Share into…" submenu. Each
                 // room's action id is "into:" plus its id.

@@ -14,7 +14,7 @@ public static class Report
     /// Human messages count only when the sender isn't one of this user's own; those never get a
     /// report option.
     /// </summary>
-    public static bool Offered(MessageRow r) => r.Kind == MessageKind.System
+    public static bool Offered(MessageRow r) => r.Kind == MessageKind.Chat
         || (r.Kind == MessageKind.Human && IsGuest(r.Who));
 
     static bool IsGuest(string who) => !Engine.IsMine(who);

@@ -60,7 +60,7 @@ namespace AltaLix
                 Text = "Where to get a key ›", FontSize = 15, FontFamily = null, Padding = new Thickness(0, 4)
             }, Theme.Accent);
             var openKeys = new TapGestureRecognizer();
-            openKeys.Tapped += async (_, _) => await Navigation.PushModalAsync(new KeysPage(markSeen: false));
+            openKeys.Tapped += async (_, _) => await Navigation.PushModalAsync(new KeysPage(firstRun: false));
             keys.GestureRecognizers.Add(openKeys);
             SemanticProperties.SetDescription(keys, "Where to get a key");
             stack.Children.Add(keys);

@@ -16,6 +16,8 @@ public static class Theme
 	public const double Gap = 8;      // g
 	public const double Space = 14;   // default vertical breath
 	public const double Corner = 10;  // radius-md
+	/// <summary>The body font family; null is the platform's own (no font is registered).</summary>
+	public const string? Body = null;
 
 	/// <summary>
 	/// Fully qualified because this class's own Color method hides the Color type name inside
@@ -28,7 +30,7 @@ public static class Theme
 	/// names match exactly and case-sensitively; an unknown name gets Error only for error
 	/// messages, else Text.
 	/// </summary>
-	public static Pair For(string speaker, MessageKind kind) => kind switch
+	public static Pair For(string speaker, MessageKind kind = MessageKind.Chat) => kind switch
 	{
 		MessageKind.CouncilNote => Accent,
 		MessageKind.Interjection => Muted,

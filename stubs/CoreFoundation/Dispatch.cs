@@ -1,0 +1,43 @@
+// Stand-in for Apple's CoreFoundation dispatch (not available on Linux): only the members ZenrilioAI calls.
+// The main queue is MAUI's main thread.
+using System.Diagnostics;
+using Microsoft.Maui.ApplicationModel;
+
+namespace CoreFoundation;
+
+/// <summary>A moment on the monotonic clock.</summary>
+public readonly struct DispatchTime
+{
+    readonly long _ticks;   // Stopwatch ticks
+    DispatchTime(long ticks) => _ticks = ticks;
+
+    public static DispatchTime Now => new(Stopwatch.GetTimestamp());
+    public DispatchTime(DispatchTime when, TimeSpan delta) => _ticks = when._ticks + (long)(delta.TotalSeconds * Stopwatch.Frequency);
+
+    /// <summary>How long from now until this moment; zero if it has passed.</summary>
+    public TimeSpan FromNow => TimeSpan.FromSeconds(Math.Max(0, (_ticks - Stopwatch.GetTimestamp()) / (double)Stopwatch.Frequency));
+}
+
+public class DispatchQueue
+{
+    DispatchQueue(string label) => Label = label;
+
+    public static DispatchQueue MainQueue { get; } = new("com.apple.main-thread");
+
+    public string Label { get; }
+
+    /// <summary>Always queued, never run before this returns: from the main thread it is posted to the
+    /// main loop's context, from elsewhere handed to the main thread.</summary>
+    public void DispatchAsync(Action action)
+    {
+        if (MainThread.IsMainThread && SynchronizationContext.Current is { } loop) loop.Post(_ => action(), null);
+        else MainThread.BeginInvokeOnMainThread(action);
+    }
+
+    public void DispatchAfter(DispatchTime when, Action action)
+    {
+        var wait = when.FromNow;
+        if (wait <= TimeSpan.Zero) { DispatchAsync(action); return; }
+        _ = Task.Delay(wait).ContinueWith(_ => DispatchAsync(action), TaskScheduler.Default);
+    }
+}

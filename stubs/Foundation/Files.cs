@@ -1,0 +1,178 @@
+// Stand-in for Apple's Foundation (not available on Linux): only the members ZenrilioAI calls.
+// The file manager, bundles, item providers and the share extension's context, over the file system.
+using ObjCRuntime;
+
+namespace Foundation;
+
+public class NSFileManager : NSObject
+{
+    public static NSFileManager DefaultManager { get; } = new();
+
+    /// <summary>The app group's shared folder, ~/Library/Group Containers/&lt;group&gt; as on a Mac, made on first use.</summary>
+    public NSUrl? GetContainerUrl(string securityApplicationGroupIdentifier)
+    {
+        if (string.IsNullOrWhiteSpace(securityApplicationGroupIdentifier)
+            || securityApplicationGroupIdentifier.IndexOfAny(['/', '\\']) >= 0) return null;
+        var home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+        if (string.IsNullOrEmpty(home)) return null;
+        try
+        {
+            var dir = Directory.CreateDirectory(Path.Combine(home, "Library", "Group Containers", securityApplicationGroupIdentifier));
+            return NSUrl.FromFilename(dir.FullName);
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return null; }
+    }
+}
+
+public class NSBundle : NSObject
+{
+    NSBundle(string path) => BundlePath = Path.TrimEndingDirectorySeparator(Path.GetFullPath(path));
+
+    /// <summary>The app's own folder: where its assemblies are.</summary>
+    public static NSBundle MainBundle { get; } = new(AppContext.BaseDirectory);
+
+    public string BundlePath { get; }
+    public string? ResourcePath => BundlePath;
+
+    /// <summary>The bundle at a folder, or null when there is no such folder.</summary>
+    public static NSBundle? FromPath(string path) => Directory.Exists(path) ? new NSBundle(path) : null;
+
+    /// <summary>Loading a bundle loads its Objective-C executable, which no Linux process can run: always false.</summary>
+    public bool Load() => false;
+}
+
+/// <summary>Things offered under type identifiers: files, bytes or objects. Loads call back on a pool thread,
+/// as the real one calls back on a queue of its own.</summary>
+public class NSItemProvider : NSObject
+{
+    record Item(string Type, string? File, NSData? Data, NSObject? Object);
+    readonly List<Item> _items = [];
+
+    public NSItemProvider() { }
+
+    /// <summary>A file, offered as its own type (from its extension) and as its file URL.</summary>
+    public NSItemProvider(NSUrl fileUrl)
+    {
+        if (!fileUrl.IsFileUrl || !File.Exists(fileUrl.Path)) throw new FileNotFoundException("no file at " + fileUrl, fileUrl.Path);
+        var type = UniformTypeIdentifiers.UTType.CreateFromExtension(Path.GetExtension(fileUrl.Path!).TrimStart('.'));
+        RegisterFileRepresentation(type?.Identifier ?? "public.data", fileUrl);
+        RegisterObject(fileUrl, "public.file-url");
+        SuggestedName = Path.GetFileNameWithoutExtension(fileUrl.Path);
+    }
+
+    public string? SuggestedName { get; set; }
+
+    public string[] RegisteredTypeIdentifiers => [.. _items.Select(i => i.Type).Distinct()];
+
+    public void RegisterFileRepresentation(string typeIdentifier, NSUrl fileUrl) => _items.Add(new(typeIdentifier, fileUrl.Path, null, null));
+    public void RegisterDataRepresentation(string typeIdentifier, NSData data) => _items.Add(new(typeIdentifier, null, data, null));
+    public void RegisterObject(NSObject value, string typeIdentifier) => _items.Add(new(typeIdentifier, null, null, value));
+
+    public bool HasItemConformingTo(string typeIdentifier) => _items.Any(i => UniformTypeIdentifiers.UTType.Conforms(i.Type, typeIdentifier));
+
+    Item? Representation(string typeIdentifier) =>
+        _items.FirstOrDefault(i => i.Object is null && UniformTypeIdentifiers.UTType.Conforms(i.Type, typeIdentifier))
+        ?? _items.FirstOrDefault(i => i.Object is NSString or NSUrl && UniformTypeIdentifiers.UTType.Conforms(i.Type, typeIdentifier));
+
+    static NSError Missing(string what) => new("NSItemProviderErrorDomain", -1000, "Cannot load representation of type " + what);
+
+    static byte[] BytesOf(Item i) => i.File != null ? File.ReadAllBytes(i.File)
+        : i.Data != null ? i.Data.ToArray()
+        : i.Object is NSUrl u ? System.Text.Encoding.UTF8.GetBytes(u.AbsoluteString ?? "")
+        : System.Text.Encoding.UTF8.GetBytes(i.Object!.ToString());
+
+    static NSProgress Later(Action work)
+    {
+        var progress = new NSProgress { CompletedUnitCount = 0 };
+        Task.Run(() => { try { work(); } finally { progress.CompletedUnitCount = 1; } });
+        return progress;
+    }
+
+    public NSProgress LoadDataRepresentation(string typeIdentifier, Action<NSData?, NSError?> completionHandler) => Later(() =>
+    {
+        NSData? data = null; NSError? error = null;
+        try
+        {
+            if (Representation(typeIdentifier) is { } i) data = NSData.FromArray(BytesOf(i));
+            else error = Missing(typeIdentifier);
+        }
+        catch (IOException e) { error = new NSError("NSCocoaErrorDomain", 260, e.Message); }
+        completionHandler(data, error);
+    });
+
+    /// <summary>Hands over a copy of the file in a temporary folder that is removed once the handler returns.</summary>
+    public NSProgress LoadFileRepresentation(string typeIdentifier, Action<NSUrl?, NSError?> completionHandler) => Later(() =>
+    {
+        var i = Representation(typeIdentifier);
+        if (i == null) { completionHandler(null, Missing(typeIdentifier)); return; }
+        var dir = Path.Combine(Path.GetTempPath(), "NSItemProvider-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            Directory.CreateDirectory(dir);
+            var ext = UniformTypeIdentifiers.UTType.CreateFromIdentifier(i.Type)?.PreferredFilenameExtension;
+            var name = i.File != null ? Path.GetFileName(i.File)
+                : (string.IsNullOrWhiteSpace(SuggestedName) ? "file" : SuggestedName) + (ext == null ? "" : "." + ext);
+            var copy = Path.Combine(dir, name);
+            if (i.File != null) File.Copy(i.File, copy);
+            else File.WriteAllBytes(copy, BytesOf(i));
+            completionHandler(NSUrl.FromFilename(copy), null);
+        }
+        catch (IOException e) { completionHandler(null, new NSError("NSCocoaErrorDomain", 260, e.Message)); }
+        finally { try { Directory.Delete(dir, true); } catch (IOException) { } }
+    });
+
+    /// <summary>True for a registered object of the type, or a type that reads one of the offered data
+    /// types: its static ReadableTypeIdentifiers and LoadFromData(NSData), as UIImage has.</summary>
+    public bool CanLoadObject(Type type) =>
+        _items.Any(i => type.IsInstanceOfType(i.Object)) || Readable(type) is { } ids && ids.Any(HasItemConformingTo);
+
+    static string[]? Readable(Type type) =>
+        type.GetMethod("LoadFromData", [typeof(NSData)]) is { IsStatic: true }
+            ? type.GetProperty("ReadableTypeIdentifiers", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static)?.GetValue(null) as string[]
+            : null;
+
+    public NSProgress LoadObject<T>(Action<T?, NSError?> completionHandler) where T : NSObject => Later(() =>
+    {
+        if (_items.Select(i => i.Object).OfType<T>().FirstOrDefault() is { } found) { completionHandler(found, null); return; }
+        var rep = Readable(typeof(T))?.Select(Representation).FirstOrDefault(r => r != null);
+        if (rep == null) { completionHandler(null, Missing(typeof(T).Name)); return; }
+        try
+        {
+            var made = typeof(T).GetMethod("LoadFromData", [typeof(NSData)])!.Invoke(null, [NSData.FromArray(BytesOf(rep))]) as T;
+            completionHandler(made, made == null ? new NSError("NSItemProviderErrorDomain", -1000, "Could not read " + typeof(T).Name) : null);
+        }
+        catch (IOException e) { completionHandler(null, new NSError("NSCocoaErrorDomain", 260, e.Message)); }
+    });
+}
+
+public class NSExtensionItem : NSObject
+{
+    public NSItemProvider[]? Attachments { get; set; }
+}
+
+/// <summary>What a share extension is handed, and what it answered: the completion and any URL it asked to open.</summary>
+public class NSExtensionContext : NSObject
+{
+    public NSExtensionContext(params NSExtensionItem[] inputItems) => InputItems = inputItems;
+
+    public NSExtensionItem[] InputItems { get; }
+
+    /// <summary>Decides whether a URL opens; none is registered to open anything unless a host sets this.</summary>
+    public Func<NSUrl, bool>? UrlOpener { get; set; }
+
+    public List<NSUrl> OpenedUrls { get; } = [];
+    public NSExtensionItem[]? ReturnedItems { get; private set; }
+    public bool Completed => ReturnedItems != null;
+
+    public void CompleteRequest(NSExtensionItem[] returningItems, Action<bool>? completionHandler)
+    {
+        ReturnedItems = returningItems;
+        completionHandler?.Invoke(false);   // false: the request had not expired
+    }
+
+    public void OpenUrl(NSUrl url, Action<bool> completionHandler)
+    {
+        lock (OpenedUrls) OpenedUrls.Add(url);
+        completionHandler(UrlOpener?.Invoke(url) ?? false);
+    }
+}

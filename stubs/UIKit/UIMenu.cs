@@ -1,0 +1,211 @@
+// Stand-in for Apple's UIKit (not available on Linux): only the members ZenrilioAI calls.
+// Menus, actions, commands, the menu builder and the context and edit menu interactions.
+using CoreGraphics;
+using Foundation;
+using ObjCRuntime;
+
+namespace UIKit;
+
+public delegate void UIActionHandler(UIAction action);
+public delegate UIMenu UIContextMenuActionProvider(UIMenuElement[] suggestedActions);
+public delegate UIViewController UIContextMenuContentPreviewProvider();
+
+public abstract class UIMenuElement : NSObject
+{
+    public string Title { get; protected init; } = "";
+    public UIImage? Image { get; protected init; }
+    public override string ToString() => $"{GetType().Name} \"{Title}\"";
+}
+
+public class UIMenu : UIMenuElement
+{
+    static long _dynamic;
+
+    public string Identifier { get; private init; } = "";
+    public UIMenuOptions Options { get; private init; }
+    public UIMenuElement[] Children { get; internal set; } = [];
+
+    public static UIMenu Create(UIMenuElement[] children) => Create("", null, UIMenuIdentifier.None, 0, children);
+
+    /// <summary>A menu; one made with <see cref="UIMenuIdentifier.None"/> gets an identifier of its own.</summary>
+    public static UIMenu Create(string title, UIImage? image, UIMenuIdentifier identifier, UIMenuOptions options, UIMenuElement[] children) =>
+        Create(title, image, (string?)identifier.GetConstant(), options, children);
+
+    internal static UIMenu Create(string title, UIImage? image, string? identifier, UIMenuOptions options, UIMenuElement[] children) => new()
+    {
+        Title = title, Image = image, Options = options, Children = children,
+        Identifier = identifier ?? "com.apple.menu.dynamic." + Interlocked.Increment(ref _dynamic),
+    };
+}
+
+public class UIAction : UIMenuElement
+{
+    public string? Identifier { get; private init; }
+    public UIActionHandler Handler { get; private init; } = null!;
+    public UIMenuElementAttributes Attributes { get; set; }
+
+    public static UIAction Create(string title, UIImage? image, string? identifier, UIActionHandler handler) =>
+        new() { Title = title, Image = image, Identifier = identifier, Handler = handler };
+
+    /// <summary>Runs the action's handler, as choosing it in a menu does.</summary>
+    public void Perform() => Handler(this);
+}
+
+/// <summary>A menu entry that sends its selector along the responder chain.</summary>
+public class UICommand : UIMenuElement
+{
+    public Selector Action { get; private protected init; } = null!;
+    public NSObject? PropertyList { get; private protected init; }
+
+    public static UICommand Create(string title, UIImage? image, Selector action, NSObject? propertyList) =>
+        new() { Title = title, Image = image, Action = action, PropertyList = propertyList };
+}
+
+public class UIKeyCommand : UICommand
+{
+    public static NSString Escape { get; } = new("UIKeyInputEscape");
+
+    public string Input { get; private init; } = "";
+    public UIKeyModifierFlags ModifierFlags { get; private init; }
+    public bool WantsPriorityOverSystemBehavior { get; set; }
+
+    public static UIKeyCommand Create(NSString input, UIKeyModifierFlags modifierFlags, Selector action) =>
+        new() { Input = input.ToString(), ModifierFlags = modifierFlags, Action = action };
+
+    public static UIKeyCommand Create(string title, UIImage? image, Selector action, string input, UIKeyModifierFlags modifierFlags, NSObject? propertyList) =>
+        new() { Title = title, Image = image, Action = action, Input = input, ModifierFlags = modifierFlags, PropertyList = propertyList };
+}
+
+public sealed class UIMenuSystem : NSObject
+{
+    UIMenuSystem() { }
+    public static UIMenuSystem MainSystem { get; } = new();
+    public static UIMenuSystem ContextSystem { get; } = new();
+}
+
+public interface IUIMenuBuilder
+{
+    UIMenuSystem System { get; }
+    UIMenu? GetMenu(string identifier);
+    void InsertSiblingMenuAfter(UIMenu siblingMenu, string siblingIdentifier);
+    void InsertChildMenuAtStart(UIMenu childMenu, string parentIdentifier);
+    void InsertChildMenuAtEnd(UIMenu childMenu, string parentIdentifier);
+    void RemoveMenu(string removedIdentifier);
+}
+
+/// <summary>Builds a menu tree in place: menus are found by identifier anywhere under the root.
+/// An identifier that is not in the tree leaves it unchanged.</summary>
+public sealed class UIMenuBuilder(UIMenuSystem system, UIMenu root) : IUIMenuBuilder
+{
+    public UIMenuSystem System { get; } = system;
+    public UIMenu Root { get; } = root;
+
+    /// <summary>The main menu bar's standard menus: application (with About), File, Edit (with Find), View, Window, Help.</summary>
+    public static UIMenuBuilder ForMainMenu()
+    {
+        static UIMenu M(UIMenuIdentifier id, string title, params UIMenuElement[] children) =>
+            UIMenu.Create(title, null, id, id is UIMenuIdentifier.About or UIMenuIdentifier.Find ? UIMenuOptions.DisplayInline : 0, children);
+        return new(UIMenuSystem.MainSystem, M(UIMenuIdentifier.Root, "",
+            M(UIMenuIdentifier.Application, "", M(UIMenuIdentifier.About, "")),
+            M(UIMenuIdentifier.File, "File"),
+            M(UIMenuIdentifier.Edit, "Edit", M(UIMenuIdentifier.Find, "Find")),
+            M(UIMenuIdentifier.View, "View"),
+            M(UIMenuIdentifier.Window, "Window"),
+            M(UIMenuIdentifier.Help, "Help")));
+    }
+
+    public UIMenu? GetMenu(string identifier) => Find(Root, null, identifier)?.Menu;
+
+    public void InsertSiblingMenuAfter(UIMenu siblingMenu, string siblingIdentifier)
+    {
+        if (Find(Root, null, siblingIdentifier) is ({ } parent, var sibling))
+            parent.Children = [.. parent.Children.Take(Array.IndexOf(parent.Children, sibling) + 1), siblingMenu,
+                .. parent.Children.Skip(Array.IndexOf(parent.Children, sibling) + 1)];
+    }
+
+    public void InsertChildMenuAtStart(UIMenu childMenu, string parentIdentifier)
+    {
+        if (GetMenu(parentIdentifier) is { } parent) parent.Children = [childMenu, .. parent.Children];
+    }
+
+    public void InsertChildMenuAtEnd(UIMenu childMenu, string parentIdentifier)
+    {
+        if (GetMenu(parentIdentifier) is { } parent) parent.Children = [.. parent.Children, childMenu];
+    }
+
+    public void RemoveMenu(string removedIdentifier)
+    {
+        if (Find(Root, null, removedIdentifier) is ({ } parent, var menu))
+            parent.Children = [.. parent.Children.Where(c => c != menu)];
+    }
+
+    static (UIMenu? Parent, UIMenu Menu)? Find(UIMenu menu, UIMenu? parent, string identifier)
+    {
+        if (menu.Identifier == identifier) return (parent, menu);
+        foreach (var child in menu.Children.OfType<UIMenu>())
+            if (Find(child, menu, identifier) is { } hit) return hit;
+        return null;
+    }
+}
+
+/// <summary>Something attached to a view that adds behaviour to it.</summary>
+public interface IUIInteraction
+{
+    UIView? View { get; }
+    void WillMoveToView(UIView? view) { }
+    void DidMoveToView(UIView? view);
+}
+
+public sealed class UIContextMenuConfiguration : NSObject
+{
+    public INSCopying? Identifier { get; private init; }
+    public UIContextMenuContentPreviewProvider? PreviewProvider { get; private init; }
+    public UIContextMenuActionProvider? ActionProvider { get; private init; }
+
+    public static UIContextMenuConfiguration Create(INSCopying? identifier, UIContextMenuContentPreviewProvider? previewProvider, UIContextMenuActionProvider? actionProvider) =>
+        new() { Identifier = identifier, PreviewProvider = previewProvider, ActionProvider = actionProvider };
+}
+
+public interface IUIContextMenuInteractionDelegate
+{
+    UIContextMenuConfiguration? GetConfigurationForMenu(UIContextMenuInteraction interaction, CGPoint location);
+}
+
+public abstract class UIContextMenuInteractionDelegate : NSObject, IUIContextMenuInteractionDelegate
+{
+    public abstract UIContextMenuConfiguration? GetConfigurationForMenu(UIContextMenuInteraction interaction, CGPoint location);
+}
+
+public class UIContextMenuInteraction(IUIContextMenuInteractionDelegate @delegate) : NSObject, IUIInteraction
+{
+    public IUIContextMenuInteractionDelegate Delegate { get; } = @delegate;
+    public UIView? View { get; private set; }
+    public void DidMoveToView(UIView? view) => View = view;
+}
+
+public sealed class UIEditMenuConfiguration : NSObject
+{
+    public INSCopying? Identifier { get; private init; }
+    public CGPoint SourcePoint { get; private init; }
+
+    public static UIEditMenuConfiguration Create(INSCopying? identifier, CGPoint sourcePoint) =>
+        new() { Identifier = identifier, SourcePoint = sourcePoint };
+}
+
+public interface IUIEditMenuInteractionDelegate
+{
+    UIMenu? GetMenu(UIEditMenuInteraction interaction, UIEditMenuConfiguration? configuration, UIMenuElement[] suggestedActions) =>
+        UIMenu.Create(suggestedActions);
+}
+
+public class UIEditMenuInteraction(IUIEditMenuInteractionDelegate @delegate) : NSObject, IUIInteraction
+{
+    public IUIEditMenuInteractionDelegate Delegate { get; } = @delegate;
+    public UIView? View { get; private set; }
+    public void DidMoveToView(UIView? view) => View = view;
+
+    /// <summary>The menu shown last, as the delegate gave it for <see cref="PresentEditMenu"/>.</summary>
+    public UIMenu? PresentedMenu { get; private set; }
+
+    public void PresentEditMenu(UIEditMenuConfiguration configuration) => PresentedMenu = Delegate.GetMenu(this, configuration, []);
+}

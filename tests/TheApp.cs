@@ -1,0 +1,65 @@
+using System.Reflection;
+using Microsoft.Maui;
+using Microsoft.Maui.Controls;
+using Stubs;
+using Stubs.Server;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests;
+
+/// <summary>
+/// The app, started once for the run through its own start path (Program.Main → UIApplication.Main → AppDelegate →
+/// MauiProgram → App), with HOME in a fresh folder and the AI companies' stand-in server behind ZENRILIO_API_BASE.
+/// </summary>
+public static class TheApp
+{
+    public const string Key = "test-key-0123456789";
+    public static readonly AiServer Server;
+    static Task? _up;
+
+    /// <summary>The modal pages the start pushed by itself, before any test touched the app.</summary>
+    public static IReadOnlyList<Page> ModalsAtStart { get; private set; } = [];
+
+    static TheApp()
+    {
+        Environment.SetEnvironmentVariable("HOME", Directory.CreateTempSubdirectory("zenrilio-home-").FullName);
+        Server = new AiServer([Key]);
+        Environment.SetEnvironmentVariable("ZENRILIO_API_BASE", Server.BaseUrl);
+    }
+
+    public static Task StartAsync() => _up ??= Start();
+
+    static async Task Start()
+    {
+        var main = typeof(AltaLix.Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static)!;
+        await Headless.StartAsync(() => main.Invoke(null, [Array.Empty<string>()]));
+        await Settle();
+        ModalsAtStart = await Headless.RunAsync(() => Shell.Current.Navigation.ModalStack.ToList());
+    }
+
+    /// <summary>Lets dispatched work, timers and the AIs' answers run.</summary>
+    public static async Task Settle(int ms = 300)
+    {
+        await Task.Delay(ms);
+        await Headless.IdleAsync();
+    }
+
+    public static Task<T> Run<T>(Func<T> work) => Headless.RunAsync(work);
+    public static Task Run(Action work) => Headless.RunAsync(work);
+    public static Task Run(Func<Task> work) => Headless.RunAsync(work);
+
+    /// <summary>Every element under root (itself included), depth first.</summary>
+    public static IEnumerable<Element> All(Element root)
+    {
+        yield return root;
+        foreach (var child in ((IVisualTreeElement)root).GetVisualChildren().OfType<Element>())
+            foreach (var e in All(child)) yield return e;
+    }
+
+    public static IEnumerable<T> All<T>(Element root) => All(root).OfType<T>();
+
+    /// <summary>The texts of every label under root, spans included.</summary>
+    public static List<string> Texts(Element root) =>
+        [.. All<Label>(root).Select(l => l.FormattedText is { } f ? string.Concat(f.Spans.Select(s => s.Text)) : l.Text ?? "")];
+}
