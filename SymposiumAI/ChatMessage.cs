@@ -21,7 +21,7 @@ public sealed class ChatMessage(string speaker, string text, MessageKind kind, s
     /// <summary>Who wrote it: a person's name or the AI's <see cref="Agent.Name"/>.</summary>
     public string Speaker { get; } = speaker;
     /// <summary>Markdown.</summary>
-    public string Text { get; } = text;
+    public string Text { get; internal set; } = text;
     public MessageKind Kind { get; } = kind;
     /// <summary>Id of the room it was said in.</summary>
     public string Room { get; } = room;

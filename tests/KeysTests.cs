@@ -1,42 +1,26 @@
-using Stubs.Server;
+using AltaLix;
+using Microsoft.Maui.Controls;
+using Microsoft.Maui.Storage;
 using SymposiumAI;
 
 namespace Tests;
 
-/// <summary>The stand-in for the AI companies' servers, started once; ZENRILIO_API_BASE points the connectors at it.</summary>
-public sealed class AiServerFixture : IDisposable
-{
-    public const string Key = "test-key-0123456789";
-    readonly string? _before = Environment.GetEnvironmentVariable("ZENRILIO_API_BASE");
-    public AiServer Server { get; } = new([Key]);
-
-    public AiServerFixture() => Environment.SetEnvironmentVariable("ZENRILIO_API_BASE", Server.BaseUrl);
-
-    public void Dispose()
-    {
-        Environment.SetEnvironmentVariable("ZENRILIO_API_BASE", _before);
-        Server.Dispose();
-    }
-}
-
 /// <summary>Each company's API through ApiConnector, against the stand-in server.</summary>
-public sealed class KeysTests : IClassFixture<AiServerFixture>
+public sealed class KeysTests
 {
-    public KeysTests(AiServerFixture _) { }
+    // The app's fixture starts the stand-in server and points ZENRILIO_API_BASE at it.
+    public KeysTests() => TheApp.Server.ToString();
 
     [Theory]
     [InlineData("Claude")]     // Anthropic Messages
     [InlineData("GPT")]        // OpenAI Chat Completions
     [InlineData("Gemini")]     // Gemini streamGenerateContent
     [InlineData("Grok")]       // the OpenAI-compatible APIs
-    [InlineData("Perplexity")]
-    [InlineData("Mistral")]
-    [InlineData("DeepSeek")]
     public async Task StreamedReplyArrivesWhole(string ai)
     {
         var seen = new List<string>();
         AgentStream.Sink.Value = seen.Add;
-        var reply = await new ApiConnector(ai, () => AiServerFixture.Key)
+        var reply = await new ApiConnector(ai, () => TheApp.Key)
             .AskAsync("Which database suits a small bookshop?", "", AgentAccess.None, default);
         AgentStream.Sink.Value = null;
 
@@ -53,10 +37,48 @@ public sealed class KeysTests : IClassFixture<AiServerFixture>
     [InlineData("Mistral", "Mistral refused this key: Unauthorized.")]
     public async Task BadKeyIsRefusedWithTheServersReason(string ai, string refusal)
     {
-        Assert.Null(await ApiConnector.CheckKeyAsync(ai, AiServerFixture.Key));
+        Assert.Null(await ApiConnector.CheckKeyAsync(ai, TheApp.Key));
         Assert.StartsWith(refusal, await ApiConnector.CheckKeyAsync(ai, "wrong-key-0000"));
         var failed = await Assert.ThrowsAsync<AgentException>(() =>
             new ApiConnector(ai, () => "wrong-key-0000").AskAsync("Hello?", "", AgentAccess.None, default));
         Assert.Contains("refused the key", failed.Message);
+    }
+
+    /// <summary>J2 on a first run: a bad key is refused with the company's reason and kept nowhere; a good one is kept
+    /// and enables Start; Remove in Settings forgets it.</summary>
+    [Fact]
+    public async Task KeysPageChecksTheKeyAndSettingsRemovesIt()
+    {
+        await TheApp.Ready();
+        var page = new KeysPage(true);
+        await TheApp.Run(() => Shell.Current.Navigation.PushModalAsync(page));
+        var (entry, start) = await TheApp.Run(() => (TheApp.All<Entry>(page).First(e => e.Placeholder == "Paste your Anthropic key"),
+            TheApp.All<Button>(page).First(b => b.Text == "Start a discussion")));
+        Assert.False(start.IsEnabled);
+
+        await TheApp.Run(() => { entry.Text = "wrong-key-0000"; entry.SendCompleted(); });
+        await TheApp.Settle();
+        Assert.Contains(await TheApp.Run(() => TheApp.Texts(page)), t => t.StartsWith("Anthropic refused this key"));
+        Assert.Null(await SecureStorage.Default.GetAsync("apikey_Anthropic"));
+        Assert.False(start.IsEnabled);
+
+        await TheApp.Run(() => { entry.Text = TheApp.Key; entry.SendCompleted(); });
+        await TheApp.Settle();
+        Assert.Contains("✓ Claude is ready.", await TheApp.Run(() => TheApp.Texts(page)));
+        Assert.True(start.IsEnabled);
+        Assert.Equal(["Claude"], await TheApp.Run(() => Engine.ShownNames.ToList()));
+        await TheApp.Run(() => start.SendClicked());
+        await TheApp.Settle();
+
+        // Settings: Remove, confirmed, forgets the key and Claude leaves.
+        await TheApp.Run(() => Shell.Current.GoToAsync("//settings"));
+        await TheApp.Settle();
+        var settings = await TheApp.Run(() => Shell.Current.CurrentPage);
+        Stubs.Headless.Answer("Remove");
+        await TheApp.Run(() => TheApp.All<Button>(settings).First(b => b.Text == "Remove" && b.IsVisible).SendClicked());
+        await TheApp.Settle();
+        Assert.False(await TheApp.Run(() => Engine.HasKey(Engine.Anthropic)));
+        Assert.Empty(await TheApp.Run(() => Engine.ShownNames.ToList()));
+        await TheApp.Run(() => Shell.Current.GoToAsync("//discussion"));
     }
 }

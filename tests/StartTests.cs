@@ -9,10 +9,9 @@ public sealed class StartTests
     [Fact]
     public async Task StartShowsTheDiscussionInsideTheShellAndAsksForKeysOnce()
     {
-        await TheApp.StartAsync();
+        await TheApp.Ready();
         // No AI is ready on a first run: the keys sheet came up by itself, over the discussion.
         Assert.Single(TheApp.ModalsAtStart.OfType<KeysPage>());
-        await TheApp.Run(() => Shell.Current.Navigation.PopModalAsync());
         var (title, tabs, page) = await TheApp.Run(() => (Application.Current!.Windows[0].Title,
             Shell.Current.Items[0].Items.Select(t => t.Title).ToList(), Shell.Current.CurrentPage));
         Assert.Equal("ZenrilioAI", title);

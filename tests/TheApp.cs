@@ -1,6 +1,9 @@
+using System.Collections.ObjectModel;
 using System.Reflection;
+using AltaLix;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
+using Microsoft.Maui.Storage;
 using Stubs;
 using Stubs.Server;
 
@@ -36,6 +39,8 @@ public static class TheApp
         await Headless.StartAsync(() => main.Invoke(null, [Array.Empty<string>()]));
         await Settle();
         ModalsAtStart = await Headless.RunAsync(() => Shell.Current.Navigation.ModalStack.ToList());
+        // Every test starts from the discussion with nothing over it.
+        foreach (var _ in ModalsAtStart) await Headless.RunAsync(() => Shell.Current.Navigation.PopModalAsync());
     }
 
     /// <summary>Lets dispatched work, timers and the AIs' answers run.</summary>
@@ -44,6 +49,41 @@ public static class TheApp
         await Task.Delay(ms);
         await Headless.IdleAsync();
     }
+
+    /// <summary>
+    /// The app with keys for these AIs only (added and removed through the engine, as Settings does), each taking
+    /// part, in a fresh discussion.
+    /// </summary>
+    public static async Task Ready(params string[] ais)
+    {
+        await StartAsync();
+        await Run(async () =>
+        {
+            // From the discussion with nothing over it, and the trial's count forgotten (the tests start many discussions).
+            while (Shell.Current.Navigation.ModalStack.Count > 0) await Shell.Current.Navigation.PopModalAsync(false);
+            await Shell.Current.GoToAsync("//discussion");
+            await Shell.Current.Navigation.PopToRootAsync(false);
+            foreach (var name in Preferences.Get("trial_discussions", "").Split('\n', StringSplitOptions.RemoveEmptyEntries))
+                Licence.Uncount(name + ".json");
+            foreach (var vendor in Engine.Vendors.Concat(Engine.MoreVendors).Distinct())
+                if (!ais.Contains(vendor.AiName)) { if (Engine.HasKey(vendor)) Engine.RemoveKey(vendor); }
+                else if (!Engine.HasKey(vendor)) Assert.Null(await Engine.AddKeyAsync(vendor, Key));
+            foreach (var agent in Engine.Agents) Engine.SetTakesPart(agent, true);
+            Engine.NewDiscussion();
+        });
+        await Settle();
+    }
+
+    /// <summary>The Discussion tab's page.</summary>
+    public static async Task<DiscussionPage> Discussion()
+    {
+        await Run(() => Shell.Current.GoToAsync("//discussion"));
+        return await Run(() => (DiscussionPage)Shell.Current.CurrentPage);
+    }
+
+    /// <summary>The rows the discussion's list shows (headless, a CollectionView makes no item views).</summary>
+    public static Task<ObservableCollection<MessageRow>> Rows(DiscussionPage page) => Run(() =>
+        All<CollectionView>(page).Select(c => c.ItemsSource).OfType<ObservableCollection<MessageRow>>().First());
 
     public static Task<T> Run<T>(Func<T> work) => Headless.RunAsync(work);
     public static Task Run(Action work) => Headless.RunAsync(work);

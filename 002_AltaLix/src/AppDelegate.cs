@@ -18,6 +18,18 @@ public class AppDelegate : MauiUIApplicationDelegate
         return ok;
     }
 
+    // What the share extension left in the shared inbox is taken when the app comes to the front, and when the
+    // extension opens the app with zenrilioai://share.
+    public AppDelegate() => App.Foreground += front => { if (front) SharedInbox.Poke(); };
+
+    public override bool OpenUrl(UIApplication app, NSUrl url, NSDictionary options)
+    {
+        if (url.AbsoluteString?.StartsWith("zenrilioai://share", StringComparison.OrdinalIgnoreCase) != true)
+            return base.OpenUrl(app, url, options);
+        SharedInbox.Poke();
+        return true;
+    }
+
     // So a crash leaves the reason in a file that the next launch can find.
     // MarshalManagedException is the one that fires when a C# exception escapes into UIKit;
     // UnhandledException covers the rest.

@@ -1251,7 +1251,9 @@ public sealed partial class DiscussionPage : ContentPage
         {
             case FromLibrary:
                 foreach (var (name, bytes) in await Attach.PickPhotosOnMacAsync(10 - _attached.Count(a => a.Picture)))
-                    if (await Allowed(Attachments.Kind.Picture, name)) await Add(() => Attach.SaveBytesAsync(name, bytes));
+                    // The library names a photo without its extension (IMG_0001, photo-1): it is a picture all the same.
+                    if (await Allowed(Attachments.Kind.Picture, name))
+                        await Add(() => Attach.SaveBytesAsync(Attachments.Of(name) == Attachments.Kind.Picture ? name : name + ".jpg", bytes));
                 break;
             case FromFiles:
                 foreach (var file in await Attach.PickFilesOnMacAsync())

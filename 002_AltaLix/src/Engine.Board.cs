@@ -1,3 +1,5 @@
+using System.Text.Json;
+using System.Text.Json.Nodes;
 using SymposiumAI;
 
 namespace AltaLix;
@@ -15,6 +17,9 @@ public static partial class Engine
     /// <summary>A board change hasn't been seen yet.</summary>
     public static bool BoardUnseen { get; private set; }
 
+    /// <summary>Boards by discussion title.</summary>
+    static string BoardsFile => Path.Combine(AppData.Folder, "referee-boards.json");
+
     public static void MarkBoardSeen()
     {
         if (!BoardUnseen) return;
@@ -23,8 +28,77 @@ public static partial class Engine
     }
 
     /// <summary>Null: no referee. Throws InvalidOperationException when refused.</summary>
-    public static void SetReferee(Agent? agent) => throw new NotImplementedException();
+    public static void SetReferee(Agent? agent)
+    {
+        var s = Symposium;
+        if (agent == s.Referee) return;
+        if (s.Busy)
+            throw new InvalidOperationException("The referee can't change while the AIs are answering. Wait for the round to end, or stop it.");
+        if (agent is not null && !s.Agents.Contains(agent))
+            throw new InvalidOperationException($"{agent.Name} isn't one of this discussion's AIs.");
+        if (agent is not null && !s.Agents.Any(a => a != agent && a.Enabled))
+            throw new InvalidOperationException($"{agent.Name} can't referee: no other AI would be left to discuss. Let another AI take part first.");
+        s.SetReferee(agent);
+        RaiseAisChanged();
+        OnMain(() => BoardStateChanged?.Invoke());
+    }
 
     /// <summary>"again" (post the list again), "clear" (off the board), "tick" (toggle step index).</summary>
-    public static void StepAction(string action, StepList list, int index) => throw new NotImplementedException();
+    public static void StepAction(string action, StepList list, int index)
+    {
+        switch (action)
+        {
+            case "tick": Symposium.Tick(list, index); break;
+            case "again": Symposium.PostAgain(list); break;
+            case "clear": Symposium.ClearSteps(list); break;
+            default: throw new ArgumentException($"No step action \"{action}\".", nameof(action));
+        }
+        SaveNow();
+    }
+
+    /// <summary>Engine.Use calls this for each discussion it opens: its kept board, and its board events passed on, on
+    /// the main thread, while it stays open.</summary>
+    static void UseBoard(Symposium s, string? file)
+    {
+        SymposiumAI.Symposium.QuickOf = c => c switch
+        {
+            EitherConnector { OnSubscription: true } e => e.Subscription!,
+            EitherConnector e => e.Api.Quick,
+            ApiConnector a => a.Quick,
+            _ => c,
+        };
+        if (file is not null && Boards()[Path.GetFileNameWithoutExtension(file)] is JsonObject kept)
+            s.UseBoard(RefereeBoard.FromJson(kept, s.Messages.Count));
+        BoardUnseen = false;
+        void Main(Action a) => OnMain(() => { if (Symposium == s) a(); });
+        s.RoundDone += room => _ = s.UpdateBoardAsync(manual: false);
+        s.Refereeing += on => Main(() => Refereeing?.Invoke(on));
+        s.BoardMade += b => Main(() =>
+        {
+            if (File is not null) KeepBoard(Path.GetFileNameWithoutExtension(File), b);
+            BoardUnseen = true;
+            BoardUpdated?.Invoke(b);
+            BoardStateChanged?.Invoke();
+        });
+        s.StepListsChanged += () => Main(() =>
+        {
+            StepsChanged?.Invoke();
+            BoardStateChanged?.Invoke();
+        });
+        OnMain(() => BoardStateChanged?.Invoke());
+    }
+
+    static JsonObject Boards()
+    {
+        try { return JsonNode.Parse(System.IO.File.ReadAllText(BoardsFile)) as JsonObject ?? []; }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException or JsonException) { return []; }
+    }
+
+    static void KeepBoard(string title, RefereeBoard board)
+    {
+        var all = Boards();
+        all[title] = board.ToJson();
+        try { System.IO.File.WriteAllText(BoardsFile, all.ToJsonString()); }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { } // kept with the next board
+    }
 }

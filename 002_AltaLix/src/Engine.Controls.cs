@@ -8,7 +8,12 @@ public static partial class Engine
     public static event Action? ControlsChanged;
 
     public static string Posture => Valid(Preferences.Get("controls_posture", ""), DiscussionControls.Postures, DiscussionControls.DefaultPosture);
-    public static void SetPosture(string id) { Preferences.Set("controls_posture", Valid(id, DiscussionControls.Postures, DiscussionControls.DefaultPosture)); RaiseControlsChanged(); }
+    /// <summary>The app's posture, which the open discussion takes too.</summary>
+    public static void SetPosture(string id)
+    {
+        Preferences.Set("controls_posture", Symposium.Posture = Valid(id, DiscussionControls.Postures, DiscussionControls.DefaultPosture));
+        RaiseControlsChanged();
+    }
 
     public static string ReplyStyle => Valid(Preferences.Get("controls_reply_style", ""), DiscussionControls.ReplyStyles, DiscussionControls.DefaultReplyStyle);
     public static void SetReplyStyle(string id) { Preferences.Set("controls_reply_style", Valid(id, DiscussionControls.ReplyStyles, DiscussionControls.DefaultReplyStyle)); RaiseControlsChanged(); }

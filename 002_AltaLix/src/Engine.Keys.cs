@@ -102,13 +102,26 @@ public static partial class Engine
 
     /// <summary>One AI for each company with a key, in the vendors' order.</summary>
     public static IReadOnlyList<Agent> ShownAgents
-        => _agents ??= [.. AllVendors.Where(HasKey).Select(v => Made.TryGetValue(v.AiName, out var a) ? a : Made[v.AiName] = Make(v))];
+        => _agents ??= Licence.Taste ? [.. TasteAis.Select(ai => Made.TryGetValue(ai, out var a) ? a : Made[ai] = MakeTaste(ai))]
+            : [.. AllVendors.Where(HasKey).Select(v => Made.TryGetValue(v.AiName, out var a) ? a : Made[v.AiName] = Make(v))];
+
+    /// <summary>The free taste's AIs, asked through ZenrilioAI's taste server; its refusals reworded by their codes.</summary>
+    static readonly string[] TasteAis = ["GPT", "Gemini", "Mistral"];
+
+    static Agent MakeTaste(string ai)
+    {
+        var taste = new TasteConnector(ai, () => Licence.TasteBearer, () => Path.GetFileNameWithoutExtension(File), Licence.TasteHeaders,
+            () => _ = Licence.RefreshTasteAsync());
+        return new Agent(ai, new EitherConnector(new ApiConnector(ai, () => null), () => taste, () => true, e => StoreTaste.Reword(e, ai)))
+            { Enabled = !Preferences.Get(OffName(ai), false) };
+    }
 
     static Agent Make(Vendor v)
     {
         var api = new ApiConnector(v.AiName, () => Keys.GetValueOrDefault(v.Name), () => Preferences.Get(ModelPref(v.AiName), (string?)null));
-        // No subscription can be made yet (that comes with its own issue), so calls go to the key.
-        var either = new EitherConnector(api, () => null, () => UsesSubscription(v.AiName));
+        // Claude and GPT can also be asked on the user's own plan, through their companies' command-line programs.
+        var either = new EitherConnector(api, () => v == Anthropic ? new ClaudeCodeConnector() : v == OpenAi ? new CodexConnector() : null,
+            () => UsesSubscription(v.AiName));
         return new Agent(v.AiName, either) { Enabled = !Preferences.Get(OffName(v.AiName), false) };
     }
 

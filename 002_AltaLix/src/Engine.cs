@@ -38,8 +38,12 @@ public static partial class Engine
         AppData.MoveFromSandbox();
         Directory.CreateDirectory(DiscussionsFolder);
         Directory.CreateDirectory(AttachmentsFolder);
-        _ = Licence.LoadAsync();
-        Use(NewSymposium(), null);
+        StartLicence();
+        // The discussion open when the app last closed comes back.
+        var last = Preferences.Get(LastOpen, "");
+        var file = Path.Combine(DiscussionsFolder, last);
+        if (last.Length > 0 && Load(file) is { } open) Use(open, file);
+        else Use(NewSymposium(), null);
     }
 
     /// <summary>"Mac", "iPad" or "iPhone".</summary>
@@ -56,15 +60,32 @@ public static partial class Engine
     /// <summary>True when <paramref name="who"/> is this user rather than a guest.</summary>
     public static bool IsMine(string who) => string.Equals(who, Symposium.UserName, StringComparison.OrdinalIgnoreCase);
 
-    /// <summary>Starts a new, empty discussion.</summary>
+    /// <summary>Saves the open discussion and starts a new, empty one.</summary>
     public static void NewDiscussion()
     {
+        SaveNow();
         Use(NewSymposium(), null);
         OnMain(() => Reloaded?.Invoke());
     }
 
     /// <summary>Sends the user's message to the current room, or to each open room of its group.</summary>
-    public static Task SendAsync(string text, bool each) => throw new NotImplementedException();
+    public static Task SendAsync(string text, bool each) => SendAsync(text, each, Symposium.UserName);
+
+    /// <summary>Sends a message from <paramref name="who"/> (the user, or a guest by name) as the user's is sent; the
+    /// AIs answer it after any round already going.</summary>
+    internal static async Task SendAsync(string text, bool each, string who)
+    {
+        if (!MainThread.IsMainThread) { await MainThread.InvokeOnMainThreadAsync(() => SendAsync(text, each, who)); return; }
+        var s = Symposium;
+        s.Posture ??= Posture;
+        s.ReplyStyle = ReplyStyle;
+        s.RotateFirst = RotateFirst;
+        s.NothingToAdd = NothingToAdd;
+        s.HandOffs = Licence.HandOffs(HandOffLimit);
+        var room = s.GetRoom(s.CurrentRoom)!;
+        await s.SendAsync(text, who, each && room.Group is { } group
+            ? [.. s.Rooms.Open.Where(r => r.Group == group).Select(r => r.Id)] : [room.Id]);
+    }
 
     /// <summary>True when the licence refuses this discussion; the reason is added as a note.</summary>
     public static bool LicenceRefuses()
@@ -76,9 +97,6 @@ public static partial class Engine
 
     /// <summary>Shows that message in the chat.</summary>
     public static void GoToMessage(int number) => OnMain(() => ShowMessage?.Invoke(number));
-
-    /// <summary>Adds a file a guest sent, once the host accepted it.</summary>
-    public static Task AddGuestFileAsync(string guest, string file, byte[] bytes) => throw new NotImplementedException();
 
     /// <summary>Runs <paramref name="a"/> on the main thread: now when already there.</summary>
     internal static void OnMain(Action a)
@@ -99,15 +117,40 @@ public static partial class Engine
 
     static StandingContext DeviceContext { get; } = new(Path.Combine(AppData.Folder, "standing-context.md"));
 
+    /// <summary>Makes <paramref name="symposium"/> the open discussion, kept in <paramref name="file"/> (null: not saved
+    /// yet), and passes its events on, on the main thread, for as long as it stays open.</summary>
     static void Use(Symposium symposium, string? file)
     {
-        if (Symposium is { } old) old.MessageAdded -= Added;
+        Symposium?.Stop();
+        symposium.Folder = AppData.Folder;
         symposium.UseAgents(Agents);
-        symposium.MessageAdded += Added;
         Symposium = symposium;
         File = file;
         Live = null;
+        Preferences.Set(LastOpen, file is null ? "" : Path.GetFileName(file));
+        Agent? asked = null;
+        void Main(Action a) => OnMain(() => { if (Symposium == symposium) a(); });
+        symposium.MessageAdded += m => Main(() =>
+        {
+            SaveNow();
+            bool done = asked?.Name == m.Speaker;
+            if (done) (asked, Live) = (null, null);
+            MessageAdded?.Invoke(m);
+            if (done) LiveChanged?.Invoke();
+        });
+        symposium.Speaking += a => Main(() =>
+        {
+            (asked, Live) = (a, null);
+            Speaking?.Invoke(a);
+            LiveChanged?.Invoke();
+        });
+        symposium.Streamed += (a, text) => Main(() =>
+        {
+            if (asked != a) return; // a late piece of a reply already finished
+            Live = (a, text);
+            LiveChanged?.Invoke();
+        });
+        UseBoard(symposium, file);
+        LoadAnalyses(symposium, file);
     }
-
-    static void Added(ChatMessage m) => OnMain(() => MessageAdded?.Invoke(m));
 }

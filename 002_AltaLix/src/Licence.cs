@@ -335,6 +335,7 @@ public static class Licence
                 _keychainTrial = new HashSet<string>(Split(keychainTrial), StringComparer.OrdinalIgnoreCase);
         }
         catch { /* no keychain: the key stays unread and the trial applies */ }
+        if (!Website) await LoadInstallIdAsync();
     }
 
     /// The free taste's switch; the website build restarts the app.

@@ -90,8 +90,8 @@ public sealed partial class MessageCell
                                UIMenuElement[] suggestedActions) => Build();
 
         /// <summary>
-        /// Entries are rebuilt on every request, in this order: selection copy, copy, share, ask
-        /// again, report, share into.
+        /// Entries are rebuilt on every request, in this order: selection copy, copy, select text,
+        /// share, ask again, report, share into.
         /// </summary>
         UIMenu? Build()
         {
@@ -105,6 +105,8 @@ public sealed partial class MessageCell
             // "Copy message" appears only when "Copy selection" was added above, so the two labels
             // can be told apart.
             actions.Add(Action(actions.Count > 0 ? "Copy message" : "Copy", "doc.on.doc", "copy"));
+            // The message on a page of its own, to choose any part of it to copy.
+            actions.Add(Action("Select Text…", "selection.pin.in.out", "select"));
             actions.Add(Action("Share", "square.and.arrow.up", "share"));
             // An answer, or one that failed, can be asked again.
             if (r.Kind is MessageKind.Chat or MessageKind.Error)

@@ -120,7 +120,7 @@ public sealed class ApiConnector : IAgentConnector
     {
         if (Problem is { } problem) throw new AgentException(problem);
         var model = Model;
-        using var req = Request(_c, HttpMethod.Post, ChatPath(_c, model, true), _key()!.Trim(), Body(_c, model, prompt, true, null));
+        using var req = Request(_c, HttpMethod.Post, ChatPath(_c, model, true), _key()!.Trim(), Body(_c, model, prompt, true, null, folder));
         var a = await ExchangeAsync(_c, req, model, false, cancel);
         if (a.Text.ToString().Trim().Length == 0)
             throw new AgentException(a.Stop is null or "end_turn" or "stop" or "STOP"
@@ -173,20 +173,70 @@ public sealed class ApiConnector : IAgentConnector
         return req;
     }
 
-    /// <summary>The prompt as one user message in the company's own request shape.</summary>
-    static JsonObject Body(Company c, string model, string prompt, bool stream, int? maxTokens)
+    /// <summary>The prompt as one user message in the company's own request shape, with its attachments (see Parts).</summary>
+    static JsonObject Body(Company c, string model, string prompt, bool stream, int? maxTokens, string? folder = null)
     {
+        var parts = Parts(c, prompt, folder);
         if (c.Shape == Shape.Gemini)
         {
             var g = new JsonObject { ["contents"] = new JsonArray(new JsonObject
-                { ["role"] = "user", ["parts"] = new JsonArray(new JsonObject { ["text"] = prompt }) }) };
+                { ["role"] = "user", ["parts"] = parts ?? new JsonArray(new JsonObject { ["text"] = prompt }) }) };
             if (maxTokens is { } n) g["generationConfig"] = new JsonObject { ["maxOutputTokens"] = n };
             return g;
         }
         var o = new JsonObject { ["model"] = model, ["stream"] = stream,
-            ["messages"] = new JsonArray(new JsonObject { ["role"] = "user", ["content"] = prompt }) };
+            ["messages"] = new JsonArray(new JsonObject { ["role"] = "user", ["content"] = parts ?? (JsonNode)prompt }) };
         if (c.Shape == Shape.Anthropic || maxTokens is not null) o["max_tokens"] = maxTokens ?? 8192;
         return o;
+    }
+
+    /// <summary>An attachment link as Attach.Compose writes it: a picture (group 1 FILE) or a file (group 2 NAME, 3 FILE).</summary>
+    static readonly Regex Link = new($"{Symposium.PictureLink}|{Attachments.FileLink}", RegexOptions.Compiled);
+
+    /// <summary>The prompt as the parts its company's API takes, each attachment (read from attachments/FILE under the
+    /// folder) just after its link: pictures as images, PDFs as documents, text files as text in the words. Null when
+    /// nothing linked is there to send. DeepSeek reads words only; of the OpenAI-shaped APIs only OpenAI's takes PDFs.</summary>
+    static JsonArray? Parts(Company c, string prompt, string? folder)
+    {
+        if (folder is null || !prompt.Contains("](attachments/")) return null;
+        var parts = new JsonArray();
+        var words = new StringBuilder();
+        var (at, any) = (0, false);
+        void Words() { if (words.Length > 0) parts.Add(c.Shape == Shape.Gemini ? new JsonObject { ["text"] = words.ToString() }
+            : new JsonObject { ["type"] = "text", ["text"] = words.ToString() }); words.Clear(); }
+        foreach (Match m in Link.Matches(prompt))
+        {
+            words.Append(prompt, at, m.Index + m.Length - at);
+            at = m.Index + m.Length;
+            var (file, name) = m.Groups[1].Success ? (m.Groups[1].Value, "") : (m.Groups[3].Value, m.Groups[2].Value);
+            var path = Path.Combine(folder, "attachments", file);
+            if (Path.GetFileName(file) != file || !File.Exists(path)) continue;
+            var kind = Attachments.Of(file);
+            if (kind == Attachments.Kind.Text)
+            {
+                words.Append($"\n\n--- {name} ---\n").Append(File.ReadAllText(path).TrimEnd()).Append($"\n--- end of {name} ---\n");
+                any = true;
+                continue;
+            }
+            if (c.Ai == "DeepSeek" || kind == Attachments.Kind.Pdf && c.Shape == Shape.OpenAi && c.Ai != "GPT") continue;
+            var type = kind == Attachments.Kind.Pdf ? "application/pdf" : Path.GetExtension(file).ToLowerInvariant() switch
+                { ".png" => "image/png", ".gif" => "image/gif", ".webp" => "image/webp", _ => "image/jpeg" };
+            var data = Convert.ToBase64String(File.ReadAllBytes(path));
+            Words();
+            parts.Add(c.Shape switch
+            {
+                Shape.Anthropic => new JsonObject { ["type"] = kind == Attachments.Kind.Pdf ? "document" : "image",
+                    ["source"] = new JsonObject { ["type"] = "base64", ["media_type"] = type, ["data"] = data } },
+                Shape.Gemini => new JsonObject { ["inlineData"] = new JsonObject { ["mimeType"] = type, ["data"] = data } },
+                _ when kind == Attachments.Kind.Pdf => new JsonObject { ["type"] = "file",
+                    ["file"] = new JsonObject { ["filename"] = name, ["file_data"] = $"data:{type};base64,{data}" } },
+                _ => new JsonObject { ["type"] = "image_url", ["image_url"] = new JsonObject { ["url"] = $"data:{type};base64,{data}" } },
+            });
+            any = true;
+        }
+        words.Append(prompt, at, prompt.Length - at);
+        Words();
+        return any ? parts : null;
     }
 
     sealed class Answer

@@ -52,6 +52,7 @@ static class Essentials
         Set(typeof(AppInfo), "SetCurrent", new HostAppInfo(app.GetName().Version ?? new Version(1, 0)));
         Set(typeof(DeviceInfo), "SetCurrent", new MacDeviceInfo());
         Set(typeof(HapticFeedback), "SetDefault", new NoHaptics());
+        FileResults.Install();
         Set(typeof(MainThread), "SetCustomImplementation", (Func<bool>)(() => !Headless.Loop.IsDispatchRequired),
             (Action<Action>)(a => Headless.Loop.Dispatch(a)));
     }

@@ -125,11 +125,42 @@ public static class Headless
         Console.WriteLine("open " + url);
     }
 
+    /// <summary>An exception escaping the app's code on the main thread reaches UIKit: the runtime tells the app.</summary>
     internal static void Fault(Exception e)
     {
         lock (Lock) _errors.Add(e);
         Console.Error.WriteLine("Unhandled on the main thread: " + e);
+        ObjCRuntime.Runtime.OnManagedException(e);
     }
+
+    /// <summary>The menu bar as the system builds it: its standard menus, then the app delegate's BuildMenu.</summary>
+    public static Task<UIMenu> MainMenuAsync() => RunAsync(() =>
+    {
+        var builder = UIMenuBuilder.ForMainMenu();
+        MauiUIApplicationDelegate.Current!.BuildMenu(builder);
+        return builder.Root;
+    });
+
+    /// <summary>A key pressed with modifiers ("\r" for Return): the menu bar's key command for it, else one of
+    /// the app delegate's KeyCommands, is performed. False when none is there or the delegate can't perform it.</summary>
+    public static async Task<bool> PressAsync(string key, UIKeyModifierFlags modifiers = 0)
+    {
+        static IEnumerable<UIMenuElement> Items(UIMenu m) => m.Children.SelectMany(c => c is UIMenu sub ? Items(sub) : [c]);
+        var commands = Items(await MainMenuAsync()).Concat(await RunAsync(() => MauiUIApplicationDelegate.Current!.KeyCommands ?? []));
+        return commands.OfType<UIKeyCommand>().FirstOrDefault(c => c.Input == key && c.ModifierFlags == modifiers) is { } command
+            && await PerformAsync(command);
+    }
+
+    /// <summary>A menu command chosen: sent to the app delegate's method exported for its action, when the
+    /// delegate says it can perform it (a disabled item does nothing).</summary>
+    public static Task<bool> PerformAsync(UICommand command) => RunAsync(() =>
+    {
+        var target = MauiUIApplicationDelegate.Current!;
+        if (!target.CanPerform(command.Action, command)) return false;
+        target.GetType().GetMethods().First(m => m.GetCustomAttribute<ExportAttribute>()?.Selector == command.Action.Name)
+            .Invoke(target, BindingFlags.DoNotWrapExceptions, null, [command], null);
+        return true;
+    });
 
     static string? Show(string cancel, params string?[] lines)
     {

@@ -72,15 +72,33 @@ sealed class HostServices(IServiceProvider inner) : IKeyedServiceProvider
 /// Shell's current content is created, as the platform's renderers would.</summary>
 static class HeadlessHandlers
 {
-    sealed class NoView() : ViewHandler<IView, object>(new PropertyMapper<IElement, IElementHandler>())
+    sealed class NoView() : ViewHandler<IView, object>(new PropertyMapper<IElement, IElementHandler>(), Commands)
     {
         protected override object CreatePlatformView() => new();
     }
 
+    /// <summary>A window's platform element is a UIKit window whose root view controller presents sheets.</summary>
     sealed class NoElement() : ElementHandler<IElement, object>(new PropertyMapper<IElement, IElementHandler>())
     {
-        protected override object CreatePlatformElement() => new();
+        protected override object CreatePlatformElement() => VirtualView is IWindow ? new UIWindow { RootViewController = new UIViewController() } : new();
     }
+
+    /// <summary>Focus as the system gives it: one view at a time has it.</summary>
+    static IView? _focused;
+    static readonly CommandMapper<IView, IViewHandler> Commands = new()
+    {
+        [nameof(IView.Focus)] = (_, view, request) =>
+        {
+            if (_focused != view && _focused != null) _focused.IsFocused = false;
+            (_focused = view).IsFocused = true;
+            (request as FocusRequest)?.TrySetResult(true);
+        },
+        [nameof(IView.Unfocus)] = (_, view, _) =>
+        {
+            view.IsFocused = false;
+            if (_focused == view) _focused = null;
+        },
+    };
 
     public static void Give(Element element, IMauiContext context)
     {

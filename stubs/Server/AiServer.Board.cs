@@ -1,0 +1,54 @@
+// Stand-in for the AI companies' servers, continued: the referee's board and step lists, made from the request.
+using System.Text.Json;
+using System.Text.RegularExpressions;
+
+namespace Stubs.Server;
+
+public sealed partial class AiServer
+{
+    /// <summary>
+    /// A board request (the app's referee prompt, messages headed "### #N NAME (person|AI)"): the board's JSON with on the
+    /// table the latest person's message, each AI's position its last answer, and waiting the people's questions (latest
+    /// first, three at most), their options the words joined by "or", suggested the one most later answers mention.
+    /// A discussion prompt with the step-list convention whose latest message asks for steps: the usual reply and a list,
+    /// one step per part after the message's colon (split at commas, semicolons, "then"; `quoted` text is to copy).
+    /// </summary>
+    static string? Board(string ai, string model, string system, IReadOnlyList<(string Role, string Text)> messages)
+    {
+        var prompt = messages.LastOrDefault(m => m.Role == "user").Text ?? "";
+        const RegexOptions Ms = RegexOptions.Multiline | RegexOptions.Singleline;
+        if (prompt.Contains("the referee of a discussion") && prompt.Contains("answer with one JSON object only"))
+        {
+            var said = Regex.Matches(prompt, @"^### #(\d+) (.+?) \((person|AI)\)\n(.*?)(?=^### #|\z)", Ms)
+                .Select(m => (N: int.Parse(m.Groups[1].Value), Who: m.Groups[2].Value, Ai: m.Groups[3].Value == "AI", Text: m.Groups[4].Value.Trim())).ToList();
+            var people = said.Where(e => !e.Ai).Reverse().ToList();
+            var waiting = people.SelectMany(p => Regex.Matches(p.Text, @"[^.!?\n]+\?").Select(q => (p.N, Q: q.Value.Trim()))).Take(3).Select(q =>
+            {
+                var or = Regex.Match(q.Q, @"([\w+#.-]+)(?:,?\s+or\s+([\w+#.-]+))+");
+                List<string> options = or.Success ? [or.Groups[1].Value, .. or.Groups[2].Captures.Select(c => c.Value)] : [];
+                var later = said.Where(e => e.Ai && e.N > q.N).ToList();
+                int Mentions(string o) => later.Count(e => e.Text.Contains(o, StringComparison.OrdinalIgnoreCase));
+                return new { question = q.Q, options, suggested = options.Where(o => Mentions(o) > 0).MaxBy(Mentions) ?? "",
+                    refs = (int[])[q.N, .. later.Where(e => options.Any(o => e.Text.Contains(o, StringComparison.OrdinalIgnoreCase))).Select(e => e.N)] };
+            });
+            return JsonSerializer.Serialize(new
+            {
+                onTheTable = people.Count > 0 ? Gist(people[0].Text) : "Nothing yet.",
+                positions = said.Where(e => e.Ai).GroupBy(e => e.Who).Select(g => new { who = g.Key, text = Gist(g.Last().Text), refs = new[] { g.Last().N } }),
+                agreed = Array.Empty<object>(), disputed = Array.Empty<object>(), waiting,
+            }, Json);
+        }
+        var last = Regex.Matches(prompt, @"^### (.+?) \(person\)\n(.*?)(?=^### |\z)", Ms).LastOrDefault();
+        var asked = last?.Groups[2].Value.Trim() ?? "";
+        if (!prompt.Contains("[STEPS for NAME]") || !Regex.IsMatch(asked, @"\bsteps?\b", RegexOptions.IgnoreCase)) return null;
+        int colon = asked.IndexOf(':');
+        var title = Regex.Replace(colon > 0 ? asked[..colon] : asked, @"^.*?\bsteps?\b\s*(?:to|for)?\s*", "", RegexOptions.IgnoreCase).Trim();
+        List<string> parts = colon < 0 ? [] : [.. Regex.Split(asked[(colon + 1)..], @"[,;]\s*(?:and\s+)?(?:then\s+)?|\s+then\s+")
+            .Select(p => p.Trim(' ', '.', '\n')).Where(p => p.Length > 0)];
+        static string Cap(string t) => t.Length > 0 ? char.ToUpper(t[0]) + t[1..] : t;
+        var list = string.Concat((parts.Count > 0 ? parts : ["Read the question again", "Try it", "Check the result"]).Select((p, i) =>
+            $"{i + 1}. {Cap(p.Replace("`", ""))}" + (Regex.Match(p, "`([^`]+)`") is { Success: true } c ? $":\n   ```\n   {c.Groups[1].Value}\n   ```\n" : "\n")));
+        var reply = Context(ai, model, system, messages) ?? Discussion(ai, model, system, messages);
+        return $"{reply}\n\n[STEPS for {last!.Groups[1].Value}] {(title.Length > 0 ? Cap(title) : "Steps")}\n{list}[/STEPS]";
+    }
+}

@@ -1,0 +1,30 @@
+// Stand-in for the AI companies' servers, continued: the discussion. A prompt in the app's discussion format (entries
+// headed "### NAME (person)", "### NAME (AI)" or "### Note") is answered on the latest person's message alone, with the
+// app's two conventions followed by simple rules worked out from the prompt.
+using System.Text.RegularExpressions;
+
+namespace Stubs.Server;
+
+public sealed partial class AiServer
+{
+    /// <summary>
+    /// The reply to a discussion prompt, or null for any other request. "Nothing to add." when the prompt asks for it and
+    /// an answer given before the latest message has every key word of that message; else the usual reply on that message,
+    /// ending "@NAME" when the prompt offers hand-offs and the message asks to bring in, pass or hand to another AI.
+    /// </summary>
+    static string? Discussion(string ai, string model, string system, IReadOnlyList<(string Role, string Text)> messages)
+    {
+        var prompt = messages.LastOrDefault(m => m.Role == "user").Text ?? "";
+        var entries = Regex.Matches(prompt, @"^### (.+?) \((person|AI)\)\n(.*?)(?=^### |\z)", RegexOptions.Multiline | RegexOptions.Singleline);
+        if (entries.LastOrDefault(e => e.Groups[2].Value == "person") is not { } last) return null;
+        var asked = last.Groups[3].Value.Trim();
+        var words = Regex.Matches(asked, @"\p{L}[\p{L}\p{N}'’-]{4,}").Select(m => m.Value.ToLowerInvariant()).ToList();
+        if (prompt.Contains("reply only \"Nothing to add.\"") && words.Count > 0 && entries.Any(e =>
+                e.Index < last.Index && e.Groups[2].Value == "AI" && words.All(e.Groups[3].Value.ToLowerInvariant().Contains)))
+            return "Nothing to add.";
+        var reply = Reply(ai, model, "", [("user", asked)]);
+        var to = Regex.Matches(asked, @"\b(?:bring in|(?:hand|pass) (?:it |the floor )?(?:over )?to)\s+@?([\w-]+)", RegexOptions.IgnoreCase)
+            .Select(m => m.Groups[1].Value).FirstOrDefault(n => !n.Equals(ai, StringComparison.OrdinalIgnoreCase));
+        return to is not null && prompt.Contains("end your reply with @Name") ? $"{reply}\n\n@{to}" : reply;
+    }
+}

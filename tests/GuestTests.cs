@@ -1,0 +1,147 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json;
+using AltaLix;
+using Microsoft.Maui.Controls;
+using Stubs;
+using SymposiumAI;
+
+namespace Tests;
+
+/// <summary>J14: guests on the same network, through the Invite page and a browser's requests on loopback.</summary>
+public sealed class GuestTests
+{
+    public GuestTests() => Environment.SetEnvironmentVariable("ZENRILIO_SHARE_ADDRESS", "127.0.0.1");
+
+    static async Task<(DiscussionPage, InvitePage)> OpenInviteAsync()
+    {
+        // A failed test before may have left the invite open.
+        await TheApp.Run(async () => { await Engine.StopSharingAsync(); while (Shell.Current.Navigation.ModalStack.Count > 0) await Shell.Current.Navigation.PopModalAsync(); });
+        var discussion = await TheApp.Run(() => (DiscussionPage)Shell.Current.CurrentPage);
+        await TheApp.Run(() => Headless.Tap(TheApp.All<Border>(discussion).First(b => SemanticProperties.GetDescription(b)?.StartsWith("Invite") == true)));
+        await TheApp.Settle();
+        return (discussion, await TheApp.Run(() => (InvitePage)Shell.Current.Navigation.ModalStack[^1]));
+    }
+
+    static Task TapAsync(Page page, string action) =>
+        TheApp.Run(() => Headless.Tap(TheApp.All<Border>(page).First(b => SemanticProperties.GetDescription(b) == action)));
+
+    static async Task<HttpClient> JoinAsync(string code, string name = "Ana")
+    {
+        var web = new HttpClient { BaseAddress = new Uri(Engine.Host!.Address) };
+        var joined = await web.PostAsJsonAsync("/join", new { code, name });
+        Assert.Equal(HttpStatusCode.OK, joined.StatusCode);
+        web.DefaultRequestHeaders.Add("X-Key", JsonDocument.Parse(await joined.Content.ReadAsStringAsync()).RootElement.GetProperty("key").GetString());
+        return web;
+    }
+
+    static List<MessageRow> Rows(DiscussionPage page) =>
+        [.. TheApp.All<CollectionView>(page).SelectMany(c => (c.ItemsSource as IEnumerable<MessageRow>) ?? [])];
+
+    [Fact]
+    public async Task GuestJoinsTalksSendsAFileAndIsRemoved()
+    {
+        await TheApp.Ready("Claude");
+        var (discussion, invite) = await OpenInviteAsync();
+        var (address, code) = await TheApp.Run(() => (Engine.Host!.Address, Engine.Host.Code));
+        Assert.StartsWith("http://127.0.0.1:", address);
+        var texts = await TheApp.Run(() => TheApp.Texts(invite));
+        Assert.Contains(address, texts);
+        Assert.Contains($"{code[..3]} {code[3..]}", texts);
+        Assert.True(await TheApp.Run(() => TheApp.All<Image>(invite).Any(i => i.Source is not null)), "the QR code");
+
+        // The page, a wrong code refused, the right one lets Ana in.
+        var web = new HttpClient { BaseAddress = new Uri(address) };
+        Assert.Contains("Type the code", await web.GetStringAsync("/"));
+        Assert.Equal(HttpStatusCode.Forbidden, (await web.PostAsJsonAsync("/join", new { code = code == "000000" ? "1" : "000000", name = "Ana" })).StatusCode);
+        var ana = await JoinAsync(code);
+        await TheApp.Settle();
+        Assert.Contains("Ana", await TheApp.Run(() => TheApp.Texts(invite)));
+        Assert.Contains("On the page now", await TheApp.Run(() => TheApp.Texts(invite)));
+        Assert.Contains("1 here", await TheApp.Run(() => TheApp.Texts(discussion)));
+
+        // Ana's message joins the discussion as hers, is answered, and she sees both.
+        Assert.True((await ana.PostAsync("/say", new StringContent("Which database suits a small bookshop?"))).IsSuccessStatusCode);
+        await TheApp.Settle(1500);
+        var rows = await TheApp.Run(() => Rows(discussion));
+        var said = rows.FindIndex(r => r.Who == "Ana" && r.Kind == MessageKind.Human);
+        Assert.True(said >= 0 && !Engine.IsMine("Ana"));
+        Assert.Contains(rows.Skip(said), r => r.Kind == MessageKind.Chat && r.Who == "Claude");
+        var state = await ana.GetStringAsync("/state?since=0");
+        Assert.Contains("small bookshop", state);
+        Assert.Contains("\"Claude\"", state);
+
+        // Her file goes to the host, who adds it.
+        Headless.Answer("Add to the discussion");
+        Assert.Equal(HttpStatusCode.Accepted, (await ana.PostAsync("/file?name=notes.txt", new ByteArrayContent("Opening hours: 9-5"u8.ToArray()))).StatusCode);
+        await TheApp.Settle(1000);
+        Assert.Contains(Headless.Shown, s => s.StartsWith("Ana sent notes.txt (1 KB)"));
+        var shared = await TheApp.Run(() => Rows(discussion).Last(r => r.Who == "Ana"));
+        var file = Assert.Single(Attach.Links(shared.Text).Files);
+        Assert.Equal("Opening hours: 9-5", File.ReadAllText(Path.Combine(Engine.AttachmentsFolder, file.File)));
+
+        // Remove: her page closes, her device is refused, the code changes.
+        Headless.Answer("Remove");
+        await TheApp.Run(() => TheApp.All<Button>(invite).First(b => b.Text == "Remove").SendClicked());
+        await TheApp.Settle();
+        Assert.Equal(HttpStatusCode.Forbidden, (await ana.GetAsync("/state")).StatusCode);
+        Assert.NotEqual(code, Engine.Host!.Code);
+        Assert.Contains("Nobody has joined yet.", await TheApp.Run(() => TheApp.Texts(invite)));
+
+        await TapAsync(invite, "Stop sharing");
+        await TheApp.Settle();
+        Assert.Null(Engine.Host);
+        Assert.Empty(await TheApp.Run(() => Shell.Current.Navigation.ModalStack.ToList()));
+        await Assert.ThrowsAsync<HttpRequestException>(() => web.GetAsync("/"));
+    }
+
+    [Fact]
+    public async Task DeviceIsRememberedUntilForgottenAndWrongCodesChangeTheCode()
+    {
+        await TheApp.Ready("Claude");
+        var (_, invite) = await OpenInviteAsync();
+        var ana = await JoinAsync(Engine.Host!.Code);
+        await TapAsync(invite, "Stop sharing");
+        await TheApp.Settle();
+
+        // Shared again: Ana's device needs no code, until every device is forgotten.
+        (_, invite) = await OpenInviteAsync();
+        var code = Engine.Host!.Code;
+        Assert.True((await ana.GetAsync("/state")).IsSuccessStatusCode);
+        Headless.Answer("Forget");
+        await TapAsync(invite, "Forget all devices");
+        await TheApp.Settle();
+        Assert.Equal(HttpStatusCode.Forbidden, (await ana.GetAsync("/state")).StatusCode);
+        Assert.NotEqual(code, code = Engine.Host!.Code);
+
+        // A name taken by the host or an AI is refused; ten wrong codes, and the code changes.
+        var web = new HttpClient { BaseAddress = new Uri(Engine.Host.Address) };
+        Assert.Equal(HttpStatusCode.BadRequest, (await web.PostAsJsonAsync("/join", new { code, name = "claude" })).StatusCode);
+        for (int i = 0; i < 10; i++)
+            await web.PostAsJsonAsync("/join", new { code = "x", name = "Bo" });
+        Assert.NotEqual(code, Engine.Host.Code);
+        await TapAsync(invite, "Stop sharing");
+        await TheApp.Settle();
+    }
+
+    /// <summary>Report.cs: a guest's message is reported by e-mail, and "Report and remove" removes the guest.</summary>
+    [Fact]
+    public async Task ReportAndRemoveMailsTheMessageAndRemovesTheGuest()
+    {
+        await TheApp.Ready("Claude");
+        var (discussion, invite) = await OpenInviteAsync();
+        var ana = await JoinAsync(Engine.Host!.Code);
+        await ana.PostAsync("/say", new StringContent("Buy cheap pills here"));
+        await TheApp.Settle(1500);
+        var row = await TheApp.Run(() => Rows(discussion).First(r => r.Who == "Ana"));
+
+        Headless.Answer("Report and remove Ana");
+        await TheApp.Run(() => MessageCell.Act!(row, "report"));
+        await TheApp.Settle();
+        Assert.Contains(Headless.Opened, u => u.StartsWith("mailto:" + Report.Address) && u.Contains("cheap%20pills"));
+        Assert.Empty(Engine.Host!.Guests());
+        Assert.Equal(HttpStatusCode.Forbidden, (await ana.GetAsync("/state")).StatusCode);
+        await TapAsync(invite, "Stop sharing");
+        await TheApp.Settle();
+    }
+}
