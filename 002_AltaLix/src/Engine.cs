@@ -83,6 +83,8 @@ public static partial class Engine
         s.NothingToAdd = NothingToAdd;
         s.HandOffs = Licence.HandOffs(HandOffLimit);
         var room = s.GetRoom(s.CurrentRoom)!;
+        // The answers go on while the app is in the background, until the system takes its time back.
+        using var guard = new BackgroundGuard(s.Stop);
         await s.SendAsync(text, who, each && room.Group is { } group
             ? [.. s.Rooms.Open.Where(r => r.Group == group).Select(r => r.Id)] : [room.Id]);
     }
