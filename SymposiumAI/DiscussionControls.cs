@@ -5,8 +5,7 @@ public static class DiscussionControls
 {
     public sealed record Choice(string Id, string Name, string Tip);
 
-    public const string DefaultPosture = "balanced", DefaultReplyStyle = "normal";
-
+    // Each list's first choice is the default.
     public static IReadOnlyList<Choice> Postures { get; } =
     [
         new("balanced", "Balanced", "The AIs weigh each other's answers: they say where they agree and where they don't."),

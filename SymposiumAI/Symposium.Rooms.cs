@@ -19,6 +19,9 @@ public sealed partial class Symposium
 
     public Room? GetRoom(string id) => Rooms.Get(id);
 
+    /// <summary>The room to post into; InvalidOperationException when it is closed (or isn't there).</summary>
+    Room OpenRoom(string id) => GetRoom(id) is { Closed: false } r ? r : throw new InvalidOperationException("That room is closed.");
+
     /// <summary>Opens one room per AI taking part (the referee stays in the main room), all in one group, and
     /// returns them.</summary>
     public IReadOnlyList<Room> SeparateEveryone()
@@ -57,7 +60,7 @@ public sealed partial class Symposium
     /// <summary>Copies messages into another room, marked as shared by the user, with where they came from.</summary>
     public void ShareInto(string roomId, IEnumerable<int> messageNumbers)
     {
-        if (GetRoom(roomId) is not { Closed: false } to) throw new InvalidOperationException("That room is closed.");
+        var to = OpenRoom(roomId);
         var shared = messageNumbers.Distinct().Order().Select(n => _messages[n]).ToList();
         foreach (var m in shared)
             Add(new(UserName, $"*Shared from “{GetRoom(m.Room)?.Name ?? m.Room}” · {m.Speaker}:*\n\n{m.Text}",

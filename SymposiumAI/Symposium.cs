@@ -67,7 +67,7 @@ public sealed partial class Symposium
     public string? Posture { get; set; }
 
     // How turns go: set from the discussion controls before each message.
-    public string ReplyStyle { get; set; } = DiscussionControls.DefaultReplyStyle;
+    public string ReplyStyle { get; set; } = DiscussionControls.ReplyStyles[0].Id;
     /// <summary>When everyone answers, a different AI opens each round.</summary>
     public bool RotateFirst { get; set; } = true;
     /// <summary>An AI with nothing new is asked to say so in one line.</summary>

@@ -28,7 +28,6 @@ public sealed class AnalysisTests
 
     static Task Close(AnalysisPage page) => TheApp.Run(() => page.Navigation.PopAsync());
     static Task<Button> ButtonOf(AnalysisPage page, string text) => TheApp.Run(() => TheApp.All<Button>(page).First(b => b.Text == text));
-    static Task<List<string>> Texts(AnalysisPage page) => TheApp.Run(() => TheApp.Texts(page));
 
     [Fact]
     public async Task PlanRunStopRerunAndShareThroughThePage()
@@ -36,20 +35,20 @@ public sealed class AnalysisTests
         await TheApp.Ready("Claude", "GPT");
         await Ask("Which database suits a small bookshop?");
         var page = await Open();
-        Assert.Contains(await Texts(page), t => t.StartsWith("Reads about ") && t.Contains("(2 answers). Depth Quick (recommended: Quick), up to 600 tokens")
+        Assert.Contains(await TheApp.TextsOf(page), t => t.StartsWith("Reads about ") && t.Contains("(2 answers). Depth Quick (recommended: Quick), up to 600 tokens")
             && t.Contains("About $0.01 at list prices.") && t.Contains("Claude also answered here"));
 
         // Stop ends a run that is under way: nothing is kept.
         var run = await ButtonOf(page, "Run");
         await TheApp.Run(() => { run.SendClicked(); TheApp.All<Button>(page).First(b => b.Text == "Stop").SendClicked(); });
         await TheApp.Settle();
-        Assert.Contains("Cancelled.", await Texts(page));
+        Assert.Contains("Cancelled.", await TheApp.TextsOf(page));
         Assert.Empty(await TheApp.Run(() => Engine.Symposium.Analyses.ToList()));
 
         // Names hidden: the analyzer saw AI 1 and AI 2; the result names them again, and is kept beside the discussion.
         await TheApp.Run(run.SendClicked);
         await TheApp.Settle(1000);
-        var shown = await Texts(page);
+        var shown = await TheApp.TextsOf(page);
         Assert.Contains(shown, t => t.StartsWith("Agreement by Claude") && t.Contains("Holds up best: Claude") && t.Contains("Agree: Claude and GPT both bring up")
             && !t.Contains("AI 1"));
         Assert.Contains(shown, t => t.EndsWith("· Agreement · Claude"));
@@ -64,7 +63,7 @@ public sealed class AnalysisTests
             TheApp.All<Button>(page).First(b => b.Text == "Run again").SendClicked();
         });
         await TheApp.Settle(1000);
-        shown = await Texts(page);
+        shown = await TheApp.TextsOf(page);
         Assert.Contains(shown, t => t.StartsWith("This run disagrees with the earlier one: Claude found Claude held up best, GPT now finds GPT does."));
         Assert.Contains(shown, t => t.EndsWith("· Agreement · GPT · rerun"));
 
@@ -84,7 +83,7 @@ public sealed class AnalysisTests
         await TheApp.Ready("Claude");
         await Ask("Is a pen better than a pencil?");
         var page = await Open();
-        Assert.Contains("Nothing to analyse yet: ask something, and analyse once the AIs have answered.", await Texts(page));
+        Assert.Contains("Nothing to analyse yet: ask something, and analyse once the AIs have answered.", await TheApp.TextsOf(page));
         Assert.False(await TheApp.Run(() => TheApp.All<Button>(page).First(b => b.Text == "Run").IsEnabled));
         await Close(page);
 
@@ -97,13 +96,13 @@ public sealed class AnalysisTests
         await TheApp.Settle();
         page = await Open();
         await TheApp.Run(() => TheApp.All<SheetPicker>(page).First(p => p.Title == "Analyzer").SelectedIndex = 2);
-        var plan = (await Texts(page)).Single(t => t.StartsWith("Reads: "));
+        var plan = (await TheApp.TextsOf(page)).Single(t => t.StartsWith("Reads: "));
         Assert.StartsWith("Reads: the 2 separate rooms' first answers. They didn't see each other.\nReads about ", plan);
         Assert.DoesNotContain("also answered here", plan);
 
         // Adding the main room, where both answered in turn, warns that agreement there may not be separate.
         await TheApp.Run(() => Headless.Tap(TheApp.All<Border>(page).First(b => TheApp.Texts(b).SequenceEqual(["Main room"]))));
-        Assert.Contains("In Main room the AIs saw each other's answers, so agreement there may not be separate.", await Texts(page));
+        Assert.Contains("In Main room the AIs saw each other's answers, so agreement there may not be separate.", await TheApp.TextsOf(page));
         await Close(page);
     }
 }

@@ -32,7 +32,7 @@ public sealed class AttachTests
             Button(page, "Send").SendClicked();
         });
         await TheApp.Settle();
-        for (var i = 0; i < 100 && await TheApp.Run(() => Engine.Symposium.Busy); i++) await TheApp.Settle(100);
+        await TheApp.Until(() => !Engine.Symposium.Busy, "the answers");
         Assert.Empty(await Tray(page));
         var log = await TheApp.Run(() => Engine.Symposium.Messages.ToList());
         Assert.Equal("What do you see?\n\n![picture 1](attachments/holiday.jpg)\n[📎 notes.pdf](attachments/notes.pdf)\n"

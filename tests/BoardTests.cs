@@ -29,16 +29,7 @@ public sealed class BoardTests
         await TheApp.Settle();
     }
 
-    static Task<List<string>> Texts(Element e) => TheApp.Run(() => TheApp.Texts(e));
-
     static Task Press(Element e, string text) => TheApp.Run(() => TheApp.All<Button>(e).First(b => b.Text == text).SendClicked());
-
-    static async Task Until(Func<bool> done, string what)
-    {
-        for (int i = 0; i < 1000; i++, await Task.Delay(10))
-            if (await TheApp.Run(done)) return;
-        Assert.Fail("never: " + what);
-    }
 
     [Fact]
     public async Task RefereeSumsUpEachRoundOnTheBoardSeenWhenShownAndRefreshed()
@@ -49,14 +40,14 @@ public sealed class BoardTests
         await TheApp.Run(() => Headless.Tap(TheApp.All<SheetPicker>(board).Single()));
         await TheApp.Settle();
         Assert.Equal("Gemini", await TheApp.Run(() => Engine.Symposium.Referee?.Name));
-        Assert.Contains("No board yet: it appears after the next round of answers.", await Texts(board));
+        Assert.Contains("No board yet: it appears after the next round of answers.", await TheApp.TextsOf(board));
 
         // The referee no longer answers; after the round its board shows where each stands and what waits, with refs.
         await TheApp.Run(() => Engine.SendAsync("Should the bookshop use Postgres or SQLite?", false));
-        await Until(() => Engine.Symposium.Board is not null, "a board");
+        await TheApp.Until(() => Engine.Symposium.Board is not null, "a board");
         await TheApp.Settle();
         Assert.Equal(["Claude", "GPT"], await TheApp.Run(() => Engine.Symposium.Messages.Where(m => m.Kind == MessageKind.Chat).Select(m => m.Speaker).ToList()));
-        var texts = await Texts(board);
+        var texts = await TheApp.TextsOf(board);
         Assert.Contains(texts, t => t.StartsWith("Gemini's board at ") && t.EndsWith(", covering messages up to #2."));
         Assert.Contains(texts, t => t.StartsWith("Claude: [Claude · ") && t.EndsWith("  #1"));
         Assert.Contains(texts, t => t.StartsWith("GPT: [GPT · ") && t.EndsWith("  #2"));
@@ -69,7 +60,7 @@ public sealed class BoardTests
         // A board made while the board is away stays unseen until it is shown.
         await Close();
         await TheApp.Run(() => Engine.SendAsync("What about backups?", false));
-        await Until(() => Engine.Symposium.Board!.UpTo == 6, "the second board");
+        await TheApp.Until(() => Engine.Symposium.Board!.UpTo == 6, "the second board");
         await TheApp.Settle();
         Assert.True(await TheApp.Run(() => Engine.BoardUnseen));
         board = await Open();
@@ -78,7 +69,7 @@ public sealed class BoardTests
         // Refresh asks the referee again.
         var before = await TheApp.Run(() => Engine.Symposium.Board);
         await Press(board, "Refresh");
-        await Until(() => Engine.Symposium.Board != before, "a refreshed board");
+        await TheApp.Until(() => Engine.Symposium.Board != before, "a refreshed board");
         await Close();
     }
 
@@ -95,10 +86,10 @@ public sealed class BoardTests
         Assert.DoesNotContain("STEPS", Steps.ForChat(reply, list.For));
 
         var board = await Open();
-        Assert.Contains("📋 Brew tea  · 0 of 3 done", await Texts(board));
-        Assert.Contains("two spoons", await Texts(board));
+        Assert.Contains("📋 Brew tea  · 0 of 3 done", await TheApp.TextsOf(board));
+        Assert.Contains("two spoons", await TheApp.TextsOf(board));
         await Press(board, "☐");
-        Assert.Contains("📋 Brew tea  · 1 of 3 done", await Texts(board));
+        Assert.Contains("📋 Brew tea  · 1 of 3 done", await TheApp.TextsOf(board));
         // Kept with the discussion, ticks and all.
         var saved = SymposiumAI.Symposium.FromJson(JsonNode.Parse(File.ReadAllText(await TheApp.Run(() => Engine.File!)))!.AsObject(), null);
         Assert.Equal([true, false, false], saved.StepLists.Single().Steps.Select(s => s.Done));
@@ -120,7 +111,7 @@ public sealed class BoardTests
         board = await TheApp.Run(() => TheApp.All<BoardView>(Shell.Current.CurrentPage).SingleOrDefault(v => v.IsVisible)) ?? await Open();
         await Press(board, "Clear");
         Assert.Empty(await TheApp.Run(() => Engine.Symposium.StepLists));
-        Assert.DoesNotContain(await Texts(board), t => t.StartsWith("📋"));
+        Assert.DoesNotContain(await TheApp.TextsOf(board), t => t.StartsWith("📋"));
         await Close();
     }
 

@@ -44,7 +44,7 @@ public sealed class ContextTests
         {
             var page = await TheApp.Discussion();
             var context = await Open(page);
-            Assert.Contains("Send this discussion's first message, then it can have a note of its own.", await TheApp.Run(() => TheApp.Texts(context)));
+            Assert.Contains("Send this discussion's first message, then it can have a note of its own.", await TheApp.TextsOf(context));
             Assert.Single(await Editors(context));
             // Nothing changed: back leaves without asking.
             int asked = Headless.Shown.Count;
@@ -93,7 +93,7 @@ public sealed class ContextTests
             Assert.Equal("Context, suggestions waiting", await TheApp.Run(() => SemanticProperties.GetDescription(Icon(page))));
 
             var context = await Open(page);
-            Assert.Contains("Suggestions from the AIs · 2 to review", await TheApp.Run(() => TheApp.Texts(context)));
+            Assert.Contains("Suggestions from the AIs · 2 to review", await TheApp.TextsOf(context));
             await Press(context, "Approve");
             await Press(context, "Reject", 1);
             Assert.Equal("I run a flower shop in York.\n", (await Editors(context))[0].Text);

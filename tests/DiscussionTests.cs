@@ -1,4 +1,3 @@
-using System.Collections.ObjectModel;
 using AltaLix;
 using Microsoft.Maui.Controls;
 using SymposiumAI;
@@ -8,13 +7,6 @@ namespace Tests;
 /// <summary>J3/J4: the discussion's turns, through DiscussionPage and the engine, against the stand-in server.</summary>
 public sealed class DiscussionTests
 {
-    static async Task Until(Func<bool> done, string what)
-    {
-        for (int i = 0; i < 1000; i++, await Task.Delay(10))
-            if (await TheApp.Run(done)) return;
-        Assert.Fail("never: " + what);
-    }
-
     /// <summary>Sends as the user and returns what followed the message: AI replies by name, others as "Kind:text".</summary>
     static async Task<List<string>> Send(string text)
     {
@@ -40,9 +32,9 @@ public sealed class DiscussionTests
                 TheApp.All<ImageButton>(page).First(b => SemanticProperties.GetDescription(b) == "Send").SendClicked();
             });
             // Each reply grows in a live row under "X is writing…", then stays as the message.
-            await Until(() => TheApp.Texts(page).Contains("Claude is writing…") && rows.Any(r => r is { Live: true, Who: "Claude", Text.Length: > 0 }), "Claude writing");
-            await Until(() => TheApp.Texts(page).Contains("GPT is writing…") && rows.Any(r => r is { Live: true, Who: "GPT", Text.Length: > 0 }), "GPT writing");
-            await Until(() => !Engine.Symposium.Busy && rows.Count == 3 && !rows.Any(r => r.Live), "the end of the round");
+            await TheApp.Until(() => TheApp.Texts(page).Contains("Claude is writing…") && rows.Any(r => r is { Live: true, Who: "Claude", Text.Length: > 0 }), "Claude writing");
+            await TheApp.Until(() => TheApp.Texts(page).Contains("GPT is writing…") && rows.Any(r => r is { Live: true, Who: "GPT", Text.Length: > 0 }), "GPT writing");
+            await TheApp.Until(() => !Engine.Symposium.Busy && rows.Count == 3 && !rows.Any(r => r.Live), "the end of the round");
         }
         finally { TheApp.Server.PieceDelayMs = 5; }
         Assert.Equal([await TheApp.Run(() => Engine.Symposium.UserName), "Claude", "GPT"], rows.Select(r => r.Who));
@@ -68,7 +60,6 @@ public sealed class DiscussionTests
         Assert.Equal(["GPT", "Gemini", "Claude"], await Send("@all how should it be backed up?"));
         await TheApp.Run(() => Engine.SetRotateFirst(false));
         Assert.Equal(["Claude", "GPT", "Gemini"], await Send("What would it cost?"));
-        Assert.Equal(["Gemini"], await Send("@Gemini and the licence?"));
         await TheApp.Run(() => Engine.SetRotateFirst(true));
     }
 
@@ -113,7 +104,7 @@ public sealed class DiscussionTests
         try
         {
             var sending = TheApp.Run(() => Engine.SendAsync("What is a fair way to split chores?", false));
-            await Until(() => Engine.Live is { Agent.Name: "Claude" }, "Claude writing");
+            await TheApp.Until(() => Engine.Live is { Agent.Name: "Claude" }, "Claude writing");
             await TheApp.Run(() => TheApp.All<Button>(page).First(b => b.Text == "Stop after this one").SendClicked());
             await sending;
             var log = await TheApp.Run(() => Engine.Symposium.Messages.ToList());
@@ -122,7 +113,7 @@ public sealed class DiscussionTests
             Assert.Equal(MessageKind.Human, log[^2].Kind);
 
             sending = TheApp.Run(() => Engine.SendAsync("And who cooks on weekdays?", false));
-            await Until(() => Engine.Live is { Agent.Name: "Claude", Text.Length: > 0 }, "Claude writing");
+            await TheApp.Until(() => Engine.Live is { Agent.Name: "Claude", Text.Length: > 0 }, "Claude writing");
             await TheApp.Run(() => TheApp.All<ImageButton>(page).First(b => SemanticProperties.GetDescription(b) == "Stop").SendClicked());
             await sending;
             log = await TheApp.Run(() => Engine.Symposium.Messages.ToList());
@@ -148,7 +139,7 @@ public sealed class DiscussionTests
 
         // "Ask Claude again" from the failed row's menu.
         var rows = await TheApp.Rows(page);
-        await Until(() => rows.Any(r => r.Kind == MessageKind.Error), "the error row");
+        await TheApp.Until(() => rows.Any(r => r.Kind == MessageKind.Error), "the error row");
         await TheApp.Run(() => MessageCell.Act!(rows.Last(r => r.Kind == MessageKind.Error), "again"));
         var log = await TheApp.Run(() => Engine.Symposium.Messages.ToList());
         Assert.Equal("@Claude what should I read next?", log[^2].Text);

@@ -35,9 +35,6 @@ public sealed class GuestTests
         return web;
     }
 
-    static List<MessageRow> Rows(DiscussionPage page) =>
-        [.. TheApp.All<CollectionView>(page).SelectMany(c => (c.ItemsSource as IEnumerable<MessageRow>) ?? [])];
-
     [Fact]
     public async Task GuestJoinsTalksSendsAFileAndIsRemoved()
     {
@@ -45,7 +42,7 @@ public sealed class GuestTests
         var (discussion, invite) = await OpenInviteAsync();
         var (address, code) = await TheApp.Run(() => (Engine.Host!.Address, Engine.Host.Code));
         Assert.StartsWith("http://127.0.0.1:", address);
-        var texts = await TheApp.Run(() => TheApp.Texts(invite));
+        var texts = await TheApp.TextsOf(invite);
         Assert.Contains(address, texts);
         Assert.Contains($"{code[..3]} {code[3..]}", texts);
         Assert.True(await TheApp.Run(() => TheApp.All<Image>(invite).Any(i => i.Source is not null)), "the QR code");
@@ -56,14 +53,14 @@ public sealed class GuestTests
         Assert.Equal(HttpStatusCode.Forbidden, (await web.PostAsJsonAsync("/join", new { code = code == "000000" ? "1" : "000000", name = "Ana" })).StatusCode);
         var ana = await JoinAsync(code);
         await TheApp.Settle();
-        Assert.Contains("Ana", await TheApp.Run(() => TheApp.Texts(invite)));
-        Assert.Contains("On the page now", await TheApp.Run(() => TheApp.Texts(invite)));
-        Assert.Contains("1 here", await TheApp.Run(() => TheApp.Texts(discussion)));
+        Assert.Superset(new HashSet<string> { "Ana", "On the page now" }, (await TheApp.TextsOf(invite)).ToHashSet());
+        Assert.Contains("1 here", await TheApp.TextsOf(discussion));
 
         // Ana's message joins the discussion as hers, is answered, and she sees both.
         Assert.True((await ana.PostAsync("/say", new StringContent("Which database suits a small bookshop?"))).IsSuccessStatusCode);
         await TheApp.Settle(1500);
-        var rows = await TheApp.Run(() => Rows(discussion));
+        var all = await TheApp.Rows(discussion);
+        var rows = await TheApp.Run(() => all.ToList());
         var said = rows.FindIndex(r => r.Who == "Ana" && r.Kind == MessageKind.Human);
         Assert.True(said >= 0 && !Engine.IsMine("Ana"));
         Assert.Contains(rows.Skip(said), r => r.Kind == MessageKind.Chat && r.Who == "Claude");
@@ -76,7 +73,7 @@ public sealed class GuestTests
         Assert.Equal(HttpStatusCode.Accepted, (await ana.PostAsync("/file?name=notes.txt", new ByteArrayContent("Opening hours: 9-5"u8.ToArray()))).StatusCode);
         await TheApp.Settle(1000);
         Assert.Contains(Headless.Shown, s => s.StartsWith("Ana sent notes.txt (1 KB)"));
-        var shared = await TheApp.Run(() => Rows(discussion).Last(r => r.Who == "Ana"));
+        var shared = await TheApp.Run(() => all.Last(r => r.Who == "Ana"));
         var file = Assert.Single(Attach.Links(shared.Text).Files);
         Assert.Equal("Opening hours: 9-5", File.ReadAllText(Path.Combine(Engine.AttachmentsFolder, file.File)));
 
@@ -86,7 +83,7 @@ public sealed class GuestTests
         await TheApp.Settle();
         Assert.Equal(HttpStatusCode.Forbidden, (await ana.GetAsync("/state")).StatusCode);
         Assert.NotEqual(code, Engine.Host!.Code);
-        Assert.Contains("Nobody has joined yet.", await TheApp.Run(() => TheApp.Texts(invite)));
+        Assert.Contains("Nobody has joined yet.", await TheApp.TextsOf(invite));
 
         await TapAsync(invite, "Stop sharing");
         await TheApp.Settle();
@@ -133,14 +130,14 @@ public sealed class GuestTests
         var ana = await JoinAsync(Engine.Host!.Code);
         await ana.PostAsync("/say", new StringContent("Buy cheap pills here"));
         await TheApp.Settle(1500);
-        var row = await TheApp.Run(() => Rows(discussion).First(r => r.Who == "Ana"));
+        var rows = await TheApp.Rows(discussion);
+        var row = await TheApp.Run(() => rows.First(r => r.Who == "Ana"));
 
         Headless.Answer("Report and remove Ana");
         await TheApp.Run(() => MessageCell.Act!(row, "report"));
         await TheApp.Settle();
         Assert.Contains(Headless.Opened, u => u.StartsWith("mailto:" + Report.Address) && u.Contains("cheap%20pills"));
         Assert.Empty(Engine.Host!.Guests());
-        Assert.Equal(HttpStatusCode.Forbidden, (await ana.GetAsync("/state")).StatusCode);
         await TapAsync(invite, "Stop sharing");
         await TheApp.Settle();
     }

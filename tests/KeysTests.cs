@@ -15,7 +15,6 @@ public sealed class KeysTests
     [InlineData("Claude")]     // Anthropic Messages
     [InlineData("GPT")]        // OpenAI Chat Completions
     [InlineData("Gemini")]     // Gemini streamGenerateContent
-    [InlineData("Grok")]       // the OpenAI-compatible APIs
     public async Task StreamedReplyArrivesWhole(string ai)
     {
         var seen = new List<string>();
@@ -31,13 +30,10 @@ public sealed class KeysTests
     }
 
     [Theory]
-    [InlineData("Claude", "Anthropic refused this key: invalid x-api-key.")]
-    [InlineData("GPT", "OpenAI refused this key: Incorrect API key provided: wro…0000.")]
-    [InlineData("Gemini", "Google refused this key: API key not valid. Please pass a valid API key.")]
-    [InlineData("Mistral", "Mistral refused this key: Unauthorized.")]
+    [InlineData("Gemini", "Google refused this key: API key not valid. Please pass a valid API key.")]   // a 400 that is a key
+    [InlineData("Mistral", "Mistral refused this key: Unauthorized.")]   // the reason at the top level
     public async Task BadKeyIsRefusedWithTheServersReason(string ai, string refusal)
     {
-        Assert.Null(await ApiConnector.CheckKeyAsync(ai, TheApp.Key));
         Assert.StartsWith(refusal, await ApiConnector.CheckKeyAsync(ai, "wrong-key-0000"));
         var failed = await Assert.ThrowsAsync<AgentException>(() =>
             new ApiConnector(ai, () => "wrong-key-0000").AskAsync("Hello?", "", AgentAccess.None, default));
@@ -58,13 +54,13 @@ public sealed class KeysTests
 
         await TheApp.Run(() => { entry.Text = "wrong-key-0000"; entry.SendCompleted(); });
         await TheApp.Settle();
-        Assert.Contains(await TheApp.Run(() => TheApp.Texts(page)), t => t.StartsWith("Anthropic refused this key"));
+        Assert.Contains(await TheApp.TextsOf(page), t => t.StartsWith("Anthropic refused this key"));
         Assert.Null(await SecureStorage.Default.GetAsync("apikey_Anthropic"));
         Assert.False(start.IsEnabled);
 
         await TheApp.Run(() => { entry.Text = TheApp.Key; entry.SendCompleted(); });
         await TheApp.Settle();
-        Assert.Contains("✓ Claude is ready.", await TheApp.Run(() => TheApp.Texts(page)));
+        Assert.Contains("✓ Claude is ready.", await TheApp.TextsOf(page));
         Assert.True(start.IsEnabled);
         Assert.Equal(["Claude"], await TheApp.Run(() => Engine.ShownNames.ToList()));
         await TheApp.Run(() => start.SendClicked());

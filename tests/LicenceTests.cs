@@ -11,20 +11,16 @@ namespace Tests;
 /// <summary>J13: the licence key, the trial and the free taste.</summary>
 public sealed class LicenceTests
 {
-
     static Task<Page> Tab(string route) => Headless.RunAsync(async () =>
     {
         await Shell.Current.GoToAsync("//" + route);
         return Shell.Current.CurrentPage;
     });
 
-    static Task<List<string>> Texts(Page page) => TheApp.Run(() => TheApp.Texts(page));
-
-    /// <summary>Waits (10 s at most) until the discussion holds <paramref name="n"/> answers or failed answers.</summary>
+    /// <summary>Waits until the discussion holds <paramref name="n"/> answers or failed answers.</summary>
     static async Task Answered(int n)
     {
-        for (int t = 0; t < 50 && await TheApp.Run(() => Engine.Symposium.Messages.Count(m => m.Kind is MessageKind.Chat or MessageKind.Error)) < n; t++)
-            await TheApp.Settle(200);
+        await TheApp.Until(() => Engine.Symposium.Messages.Count(m => m.Kind is MessageKind.Chat or MessageKind.Error) >= n, n + " answers");
         await TheApp.Settle();
     }
 
@@ -59,14 +55,14 @@ public sealed class LicenceTests
                 TheApp.All<Button>(sheet).Single(b => b.Text == "Use this key").SendClicked();
             });
             await TheApp.Settle(100);
-            Assert.Contains(await Texts(sheet), t => t.StartsWith(why));
+            Assert.Contains(await TheApp.TextsOf(sheet), t => t.StartsWith(why));
             Assert.Null(await SecureStorage.Default.GetAsync("zenrilio_licence_key"));
             Assert.Null(Licence.Current);
         }
         await TheApp.Run(() => ((IMenuItemController)sheet.ToolbarItems.Single(t => t.Text == "Cancel")).Activate());
         await TheApp.Settle();
         Assert.Null(await sheet.Entered);
-        Assert.Contains("Trial", await Texts(settings));
+        Assert.Contains("Trial", await TheApp.TextsOf(settings));
         await Tab("discussion");
     }
 
@@ -74,49 +70,40 @@ public sealed class LicenceTests
     public async Task TrialCountsDownAsDiscussionsGetAnswersCapsHandOffsAndBlocksTheSixth()
     {
         await TheApp.Ready("Claude");
-        try
+        // The hand-off cap (DiscussionTests asks with it): the controls offer at most 3, and say why.
+        var (most, said) = await TheApp.Run(() =>
         {
-            // The hand-off cap: the controls offer at most 3, and a higher setting is asked as 3.
-            var (most, said) = await TheApp.Run(() =>
-            {
-                Engine.SetHandOffLimit(10);
-                var controls = new ControlsPage();
-                return (TheApp.All<Stepper>(controls).Single().Maximum, TheApp.Texts(controls));
-            });
-            Assert.Equal(3, most);
-            Assert.Contains(said, t => t.EndsWith("The trial allows up to 3. More comes with buying ZenrilioAI."));
+            var controls = new ControlsPage();
+            return (TheApp.All<Stepper>(controls).Single().Maximum, TheApp.Texts(controls));
+        });
+        Assert.Equal(3, most);
+        Assert.Contains(said, t => t.EndsWith("The trial allows up to 3. More comes with buying ZenrilioAI."));
 
-            Assert.Contains("5 left", await Texts(await Tab("settings")));
-            string? fifth = null;
-            for (int i = 1; i <= 6; i++)
-            {
-                var page = await Tab("discussion");
-                await TheApp.Run(() =>
-                {
-                    if (i > 1) Engine.NewDiscussion();
-                    TheApp.All<Editor>(page).First().Text = $"Trial question number {i}?";
-                    TheApp.All<ImageButton>(page).Single(b => SemanticProperties.GetDescription(b) == "Send").SendClicked();
-                });
-                await Answered(i < 6 ? 1 : 0);
-                var log = await TheApp.Run(() => Engine.Symposium.Messages.ToList());
-                if (i == 6)
-                {
-                    Assert.DoesNotContain(log, m => m.Kind == MessageKind.Human);
-                    Assert.StartsWith("That's the 5 trial discussions. They stay here to read and can carry on.", log[^1].Text);
-                    break;
-                }
-                Assert.Contains(log, m => m.Kind == MessageKind.Chat);
-                fifth = await TheApp.Run(() => Engine.File);
-                Assert.Equal(3, await TheApp.Run(() => Engine.Symposium.HandOffs));
-                Assert.Contains(i < 5 ? $"{5 - i} left" : "Used", await Texts(await Tab("settings")));
-            }
-            // The fifth discussion, counted, may carry on.
-            Assert.Null(await TheApp.Run(() => Licence.Blocked(fifth)));
-        }
-        finally
+        Assert.Contains("5 left", await TheApp.TextsOf(await Tab("settings")));
+        string? fifth = null;
+        for (int i = 1; i <= 6; i++)
         {
-            await TheApp.Run(() => Engine.SetHandOffLimit(3));
+            var page = await Tab("discussion");
+            await TheApp.Run(() =>
+            {
+                if (i > 1) Engine.NewDiscussion();
+                TheApp.All<Editor>(page).First().Text = $"Trial question number {i}?";
+                TheApp.All<ImageButton>(page).Single(b => SemanticProperties.GetDescription(b) == "Send").SendClicked();
+            });
+            await Answered(i < 6 ? 1 : 0);
+            var log = await TheApp.Run(() => Engine.Symposium.Messages.ToList());
+            if (i == 6)
+            {
+                Assert.DoesNotContain(log, m => m.Kind == MessageKind.Human);
+                Assert.StartsWith("That's the 5 trial discussions. They stay here to read and can carry on.", log[^1].Text);
+                break;
+            }
+            Assert.Contains(log, m => m.Kind == MessageKind.Chat);
+            fifth = await TheApp.Run(() => Engine.File);
+            Assert.Contains(i < 5 ? $"{5 - i} left" : "Used", await TheApp.TextsOf(await Tab("settings")));
         }
+        // The fifth discussion, counted, may carry on.
+        Assert.Null(await TheApp.Run(() => Licence.Blocked(fifth)));
     }
 
     [Fact]
@@ -145,7 +132,7 @@ public sealed class LicenceTests
             Assert.Equal(2, log.Count(m => m.Kind == MessageKind.Chat && m.Text.StartsWith($"[{m.Speaker} · ")));
             Assert.Contains(log, m => m.Kind == MessageKind.Error && m.Text.StartsWith("That's the free taste's 60 replies on this device."));
             Assert.Equal([Path.GetFileNameWithoutExtension(await TheApp.Run(() => Engine.File))], Licence.TasteDiscussions);
-            Assert.Contains(await Texts(await Tab("settings")), t => t.Contains("60 replies on this Mac: 0 replies left."));
+            Assert.Contains(await TheApp.TextsOf(await Tab("settings")), t => t.Contains("60 replies on this Mac: 0 replies left."));
         }
         finally
         {

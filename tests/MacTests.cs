@@ -12,12 +12,6 @@ namespace Tests;
 /// <summary>J15-J17 and the crash log: the Mac's menu bar and keys, message actions, replies as Markdown.</summary>
 public sealed class MacTests
 {
-    static Task<DiscussionPage> Discussion() => Headless.RunAsync(async () =>
-    {
-        await Shell.Current.GoToAsync("//discussion");
-        return (DiscussionPage)Shell.Current.CurrentPage;
-    });
-
     [Fact]
     public async Task MenuBarHoldsTheAppsCommandsAndItsKeysReachThePage()
     {
@@ -34,19 +28,19 @@ public sealed class MacTests
         Assert.StartsWith("couldn't load ", MacUpdater.Problem);
 
         // ⌘F focuses the sidebar's search; ⌘, shows Settings.
-        var page = await Discussion();
+        var page = await TheApp.Discussion();
         Assert.True(await Headless.PressAsync("f", UIKeyModifierFlags.Command));
         Assert.True(await TheApp.Run(() => TheApp.All<SearchBar>(page).Single().IsFocused));
         Assert.True(await Headless.PressAsync(",", UIKeyModifierFlags.Command));
         Assert.IsType<SettingsPage>(await TheApp.Run(() => Shell.Current.CurrentPage));
-        await Discussion();
+        await TheApp.Discussion();
     }
 
     [Fact]
     public async Task ReturnSendsFromTheBoxAndCommandNAsksBeforeLeavingWhatWasWritten()
     {
         await TheApp.Ready("Claude");
-        var page = await Discussion();
+        var page = await TheApp.Discussion();
         var box = await TheApp.Run(() => TheApp.All<Editor>(page).First());
         await TheApp.Run(() => box.Text = "Which database suits a bookshop?");
         Assert.False(await Headless.PressAsync("\r"));      // only from the box
@@ -103,7 +97,7 @@ public sealed class MacTests
     public async Task CopyPutsThePlainTextOnTheClipboardAndShareReportAndSelectTakeTheMessage()
     {
         await TheApp.Ready("Claude");
-        var page = await Discussion();
+        var page = await TheApp.Discussion();
         var row = new MessageRow { Who = "Claude", Kind = MessageKind.Chat, Text = "## Yes\n\nUse **SQLite** (`sqlite3`), see [docs](https://sqlite.org).\n\n| a | b |\n| - | - |\n| 1 | 2 |" };
         await TheApp.Run(() => MessageCell.Act!(row, "copy"));
         Assert.Equal("Yes\n\nUse SQLite (sqlite3), see docs (https://sqlite.org).\n\na\tb\n1\t2", await Clipboard.Default.GetTextAsync());

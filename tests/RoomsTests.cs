@@ -1,4 +1,3 @@
-using System.Collections.ObjectModel;
 using System.Text.Json.Nodes;
 using AltaLix;
 using Microsoft.Maui.Controls;
@@ -33,7 +32,7 @@ public sealed class RoomsTests
             TheApp.All<Editor>(page).First(e => e.Placeholder?.StartsWith("Message") == true).Text = text;
             TheApp.All<ImageButton>(page).First(b => SemanticProperties.GetDescription(b) == "Send").SendClicked();
         });
-        for (int i = 0; i < 500 && await TheApp.Run(() => Engine.Symposium.Busy); i++) await Task.Delay(10);
+        await TheApp.Until(() => !Engine.Symposium.Busy, "the answers");
         await TheApp.Settle();
     }
 

@@ -62,7 +62,7 @@ public sealed class SavedTests
         var rename = Assert.IsType<RenamePage>(await Current());
         var name = await TheApp.Run(() => TheApp.All<Entry>(rename).Single());
         await TheApp.Run(() => name.Text = bikes.ToUpperInvariant());
-        Assert.Contains($"Another discussion is called \"{bikes.ToUpperInvariant()}\".", await TheApp.Run(() => TheApp.Texts(rename)));
+        Assert.Contains($"Another discussion is called \"{bikes.ToUpperInvariant()}\".", await TheApp.TextsOf(rename));
         Assert.False(await TheApp.Run(() => TheApp.All<Button>(rename).Single(b => b.Text == "Save").IsEnabled));
         await TheApp.Run(() => { name.Text = " Morning tea "; name.SendCompleted(); });
         await TheApp.Settle();
@@ -78,14 +78,14 @@ public sealed class SavedTests
         Assert.DoesNotContain("Morning tea", (await Rows(page)).Select(r => r.Item.Title));
         Assert.Null(JsonNode.Parse(File.ReadAllText(boards))!["Morning tea"]);
         var footer = await TheApp.Run(() => (View)TheApp.All<CollectionView>(page).Single().Footer);
-        Assert.Contains("Recently deleted (1)", await TheApp.Run(() => TheApp.Texts(footer)));
+        Assert.Contains("Recently deleted (1)", await TheApp.TextsOf(footer));
         await TheApp.Run(() => Headless.Tap(TheApp.All<Grid>(footer).Single()));
         await TheApp.Settle();
         var deleted = Assert.IsType<RecentlyDeletedPage>(await Current());
         Assert.Superset(new HashSet<string> { "Morning tea", "30 days left" }, await TheApp.Run(() => TheApp.Texts(deleted).ToHashSet()));
         await TheApp.Run(() => TheApp.All<Button>(deleted).Single(b => b.Text == "Restore").SendClicked());
         await TheApp.Settle();
-        Assert.Contains("Nothing here.", await TheApp.Run(() => TheApp.Texts(deleted)));
+        Assert.Contains("Nothing here.", await TheApp.TextsOf(deleted));
         Assert.Contains("Morning tea", (await TheApp.Run(Engine.SavedDiscussions)).Select(d => d.Title));
         Assert.True(File.Exists(Path.Combine(AppData.Folder, "analyses", "Morning tea.json")));
         Assert.NotNull(JsonNode.Parse(File.ReadAllText(boards))!["Morning tea"]);
@@ -114,7 +114,7 @@ public sealed class SavedTests
         Headless.Answer("Empty");
         await TheApp.Run(() => ((IMenuItemController)deleted.ToolbarItems.Single(t => t.Text == "Empty")).Activate());
         await TheApp.Settle();
-        Assert.Contains("Nothing here.", await TheApp.Run(() => TheApp.Texts(deleted)));
+        Assert.Contains("Nothing here.", await TheApp.TextsOf(deleted));
         Assert.Equal(["index.json"], Directory.GetFileSystemEntries(Path.Combine(AppData.Folder, "Deleted")).Select(Path.GetFileName));
         Assert.DoesNotContain(await TheApp.Run(Engine.SavedDiscussions), d => d.Title is "Morning tea" || d.Title == bikes);
         await TheApp.Run(() => Shell.Current.Navigation.PopAsync());

@@ -21,7 +21,7 @@ public sealed class StartTests
         // The empty state: the invitation and three starters.
         var empty = await TheApp.Run(() => TheApp.All<CollectionView>(discussion).Select(c => c.EmptyView).OfType<View>()
             .First(v => TheApp.Texts(v).Any(t => t.StartsWith("Ask"))));
-        var texts = await TheApp.Run(() => TheApp.Texts(empty));
+        var texts = await TheApp.TextsOf(empty);
         Assert.Contains("Ask the AIs together, and see where they agree.", texts);
         Assert.Equal(3, await TheApp.Run(() => TheApp.All<Border>(empty).Count()));
 

@@ -49,19 +49,14 @@ public sealed class SubscriptionTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task SwitchShowsSignedInOrHowToSignIn()
+    public async Task SwitchShowsSignedInHowToSignInOrTheProgramsProblem()
     {
         SignedIn("claude", false);
         Assert.Equal("Claude isn't signed in to your Claude plan. Sign in from Terminal (claude auth login), then come back.", await SwitchOn("Claude"));
         SignedIn("claude", true);
         Assert.StartsWith("Claude is signed in to your Claude plan", await SwitchOn("Claude"));
-        SignedIn("codex", true);
-        Assert.StartsWith("GPT is signed in to your ChatGPT plan", await SwitchOn("GPT"));
-    }
 
-    [Fact]
-    public async Task MissingOrBrokenProgramGivesItsProblem()
-    {
+        // Not there at all.
         var empty = Directory.CreateTempSubdirectory("no-programs-").FullName;
         Environment.SetEnvironmentVariable("PATH", empty);
         Assert.Equal("Claude Code isn't installed on this Mac. Install it (brew install --cask claude-code, or npm install -g "

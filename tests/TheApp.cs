@@ -50,6 +50,14 @@ public static class TheApp
         await Headless.IdleAsync();
     }
 
+    /// <summary>Waits (about 10 s at most, on the main thread) until <paramref name="done"/>, else fails.</summary>
+    public static async Task Until(Func<bool> done, string what)
+    {
+        for (int i = 0; i < 1000; i++, await Task.Delay(10))
+            if (await Run(done)) return;
+        Assert.Fail("never: " + what);
+    }
+
     /// <summary>
     /// The app with keys for these AIs only (added and removed through the engine, as Settings does), each taking
     /// part, in a fresh discussion.
@@ -98,6 +106,9 @@ public static class TheApp
     }
 
     public static IEnumerable<T> All<T>(Element root) => All(root).OfType<T>();
+
+    /// <summary><see cref="Texts"/>, read on the main thread.</summary>
+    public static Task<List<string>> TextsOf(Element root) => Run(() => Texts(root));
 
     /// <summary>The texts of every label under root, spans included.</summary>
     public static List<string> Texts(Element root) =>

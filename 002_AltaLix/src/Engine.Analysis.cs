@@ -9,8 +9,8 @@ public static partial class Engine
 {
     static string AnalysesFolder => Path.Combine(AppData.Folder, "analyses");
 
-    // The model an analyzer is asked on, so a plan can be priced: none on a subscription.
-    static readonly Func<Agent, string?> JudgeModel = SymposiumAI.Symposium.ModelOfJudge = a => a.Connector switch
+    // The model an analyzer is asked on, so a plan can be priced: none on a subscription. Start sets it once.
+    static void StartAnalyses() => SymposiumAI.Symposium.ModelOfJudge = a => a.Connector switch
     {
         EitherConnector e => e.OnSubscription ? null : e.Api.Model,
         ApiConnector c => c.Model,

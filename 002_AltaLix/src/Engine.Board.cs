@@ -56,31 +56,32 @@ public static partial class Engine
         SaveNow();
     }
 
+    /// <summary>A referee is asked on its subscription when that is on, else on its key's quick model. Start sets it once.</summary>
+    static void StartBoard() => SymposiumAI.Symposium.QuickOf = c => c switch
+    {
+        EitherConnector { OnSubscription: true } e => e.Subscription!,
+        EitherConnector e => e.Api.Quick,
+        ApiConnector a => a.Quick,
+        _ => c,
+    };
+
     /// <summary>Engine.Use calls this for each discussion it opens: its kept board, and its board events passed on, on
     /// the main thread, while it stays open.</summary>
     static void UseBoard(Symposium s, string? file)
     {
-        SymposiumAI.Symposium.QuickOf = c => c switch
-        {
-            EitherConnector { OnSubscription: true } e => e.Subscription!,
-            EitherConnector e => e.Api.Quick,
-            ApiConnector a => a.Quick,
-            _ => c,
-        };
         if (file is not null && Boards()[Path.GetFileNameWithoutExtension(file)] is JsonObject kept)
             s.UseBoard(RefereeBoard.FromJson(kept, s.Messages.Count));
         BoardUnseen = false;
-        void Main(Action a) => OnMain(() => { if (Symposium == s) a(); });
         s.RoundDone += room => _ = s.UpdateBoardAsync(manual: false);
-        s.Refereeing += on => Main(() => Refereeing?.Invoke(on));
-        s.BoardMade += b => Main(() =>
+        s.Refereeing += on => OnMain(s, () => Refereeing?.Invoke(on));
+        s.BoardMade += b => OnMain(s, () =>
         {
             if (File is not null) KeepBoard(Path.GetFileNameWithoutExtension(File), b);
             BoardUnseen = true;
             BoardUpdated?.Invoke(b);
             BoardStateChanged?.Invoke();
         });
-        s.StepListsChanged += () => Main(() =>
+        s.StepListsChanged += () => OnMain(s, () =>
         {
             StepsChanged?.Invoke();
             BoardStateChanged?.Invoke();

@@ -7,16 +7,16 @@ public static partial class Engine
 {
     public static event Action? ControlsChanged;
 
-    public static string Posture => Valid(Preferences.Get("controls_posture", ""), DiscussionControls.Postures, DiscussionControls.DefaultPosture);
+    public static string Posture => Valid(Preferences.Get("controls_posture", ""), DiscussionControls.Postures);
     /// <summary>The app's posture, which the open discussion takes too.</summary>
     public static void SetPosture(string id)
     {
-        Preferences.Set("controls_posture", Symposium.Posture = Valid(id, DiscussionControls.Postures, DiscussionControls.DefaultPosture));
+        Preferences.Set("controls_posture", Symposium.Posture = Valid(id, DiscussionControls.Postures));
         RaiseControlsChanged();
     }
 
-    public static string ReplyStyle => Valid(Preferences.Get("controls_reply_style", ""), DiscussionControls.ReplyStyles, DiscussionControls.DefaultReplyStyle);
-    public static void SetReplyStyle(string id) { Preferences.Set("controls_reply_style", Valid(id, DiscussionControls.ReplyStyles, DiscussionControls.DefaultReplyStyle)); RaiseControlsChanged(); }
+    public static string ReplyStyle => Valid(Preferences.Get("controls_reply_style", ""), DiscussionControls.ReplyStyles);
+    public static void SetReplyStyle(string id) { Preferences.Set("controls_reply_style", Valid(id, DiscussionControls.ReplyStyles)); RaiseControlsChanged(); }
 
     /// <summary>With @all, a different AI opens each round.</summary>
     public static bool RotateFirst => Preferences.Get("controls_rotate_first", true);
@@ -30,8 +30,9 @@ public static partial class Engine
     public static int HandOffLimit => Math.Max(0, Preferences.Get("controls_hand_offs", 3));
     public static void SetHandOffLimit(int n) { Preferences.Set("controls_hand_offs", Math.Max(0, n)); RaiseControlsChanged(); }
 
-    static string Valid(string id, IEnumerable<DiscussionControls.Choice> choices, string fallback) =>
-        choices.Any(c => c.Id == id) ? id : fallback;
+    /// <summary>The id when the choices list it, else the first choice's (the default).</summary>
+    static string Valid(string id, IReadOnlyList<DiscussionControls.Choice> choices) =>
+        choices.Any(c => c.Id == id) ? id : choices[0].Id;
 
     static void RaiseControlsChanged() => OnMain(() => ControlsChanged?.Invoke());
 }

@@ -215,7 +215,7 @@ public static partial class Engine
     static JsonNode? Board(string file, JsonNode? put = null)
     {
         bool trashed = Trashed(file);
-        var path = trashed ? Path.Combine(Path.GetDirectoryName(file)!, "board.json") : Path.Combine(AppData.Folder, "referee-boards.json");
+        var path = trashed ? Path.Combine(Path.GetDirectoryName(file)!, "board.json") : BoardsFile;
         var key = trashed ? "board" : Path.GetFileNameWithoutExtension(file);
         var all = System.IO.File.Exists(path) ? JsonNode.Parse(System.IO.File.ReadAllText(path)) as JsonObject ?? [] : [];
         if (!all.TryGetPropertyValue(key, out var board) && put is null) return null;

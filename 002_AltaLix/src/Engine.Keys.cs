@@ -65,12 +65,10 @@ public static partial class Engine
     public static async Task<string?> AddKeyAsync(Vendor vendor, string key)
     {
         key = (key ?? "").Trim();
-        if (key.Length == 0) return $"Paste your {vendor.Name} key first.";
         if (await ApiConnector.CheckKeyAsync(vendor.AiName, key) is { } refused) return refused;
         try { await SecureStorage.Default.SetAsync(KeyName(vendor), key); }
         catch (Exception e) { return $"{vendor.Name} accepted the key, but it couldn't be kept in this {DeviceName}'s Keychain: {e.Message}"; }
         _keys = new(Keys) { [vendor.Name] = key };
-        _agents = null;
         AgentsChanged();
         return null;
     }
@@ -83,7 +81,6 @@ public static partial class Engine
         keys.Remove(vendor.Name);
         _keys = keys;
         Made.Remove(vendor.AiName);
-        _agents = null;
         AgentsChanged();
     }
 
@@ -96,33 +93,34 @@ public static partial class Engine
     {
         _keys = null;
         Made.Clear();
-        _agents = null;
         AgentsChanged();
     }
 
     /// <summary>One AI for each company with a key, in the vendors' order.</summary>
     public static IReadOnlyList<Agent> ShownAgents
-        => _agents ??= Licence.Taste ? [.. TasteAis.Select(ai => Made.TryGetValue(ai, out var a) ? a : Made[ai] = MakeTaste(ai))]
-            : [.. AllVendors.Where(HasKey).Select(v => Made.TryGetValue(v.AiName, out var a) ? a : Made[v.AiName] = Make(v))];
+        => _agents ??= Licence.Taste ? [.. TasteAis.Select(ai => Kept(ai, () => MakeTaste(ai)))]
+            : [.. AllVendors.Where(HasKey).Select(v => Kept(v.AiName, () => Make(v)))];
+
+    /// <summary>The AI's Agent, made on that connector the first time; it takes part unless the user left it out.</summary>
+    static Agent Kept(string ai, Func<IAgentConnector> connector) => Made.TryGetValue(ai, out var a) ? a
+        : Made[ai] = new Agent(ai, connector()) { Enabled = !Preferences.Get(OffName(ai), false) };
 
     /// <summary>The free taste's AIs, asked through ZenrilioAI's taste server; its refusals reworded by their codes.</summary>
     static readonly string[] TasteAis = ["GPT", "Gemini", "Mistral"];
 
-    static Agent MakeTaste(string ai)
+    static EitherConnector MakeTaste(string ai)
     {
         var taste = new TasteConnector(ai, () => Licence.TasteBearer, () => Path.GetFileNameWithoutExtension(File), Licence.TasteHeaders,
             () => _ = Licence.RefreshTasteAsync());
-        return new Agent(ai, new EitherConnector(new ApiConnector(ai, () => null), () => taste, () => true, e => StoreTaste.Reword(e, ai)))
-            { Enabled = !Preferences.Get(OffName(ai), false) };
+        return new EitherConnector(new ApiConnector(ai, () => null), () => taste, () => true, e => StoreTaste.Reword(e, ai));
     }
 
-    static Agent Make(Vendor v)
+    static EitherConnector Make(Vendor v)
     {
         var api = new ApiConnector(v.AiName, () => Keys.GetValueOrDefault(v.Name), () => Preferences.Get(ModelPref(v.AiName), (string?)null));
         // Claude and GPT can also be asked on the user's own plan, through their companies' command-line programs.
-        var either = new EitherConnector(api, () => v == Anthropic ? new ClaudeCodeConnector() : v == OpenAi ? new CodexConnector() : null,
+        return new EitherConnector(api, () => v == Anthropic ? new ClaudeCodeConnector() : v == OpenAi ? new CodexConnector() : null,
             () => UsesSubscription(v.AiName));
-        return new Agent(v.AiName, either) { Enabled = !Preferences.Get(OffName(v.AiName), false) };
     }
 
     public static IEnumerable<Agent> Agents => ShownAgents;

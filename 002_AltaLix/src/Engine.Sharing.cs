@@ -13,13 +13,10 @@ public static partial class Engine
     /// <summary>The running share session; null while not sharing.</summary>
     public static ShareHost? Host { get; private set; }
 
-    static bool _watchingForeground;
-
     /// <summary>Null when sharing started; otherwise the reason.</summary>
     public static string? StartSharing()
     {
         if (Host is not null) return null;
-        if (!_watchingForeground) { App.Foreground += OnForeground; _watchingForeground = true; }
         try { Host = new ShareHost(Path.Combine(AppData.Folder, "guest-keys.json"), new Table()); }
         catch (InvalidOperationException e) { return e.Message; }
         OnMain(() => SharingChanged?.Invoke());
@@ -46,7 +43,7 @@ public static partial class Engine
         await SendAsync(Attach.Compose("Shared a file:", [a]), false, guest);
     }
 
-    // iOS pauses the app in the background, which ends sharing; a Mac keeps sharing.
+    // iOS pauses the app in the background, which ends sharing; a Mac keeps sharing. Start hooks it to App.Foreground.
     static void OnForeground(bool on)
     {
         if (on || Host is null || DeviceInfo.Platform == DevicePlatform.MacCatalyst) return;

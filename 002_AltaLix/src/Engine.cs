@@ -39,6 +39,9 @@ public static partial class Engine
         Directory.CreateDirectory(DiscussionsFolder);
         Directory.CreateDirectory(AttachmentsFolder);
         StartLicence();
+        StartBoard();
+        StartAnalyses();
+        App.Foreground += OnForeground;
         // The discussion open when the app last closed comes back.
         var last = Preferences.Get(LastOpen, "");
         var file = Path.Combine(DiscussionsFolder, last);
@@ -107,9 +110,13 @@ public static partial class Engine
         else MainThread.BeginInvokeOnMainThread(a);
     }
 
-    /// <summary>Engine.Keys.cs calls this whenever the AIs change.</summary>
+    /// <summary>Runs <paramref name="a"/> on the main thread if <paramref name="s"/> is still the open discussion then.</summary>
+    static void OnMain(Symposium s, Action a) => OnMain(() => { if (Symposium == s) a(); });
+
+    /// <summary>Engine.Keys.cs calls this whenever the AIs change: they are made again from the keys.</summary>
     internal static void AgentsChanged()
     {
+        _agents = null;
         Symposium?.UseAgents(Agents);
         RaiseAisChanged();
     }
@@ -131,8 +138,7 @@ public static partial class Engine
         Live = null;
         Preferences.Set(LastOpen, file is null ? "" : Path.GetFileName(file));
         Agent? asked = null;
-        void Main(Action a) => OnMain(() => { if (Symposium == symposium) a(); });
-        symposium.MessageAdded += m => Main(() =>
+        symposium.MessageAdded += m => OnMain(symposium, () =>
         {
             SaveNow();
             bool done = asked?.Name == m.Speaker;
@@ -140,13 +146,13 @@ public static partial class Engine
             MessageAdded?.Invoke(m);
             if (done) LiveChanged?.Invoke();
         });
-        symposium.Speaking += a => Main(() =>
+        symposium.Speaking += a => OnMain(symposium, () =>
         {
             (asked, Live) = (a, null);
             Speaking?.Invoke(a);
             LiveChanged?.Invoke();
         });
-        symposium.Streamed += (a, text) => Main(() =>
+        symposium.Streamed += (a, text) => OnMain(symposium, () =>
         {
             if (asked != a) return; // a late piece of a reply already finished
             Live = (a, text);

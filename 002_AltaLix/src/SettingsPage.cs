@@ -130,7 +130,9 @@ namespace AltaLix
         protected override void OnAppearing()
         {
             base.OnAppearing();
-            // The AIs and the licence can both change while this page is open.
+            // The AIs and the licence can both change while this page is open; the AIs also while it
+            // was hidden (a key added on the keys sheet), so their rows are drawn afresh.
+            ShowAis();
             Engine.AisChanged += ShowAis;
             Licence.Changed += Rebuild;
             // This catches a licence change made while the page was hidden, since the handler is

@@ -97,10 +97,7 @@ public sealed partial class Symposium
 
     /// <summary>Posts an Analysis into a room as a message (a shared card: Markdown after 📋).</summary>
     public void ShareInto(string roomId, AnalysisResult result)
-    {
-        if (GetRoom(roomId) is not { Closed: false } room) throw new InvalidOperationException("That room is closed.");
-        Add(new ChatMessage("", "📋 **Analysis** · " + AnalysisText.Format(result), MessageKind.Sys, room.Id, DateTime.Now));
-    }
+        => Add(new ChatMessage("", "📋 **Analysis** · " + AnalysisText.Format(result), MessageKind.Sys, OpenRoom(roomId).Id, DateTime.Now));
 
     /// <summary>The answers to read and every message that goes into the prompt; null when fewer than two answers.
     /// FirstAnswers: in each room, the latest question and each AI's first answer to it.</summary>

@@ -89,13 +89,11 @@ public sealed class ApiConnector : IAgentConnector
 
     public string Ai => _c.Ai;
     public IEnumerable<ModelChoice> Choices => _c.Choices;
-    public static IReadOnlyList<ModelChoice> ChoicesFor(string ai) => Find(ai).Choices;
 
     /// <summary>The model asked now: the chosen one when it is still offered, else the first choice.</summary>
     public string Model => _model() is { } m && _c.Choices.Any(c => c.Id == m) ? m : _c.Choices[0].Id;
 
-    /// <summary>The cheapest model, and the same AI and key asked on it (for the referee's board).</summary>
-    public string QuickModel => _c.Quick;
+    /// <summary>The same AI and key asked on the cheapest model (for the referee's board).</summary>
     public ApiConnector Quick => new(_c.Ai, _key, () => _c.Quick);
 
     /// <summary>A model id's display name ("claude-sonnet-4-5-20250929" → "Claude Sonnet 4.5"): the choice whose id is
@@ -110,9 +108,8 @@ public sealed class ApiConnector : IAgentConnector
     public bool CanEdit => false;
     public bool HasTools => false;
     public bool KeepsSessions => false;
-    public string NoToolsGap => _c.Ai == "Perplexity"
-        ? "You can search the web, but you can't open files or run code here."
-        : "You have no tools here: you can't browse, open files or run code, so work from what this message gives you.";
+    public string NoToolsGap => _c.Ai == "Perplexity" ? "You can search the web, but you can't open files or run code here." : NoTools;
+    internal const string NoTools = "You have no tools here: you can't browse, open files or run code, so work from what this message gives you.";
     public (string Exe, string Args)? SignInCommand => null;
     public Task<bool?> SignedInAsync(CancellationToken cancel) => Task.FromResult<bool?>(null);
 
@@ -169,9 +166,12 @@ public sealed class ApiConnector : IAgentConnector
             case Shape.Gemini: req.Headers.Add("x-goog-api-key", key); break;
             default: req.Headers.Authorization = new("Bearer", key); break;
         }
-        if (body is not null) req.Content = new StringContent(body.ToJsonString(), Encoding.UTF8, "application/json");
+        if (body is not null) req.Content = Json(body);
         return req;
     }
+
+    /// <summary>A JSON request body; the taste's and licence's requests use it too.</summary>
+    internal static StringContent Json(JsonObject body) => new(body.ToJsonString(), Encoding.UTF8, "application/json");
 
     /// <summary>The prompt as one user message in the company's own request shape, with its attachments (see Parts).</summary>
     static JsonObject Body(Company c, string model, string prompt, bool stream, int? maxTokens, string? folder = null)
@@ -389,7 +389,7 @@ public sealed class ApiConnector : IAgentConnector
     static string For(Company c) => c.Name == c.Ai ? "" : " for " + c.Ai;
     static string Sentence(string s) => s.TrimEnd().EndsWith('.') ? s.TrimEnd() : s.TrimEnd() + ".";
     static JsonElement Prop(JsonElement e, string name) => e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var v) ? v : default;
-    static string? Str(JsonElement e, string name) => Prop(e, name) is { ValueKind: JsonValueKind.String } v ? v.GetString() : null;
+    internal static string? Str(JsonElement e, string name) => Prop(e, name) is { ValueKind: JsonValueKind.String } v ? v.GetString() : null;
     static IEnumerable<JsonElement> Arr(JsonElement e, string name)
         => Prop(e, name) is { ValueKind: JsonValueKind.Array } v ? v.EnumerateArray() : [];
 }

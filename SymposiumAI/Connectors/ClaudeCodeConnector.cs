@@ -7,11 +7,9 @@ namespace SymposiumAI;
 /// <summary>Claude on the user's own plan, through the Claude Code command line (`claude -p`), streamed: its
 /// stream-json output is read line by line and the text so far passed to <see cref="AgentStream.Sink"/>.</summary>
 public sealed class ClaudeCodeConnector() : CliConnector("Claude Code", "claude", "auth login",
-    "brew install --cask claude-code, or npm install -g @anthropic-ai/claude-code", ["auth", "status"])
+    "brew install --cask claude-code, or npm install -g @anthropic-ai/claude-code", ["auth", "status"],
+    "You can read the files in the folder you run in (the attachments/… links), but you can't browse the web or run commands here.")
 {
-    public override string NoToolsGap
-        => "You can read the files in the folder you run in (the attachments/… links), but you can't browse the web or run commands here.";
-
     public override async Task<AgentReply> AskAsync(string prompt, string folder, AgentAccess access, CancellationToken cancel)
     {
         string? model = null, result = null, failed = null;

@@ -10,7 +10,7 @@ namespace SymposiumAI;
 /// found on PATH and, on a Mac, where its installers put it too (an app opened from the Finder doesn't get the
 /// Terminal's PATH). Each question runs it afresh with the whole prompt on its standard input.
 /// </summary>
-public abstract class CliConnector(string name, string exe, string signIn, string install, string[] status) : IAgentConnector
+public abstract class CliConnector(string name, string exe, string signIn, string install, string[] status, string noToolsGap) : IAgentConnector
 {
     /// <summary>The program's full path, or null when it isn't installed.</summary>
     string? Location => Find(exe);
@@ -38,7 +38,7 @@ public abstract class CliConnector(string name, string exe, string signIn, strin
     public bool HasTools => true;
     /// <summary>Each question starts the program afresh with the whole discussion in its prompt.</summary>
     public bool KeepsSessions => false;
-    public abstract string NoToolsGap { get; }
+    public string NoToolsGap => noToolsGap;
     public (string Exe, string Args)? SignInCommand => (exe, signIn);
 
     /// <summary>What the program's own sign-in check says: exit code 0 signed in, 1 signed out, anything else (or no

@@ -5,11 +5,9 @@ namespace SymposiumAI;
 /// <summary>GPT on the user's own ChatGPT plan, through the Codex command line (`codex exec`). Not streamed: the answer
 /// is its last message, written to a file when it is done.</summary>
 public sealed class CodexConnector() : CliConnector("Codex", "codex", "login",
-    "brew install codex, or npm install -g @openai/codex", ["login", "status"])
+    "brew install codex, or npm install -g @openai/codex", ["login", "status"],
+    "You can read the files in the folder you run in (the attachments/… links), but you can't browse the web here.")
 {
-    public override string NoToolsGap
-        => "You can read the files in the folder you run in (the attachments/… links), but you can't browse the web here.";
-
     public override async Task<AgentReply> AskAsync(string prompt, string folder, AgentAccess access, CancellationToken cancel)
     {
         var last = Path.GetTempFileName();

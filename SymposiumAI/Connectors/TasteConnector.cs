@@ -1,5 +1,3 @@
-using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 
 namespace SymposiumAI;
@@ -18,27 +16,27 @@ public sealed class TasteConnector(string ai, Func<string> bearer, Func<string?>
     public bool CanEdit => false;
     public bool HasTools => false;
     public bool KeepsSessions => false;
-    public string NoToolsGap => "You have no tools here: you can't browse, open files or run code, so work from what this message gives you.";
+    public string NoToolsGap => ApiConnector.NoTools;
     public (string Exe, string Args)? SignInCommand => null;
     public Task<bool?> SignedInAsync(CancellationToken cancel) => Task.FromResult<bool?>(null);
 
     public async Task<AgentReply> AskAsync(string prompt, string folder, AgentAccess access, CancellationToken cancel)
     {
-        var code = discussion() is { Length: > 0 } d ? Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(d)))[..32] : "";
+        var code = discussion() is { Length: > 0 } d ? ZenrilioTaste.Code(d)[..32] : "";
         using var req = ZenrilioTaste.Request(HttpMethod.Post, "/v1/ask", bearer(), headers);
-        req.Content = ZenrilioTaste.Json(new() { ["ai"] = ai, ["prompt"] = prompt, ["discussion"] = code });
+        req.Content = ApiConnector.Json(new() { ["ai"] = ai, ["prompt"] = prompt, ["discussion"] = code });
         try
         {
             using var res = await ZenrilioTaste.Http.SendAsync(req, cancel);
             using var doc = JsonDocument.Parse(await res.Content.ReadAsStringAsync(cancel));
             var r = doc.RootElement;
             if (r.TryGetProperty("error", out var e))
-                throw new AgentException(ZenrilioTaste.Str(e, "message") ?? $"The free taste refused the question ({(int)res.StatusCode}).",
-                    ZenrilioTaste.Str(e, "code") ?? "");
-            if (!res.IsSuccessStatusCode || ZenrilioTaste.Str(r, "text") is not { Length: > 0 } text)
+                throw new AgentException(ApiConnector.Str(e, "message") ?? $"The free taste refused the question ({(int)res.StatusCode}).",
+                    ApiConnector.Str(e, "code") ?? "");
+            if (!res.IsSuccessStatusCode || ApiConnector.Str(r, "text") is not { Length: > 0 } text)
                 throw new AgentException($"The free taste sent back no answer ({(int)res.StatusCode}).", "");
             answered?.Invoke();
-            return new AgentReply(text, ZenrilioTaste.Str(r, "model"));
+            return new AgentReply(text, ApiConnector.Str(r, "model"));
         }
         catch (Exception e) when (e is HttpRequestException or JsonException || e is TaskCanceledException && !cancel.IsCancellationRequested)
         {

@@ -1,7 +1,6 @@
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using System.Text.Json.Nodes;
 
 namespace SymposiumAI;
 
@@ -30,13 +29,13 @@ public static class ZenrilioTaste
     /// <summary>Asks whether the key is still good, sending a one-way code of it.</summary>
     public static async Task<KeyAnswer> CheckKeyAsync(string key, string machineId)
     {
-        var code = Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(string.Concat(key.Where(c => !char.IsWhiteSpace(c))))));
+        var code = Code(string.Concat(key.Where(c => !char.IsWhiteSpace(c))));
         try
         {
-            using var res = await Http.PostAsync(ApiConnector.Url(LicenceHost, "/v1/keys/check"), Json(new() { ["key"] = code, ["machine"] = machineId }));
+            using var res = await Http.PostAsync(ApiConnector.Url(LicenceHost, "/v1/keys/check"), ApiConnector.Json(new() { ["key"] = code, ["machine"] = machineId }));
             if (!res.IsSuccessStatusCode) return KeyAnswer.Unknown;
             using var doc = JsonDocument.Parse(await res.Content.ReadAsStringAsync());
-            return Str(doc.RootElement, "answer") switch
+            return ApiConnector.Str(doc.RootElement, "answer") switch
             {
                 "valid" => KeyAnswer.Valid,
                 "refunded" => KeyAnswer.Refunded,
@@ -72,8 +71,6 @@ public static class ZenrilioTaste
         return req;
     }
 
-    internal static StringContent Json(JsonObject body) => new(body.ToJsonString(), Encoding.UTF8, "application/json");
-
-    internal static string? Str(JsonElement e, string name)
-        => e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
+    /// <summary>A one-way code of <paramref name="text"/>: its SHA-256 in hex.</summary>
+    internal static string Code(string text) => Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(text)));
 }

@@ -20,11 +20,9 @@ public readonly struct DispatchTime
 
 public class DispatchQueue
 {
-    DispatchQueue(string label) => Label = label;
+    DispatchQueue() { }
 
-    public static DispatchQueue MainQueue { get; } = new("com.apple.main-thread");
-
-    public string Label { get; }
+    public static DispatchQueue MainQueue { get; } = new();
 
     /// <summary>Always queued, never run before this returns: from the main thread it is posted to the
     /// main loop's context, from elsewhere handed to the main thread.</summary>

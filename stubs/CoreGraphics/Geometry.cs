@@ -5,31 +5,23 @@ public struct CGPoint
 {
     public static readonly CGPoint Empty;
     public CGPoint(nfloat x, nfloat y) { X = x; Y = y; }
-    public CGPoint(double x, double y) { X = (nfloat)x; Y = (nfloat)y; }
     public nfloat X { get; set; }
     public nfloat Y { get; set; }
-    public bool IsEmpty => X == 0 && Y == 0;
-    public override string ToString() => $"{{{X}, {Y}}}";
 }
 
 public struct CGSize
 {
-    public static readonly CGSize Empty;
     public CGSize(nfloat width, nfloat height) { Width = width; Height = height; }
     public CGSize(double width, double height) { Width = (nfloat)width; Height = (nfloat)height; }
     public nfloat Width { get; set; }
     public nfloat Height { get; set; }
-    public bool IsEmpty => Width == 0 && Height == 0;
-    public override string ToString() => $"{{{Width}, {Height}}}";
 }
 
 /// <summary>A rectangle in Core Graphics' coordinates: Y grows upwards, so Top is the smaller Y as in UIKit's flipped views.</summary>
 public struct CGRect
 {
-    public static readonly CGRect Empty;
     public CGRect(nfloat x, nfloat y, nfloat width, nfloat height) { X = x; Y = y; Width = width; Height = height; }
     public CGRect(double x, double y, double width, double height) : this((nfloat)x, (nfloat)y, (nfloat)width, (nfloat)height) { }
-    public CGRect(CGPoint location, CGSize size) : this(location.X, location.Y, size.Width, size.Height) { }
     public nfloat X { get; set; }
     public nfloat Y { get; set; }
     public nfloat Width { get; set; }
@@ -38,11 +30,8 @@ public struct CGRect
     public nfloat Top => Y;
     public nfloat Right => X + Width;
     public nfloat Bottom => Y + Height;
-    public CGPoint Location { get => new(X, Y); set { X = value.X; Y = value.Y; } }
-    public CGSize Size { get => new(Width, Height); set { Width = value.Width; Height = value.Height; } }
-    public bool IsEmpty => Width <= 0 || Height <= 0;
-    public bool Contains(CGPoint p) => p.X >= X && p.X < Right && p.Y >= Y && p.Y < Bottom;
-    public override string ToString() => $"{{{{{X}, {Y}}}, {{{Width}, {Height}}}}}";
+    public CGPoint Location => new(X, Y);
+    public CGSize Size => new(Width, Height);
 }
 
 /// <summary>The matrix [a b 0; c d 0; tx ty 1], applied to a point as (a·x + c·y + tx, b·x + d·y + ty).</summary>
@@ -50,9 +39,7 @@ public struct CGAffineTransform
 {
     public nfloat A, B, C, D, Tx, Ty;
     public CGAffineTransform(nfloat a, nfloat b, nfloat c, nfloat d, nfloat tx, nfloat ty) { A = a; B = b; C = c; D = d; Tx = tx; Ty = ty; }
-    public static CGAffineTransform MakeIdentity() => new(1, 0, 0, 1, 0, 0);
     public static CGAffineTransform MakeScale(nfloat sx, nfloat sy) => new(sx, 0, 0, sy, 0, 0);
-    public static CGAffineTransform MakeTranslation(nfloat tx, nfloat ty) => new(1, 0, 0, 1, tx, ty);
     public CGPoint TransformPoint(CGPoint p) => new(A * p.X + C * p.Y + Tx, B * p.X + D * p.Y + Ty);
 
     /// <summary>The smallest rectangle holding the transformed corners.</summary>

@@ -5,13 +5,12 @@ using SkiaSharp;
 
 namespace CoreGraphics;
 
-public enum CGImageAlphaInfo : uint { None, PremultipliedLast, PremultipliedFirst, Last, First, NoneSkipLast, NoneSkipFirst, Only }
+public enum CGImageAlphaInfo : uint { None, NoneSkipLast = 5, NoneSkipFirst }
 
 public class CGColorSpace : NSObject
 {
-    CGColorSpace(string name) => Name = name;
-    public string Name { get; }
-    public static CGColorSpace CreateSrgb() => new("kCGColorSpaceSRGB");
+    CGColorSpace() { }
+    public static CGColorSpace CreateSrgb() => new();
 }
 
 /// <summary>An immutable bitmap.</summary>
@@ -93,9 +92,6 @@ public class CGBitmapContext : CGContext
         bitmap.Erase(alpha == SKAlphaType.Opaque ? SKColors.Black : SKColors.Transparent);
         return bitmap;
     }
-
-    public nint Width => Target.Width;
-    public nint Height => Target.Height;
 
     /// <summary>A copy of what has been drawn so far.</summary>
     public CGImage? ToImage()

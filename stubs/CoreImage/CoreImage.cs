@@ -12,7 +12,6 @@ public class CIImage : NSObject
 {
     readonly SKBitmap _bitmap;
 
-    public CIImage(CGImage image) : this(image.Bitmap.Copy()) { }
     internal CIImage(SKBitmap bitmap) { _bitmap = bitmap; Extent = new CGRect(0, 0, bitmap.Width, bitmap.Height); }
 
     public CGRect Extent { get; }

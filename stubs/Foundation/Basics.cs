@@ -8,7 +8,6 @@ public class NSString : NSObject
 {
     readonly string _value;
     public NSString(string value) => _value = value ?? "";
-    public nint Length => _value.Length;
     public static explicit operator NSString(string value) => new(value);
     public static explicit operator string(NSString value) => value?._value;
     public override string ToString() => _value;
@@ -23,7 +22,6 @@ public struct NSRange
     public nint Location;
     public nint Length;
     public NSRange(nint start, nint len) { Location = start; Length = len; }
-    public override string ToString() => $"[{Location}, {Length}]";
 }
 
 /// <summary>A URL; file URLs are built from paths and give their path back.</summary>
@@ -51,7 +49,7 @@ public class NSUrl : NSObject
 }
 
 [Flags]
-public enum NSDataBase64EncodingOptions : ulong { None = 0, SixtyFourCharacterLineLength = 1, SeventySixCharacterLineLength = 2, EndLineWithCarriageReturn = 16, EndLineWithLineFeed = 32 }
+public enum NSDataBase64EncodingOptions : ulong { SixtyFourCharacterLineLength = 1, SeventySixCharacterLineLength = 2, EndLineWithCarriageReturn = 16, EndLineWithLineFeed = 32 }
 
 /// <summary>Bytes in memory.</summary>
 public class NSData : NSObject
@@ -60,19 +58,14 @@ public class NSData : NSObject
     private protected NSData(byte[] bytes) => Bytes = bytes;
 
     public static NSData FromArray(byte[] bytes) => new((byte[])bytes.Clone());
-    public static NSData FromString(string s) => FromString(s, NSStringEncoding.UTF8);
     public static NSData FromString(string s, NSStringEncoding encoding) => new(encoding switch
     {
         NSStringEncoding.ASCIIStringEncoding => Encoding.ASCII.GetBytes(s),
         NSStringEncoding.Unicode => Encoding.Unicode.GetBytes(s),
         _ => Encoding.UTF8.GetBytes(s),
     });
-    public static NSData? FromFile(string path) => File.Exists(path) ? new(File.ReadAllBytes(path)) : null;
-    public static NSData? FromUrl(NSUrl url) => url.IsFileUrl ? FromFile(url.Path!) : null;
 
-    public virtual nuint Length => (nuint)Bytes.Length;
     public virtual byte[] ToArray() => (byte[])Bytes.Clone();
-    public Stream AsStream() => new MemoryStream(ToArray(), false);
 
     public string GetBase64EncodedString(NSDataBase64EncodingOptions options)
     {
@@ -84,23 +77,6 @@ public class NSData : NSObject
         end += options.HasFlag(NSDataBase64EncodingOptions.EndLineWithLineFeed) || end == "" ? "\n" : "";
         return string.Join(end, s.Chunk(width).Select(c => new string(c)));
     }
-
-    public bool Save(string file, bool auxiliaryFile)
-    {
-        try
-        {
-            if (!auxiliaryFile) { File.WriteAllBytes(file, ToArray()); return true; }
-            var tmp = file + ".tmp" + Environment.ProcessId;
-            File.WriteAllBytes(tmp, ToArray());
-            File.Move(tmp, file, true);
-            return true;
-        }
-        catch (IOException) { return false; }
-        catch (UnauthorizedAccessException) { return false; }
-    }
-
-    public bool Save(NSUrl url, bool auxiliaryFile) => url.IsFileUrl && Save(url.Path!, auxiliaryFile);
-    public override string ToString() => $"<{Length} bytes>";
 }
 
 /// <summary>Bytes that grow as they are appended.</summary>
@@ -108,30 +84,13 @@ public class NSMutableData : NSData
 {
     readonly MemoryStream _stream = new();
     public NSMutableData() : base([]) { }
-    public override nuint Length => (nuint)_stream.Length;
     public override byte[] ToArray() => _stream.ToArray();
     public void AppendBytes(byte[] bytes) => _stream.Write(bytes);
-    public void AppendData(NSData data) => _stream.Write(data.ToArray());
-    public void SetLength(nuint len) => _stream.SetLength((long)len);
 }
 
+/// <summary>A failure handed to a completion handler; nothing here reads more than that there was one.</summary>
 public class NSError : NSObject
 {
-    public NSError(NSString domain, nint code, NSDictionary? userInfo = null)
-    {
-        Domain = domain.ToString();
-        Code = code;
-        UserInfo = userInfo ?? new NSDictionary();
-    }
-
-    public NSError(string domain, nint code, string description) : this(new NSString(domain), code) =>
-        LocalizedDescription = description;
-
-    public string Domain { get; }
-    public nint Code { get; }
-    public NSDictionary UserInfo { get; }
-    public string LocalizedDescription { get; } = "";
-    public override string ToString() => $"{Domain} ({Code}): {LocalizedDescription}";
 }
 
 public class NSNumber : NSObject
@@ -142,12 +101,7 @@ public class NSNumber : NSObject
     public NSNumber(double v) => _value = v;
     public bool BoolValue => Convert.ToBoolean(_value);
     public long Int64Value => Convert.ToInt64(_value);
-    public nint NIntValue => (nint)Convert.ToInt64(_value);
     public double DoubleValue => Convert.ToDouble(_value);
-    public static implicit operator NSNumber(bool v) => new(v);
-    public static implicit operator NSNumber(long v) => new(v);
-    public static implicit operator NSNumber(double v) => new(v);
-    public override string ToString() => _value is bool b ? (b ? "1" : "0") : Convert.ToString(_value, System.Globalization.CultureInfo.InvariantCulture)!;
     public override bool Equals(object? obj) => obj is NSNumber n && Equals(n._value, _value);
     public override int GetHashCode() => _value.GetHashCode();
 }
@@ -156,25 +110,14 @@ public class NSDate : NSObject
 {
     public NSDate(DateTime utc) => Value = utc.ToUniversalTime();
     public DateTime Value { get; }
-    public static explicit operator DateTime(NSDate d) => d.Value;
-    public static explicit operator NSDate(DateTime d) => new(d);
-    public override string ToString() => Value.ToString("yyyy-MM-dd HH:mm:ss +0000");
 }
 
 public class NSArray : NSObject
 {
-    public NSArray(params NSObject[] items) => Items = items;
-    public NSObject[] Items { get; }
-    public nuint Count => (nuint)Items.Length;
-    public NSObject this[nuint i] => Items[(int)i];
+    public NSArray(params NSObject[] items) { }
 }
 
-/// <summary>Progress of a load; the stand-in's loads finish before they return, so it reports done.</summary>
+/// <summary>Progress of a load; nothing here reads it.</summary>
 public class NSProgress : NSObject
 {
-    public long TotalUnitCount { get; set; } = 1;
-    public long CompletedUnitCount { get; set; } = 1;
-    public bool Finished => CompletedUnitCount >= TotalUnitCount;
-    public bool Cancelled { get; private set; }
-    public void Cancel() => Cancelled = true;
 }

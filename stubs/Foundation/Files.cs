@@ -1,6 +1,5 @@
 // Stand-in for Apple's Foundation (not available on Linux): only the members ZenrilioAI calls.
 // The file manager, bundles, item providers and the share extension's context, over the file system.
-using ObjCRuntime;
 
 namespace Foundation;
 
@@ -32,7 +31,6 @@ public class NSBundle : NSObject
     public static NSBundle MainBundle { get; } = new(AppContext.BaseDirectory);
 
     public string BundlePath { get; }
-    public string? ResourcePath => BundlePath;
 
     /// <summary>The bundle at a folder, or null when there is no such folder.</summary>
     public static NSBundle? FromPath(string path) => Directory.Exists(path) ? new NSBundle(path) : null;
@@ -41,14 +39,12 @@ public class NSBundle : NSObject
     public bool Load() => false;
 }
 
-/// <summary>Things offered under type identifiers: files, bytes or objects. Loads call back on a pool thread,
+/// <summary>Things offered under type identifiers: files or objects. Loads call back on a pool thread,
 /// as the real one calls back on a queue of its own.</summary>
 public class NSItemProvider : NSObject
 {
-    record Item(string Type, string? File, NSData? Data, NSObject? Object);
+    record Item(string Type, string? File, NSObject? Object);
     readonly List<Item> _items = [];
-
-    public NSItemProvider() { }
 
     /// <summary>A file, offered as its own type (from its extension) and as its file URL.</summary>
     public NSItemProvider(NSUrl fileUrl)
@@ -62,11 +58,8 @@ public class NSItemProvider : NSObject
 
     public string? SuggestedName { get; set; }
 
-    public string[] RegisteredTypeIdentifiers => [.. _items.Select(i => i.Type).Distinct()];
-
-    public void RegisterFileRepresentation(string typeIdentifier, NSUrl fileUrl) => _items.Add(new(typeIdentifier, fileUrl.Path, null, null));
-    public void RegisterDataRepresentation(string typeIdentifier, NSData data) => _items.Add(new(typeIdentifier, null, data, null));
-    public void RegisterObject(NSObject value, string typeIdentifier) => _items.Add(new(typeIdentifier, null, null, value));
+    public void RegisterFileRepresentation(string typeIdentifier, NSUrl fileUrl) => _items.Add(new(typeIdentifier, fileUrl.Path, null));
+    public void RegisterObject(NSObject value, string typeIdentifier) => _items.Add(new(typeIdentifier, null, value));
 
     public bool HasItemConformingTo(string typeIdentifier) => _items.Any(i => UniformTypeIdentifiers.UTType.Conforms(i.Type, typeIdentifier));
 
@@ -74,18 +67,14 @@ public class NSItemProvider : NSObject
         _items.FirstOrDefault(i => i.Object is null && UniformTypeIdentifiers.UTType.Conforms(i.Type, typeIdentifier))
         ?? _items.FirstOrDefault(i => i.Object is NSString or NSUrl && UniformTypeIdentifiers.UTType.Conforms(i.Type, typeIdentifier));
 
-    static NSError Missing(string what) => new("NSItemProviderErrorDomain", -1000, "Cannot load representation of type " + what);
-
     static byte[] BytesOf(Item i) => i.File != null ? File.ReadAllBytes(i.File)
-        : i.Data != null ? i.Data.ToArray()
         : i.Object is NSUrl u ? System.Text.Encoding.UTF8.GetBytes(u.AbsoluteString ?? "")
         : System.Text.Encoding.UTF8.GetBytes(i.Object!.ToString());
 
     static NSProgress Later(Action work)
     {
-        var progress = new NSProgress { CompletedUnitCount = 0 };
-        Task.Run(() => { try { work(); } finally { progress.CompletedUnitCount = 1; } });
-        return progress;
+        Task.Run(work);
+        return new NSProgress();
     }
 
     public NSProgress LoadDataRepresentation(string typeIdentifier, Action<NSData?, NSError?> completionHandler) => Later(() =>
@@ -94,9 +83,9 @@ public class NSItemProvider : NSObject
         try
         {
             if (Representation(typeIdentifier) is { } i) data = NSData.FromArray(BytesOf(i));
-            else error = Missing(typeIdentifier);
+            else error = new NSError();
         }
-        catch (IOException e) { error = new NSError("NSCocoaErrorDomain", 260, e.Message); }
+        catch (IOException) { error = new NSError(); }
         completionHandler(data, error);
     });
 
@@ -104,7 +93,7 @@ public class NSItemProvider : NSObject
     public NSProgress LoadFileRepresentation(string typeIdentifier, Action<NSUrl?, NSError?> completionHandler) => Later(() =>
     {
         var i = Representation(typeIdentifier);
-        if (i == null) { completionHandler(null, Missing(typeIdentifier)); return; }
+        if (i == null) { completionHandler(null, new NSError()); return; }
         var dir = Path.Combine(Path.GetTempPath(), "NSItemProvider-" + Guid.NewGuid().ToString("N"));
         try
         {
@@ -117,7 +106,7 @@ public class NSItemProvider : NSObject
             else File.WriteAllBytes(copy, BytesOf(i));
             completionHandler(NSUrl.FromFilename(copy), null);
         }
-        catch (IOException e) { completionHandler(null, new NSError("NSCocoaErrorDomain", 260, e.Message)); }
+        catch (IOException) { completionHandler(null, new NSError()); }
         finally { try { Directory.Delete(dir, true); } catch (IOException) { } }
     });
 
@@ -135,13 +124,13 @@ public class NSItemProvider : NSObject
     {
         if (_items.Select(i => i.Object).OfType<T>().FirstOrDefault() is { } found) { completionHandler(found, null); return; }
         var rep = Readable(typeof(T))?.Select(Representation).FirstOrDefault(r => r != null);
-        if (rep == null) { completionHandler(null, Missing(typeof(T).Name)); return; }
+        if (rep == null) { completionHandler(null, new NSError()); return; }
         try
         {
             var made = typeof(T).GetMethod("LoadFromData", [typeof(NSData)])!.Invoke(null, [NSData.FromArray(BytesOf(rep))]) as T;
-            completionHandler(made, made == null ? new NSError("NSItemProviderErrorDomain", -1000, "Could not read " + typeof(T).Name) : null);
+            completionHandler(made, made == null ? new NSError() : null);
         }
-        catch (IOException e) { completionHandler(null, new NSError("NSCocoaErrorDomain", 260, e.Message)); }
+        catch (IOException) { completionHandler(null, new NSError()); }
     });
 }
 

@@ -9,7 +9,7 @@ namespace Foundation;
 public interface INSCopying { }
 
 [Flags]
-public enum NSStringDrawingOptions : ulong { UsesLineFragmentOrigin = 1, UsesFontLeading = 2, UsesDeviceMetrics = 8, TruncatesLastVisibleLine = 32 }
+public enum NSStringDrawingOptions : ulong { UsesLineFragmentOrigin = 1, UsesFontLeading = 2 }
 
 public class NSStringDrawingContext : NSObject { }
 
@@ -31,18 +31,6 @@ public class NSAttributedString : NSObject
 
     public string Value => string.Concat(Runs.Select(r => r.Text));
     public nint Length => Runs.Sum(r => r.Text.Length);
-
-    /// <summary>The attribute's value at a character, or null.</summary>
-    public NSObject? GetAttribute(NSString name, nint location)
-    {
-        nint at = 0;
-        foreach (var (text, attributes) in Runs)
-        {
-            if (location < at + text.Length) return attributes[name];
-            at += text.Length;
-        }
-        return null;
-    }
 
     /// <summary>The box the text takes when laid out in lines no wider than size.Width: words wrap,
     /// each line is as tall as its largest font's line height (17-point system font when none is set).</summary>
@@ -73,14 +61,11 @@ public class NSAttributedString : NSObject
         widest = Math.Max(widest, lineWidth); height += lineHeight;
         return new CGRect(0, 0, Math.Min(widest, maxWidth), height);
     }
-
-    public override string ToString() => Value;
 }
 
 public class NSMutableAttributedString : NSAttributedString
 {
     public NSMutableAttributedString() { }
-    public NSMutableAttributedString(string text) : base(text) { }
     public NSMutableAttributedString(string text, UIKit.UIStringAttributes attributes) : base(text, attributes.Dictionary) { }
 
     public void Append(NSAttributedString attrString) => Runs.AddRange([.. attrString.Runs]);

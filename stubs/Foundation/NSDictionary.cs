@@ -11,32 +11,25 @@ public class NSDictionary : NSObject
 
     public NSDictionary() { }
 
-    public nuint Count => (nuint)Items.Count;
     public NSObject[] Keys => [.. Items.Keys];
-    public NSObject[] Values => [.. Items.Values];
     public NSObject? this[NSObject key] { get => Items.GetValueOrDefault(key); set => Set(key, value); }
     public NSObject? this[string key] { get => this[new NSString(key)]; set => this[new NSString(key)] = value; }
-    public bool ContainsKey(NSObject key) => Items.ContainsKey(key);
-    public NSObject? ObjectForKey(NSObject key) => this[key];
 
     private protected void Set(NSObject key, NSObject? value)
     {
         if (value == null) Items.Remove(key);
         else Items[key] = value;
     }
-
-    public static NSDictionary? FromFile(string path) => NSMutableDictionary.FromFile(path);
 }
 
 public class NSMutableDictionary : NSDictionary
 {
     public void Add(NSObject key, NSObject value) => Set(key, value);
     public void Remove(NSObject key) => Items.Remove(key);
-    public void Clear() => Items.Clear();
 
     /// <summary>Reads a property list whose top is a dictionary; null when the file is missing,
     /// is not an XML property list, or its top is something else.</summary>
-    public static new NSMutableDictionary? FromFile(string path)
+    public static NSMutableDictionary? FromFile(string path)
     {
         try
         {

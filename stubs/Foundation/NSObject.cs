@@ -7,7 +7,6 @@ namespace Foundation;
 [AttributeUsage(AttributeTargets.Class | AttributeTargets.Interface)]
 public sealed class RegisterAttribute : Attribute
 {
-    public RegisterAttribute() { }
     public RegisterAttribute(string name) => Name = name;
     public string? Name { get; set; }
 }
@@ -15,19 +14,15 @@ public sealed class RegisterAttribute : Attribute
 [AttributeUsage(AttributeTargets.Method | AttributeTargets.Property | AttributeTargets.Constructor)]
 public sealed class ExportAttribute : Attribute
 {
-    public ExportAttribute() { }
     public ExportAttribute(string selector) => Selector = selector;
     public string? Selector { get; set; }
 }
 
-public enum NSKeyValueObservingOptions : ulong { New = 1, Old = 2, OldNew = 3, Initial = 4, Prior = 8 }
+public enum NSKeyValueObservingOptions : ulong { New = 1, Initial = 4 }
 
-/// <summary>What an observer hears: the key that changed and its new value when asked for.</summary>
+/// <summary>What an observer hears; nothing here reads more than that the value changed.</summary>
 public class NSObservedChange
 {
-    public NSObservedChange(string key, object? newValue) { Key = key; NewValue = newValue; }
-    public string Key { get; }
-    public object? NewValue { get; }
 }
 
 /// <summary>The base of every platform object: a handle registered with <see cref="Runtime"/> until disposed.</summary>
@@ -61,7 +56,7 @@ public class NSObject : IDisposable
             if (!_observers.TryGetValue(key, out var list)) _observers[key] = list = [];
             list.Add(observer);
         }
-        if (options.HasFlag(NSKeyValueObservingOptions.Initial)) observer(new NSObservedChange(key, ValueForKey(key)));
+        if (options.HasFlag(NSKeyValueObservingOptions.Initial)) observer(new NSObservedChange());
         return new Token(() => { lock (_observers) _observers.GetValueOrDefault(key)?.Remove(observer); });
     }
 
@@ -73,13 +68,9 @@ public class NSObject : IDisposable
         Action<NSObservedChange>[] list;
         lock (_observers) list = _observers.TryGetValue(key, out var l) ? [.. l] : [];
         if (list.Length == 0) return;
-        var change = new NSObservedChange(key, ValueForKey(key));
+        var change = new NSObservedChange();
         foreach (var o in list) o(change);
     }
-
-    /// <summary>The C# property whose name matches the key (first letter either case).</summary>
-    object? ValueForKey(string key) =>
-        GetType().GetProperty(char.ToUpperInvariant(key[0]) + key[1..], BindingFlags.Instance | BindingFlags.Public)?.GetValue(this);
 
     public void Dispose()
     {
@@ -93,8 +84,6 @@ public class NSObject : IDisposable
         Runtime.Forget(Handle);
         Handle = NativeHandle.Zero;
     }
-
-    public override string ToString() => GetType().Name;
 
     sealed class Token(Action stop) : IDisposable
     {

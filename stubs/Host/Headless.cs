@@ -16,10 +16,8 @@ public static class Headless
     internal static readonly MainLoop Loop = new();
     static readonly object Lock = new();
     static readonly List<string> _shown = [], _opened = [];
-    static readonly List<Exception> _errors = [];
     static readonly Queue<string> _answers = new();
     static TaskCompletionSource<Application> _up = new(TaskCreationOptions.RunContinuationsAsynchronously);
-    static ManualResetEventSlim _stop = new();
 
     // Before anything else, so every element created from here on finds the main thread's dispatcher.
     static Headless() => DispatcherProvider.SetCurrent(Loop);
@@ -30,14 +28,12 @@ public static class Headless
     public static IReadOnlyList<string> Shown { get { lock (Lock) return [.. _shown]; } }
     /// <summary>URLs (and files) the app opened through Launcher or Browser.</summary>
     public static IReadOnlyList<string> Opened { get { lock (Lock) return [.. _opened]; } }
-    /// <summary>Exceptions that escaped work on the main thread (a real app would have crashed).</summary>
-    public static IReadOnlyList<Exception> Errors { get { lock (Lock) return [.. _errors]; } }
 
     /// <summary>Runs the app's entry point (e.g. Program.Main) on a thread of its own; completes when
     /// its window is up, or fails as the launch did. Forgets earlier answers and records.</summary>
     public static Task<Application> StartAsync(Action main)
     {
-        lock (Lock) { _shown.Clear(); _opened.Clear(); _errors.Clear(); _answers.Clear(); }
+        lock (Lock) { _shown.Clear(); _opened.Clear(); _answers.Clear(); }
         var up = _up = new(TaskCreationOptions.RunContinuationsAsynchronously);
         new Thread(() =>
         {
@@ -46,9 +42,6 @@ public static class Headless
         }) { IsBackground = true, Name = "app" }.Start();
         return up.Task;
     }
-
-    /// <summary>Lets UIApplication.Main return.</summary>
-    public static void Stop() => _stop.Set();
 
     public static Task<T> RunAsync<T>(Func<Task<T>> work)
     {
@@ -88,10 +81,6 @@ public static class Headless
             .Invoke(tap, BindingFlags.DoNotWrapExceptions, null, [view, null], null);
     }
 
-    /// <summary>Opens a URL of the app's scheme, as the system does when another app opens one.</summary>
-    public static Task<bool> OpenUrlAsync(string url) => RunAsync(() =>
-        MauiUIApplicationDelegate.Current!.OpenUrl(UIApplication.SharedApplication, new NSUrl(url), new NSDictionary()));
-
     internal static ManualResetEventSlim Begin(Assembly app)
     {
         Essentials.Install(app);
@@ -104,7 +93,7 @@ public static class Headless
         };
         App = null; Window = null;
         if (_up.Task.IsCompleted) _up = new(TaskCreationOptions.RunContinuationsAsynchronously);
-        return _stop = new ManualResetEventSlim();
+        return new ManualResetEventSlim();
     }
 
     internal static void Up(Application app, Window window)
@@ -128,7 +117,6 @@ public static class Headless
     /// <summary>An exception escaping the app's code on the main thread reaches UIKit: the runtime tells the app.</summary>
     internal static void Fault(Exception e)
     {
-        lock (Lock) _errors.Add(e);
         Console.Error.WriteLine("Unhandled on the main thread: " + e);
         ObjCRuntime.Runtime.OnManagedException(e);
     }

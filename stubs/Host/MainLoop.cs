@@ -46,7 +46,7 @@ sealed class MainLoop : SynchronizationContext, IDispatcher, IDispatcherProvider
         foreach (var action in _queue.GetConsumingEnumerable())
         {
             // An exception escaping work on the main thread would end a real app; here it is
-            // reported and kept for tests, and the loop goes on.
+            // reported, and the loop goes on.
             try { action(); }
             catch (Exception e) { Headless.Fault(e); }
         }

@@ -10,7 +10,7 @@ namespace UIKit;
 public partial class UIApplication
 {
     /// <summary>Starts the main thread, creates the delegate there and launches it; then returns only
-    /// when the host is stopped (<see cref="Headless.Stop"/>) or rethrows what made the launch fail.</summary>
+    /// to rethrow what made the launch fail.</summary>
     public static void Main(string[] args, string? principalClassName, Type delegateType)
     {
         var stop = Headless.Begin(delegateType.Assembly);

@@ -9,7 +9,6 @@ namespace ImageIO;
 public class CGImageThumbnailOptions
 {
     public int? MaxPixelSize { get; set; }
-    public bool CreateThumbnailFromImageIfAbsent { get; set; }
     public bool CreateThumbnailFromImageAlways { get; set; }
     public bool CreateThumbnailWithTransform { get; set; }
     public bool ShouldCache { get; set; }

@@ -7,6 +7,4 @@ namespace LinkPresentation;
 public class LPLinkMetadata : NSObject
 {
     public string? Title { get; set; }
-    public NSUrl? Url { get; set; }
-    public NSUrl? OriginalUrl { get; set; }
 }

@@ -11,34 +11,23 @@ public readonly record struct NativeHandle(nint Handle)
     public static readonly NativeHandle Zero = default;
     public static implicit operator nint(NativeHandle h) => h.Handle;
     public static implicit operator NativeHandle(nint h) => new(h);
-    public override string ToString() => "0x" + Handle.ToString("x");
 }
 
 /// <summary>A method name; its handle is a number unique to the name.</summary>
 public class Selector
 {
     static readonly ConcurrentDictionary<string, nint> Handles = new();
-    static readonly ConcurrentDictionary<nint, string> Names = new();
 
-    public Selector(string name) { Name = name; Handle = GetHandle(name); }
+    public Selector(string name) => Name = name;
     public string Name { get; }
-    public NativeHandle Handle { get; }
 
-    public static nint GetHandle(string name) => Handles.GetOrAdd(name, n =>
-    {
-        var h = Runtime.NextHandle();
-        Names[h] = n;
-        return h;
-    });
-
-    public static string? NameOf(nint handle) => Names.GetValueOrDefault(handle);
+    public static nint GetHandle(string name) => Handles.GetOrAdd(name, _ => Runtime.NextHandle());
 }
 
 /// <summary>A class looked up by its registered name: a C# type carrying [Register(name)] or of that name.</summary>
 public class Class
 {
     static readonly ConcurrentDictionary<string, nint> Handles = new();
-    static readonly ConcurrentDictionary<nint, Type> Types = new();
 
     /// <summary>Zero when no loaded type is registered under the name, as for a class the runtime doesn't know.</summary>
     public static nint GetHandle(string name) => Handles.GetOrAdd(name, n =>
@@ -47,13 +36,8 @@ public class Class
             .SelectMany(a => { try { return a.GetTypes(); } catch { return []; } })
             .FirstOrDefault(t => (t.GetCustomAttributes(typeof(RegisterAttribute), false).FirstOrDefault() as RegisterAttribute)?.Name == n
                 || (typeof(NSObject).IsAssignableFrom(t) && t.Name == n));
-        if (type == null) return 0;
-        var h = Runtime.NextHandle();
-        Types[h] = type;
-        return h;
+        return type == null ? 0 : Runtime.NextHandle();
     });
-
-    public static Type? Lookup(nint handle) => Types.GetValueOrDefault(handle);
 }
 
 public class MarshalManagedExceptionEventArgs : EventArgs
@@ -66,7 +50,6 @@ public delegate void MarshalManagedExceptionHandler(object sender, MarshalManage
 public class RuntimeException : Exception
 {
     public RuntimeException(string message) : base(message) { }
-    public RuntimeException(string message, Exception? inner) : base(message, inner) { }
 }
 
 public static class Runtime

@@ -7,8 +7,6 @@ namespace QuickLook;
 
 public interface IQLPreviewItem
 {
-    NSUrl PreviewItemUrl { get; }
-    string PreviewItemTitle { get; }
 }
 
 public abstract class QLPreviewItem : NSObject, IQLPreviewItem
@@ -17,7 +15,7 @@ public abstract class QLPreviewItem : NSObject, IQLPreviewItem
     public virtual string PreviewItemTitle => PreviewItemUrl?.LastPathComponent ?? "";
 }
 
-public enum QLPreviewItemEditingMode : long { Disabled, UpdateContents, CreateCopy }
+public enum QLPreviewItemEditingMode : long { Disabled }
 
 public abstract class QLPreviewControllerDataSource : NSObject
 {
@@ -35,9 +33,4 @@ public class QLPreviewController : UIViewController
     public QLPreviewControllerDataSource? DataSource { get; set; }
     public QLPreviewControllerDelegate? Delegate { get; set; }
     public nint CurrentPreviewItemIndex { get; set; }
-
-    /// <summary>The item shown, as the data source gives it; null without a source or items.</summary>
-    public IQLPreviewItem? CurrentPreviewItem =>
-        DataSource is { } s && CurrentPreviewItemIndex >= 0 && CurrentPreviewItemIndex < s.PreviewItemCount(this)
-            ? s.GetPreviewItem(this, CurrentPreviewItemIndex) : null;
 }

@@ -14,7 +14,7 @@ public sealed partial class AiServer
     /// </summary>
     static string? Analysis(string ai, string model, string system, IReadOnlyList<(string Role, string Text)> messages)
     {
-        var asked = messages.LastOrDefault(m => m.Role == "user").Text ?? "";
+        var asked = Asked(messages);
         if (!asked.StartsWith("ZenrilioAI Analysis:", StringComparison.Ordinal)) return null;
         var words = Regex.Matches(asked, @"^=== ([^\n]+?) answered ===\n(.*?)(?=^=== |\z)", RegexOptions.Multiline | RegexOptions.Singleline)
             .GroupBy(m => m.Groups[1].Value)

@@ -15,7 +15,7 @@ public sealed partial class AiServer
     /// </summary>
     static string? Board(string ai, string model, string system, IReadOnlyList<(string Role, string Text)> messages)
     {
-        var prompt = messages.LastOrDefault(m => m.Role == "user").Text ?? "";
+        var prompt = Asked(messages);
         const RegexOptions Ms = RegexOptions.Multiline | RegexOptions.Singleline;
         if (prompt.Contains("the referee of a discussion") && prompt.Contains("answer with one JSON object only"))
         {
@@ -38,7 +38,7 @@ public sealed partial class AiServer
                 agreed = Array.Empty<object>(), disputed = Array.Empty<object>(), waiting,
             }, Json);
         }
-        var last = Regex.Matches(prompt, @"^### (.+?) \(person\)\n(.*?)(?=^### |\z)", Ms).LastOrDefault();
+        var last = LastPerson(prompt);
         var asked = last?.Groups[2].Value.Trim() ?? "";
         if (!prompt.Contains("[STEPS for NAME]") || !Regex.IsMatch(asked, @"\bsteps?\b", RegexOptions.IgnoreCase)) return null;
         int colon = asked.IndexOf(':');

@@ -14,12 +14,11 @@ public sealed partial class AiServer
     /// </summary>
     static string? Context(string ai, string model, string system, IReadOnlyList<(string Role, string Text)> messages)
     {
-        var prompt = messages.LastOrDefault(m => m.Role == "user").Text ?? "";
+        var prompt = Asked(messages);
         if (!prompt.Contains("[context: ") || Discussion(ai, model, system, messages) is not { } reply || reply == "Nothing to add.") return null;
         var notes = Regex.Matches(prompt, "^(?:Standing context|This discussion's context)[^\n]*:\n\"\"\"\n(.*?)\n\"\"\"$",
             RegexOptions.Multiline | RegexOptions.Singleline).Select(m => m.Groups[1].Value).ToList();
-        var asked = Regex.Matches(prompt, @"^### .+? \(person\)\n(.*?)(?=^### |\z)", RegexOptions.Multiline | RegexOptions.Singleline)
-            .LastOrDefault()?.Groups[1].Value ?? "";
+        var asked = LastPerson(prompt)?.Groups[2].Value ?? "";
         var said = Regex.Matches(asked, @"\bI(?:'m|’m| am| run| work| live| own| manage| lead| teach)\b[^.!?\n]*")
             .Select(m => m.Value.Trim() + ".").Where(s => !notes.Any(n => n.Contains(s.TrimEnd('.'), StringComparison.OrdinalIgnoreCase))).ToList();
         if (notes.Count == 0 && said.Count == 0) return null;

@@ -14,11 +14,11 @@ public sealed partial class AiServer
     /// </summary>
     static string? Discussion(string ai, string model, string system, IReadOnlyList<(string Role, string Text)> messages)
     {
-        var prompt = messages.LastOrDefault(m => m.Role == "user").Text ?? "";
+        var prompt = Asked(messages);
         var entries = Regex.Matches(prompt, @"^### (.+?) \((person|AI)\)\n(.*?)(?=^### |\z)", RegexOptions.Multiline | RegexOptions.Singleline);
         if (entries.LastOrDefault(e => e.Groups[2].Value == "person") is not { } last) return null;
         var asked = last.Groups[3].Value.Trim();
-        var words = Regex.Matches(asked, @"\p{L}[\p{L}\p{N}'’-]{4,}").Select(m => m.Value.ToLowerInvariant()).ToList();
+        var words = KeyWords(asked).ToList();
         if (prompt.Contains("reply only \"Nothing to add.\"") && words.Count > 0 && entries.Any(e =>
                 e.Index < last.Index && e.Groups[2].Value == "AI" && words.All(e.Groups[3].Value.ToLowerInvariant().Contains)))
             return "Nothing to add.";
@@ -27,4 +27,8 @@ public sealed partial class AiServer
             .Select(m => m.Groups[1].Value).FirstOrDefault(n => !n.Equals(ai, StringComparison.OrdinalIgnoreCase));
         return to is not null && prompt.Contains("end your reply with @Name") ? $"{reply}\n\n@{to}" : reply;
     }
+
+    /// <summary>The prompt's latest "### NAME (person)" entry (group 1 NAME, group 2 its text), or null.</summary>
+    static Match? LastPerson(string prompt)
+        => Regex.Matches(prompt, @"^### (.+?) \(person\)\n(.*?)(?=^### |\z)", RegexOptions.Multiline | RegexOptions.Singleline).LastOrDefault();
 }

@@ -40,23 +40,11 @@ public sealed class TasteServer : IDisposable
         _http.Prefixes.Add($"{_aiBase}/{LicenceHost}/");
         _http.Prefixes.Add($"{_aiBase}/{TasteHost}/");
         _http.Start();
-        _ = Task.Run(ServeAsync);
-    }
-
-    async Task ServeAsync()
-    {
-        while (_http.IsListening)
+        _ = Task.Run(() => AiServer.ServeAsync(_http, async ctx =>
         {
-            HttpListenerContext ctx;
-            try { ctx = await _http.GetContextAsync(); }
-            catch (Exception) { return; }
-            _ = Task.Run(async () =>
-            {
-                try { var (status, body) = await HandleAsync(ctx.Request); await SendAsync(ctx, status, body); }
-                catch (Exception e) { try { await SendAsync(ctx, 500, Error("unavailable", e.Message)); } catch { } }
-                finally { try { ctx.Response.Close(); } catch { } }
-            });
-        }
+            var (status, body) = await HandleAsync(ctx.Request);
+            await AiServer.SendAsync(ctx, status, body);
+        }, e => Error("unavailable", e.Message)));
     }
 
     public void Dispose()
@@ -119,13 +107,4 @@ public sealed class TasteServer : IDisposable
     }
 
     static object Error(string code, string message) => new { error = new { code, message } };
-
-    static async Task SendAsync(HttpListenerContext ctx, int status, object body)
-    {
-        var bytes = JsonSerializer.SerializeToUtf8Bytes(body);
-        ctx.Response.StatusCode = status;
-        ctx.Response.ContentType = "application/json";
-        ctx.Response.ContentLength64 = bytes.Length;
-        await ctx.Response.OutputStream.WriteAsync(bytes);
-    }
 }

@@ -11,12 +11,10 @@ public class UIFont : NSObject
 
     UIFont(string name, nfloat size, UIFontDescriptorSymbolicTraits traits)
     {
-        Name = name;
         PointSize = size;
         FontDescriptor = new UIFontDescriptor(name, traits);
     }
 
-    public string Name { get; }
     public nfloat PointSize { get; }
     public UIFontDescriptor FontDescriptor { get; }
     /// <summary>The distance between baselines: 1.2 times the size, as for the system font.</summary>
@@ -33,8 +31,6 @@ public class UIFont : NSObject
         UIFontTextStyle.Headline => new(SystemFontName, 17, UIFontDescriptorSymbolicTraits.Bold),
         _ => SystemFontOfSize(17),
     };
-
-    public override string ToString() => $"{Name} {PointSize} {FontDescriptor.SymbolicTraits}";
 }
 
 public class UIFontDescriptor(string name, UIFontDescriptorSymbolicTraits traits) : NSObject

@@ -7,15 +7,11 @@ namespace UIKit;
 
 public class UITouch : NSObject
 {
-    public UIView? View { get; init; }
-    /// <summary>Where the touch is, in its window's coordinates.</summary>
-    public CGPoint Location { get; init; }
+    public UIView? View { get; }
 }
 
 public interface IUIGestureRecognizerDelegate
 {
-    bool ShouldRecognizeSimultaneously(UIGestureRecognizer gestureRecognizer, UIGestureRecognizer otherGestureRecognizer) => false;
-    bool ShouldReceiveTouch(UIGestureRecognizer recognizer, UITouch touch) => true;
 }
 
 public class UIGestureRecognizerDelegate : NSObject, IUIGestureRecognizerDelegate
@@ -24,66 +20,37 @@ public class UIGestureRecognizerDelegate : NSObject, IUIGestureRecognizerDelegat
     public virtual bool ShouldReceiveTouch(UIGestureRecognizer recognizer, UITouch touch) => true;
 }
 
-/// <summary>A recognizer: its action runs when its state becomes Began, Changed or Ended.</summary>
+/// <summary>A recognizer. Nothing here delivers touches, so its state never changes and its action never runs.</summary>
 public class UIGestureRecognizer : NSObject
 {
-    private protected Action? Fire;
-    CGPoint _location;
-
-    public UIGestureRecognizer() { }
-    public UIGestureRecognizer(Action action) => Fire = action;
-
-    public UIView? View { get; internal set; }
     public IUIGestureRecognizerDelegate? Delegate { get; set; }
     public bool CancelsTouchesInView { get; set; } = true;
+    public UIGestureRecognizerState State { get; }
 
-    public UIGestureRecognizerState State
-    {
-        get => field;
-        set
-        {
-            field = value;
-            if (value is UIGestureRecognizerState.Began or UIGestureRecognizerState.Changed or UIGestureRecognizerState.Ended) Fire?.Invoke();
-        }
-    }
-
-    /// <summary>Where the gesture is, in the view's coordinates (the window's for none).</summary>
+    /// <summary>Where the gesture is, in the view's coordinates (the window's for none); with no touch, the window's origin.</summary>
     public CGPoint LocationInView(UIView? view)
     {
-        if (view == null) return _location;
+        if (view == null) return default;
         var origin = view.ConvertRectToView(default, null);
-        return new(_location.X - origin.X, _location.Y - origin.Y);
-    }
-
-    /// <summary>A touch arriving as the system would deliver it: the delegate may refuse it; otherwise the
-    /// gesture is recognized at the touch's location (state Ended). True when it was recognized.</summary>
-    public bool Recognize(UITouch touch, UIGestureRecognizerState state = UIGestureRecognizerState.Ended)
-    {
-        if (Delegate?.ShouldReceiveTouch(this, touch) == false) return false;
-        _location = touch.Location;
-        State = state;
-        return true;
+        return new(-origin.X, -origin.Y);
     }
 }
 
 public class UITapGestureRecognizer : UIGestureRecognizer
 {
-    public UITapGestureRecognizer(Action action) : base(action) { }
-    public UITapGestureRecognizer(Action<UITapGestureRecognizer> action) => Fire = () => action(this);
+    public UITapGestureRecognizer(Action action) { }
+    public UITapGestureRecognizer(Action<UITapGestureRecognizer> action) { }
     public UIEventButtonMask ButtonMaskRequired { get; set; } = UIEventButtonMask.Primary;
 }
 
 public class UILongPressGestureRecognizer : UIGestureRecognizer
 {
-    public UILongPressGestureRecognizer(Action action) : base(action) { }
-    public UILongPressGestureRecognizer(Action<UILongPressGestureRecognizer> action) => Fire = () => action(this);
+    public UILongPressGestureRecognizer(Action<UILongPressGestureRecognizer> action) { }
     public double MinimumPressDuration { get; set; } = 0.5;
 }
 
 public interface IUITextViewDelegate
 {
-    /// <summary>The edit menu for the selected range; null for the system's own.</summary>
-    UIMenu? GetEditMenuForText(UITextView textView, NSRange range, UIMenuElement[] suggestedActions) => null;
 }
 
 public class UITextViewDelegate : NSObject, IUITextViewDelegate
@@ -101,7 +68,6 @@ public interface IUITextPasteItem
 
 public interface IUITextPasteDelegate
 {
-    void TransformPasteItem(IUITextPasteConfigurationSupporting textPasteConfigurationSupporting, IUITextPasteItem item) => item.SetDefaultResult();
 }
 
 public class UITextPasteDelegate : NSObject, IUITextPasteDelegate

@@ -12,9 +12,7 @@ public class UIImageConfiguration : NSObject
 
 public class UIImageSymbolConfiguration : UIImageConfiguration
 {
-    public nfloat PointSize { get; private init; }
-    public UIImageSymbolWeight Weight { get; private init; }
-    public static UIImageSymbolConfiguration Create(nfloat pointSize, UIImageSymbolWeight weight) => new() { PointSize = pointSize, Weight = weight };
+    public static UIImageSymbolConfiguration Create(nfloat pointSize, UIImageSymbolWeight weight) => new();
 }
 
 /// <summary>A bitmap with a scale (pixels per point), an orientation and a rendering mode.</summary>
@@ -49,13 +47,14 @@ public class UIImage : NSObject
     public static UIImage FromImage(CGImage image, nfloat scale, UIImageOrientation orientation) => new(image, scale, orientation, 0);
 
     /// <summary>The picture in encoded bytes (PNG, JPEG, …), or null when they can't be decoded.</summary>
+    /// <summary>What an item provider can load as a UIImage (NSItemProviderReading).</summary>
+    public static string[] ReadableTypeIdentifiers => ["public.image"];
+
     public static UIImage? LoadFromData(NSData data)
     {
         var bytes = data.ToArray();
         return CGImage.FromEncoded(bytes) is { } cg ? new(cg, 1, UIImageOrientation.Up, 0) { _png = IsPng(bytes) ? bytes : null } : null;
     }
-
-    public static UIImage? FromFile(string filename) => File.Exists(filename) ? LoadFromData(NSData.FromArray(File.ReadAllBytes(filename))) : null;
 
     /// <summary>A named SF Symbol. There is no symbol catalogue on this machine, so no name is known.</summary>
     public static UIImage? GetSystemImage(string name) => GetSystemImage(name, null);
@@ -198,18 +197,11 @@ public class UIColor : NSObject
         static byte B(nfloat v) => (byte)Math.Round(Math.Clamp((double)v, 0, 1) * 255);
         return new SKColor(B(r), B(g), B(b), B(a));
     }
-
-    public override string ToString()
-    {
-        if (_dynamic != null) return "UIColor (dynamic)";
-        GetRGBA(out var r, out var g, out var b, out var a);
-        return $"UIColor RGBA({r:0.###}, {g:0.###}, {b:0.###}, {a:0.###})";
-    }
 }
 
 public class UIPasteConfiguration(string[] acceptableTypeIdentifiers) : NSObject
 {
-    public string[] AcceptableTypeIdentifiers { get; set; } = acceptableTypeIdentifiers;
+    public string[] AcceptableTypeIdentifiers { get; } = acceptableTypeIdentifiers;
 }
 
 /// <summary>The pasteboard, in memory: items are strings and images; setting one replaces what it held.</summary>
@@ -220,10 +212,9 @@ public class UIPasteboard : NSObject
     public static UIPasteboard General { get; } = new();
 
     public string? String { get => Strings.FirstOrDefault(); set => Replace(value); }
-    public UIImage? Image { get => Images.FirstOrDefault(); set => Replace(value); }
+    public UIImage? Image => Images.FirstOrDefault();
     public string[] Strings { get { lock (_items) return [.. _items.OfType<string>()]; } }
     public UIImage[] Images { get { lock (_items) return [.. _items.OfType<UIImage>()]; } }
-    public bool HasStrings => Strings.Length > 0;
     public bool HasImages => Images.Length > 0;
 
     void Replace(object? item)

@@ -13,8 +13,6 @@ public delegate UIViewController UIContextMenuContentPreviewProvider();
 public abstract class UIMenuElement : NSObject
 {
     public string Title { get; protected init; } = "";
-    public UIImage? Image { get; protected init; }
-    public override string ToString() => $"{GetType().Name} \"{Title}\"";
 }
 
 public class UIMenu : UIMenuElement
@@ -22,7 +20,6 @@ public class UIMenu : UIMenuElement
     static long _dynamic;
 
     public string Identifier { get; private init; } = "";
-    public UIMenuOptions Options { get; private init; }
     public UIMenuElement[] Children { get; internal set; } = [];
 
     public static UIMenu Create(UIMenuElement[] children) => Create("", null, UIMenuIdentifier.None, 0, children);
@@ -33,32 +30,26 @@ public class UIMenu : UIMenuElement
 
     internal static UIMenu Create(string title, UIImage? image, string? identifier, UIMenuOptions options, UIMenuElement[] children) => new()
     {
-        Title = title, Image = image, Options = options, Children = children,
+        Title = title, Children = children,
         Identifier = identifier ?? "com.apple.menu.dynamic." + Interlocked.Increment(ref _dynamic),
     };
 }
 
 public class UIAction : UIMenuElement
 {
-    public string? Identifier { get; private init; }
-    public UIActionHandler Handler { get; private init; } = null!;
     public UIMenuElementAttributes Attributes { get; set; }
 
     public static UIAction Create(string title, UIImage? image, string? identifier, UIActionHandler handler) =>
-        new() { Title = title, Image = image, Identifier = identifier, Handler = handler };
-
-    /// <summary>Runs the action's handler, as choosing it in a menu does.</summary>
-    public void Perform() => Handler(this);
+        new() { Title = title };
 }
 
 /// <summary>A menu entry that sends its selector along the responder chain.</summary>
 public class UICommand : UIMenuElement
 {
     public Selector Action { get; private protected init; } = null!;
-    public NSObject? PropertyList { get; private protected init; }
 
     public static UICommand Create(string title, UIImage? image, Selector action, NSObject? propertyList) =>
-        new() { Title = title, Image = image, Action = action, PropertyList = propertyList };
+        new() { Title = title, Action = action };
 }
 
 public class UIKeyCommand : UICommand
@@ -73,20 +64,18 @@ public class UIKeyCommand : UICommand
         new() { Input = input.ToString(), ModifierFlags = modifierFlags, Action = action };
 
     public static UIKeyCommand Create(string title, UIImage? image, Selector action, string input, UIKeyModifierFlags modifierFlags, NSObject? propertyList) =>
-        new() { Title = title, Image = image, Action = action, Input = input, ModifierFlags = modifierFlags, PropertyList = propertyList };
+        new() { Title = title, Action = action, Input = input, ModifierFlags = modifierFlags };
 }
 
 public sealed class UIMenuSystem : NSObject
 {
     UIMenuSystem() { }
     public static UIMenuSystem MainSystem { get; } = new();
-    public static UIMenuSystem ContextSystem { get; } = new();
 }
 
 public interface IUIMenuBuilder
 {
     UIMenuSystem System { get; }
-    UIMenu? GetMenu(string identifier);
     void InsertSiblingMenuAfter(UIMenu siblingMenu, string siblingIdentifier);
     void InsertChildMenuAtStart(UIMenu childMenu, string parentIdentifier);
     void InsertChildMenuAtEnd(UIMenu childMenu, string parentIdentifier);
@@ -104,7 +93,7 @@ public sealed class UIMenuBuilder(UIMenuSystem system, UIMenu root) : IUIMenuBui
     public static UIMenuBuilder ForMainMenu()
     {
         static UIMenu M(UIMenuIdentifier id, string title, params UIMenuElement[] children) =>
-            UIMenu.Create(title, null, id, id is UIMenuIdentifier.About or UIMenuIdentifier.Find ? UIMenuOptions.DisplayInline : 0, children);
+            UIMenu.Create(title, null, id, 0, children);
         return new(UIMenuSystem.MainSystem, M(UIMenuIdentifier.Root, "",
             M(UIMenuIdentifier.Application, "", M(UIMenuIdentifier.About, "")),
             M(UIMenuIdentifier.File, "File"),
@@ -151,24 +140,18 @@ public sealed class UIMenuBuilder(UIMenuSystem system, UIMenu root) : IUIMenuBui
 /// <summary>Something attached to a view that adds behaviour to it.</summary>
 public interface IUIInteraction
 {
-    UIView? View { get; }
     void WillMoveToView(UIView? view) { }
     void DidMoveToView(UIView? view);
 }
 
 public sealed class UIContextMenuConfiguration : NSObject
 {
-    public INSCopying? Identifier { get; private init; }
-    public UIContextMenuContentPreviewProvider? PreviewProvider { get; private init; }
-    public UIContextMenuActionProvider? ActionProvider { get; private init; }
-
     public static UIContextMenuConfiguration Create(INSCopying? identifier, UIContextMenuContentPreviewProvider? previewProvider, UIContextMenuActionProvider? actionProvider) =>
-        new() { Identifier = identifier, PreviewProvider = previewProvider, ActionProvider = actionProvider };
+        new();
 }
 
 public interface IUIContextMenuInteractionDelegate
 {
-    UIContextMenuConfiguration? GetConfigurationForMenu(UIContextMenuInteraction interaction, CGPoint location);
 }
 
 public abstract class UIContextMenuInteractionDelegate : NSObject, IUIContextMenuInteractionDelegate
@@ -176,20 +159,15 @@ public abstract class UIContextMenuInteractionDelegate : NSObject, IUIContextMen
     public abstract UIContextMenuConfiguration? GetConfigurationForMenu(UIContextMenuInteraction interaction, CGPoint location);
 }
 
-public class UIContextMenuInteraction(IUIContextMenuInteractionDelegate @delegate) : NSObject, IUIInteraction
+public class UIContextMenuInteraction : NSObject, IUIInteraction
 {
-    public IUIContextMenuInteractionDelegate Delegate { get; } = @delegate;
-    public UIView? View { get; private set; }
-    public void DidMoveToView(UIView? view) => View = view;
+    public UIContextMenuInteraction(IUIContextMenuInteractionDelegate @delegate) { }
+    public void DidMoveToView(UIView? view) { }
 }
 
 public sealed class UIEditMenuConfiguration : NSObject
 {
-    public INSCopying? Identifier { get; private init; }
-    public CGPoint SourcePoint { get; private init; }
-
-    public static UIEditMenuConfiguration Create(INSCopying? identifier, CGPoint sourcePoint) =>
-        new() { Identifier = identifier, SourcePoint = sourcePoint };
+    public static UIEditMenuConfiguration Create(INSCopying? identifier, CGPoint sourcePoint) => new();
 }
 
 public interface IUIEditMenuInteractionDelegate
@@ -201,11 +179,8 @@ public interface IUIEditMenuInteractionDelegate
 public class UIEditMenuInteraction(IUIEditMenuInteractionDelegate @delegate) : NSObject, IUIInteraction
 {
     public IUIEditMenuInteractionDelegate Delegate { get; } = @delegate;
-    public UIView? View { get; private set; }
-    public void DidMoveToView(UIView? view) => View = view;
+    public void DidMoveToView(UIView? view) { }
 
-    /// <summary>The menu shown last, as the delegate gave it for <see cref="PresentEditMenu"/>.</summary>
-    public UIMenu? PresentedMenu { get; private set; }
-
-    public void PresentEditMenu(UIEditMenuConfiguration configuration) => PresentedMenu = Delegate.GetMenu(this, configuration, []);
+    /// <summary>Asks the delegate for the menu to show; nothing is drawn here.</summary>
+    public void PresentEditMenu(UIEditMenuConfiguration configuration) => Delegate.GetMenu(this, configuration, []);
 }

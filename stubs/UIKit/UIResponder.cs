@@ -9,7 +9,6 @@ namespace UIKit;
 
 public class UIResponder : NSObject
 {
-    static UIResponder? _first;
     readonly List<UIKeyCommand> _keyCommands = [];
 
     public UIResponder() { }
@@ -19,21 +18,9 @@ public class UIResponder : NSObject
     public virtual UIResponder? NextResponder => null;
 
     public virtual bool CanBecomeFirstResponder => false;
-    public virtual bool IsFirstResponder => _first == this;
 
-    /// <summary>Takes over as first responder when this responder accepts it.</summary>
-    public virtual bool BecomeFirstResponder()
-    {
-        if (!CanBecomeFirstResponder) return false;
-        _first = this;
-        return true;
-    }
-
-    public virtual bool ResignFirstResponder()
-    {
-        Interlocked.CompareExchange(ref _first, null, this);
-        return true;
-    }
+    /// <summary>True when this responder accepts becoming first responder.</summary>
+    public virtual bool BecomeFirstResponder() => CanBecomeFirstResponder;
 
     /// <summary>The key commands added with <see cref="AddKeyCommand"/>; null when there are none.</summary>
     public virtual UIKeyCommand[]? KeyCommands => _keyCommands.Count == 0 ? null : [.. _keyCommands];
@@ -50,20 +37,18 @@ public class UIResponder : NSObject
 
 public class UIApplicationOpenUrlOptions : NSObject
 {
-    public bool UniversalLinksOnly { get; set; }
+    public bool UniversalLinksOnly { get; }
 }
 
 /// <summary>The running application. UIApplication.Main is the host's (another part of this class).</summary>
 public partial class UIApplication : UIResponder
 {
     static UIApplication? _shared;
-    readonly Dictionary<nint, Action?> _tasks = [];
-    nint _lastTask;
+    long _lastTask;
 
     public static UIApplication SharedApplication
     {
         get { lock (typeof(UIApplication)) return _shared ??= new UIApplication(); }
-        internal set { lock (typeof(UIApplication)) _shared = value; }
     }
 
     public static nint BackgroundTaskInvalid => 0;
@@ -78,74 +63,24 @@ public partial class UIApplication : UIResponder
         completion?.Invoke(opened);
     }
 
-    /// <summary>Starts a background task; its id stays valid until <see cref="EndBackgroundTask"/>.</summary>
-    public nint BeginBackgroundTask(string? taskName, Action? expirationHandler)
-    {
-        lock (_tasks)
-        {
-            _tasks[++_lastTask] = expirationHandler;
-            return _lastTask;
-        }
-    }
+    /// <summary>Starts a background task: a new id. Nothing here takes the time back, so the expiry handler never runs.</summary>
+    public nint BeginBackgroundTask(string? taskName, Action? expirationHandler) => (nint)Interlocked.Increment(ref _lastTask);
 
-    public void EndBackgroundTask(nint taskId)
-    {
-        lock (_tasks) _tasks.Remove(taskId);
-    }
-
-    /// <summary>The ids of the background tasks not yet ended.</summary>
-    public nint[] BackgroundTasks { get { lock (_tasks) return [.. _tasks.Keys]; } }
-
-    /// <summary>The system taking back the background time: each open task's expiry handler runs.</summary>
-    public void ExpireBackgroundTasks()
-    {
-        Action?[] handlers;
-        lock (_tasks) handlers = [.. _tasks.Values];
-        foreach (var h in handlers) h?.Invoke();
-    }
+    public void EndBackgroundTask(nint taskId) { }
 }
 
-public class UIKeyboardEventArgs(CGRect frameEnd) : EventArgs
+public class UIKeyboardEventArgs : EventArgs
 {
     /// <summary>The keyboard's frame once it has moved, in screen coordinates.</summary>
-    public CGRect FrameEnd { get; } = frameEnd;
+    public CGRect FrameEnd { get; }
 }
 
+/// <summary>There is no on-screen keyboard here: its notifications are never posted.</summary>
 public static class UIKeyboard
 {
-    public static readonly NSString WillChangeFrameNotification = new("UIKeyboardWillChangeFrameNotification");
-    public static readonly NSString WillHideNotification = new("UIKeyboardWillHideNotification");
-
-    static readonly List<(string Name, EventHandler<UIKeyboardEventArgs> Handler)> Observers = [];
-
-    /// <summary>Tells the observers of the notification (as the system does when the keyboard moves).</summary>
-    public static void Post(NSString name, UIKeyboardEventArgs args)
-    {
-        EventHandler<UIKeyboardEventArgs>[] handlers;
-        lock (Observers) handlers = [.. Observers.Where(o => o.Name == name.ToString()).Select(o => o.Handler)];
-        foreach (var h in handlers) h(null, args);
-    }
-
     public static class Notifications
     {
-        public static NSObject ObserveWillChangeFrame(EventHandler<UIKeyboardEventArgs> handler) => Observe(WillChangeFrameNotification, handler);
-        public static NSObject ObserveWillHide(EventHandler<UIKeyboardEventArgs> handler) => Observe(WillHideNotification, handler);
-
-        static NSObject Observe(NSString name, EventHandler<UIKeyboardEventArgs> handler)
-        {
-            var entry = (name.ToString(), handler);
-            lock (Observers) Observers.Add(entry);
-            return new Observer(() => { lock (Observers) Observers.Remove(entry); });
-        }
-    }
-
-    /// <summary>The observation token: disposing it stops the observation.</summary>
-    sealed class Observer(Action stop) : NSObject
-    {
-        protected override void Dispose(bool disposing)
-        {
-            stop();
-            base.Dispose(disposing);
-        }
+        public static NSObject ObserveWillChangeFrame(EventHandler<UIKeyboardEventArgs> handler) => new();
+        public static NSObject ObserveWillHide(EventHandler<UIKeyboardEventArgs> handler) => new();
     }
 }

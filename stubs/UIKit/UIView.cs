@@ -3,34 +3,31 @@
 using CoreAnimation;
 using CoreGraphics;
 using Foundation;
-using ObjCRuntime;
 
 namespace UIKit;
 
-public struct UIEdgeInsets(nfloat top, nfloat left, nfloat bottom, nfloat right)
+/// <summary>Insets; only the bottom one is read here.</summary>
+public struct UIEdgeInsets
 {
     public static readonly UIEdgeInsets Zero;
-    public nfloat Top = top, Left = left, Bottom = bottom, Right = right;
-    public override readonly string ToString() => $"{{{Top}, {Left}, {Bottom}, {Right}}}";
+    public nfloat Bottom;
+    public UIEdgeInsets(nfloat top, nfloat left, nfloat bottom, nfloat right) => Bottom = bottom;
 }
 
 public class UITraitCollection : NSObject
 {
     /// <summary>What a view not in a window with traits of its own has: scale 1, no style chosen.</summary>
     public static readonly UITraitCollection Default = new();
-    public nfloat DisplayScale { get; init; } = 1;
-    public UIUserInterfaceStyle UserInterfaceStyle { get; init; }
+    public nfloat DisplayScale { get; } = 1;
+    public UIUserInterfaceStyle UserInterfaceStyle { get; }
 }
 
 public class UIView : UIResponder
 {
     readonly List<UIView> _subviews = [];
     readonly List<IUIInteraction> _interactions = [];
-    UITraitCollection? _traits;
 
     public UIView() { }
-    public UIView(CGRect frame) => Frame = frame;
-    public UIView(NativeHandle handle) : base(handle) { }
 
     /// <summary>The view controller whose root view this is.</summary>
     internal UIViewController? ViewController;
@@ -44,11 +41,7 @@ public class UIView : UIResponder
     public virtual CGRect Frame { get; set; }
 
     /// <summary>The frame's size, in the view's own coordinates (whose origin a scroll view moves).</summary>
-    public CGRect Bounds
-    {
-        get => new(BoundsOrigin.X, BoundsOrigin.Y, Frame.Width, Frame.Height);
-        set => Frame = new(Frame.X, Frame.Y, value.Width, value.Height);
-    }
+    public CGRect Bounds => new(BoundsOrigin.X, BoundsOrigin.Y, Frame.Width, Frame.Height);
 
     private protected virtual CGPoint BoundsOrigin => default;
 
@@ -57,11 +50,7 @@ public class UIView : UIResponder
     public bool TranslatesAutoresizingMaskIntoConstraints { get; set; } = true;
     public CALayer Layer => field ??= new CALayer();
 
-    public UITraitCollection TraitCollection
-    {
-        get => _traits ?? Superview?.TraitCollection ?? UITraitCollection.Default;
-        set => _traits = value;
-    }
+    public UITraitCollection TraitCollection => Superview?.TraitCollection ?? UITraitCollection.Default;
 
     public void AddSubview(UIView view)
     {
@@ -123,32 +112,29 @@ public class UIView : UIResponder
     public void AddGestureRecognizer(UIGestureRecognizer recognizer)
     {
         GestureRecognizers = [.. (GestureRecognizers ?? []).Where(g => g != recognizer), recognizer];
-        recognizer.View = this;
     }
 
     public void RemoveGestureRecognizer(UIGestureRecognizer recognizer)
     {
         if (GestureRecognizers is not { } all || !all.Contains(recognizer)) return;
         GestureRecognizers = [.. all.Where(g => g != recognizer)];
-        recognizer.View = null;
     }
 
-    public NSLayoutXAxisAnchor LeadingAnchor => field ??= new(this, NSLayoutAttribute.Leading);
-    public NSLayoutXAxisAnchor TrailingAnchor => field ??= new(this, NSLayoutAttribute.Trailing);
-    public NSLayoutXAxisAnchor CenterXAnchor => field ??= new(this, NSLayoutAttribute.CenterX);
-    public NSLayoutYAxisAnchor TopAnchor => field ??= new(this, NSLayoutAttribute.Top);
-    public NSLayoutYAxisAnchor BottomAnchor => field ??= new(this, NSLayoutAttribute.Bottom);
-    public NSLayoutYAxisAnchor CenterYAnchor => field ??= new(this, NSLayoutAttribute.CenterY);
-    public NSLayoutDimension WidthAnchor => field ??= new(this, NSLayoutAttribute.Width);
-    public NSLayoutDimension HeightAnchor => field ??= new(this, NSLayoutAttribute.Height);
-    public UILayoutGuide LayoutMarginsGuide => field ??= new(this);
-    public UILayoutGuide SafeAreaLayoutGuide => field ??= new(this);
+    public NSLayoutXAxisAnchor LeadingAnchor => field ??= new();
+    public NSLayoutXAxisAnchor TrailingAnchor => field ??= new();
+    public NSLayoutXAxisAnchor CenterXAnchor => field ??= new();
+    public NSLayoutYAxisAnchor TopAnchor => field ??= new();
+    public NSLayoutYAxisAnchor BottomAnchor => field ??= new();
+    public NSLayoutYAxisAnchor CenterYAnchor => field ??= new();
+    public NSLayoutDimension WidthAnchor => field ??= new();
+    public NSLayoutDimension HeightAnchor => field ??= new();
+    public UILayoutGuide LayoutMarginsGuide => field ??= new();
+    public UILayoutGuide SafeAreaLayoutGuide => field ??= new();
 }
 
 public class UIWindow : UIView
 {
     public UIWindow() { }
-    public UIWindow(CGRect frame) : base(frame) { }
 
     /// <summary>The window's next responder is the application.</summary>
     public override UIResponder? NextResponder => UIApplication.SharedApplication;
@@ -180,12 +166,7 @@ public class UIScrollView : UIView
         set { WillChangeValue("contentOffset"); field = value; DidChangeValue("contentOffset"); }
     }
 
-    /// <summary>Observable under the key "contentSize".</summary>
-    public CGSize ContentSize
-    {
-        get => field;
-        set { WillChangeValue("contentSize"); field = value; DidChangeValue("contentSize"); }
-    }
+    public CGSize ContentSize { get; }
 
     public UIEdgeInsets ContentInset { get; set; }
     /// <summary>The content inset plus the safe area's, which a headless window does not have.</summary>
@@ -193,8 +174,8 @@ public class UIScrollView : UIView
     public UIScrollViewKeyboardDismissMode KeyboardDismissMode { get; set; }
     public bool ScrollEnabled { get; set; } = true;
     /// <summary>Whether a finger is dragging the content, or it is still moving after one let go.</summary>
-    public bool Dragging { get; protected set; }
-    public bool Decelerating { get; protected set; }
+    public bool Dragging { get; }
+    public bool Decelerating { get; }
 }
 
 public class UICollectionView : UIScrollView
@@ -213,28 +194,17 @@ public class UILabel : UIView
 public class UIControl : UIView
 {
     public event EventHandler? TouchUpInside;
-
-    /// <summary>Sends the control's actions for the events, as a touch would.</summary>
-    public void SendActionForControlEvents(UIControlEvent events)
-    {
-        if (events.HasFlag(UIControlEvent.TouchUpInside)) TouchUpInside?.Invoke(this, EventArgs.Empty);
-    }
 }
 
 public class UIButton : UIControl
 {
-    readonly Dictionary<UIControlState, string?> _titles = [];
+    public static UIButton FromType(UIButtonType type) => new();
 
-    public static UIButton FromType(UIButtonType type) => new() { ButtonType = type };
-
-    public UIButtonType ButtonType { get; private init; }
     public UIMenu? Menu { get; set; }
     public bool ShowsMenuAsPrimaryAction { get; set; }
     public UIContextMenuConfigurationElementOrder PreferredMenuElementOrder { get; set; }
 
-    public void SetTitle(string? title, UIControlState forState) => _titles[forState] = title;
-    /// <summary>The title for the state, falling back to the normal state's.</summary>
-    public string? Title(UIControlState state) => _titles.GetValueOrDefault(state) ?? _titles.GetValueOrDefault(UIControlState.Normal);
+    public void SetTitle(string? title, UIControlState forState) { }
 }
 
 public class NSTextContainer : NSObject
@@ -246,33 +216,27 @@ public class NSTextContainer : NSObject
 
 public interface IUITextPasteConfigurationSupporting
 {
-    UIPasteConfiguration? PasteConfiguration { get; set; }
 }
 
 public class UITextView : UIScrollView, IUITextPasteConfigurationSupporting
 {
-    string? _text;
     NSAttributedString? _attributed;
 
     public UITextView() => TextContainer.WidthTracksTextView = true;
 
-    /// <summary>The plain text; setting it replaces the attributed text.</summary>
-    public string? Text
-    {
-        get => _attributed?.Value ?? _text ?? "";
-        set { _text = value; _attributed = null; }
-    }
+    /// <summary>The plain text of the attributed text.</summary>
+    public string? Text => _attributed?.Value ?? "";
 
     public NSAttributedString? AttributedText
     {
-        get => _attributed ?? new NSAttributedString(_text ?? "");
-        set { _attributed = value; _text = null; }
+        get => _attributed ?? new NSAttributedString("");
+        set => _attributed = value;
     }
 
-    public UIFont? Font { get; set; }
+    public UIFont? Font { get; }
     public bool Editable { get; set; } = true;
     public bool Selectable { get; set; } = true;
-    public NSRange SelectedRange { get; set; }
+    public NSRange SelectedRange { get; }
     public UIEdgeInsets TextContainerInset { get; set; } = new(8, 0, 8, 0);
     public NSTextContainer TextContainer { get; } = new();
     public UIDataDetectorType DataDetectorTypes { get; set; }
@@ -284,84 +248,54 @@ public class UITextView : UIScrollView, IUITextPasteConfigurationSupporting
 
 public class UINavigationBar : UIView
 {
-    public UINavigationItem[]? Items { get; set; }
+    public UINavigationItem[]? Items { get; }
 }
 
 public class UINavigationItem : NSObject
 {
-    public string? Title { get; set; }
     public UIView? TitleView { get; set; }
     public UIBarButtonItem? LeftBarButtonItem { get; set; }
-    public UIBarButtonItem[]? RightBarButtonItems { get; set; }
+    public UIBarButtonItem[]? RightBarButtonItems { get; }
 }
 
 public class UIBarButtonItem : NSObject
 {
-    public UIBarButtonItem() { }
-
     public UIBarButtonItem(UIImage image, UIBarButtonItemStyle style, EventHandler handler)
     {
         Image = image;
-        Style = style;
-        Clicked += handler;
     }
 
-    public event EventHandler? Clicked;
     public UIImage? Image { get; set; }
-    public UIBarButtonItemStyle Style { get; set; }
     public UIColor? TintColor { get; set; }
     public string? AccessibilityIdentifier { get; set; }
     public string? AccessibilityLabel { get; set; }
-
-    /// <summary>Runs the item's handlers, as a click on it does.</summary>
-    public void Click() => Clicked?.Invoke(this, EventArgs.Empty);
 }
 
-public abstract class NSLayoutAnchor(object item, NSLayoutAttribute attribute) : NSObject
+public sealed class NSLayoutXAxisAnchor : NSObject
 {
-    public object Item { get; } = item;
-    public NSLayoutAttribute Attribute { get; } = attribute;
-
-    private protected NSLayoutConstraint Make(NSLayoutRelation relation, NSLayoutAnchor? other, nfloat constant) =>
-        new(this, relation, other, constant);
+    public NSLayoutConstraint ConstraintEqualTo(NSLayoutXAxisAnchor anchor) => new();
 }
 
-public sealed class NSLayoutXAxisAnchor(object item, NSLayoutAttribute attribute) : NSLayoutAnchor(item, attribute)
+public sealed class NSLayoutYAxisAnchor : NSObject
 {
-    public NSLayoutConstraint ConstraintEqualTo(NSLayoutXAxisAnchor anchor) => Make(NSLayoutRelation.Equal, anchor, 0);
-    public NSLayoutConstraint ConstraintEqualTo(NSLayoutXAxisAnchor anchor, nfloat constant) => Make(NSLayoutRelation.Equal, anchor, constant);
+    public NSLayoutConstraint ConstraintEqualTo(NSLayoutYAxisAnchor anchor) => new();
+    public NSLayoutConstraint ConstraintEqualTo(NSLayoutYAxisAnchor anchor, nfloat constant) => new();
 }
 
-public sealed class NSLayoutYAxisAnchor(object item, NSLayoutAttribute attribute) : NSLayoutAnchor(item, attribute)
+public sealed class NSLayoutDimension : NSObject
 {
-    public NSLayoutConstraint ConstraintEqualTo(NSLayoutYAxisAnchor anchor) => Make(NSLayoutRelation.Equal, anchor, 0);
-    public NSLayoutConstraint ConstraintEqualTo(NSLayoutYAxisAnchor anchor, nfloat constant) => Make(NSLayoutRelation.Equal, anchor, constant);
+    public NSLayoutConstraint ConstraintEqualTo(nfloat constant) => new();
+    public NSLayoutConstraint ConstraintGreaterThanOrEqualTo(nfloat constant) => new();
 }
 
-public sealed class NSLayoutDimension(object item, NSLayoutAttribute attribute) : NSLayoutAnchor(item, attribute)
+/// <summary>A layout rule. Nothing lays views out by constraints here, so a constraint holds nothing.</summary>
+public sealed class NSLayoutConstraint : NSObject
 {
-    public NSLayoutConstraint ConstraintEqualTo(nfloat constant) => Make(NSLayoutRelation.Equal, null, constant);
-    public NSLayoutConstraint ConstraintGreaterThanOrEqualTo(nfloat constant) => Make(NSLayoutRelation.GreaterThanOrEqual, null, constant);
+    public static void ActivateConstraints(NSLayoutConstraint[] constraints) { }
 }
 
-/// <summary>A layout rule, kept as data: first anchor, relation, second anchor (or none) plus a constant.</summary>
-public sealed class NSLayoutConstraint(NSLayoutAnchor first, NSLayoutRelation relation, NSLayoutAnchor? second, nfloat constant) : NSObject
+public class UILayoutGuide : NSObject
 {
-    public NSLayoutAnchor FirstAnchor { get; } = first;
-    public NSLayoutRelation Relation { get; } = relation;
-    public NSLayoutAnchor? SecondAnchor { get; } = second;
-    public nfloat Constant { get; set; } = constant;
-    public bool Active { get; set; }
-
-    public static void ActivateConstraints(NSLayoutConstraint[] constraints)
-    {
-        foreach (var c in constraints) c.Active = true;
-    }
-}
-
-public class UILayoutGuide(UIView owningView) : NSObject
-{
-    public UIView OwningView { get; } = owningView;
-    public NSLayoutXAxisAnchor LeadingAnchor => field ??= new(this, NSLayoutAttribute.Leading);
-    public NSLayoutYAxisAnchor TopAnchor => field ??= new(this, NSLayoutAttribute.Top);
+    public NSLayoutXAxisAnchor LeadingAnchor => field ??= new();
+    public NSLayoutYAxisAnchor TopAnchor => field ??= new();
 }

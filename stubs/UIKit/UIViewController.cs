@@ -17,8 +17,6 @@ public class UIViewController : UIResponder
     public UIViewController() { }
     public UIViewController(NativeHandle handle) : base(handle) { }
 
-    public string? Title { get; set; }
-
     /// <summary>The root view, loaded (<see cref="LoadView"/>, then <see cref="ViewDidLoad"/>) on first use.</summary>
     public UIView View
     {
@@ -62,12 +60,12 @@ public class UIViewController : UIResponder
 
     /// <summary>There while the controller is shown as a popover.</summary>
     public UIPopoverPresentationController? PopoverPresentationController =>
-        ModalPresentationStyle == UIModalPresentationStyle.Popover ? field ??= new(this) : null;
+        ModalPresentationStyle == UIModalPresentationStyle.Popover ? field ??= new() : null;
 
     /// <summary>There while the controller is shown as a sheet (page and form sheets, and the automatic style).</summary>
     public UISheetPresentationController? SheetPresentationController =>
         ModalPresentationStyle is UIModalPresentationStyle.Automatic or UIModalPresentationStyle.PageSheet or UIModalPresentationStyle.FormSheet
-            ? field ??= new(this) : null;
+            ? field ??= new() : null;
 
     public UIViewController? ParentViewController { get; private set; }
     public UIViewController[] ChildViewControllers { get { lock (_children) return [.. _children]; } }
@@ -123,24 +121,21 @@ public class UIViewController : UIResponder
     }
 }
 
-public class UIPopoverPresentationController(UIViewController presentedViewController) : NSObject
+public class UIPopoverPresentationController : NSObject
 {
-    public UIViewController PresentedViewController { get; } = presentedViewController;
     public UIView? SourceView { get; set; }
     public CGRect SourceRect { get; set; }
 }
 
 public class UISheetPresentationControllerDetent : NSObject
 {
-    UISheetPresentationControllerDetent(string identifier) => Identifier = identifier;
-    public string Identifier { get; }
-    public static UISheetPresentationControllerDetent CreateMediumDetent() => new("com.apple.UIKit.medium");
-    public static UISheetPresentationControllerDetent CreateLargeDetent() => new("com.apple.UIKit.large");
+    UISheetPresentationControllerDetent() { }
+    public static UISheetPresentationControllerDetent CreateMediumDetent() => new();
+    public static UISheetPresentationControllerDetent CreateLargeDetent() => new();
 }
 
-public class UISheetPresentationController(UIViewController presentedViewController) : NSObject
+public class UISheetPresentationController : NSObject
 {
-    public UIViewController PresentedViewController { get; } = presentedViewController;
     public UISheetPresentationControllerDetent[] Detents { get; set; } = [UISheetPresentationControllerDetent.CreateLargeDetent()];
     public bool PrefersGrabberVisible { get; set; }
     /// <summary>Makes the changes (there is no animation to make them in).</summary>
@@ -149,13 +144,11 @@ public class UISheetPresentationController(UIViewController presentedViewControl
 
 public class UIAlertAction : NSObject
 {
-    public string? Title { get; private init; }
-    public UIAlertActionStyle Style { get; private init; }
-    public bool Enabled { get; set; } = true;
+    public bool Enabled { get; } = true;
     public Action<UIAlertAction>? Handler { get; private init; }
 
     public static UIAlertAction Create(string? title, UIAlertActionStyle style, Action<UIAlertAction>? handler) =>
-        new() { Title = title, Style = style, Handler = handler };
+        new() { Handler = handler };
 }
 
 public class UIAlertController : UIViewController
@@ -163,11 +156,10 @@ public class UIAlertController : UIViewController
     readonly List<UIAlertAction> _actions = [];
 
     public string? Message { get; set; }
-    public UIAlertControllerStyle PreferredStyle { get; private init; }
     public UIAlertAction[] Actions => [.. _actions];
 
     public static UIAlertController Create(string? title, string? message, UIAlertControllerStyle preferredStyle) =>
-        new() { Title = title, Message = message, PreferredStyle = preferredStyle, ModalPresentationStyle = UIModalPresentationStyle.Custom };
+        new() { Message = message, ModalPresentationStyle = UIModalPresentationStyle.Custom };
 
     public void AddAction(UIAlertAction action) => _actions.Add(action);
 
@@ -199,18 +191,15 @@ public class UIActivityViewController : UIViewController
     public UIActivityViewController(NSObject[] activityItems, UIActivity[]? applicationActivities)
     {
         ActivityItems = activityItems;
-        ApplicationActivities = applicationActivities ?? [];
         ModalPresentationStyle = UIModalPresentationStyle.Popover;
     }
 
     public NSObject[] ActivityItems { get; }
-    public UIActivity[] ApplicationActivities { get; }
 }
 
 public interface IUIDocumentPickerDelegate
 {
     void DidPickDocument(UIDocumentPickerViewController controller, NSUrl[] urls) { }
-    void WasCancelled(UIDocumentPickerViewController controller) { }
 }
 
 public class UIDocumentPickerDelegate : NSObject, IUIDocumentPickerDelegate
@@ -222,14 +211,8 @@ public class UIDocumentPickerDelegate : NSObject, IUIDocumentPickerDelegate
 public class UIDocumentPickerViewController : UIViewController
 {
     /// <summary>A picker for files of the types; with asCopy, picked files arrive as copies.</summary>
-    public UIDocumentPickerViewController(UTType[] contentTypes, bool asCopy)
-    {
-        ContentTypes = contentTypes;
-        AsCopy = asCopy;
-    }
+    public UIDocumentPickerViewController(UTType[] contentTypes, bool asCopy) { }
 
-    public UTType[] ContentTypes { get; }
-    public bool AsCopy { get; }
     public bool AllowsMultipleSelection { get; set; }
     public IUIDocumentPickerDelegate? Delegate { get; set; }
 }

@@ -74,7 +74,6 @@ public class UTType : NSObject
 
     public string Identifier { get; }
     public string? PreferredFilenameExtension => ById.TryGetValue(Identifier, out var k) && k.Extensions.Length > 0 ? k.Extensions[0] : null;
-    public bool Dynamic => Identifier.StartsWith("dyn.", StringComparison.Ordinal);
 
     public static UTType? CreateFromIdentifier(string identifier) =>
         Known.FirstOrDefault(k => k.Id.Equals(identifier, StringComparison.OrdinalIgnoreCase)).Id is { } id ? new UTType(id)
@@ -90,8 +89,6 @@ public class UTType : NSObject
     }
 
     public bool ConformsTo(UTType type) => Conforms(Identifier, type.Identifier);
-    public bool IsSubtypeOf(UTType type) => !Equals(type) && ConformsTo(type);
-    public bool IsSupertypeOf(UTType type) => type.IsSubtypeOf(this);
 
     /// <summary>Whether a type is the other or descends from it through its parents.</summary>
     public static bool Conforms(string type, string to)
@@ -103,7 +100,6 @@ public class UTType : NSObject
 
     public override bool Equals(object? obj) => obj is UTType t && t.Identifier.Equals(Identifier, StringComparison.OrdinalIgnoreCase);
     public override int GetHashCode() => Identifier.ToLowerInvariant().GetHashCode();
-    public override string ToString() => Identifier;
 }
 
 public static class UTTypes
