@@ -28,8 +28,8 @@ public static partial class Engine
 
     static string AnalysesFile(string discussion) => Path.Combine(AnalysesFolder, Path.GetFileNameWithoutExtension(discussion) + ".json");
 
-    /// <summary>Writes the open discussion's Analyses beside it. Before its first save they stay in memory: saving the
-    /// discussion calls this too.</summary>
+    /// <summary>Writes the open discussion's Analyses beside it. Before its first save they stay in memory (an Analysis
+    /// needs two answers, by when the discussion has been saved).</summary>
     internal static void SaveAnalyses()
     {
         if (File is null || Symposium.Analyses.Count == 0) return;
