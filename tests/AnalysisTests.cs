@@ -47,7 +47,7 @@ public sealed class AnalysisTests
 
         // Names hidden: the analyzer saw AI 1 and AI 2; the result names them again, and is kept beside the discussion.
         await TheApp.Run(run.SendClicked);
-        await TheApp.Settle(1000);
+        await TheApp.Until(() => TheApp.Texts(page).Any(t => t.StartsWith("Agreement by")), "the analysis shown");
         var shown = await TheApp.TextsOf(page);
         Assert.Contains(shown, t => t.StartsWith("Agreement by Claude") && t.Contains("Holds up best: Claude") && t.Contains("Agree: Claude and GPT both bring up")
             && !t.Contains("AI 1"));
@@ -62,7 +62,7 @@ public sealed class AnalysisTests
             TheApp.All<Switch>(page).Single().IsToggled = false;
             TheApp.All<Button>(page).First(b => b.Text == "Run again").SendClicked();
         });
-        await TheApp.Settle(1000);
+        await TheApp.Until(() => TheApp.Texts(page).Any(t => t.StartsWith("This run disagrees")), "the rerun shown");
         shown = await TheApp.TextsOf(page);
         Assert.Contains(shown, t => t.StartsWith("This run disagrees with the earlier one: Claude found Claude held up best, GPT now finds GPT does."));
         Assert.Contains(shown, t => t.EndsWith("· Agreement · GPT · rerun"));

@@ -58,8 +58,8 @@ public sealed class GuestTests
 
         // Ana's message joins the discussion as hers, is answered, and she sees both.
         Assert.True((await ana.PostAsync("/say", new StringContent("Which database suits a small bookshop?"))).IsSuccessStatusCode);
-        await TheApp.Settle(1500);
         var all = await TheApp.Rows(discussion);
+        await TheApp.Until(() => all.SkipWhile(r => r.Who != "Ana").Any(r => r.Who == "Claude"), "Ana answered");
         var rows = await TheApp.Run(() => all.ToList());
         var said = rows.FindIndex(r => r.Who == "Ana" && r.Kind == MessageKind.Human);
         Assert.True(said >= 0 && !Engine.IsMine("Ana"));
@@ -71,7 +71,7 @@ public sealed class GuestTests
         // Her file goes to the host, who adds it.
         Headless.Answer("Add to the discussion");
         Assert.Equal(HttpStatusCode.Accepted, (await ana.PostAsync("/file?name=notes.txt", new ByteArrayContent("Opening hours: 9-5"u8.ToArray()))).StatusCode);
-        await TheApp.Settle(1000);
+        await TheApp.Until(() => all.Any(r => r.Who == "Ana" && r.Text.Contains("notes.txt")), "Ana's file added");
         Assert.Contains(Headless.Shown, s => s.StartsWith("Ana sent notes.txt (1 KB)"));
         var shared = await TheApp.Run(() => all.Last(r => r.Who == "Ana"));
         var file = Assert.Single(Attach.Links(shared.Text).Files);
@@ -129,8 +129,8 @@ public sealed class GuestTests
         var (discussion, invite) = await OpenInviteAsync();
         var ana = await JoinAsync(Engine.Host!.Code);
         await ana.PostAsync("/say", new StringContent("Buy cheap pills here"));
-        await TheApp.Settle(1500);
         var rows = await TheApp.Rows(discussion);
+        await TheApp.Until(() => rows.Any(r => r.Who == "Ana"), "Ana's message");
         var row = await TheApp.Run(() => rows.First(r => r.Who == "Ana"));
 
         Headless.Answer("Report and remove Ana");

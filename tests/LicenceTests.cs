@@ -54,8 +54,7 @@ public sealed class LicenceTests
                 TheApp.All<Editor>(sheet).Single().Text = key;
                 TheApp.All<Button>(sheet).Single(b => b.Text == "Use this key").SendClicked();
             });
-            await TheApp.Settle(100);
-            Assert.Contains(await TheApp.TextsOf(sheet), t => t.StartsWith(why));
+            await TheApp.Until(() => TheApp.Texts(sheet).Any(t => t.StartsWith(why)), why);
             Assert.Null(await SecureStorage.Default.GetAsync("zenrilio_licence_key"));
             Assert.Null(Licence.Current);
         }

@@ -46,7 +46,7 @@ public sealed class MacTests
         Assert.False(await Headless.PressAsync("\r"));      // only from the box
         await TheApp.Run(() => box.Focus());
         Assert.True(await Headless.PressAsync("\r"));
-        await TheApp.Settle(1000);
+        await TheApp.Until(() => Engine.Symposium.Messages.Any(m => m.Kind == MessageKind.Chat), "an answer");
         var sent = await TheApp.Run(() => Engine.Symposium.Messages.ToList());
         Assert.Contains(sent, m => m.Kind == MessageKind.Human && m.Text == "Which database suits a bookshop?");
         Assert.Contains(sent, m => m.Kind == MessageKind.Chat);
