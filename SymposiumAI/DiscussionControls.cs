@@ -22,6 +22,9 @@ public static class DiscussionControls
         new("plain", "Plain words", "No jargon: as if to someone new to the subject."),
     ];
 
+    /// <summary>The choice with this id, else the list's first (the default).</summary>
+    public static Choice Pick(IReadOnlyList<Choice> choices, string? id) => choices.FirstOrDefault(c => c.Id == id) ?? choices[0];
+
     /// <summary>Display name for a posture id.</summary>
     public static string PostureName(string id) => Postures.FirstOrDefault(p => p.Id == id)?.Name ?? id;
 }

@@ -34,6 +34,9 @@ public static class DiscussionFiles
         }
     }
 
+    /// <summary>A character a discussion's name can't hold: / \ : or a control character.</summary>
+    public static Regex NotInName { get; } = new(@"[/\\:\p{C}]");
+
     /// <summary>Null when <paramref name="name"/> (trimmed) can be the discussion's new name; otherwise the problem:
     /// empty, a character a file name can't hold, or the name of another discussion in <paramref name="folder"/>
     /// (ignoring case, as the Mac's disk does).</summary>
@@ -41,7 +44,7 @@ public static class DiscussionFiles
     {
         name = (name ?? "").Trim();
         if (name.Length == 0) return "Give it a name.";
-        if (Regex.IsMatch(name, @"[/\\:\p{C}]") || name.StartsWith('.'))
+        if (NotInName.IsMatch(name) || name.StartsWith('.'))
             return "A name can't hold / \\ or : nor start with a dot.";
         var taken = Directory.Exists(folder) && Directory.EnumerateFiles(folder, "*.json").Any(f =>
             !string.Equals(f, currentFile, StringComparison.Ordinal)

@@ -26,8 +26,7 @@ public sealed partial class Symposium
     /// returns them.</summary>
     public IReadOnlyList<Room> SeparateEveryone()
     {
-        var ais = _agents.Where(a => a.Enabled && a != Referee
-            && (Rooms.Shown?.Contains(a.Name, StringComparer.OrdinalIgnoreCase) ?? true)).ToList();
+        var ais = _agents.Where(a => a.Enabled && a != Referee).ToList();
         var group = "group" + Rooms.Count;
         return [.. ais.Select(a => Rooms.Add([a.Name], a.Name, group))];
     }
@@ -68,8 +67,7 @@ public sealed partial class Symposium
     }
 
     /// <summary>Names of the AIs in the main room: everyone shown but the referee and those in a session room.</summary>
-    internal IReadOnlyCollection<string> MainAis() =>
-        (Rooms.Shown ?? _agents.Select(a => a.Name))
+    internal IReadOnlyCollection<string> MainAis() => _agents.Select(a => a.Name)
         .Where(n => !string.Equals(n, Referee?.Name, StringComparison.OrdinalIgnoreCase) && Rooms.BreakoutOf(n) is null)
         .ToList();
 
@@ -107,17 +105,10 @@ public sealed class RoomList
 
     internal RoomList(Symposium s) => _rooms = [new Room(Symposium.MainRoom, "Main room", _symposium = s)];
 
-    /// <summary>The names of the AIs shown, as last given to <see cref="All(IEnumerable{string})"/>.</summary>
-    internal IReadOnlyList<string>? Shown { get; private set; }
-
     internal int Count => _rooms.Count;
 
-    /// <summary>Every room, closed ones included, given the names of the AIs shown.</summary>
-    public IReadOnlyList<Room> All(IEnumerable<string> shownNames)
-    {
-        Shown = shownNames.ToList();
-        return All();
-    }
+    /// <summary>Every room, closed ones included. The names of the AIs shown are the discussion's own (UseAgents).</summary>
+    public IReadOnlyList<Room> All(IEnumerable<string> shownNames) => All();
 
     internal IReadOnlyList<Room> All() => _rooms.ToList();
 

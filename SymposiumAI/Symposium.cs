@@ -29,8 +29,11 @@ public sealed partial class Symposium
     /// <summary>A picture link as Attach.Compose writes it, <c>![picture N](attachments/FILE)</c>; group 1 is FILE.</summary>
     public static Regex PictureLink { get; } = new(@"!\[picture \d+\]\(attachments/([^)\s]+)\)", RegexOptions.Compiled);
 
-    /// <summary>The @names a message starts with; and the @Name an AI ends its reply with to hand the floor on.</summary>
-    static readonly Regex Mentions = new(@"^\s*(@[\w-]+[\s,]*)+"), HandOff = new(@"@([\w-]+)[\s.!*_]*$");
+    /// <summary>The @names a message starts with.</summary>
+    public static Regex Mentions { get; } = new(@"^\s*(@[\w-]+[\s,]*)+");
+
+    /// <summary>The @Name an AI ends its reply with to hand the floor on.</summary>
+    static readonly Regex HandOff = new(@"@([\w-]+)[\s.!*_]*$");
 
     /// <summary>True when a reply only says it has nothing to add: one short line starting "Nothing (new) to add".</summary>
     public static bool NothingNew(string text) =>
@@ -84,8 +87,8 @@ public sealed partial class Symposium
         if (Referee is not null && !_agents.Contains(Referee)) Referee = null;
     }
 
-    /// <summary>Adds a system note in the current room.</summary>
-    public void Note(string text) => Add(new ChatMessage("", text, MessageKind.Sys, CurrentRoom, DateTime.Now));
+    /// <summary>Adds a system note in a room, the current one when none is given.</summary>
+    public void Note(string text, string? room = null) => Add(new ChatMessage("", text, MessageKind.Sys, room ?? CurrentRoom, DateTime.Now));
 
     /// <summary>Stops answering now: the answer being written ends where it is, and so does the round.</summary>
     public void Stop() => _stop.Cancel();
@@ -150,8 +153,7 @@ public sealed partial class Symposium
                 continue;
             if (queue.Remove(next)) queue.Insert(0, next);
             else if (_handOffsLeft-- > 0) queue.Insert(0, next);
-            else Add(new("", $"{ai.Name} handed the floor to {next.Name}, but that's past the hand-off limit for one message ({HandOffs}): over to you.",
-                MessageKind.Sys, room, DateTime.Now));
+            else Note($"{ai.Name} handed the floor to {next.Name}, but that's past the hand-off limit for one message ({HandOffs}): over to you.", room);
         }
     }
 
@@ -174,7 +176,7 @@ public sealed partial class Symposium
         catch (OperationCanceledException) when (stop.IsCancellationRequested)
         {
             if (soFar.Trim().Length > 0) Add(new(ai.Name, soFar.Trim(), MessageKind.Chat, room, DateTime.Now));
-            Add(new("", $"You stopped {ai.Name}.", MessageKind.Sys, room, DateTime.Now));
+            Note($"You stopped {ai.Name}.", room);
             return null;
         }
         catch (Exception e)
@@ -192,8 +194,8 @@ public sealed partial class Symposium
     string PromptFor(Agent ai, string room)
     {
         var others = InRoom(room).Where(a => a != ai).Select(a => a.Name).ToList();
-        var posture = DiscussionControls.Postures.FirstOrDefault(c => c.Id == Posture) ?? DiscussionControls.Postures[0];
-        var style = DiscussionControls.ReplyStyles.FirstOrDefault(c => c.Id == ReplyStyle) ?? DiscussionControls.ReplyStyles[0];
+        var posture = DiscussionControls.Pick(DiscussionControls.Postures, Posture);
+        var style = DiscussionControls.Pick(DiscussionControls.ReplyStyles, ReplyStyle);
         var p = new StringBuilder($"You are {ai.Name}, an AI taking part in a discussion. People here: ")
             .Append(string.Join(", ", GetRoom(room)?.Humans ?? [UserName]))
             .Append(". Other AIs here: ").Append(others.Count > 0 ? string.Join(", ", others) : "none")

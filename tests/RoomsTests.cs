@@ -69,6 +69,10 @@ public sealed class RoomsTests
         Assert.False(Symposium.NothingNew(rows[^1].Text));
         Assert.Equal(2, rows.Count);
         Assert.Equal([Q, "Claude", "GPT"], await Said(Symposium.MainRoom));
+
+        // An AI whose key is added now, after the sheet listed the rooms, joins the main room.
+        await TheApp.Run(async () => Assert.Null(await Engine.AddKeyAsync(Engine.Vendors.Single(v => v.AiName == "Gemini"), TheApp.Key)));
+        Assert.Equal(["GPT", "Gemini"], await TheApp.Run(() => Engine.Symposium.GetRoom(Symposium.MainRoom)!.Ais.ToList()));
     }
 
     [Fact]

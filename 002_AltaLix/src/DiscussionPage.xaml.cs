@@ -1250,10 +1250,9 @@ public sealed partial class DiscussionPage : ContentPage
         switch (source)
         {
             case FromLibrary:
-                foreach (var (name, bytes) in await Attach.PickPhotosOnMacAsync(10 - _attached.Count(a => a.Picture)))
-                    // The library names a photo without its extension (IMG_0001, photo-1): it is a picture all the same.
-                    if (await Allowed(Attachments.Kind.Picture, name))
-                        await Add(() => Attach.SaveBytesAsync(Attachments.Of(name) == Attachments.Kind.Picture ? name : name + ".jpg", bytes));
+                // At most what a message can still carry, and one (a limit of 0 is none) so that a full tray says why.
+                foreach (var (name, bytes) in await Attach.PickPhotosOnMacAsync(Math.Max(1, 10 - _attached.Count)))
+                    await AddPictureAsync(() => Task.FromResult<Stream>(new MemoryStream(bytes)), name);
                 break;
             case FromFiles:
                 foreach (var file in await Attach.PickFilesOnMacAsync())

@@ -10,12 +10,7 @@ public static partial class Engine
     static string AnalysesFolder => Path.Combine(AppData.Folder, "analyses");
 
     // The model an analyzer is asked on, so a plan can be priced: none on a subscription. Start sets it once.
-    static void StartAnalyses() => SymposiumAI.Symposium.ModelOfJudge = a => a.Connector switch
-    {
-        EitherConnector e => e.OnSubscription ? null : e.Api.Model,
-        ApiConnector c => c.Model,
-        _ => null,
-    };
+    static void StartAnalyses() => SymposiumAI.Symposium.ModelOfJudge = a => Connection(a) is { OnSubscription: false } c ? c.Api.Model : null;
 
     /// <summary>Runs and stores an Analysis; it then appears in Symposium.Analyses.</summary>
     public static async Task<AnalysisResult> RunAnalysisAsync(Agent judge, AnalysisRequest request, AnalysisResult? rerunOf,

@@ -61,7 +61,6 @@ public static partial class Engine
     {
         EitherConnector { OnSubscription: true } e => e.Subscription!,
         EitherConnector e => e.Api.Quick,
-        ApiConnector a => a.Quick,
         _ => c,
     };
 
@@ -69,14 +68,14 @@ public static partial class Engine
     /// the main thread, while it stays open.</summary>
     static void UseBoard(Symposium s, string? file)
     {
-        if (file is not null && Boards()[Path.GetFileNameWithoutExtension(file)] is JsonObject kept)
+        if (file is not null && Boards(BoardsFile)[Path.GetFileNameWithoutExtension(file)] is JsonObject kept)
             s.UseBoard(RefereeBoard.FromJson(kept, s.Messages.Count));
         BoardUnseen = false;
         s.RoundDone += room => _ = s.UpdateBoardAsync(manual: false);
         s.Refereeing += on => OnMain(s, () => Refereeing?.Invoke(on));
         s.BoardMade += b => OnMain(s, () =>
         {
-            if (File is not null) KeepBoard(Path.GetFileNameWithoutExtension(File), b);
+            if (File is not null) KeepBoard(File, b);
             BoardUnseen = true;
             BoardUpdated?.Invoke(b);
             BoardStateChanged?.Invoke();
@@ -89,17 +88,16 @@ public static partial class Engine
         OnMain(() => BoardStateChanged?.Invoke());
     }
 
-    static JsonObject Boards()
+    /// <summary>The boards kept in a file, by key; none when it is missing or damaged.</summary>
+    static JsonObject Boards(string path)
     {
-        try { return JsonNode.Parse(System.IO.File.ReadAllText(BoardsFile)) as JsonObject ?? []; }
+        try { return JsonNode.Parse(System.IO.File.ReadAllText(path)) as JsonObject ?? []; }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or JsonException) { return []; }
     }
 
-    static void KeepBoard(string title, RefereeBoard board)
+    static void KeepBoard(string file, RefereeBoard board)
     {
-        var all = Boards();
-        all[title] = board.ToJson();
-        try { System.IO.File.WriteAllText(BoardsFile, all.ToJsonString()); }
+        try { Board(file, board.ToJson()); }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException) { } // kept with the next board
     }
 }

@@ -31,8 +31,7 @@ public static partial class Engine
     public static void SetHandOffLimit(int n) { Preferences.Set("controls_hand_offs", Math.Max(0, n)); RaiseControlsChanged(); }
 
     /// <summary>The id when the choices list it, else the first choice's (the default).</summary>
-    static string Valid(string id, IReadOnlyList<DiscussionControls.Choice> choices) =>
-        choices.Any(c => c.Id == id) ? id : choices[0].Id;
+    static string Valid(string id, IReadOnlyList<DiscussionControls.Choice> choices) => DiscussionControls.Pick(choices, id).Id;
 
     static void RaiseControlsChanged() => OnMain(() => ControlsChanged?.Invoke());
 }

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using System.Text.RegularExpressions;
 using SymposiumAI;
 
 namespace AltaLix;
@@ -39,9 +38,9 @@ public static partial class Engine
     /// leading @names or attachments ("Discussion" when none), made unique with " 2", " 3"…</summary>
     static string NewFile(string text)
     {
-        var words = Regex.Replace(Attach.Words(text), @"^\s*(@[\w-]+[\s,]*)+", "").Trim().Split('\n')[0].Trim();
+        var words = SymposiumAI.Symposium.Mentions.Replace(Attach.Words(text), "").Trim().Split('\n')[0].Trim();
         if (words.Length > 40) words = words[..(words.LastIndexOf(' ', 40) is > 10 and var cut ? cut : 40)].TrimEnd(' ', ',', ';', ':');
-        var title = Regex.Replace(words, @"[/\\:\p{C}]", "-").TrimStart('.').Trim();
+        var title = DiscussionFiles.NotInName.Replace(words, "-").TrimStart('.').Trim();
         if (title.Length == 0) title = "Discussion";
         var file = Path.Combine(DiscussionsFolder, title + ".json");
         for (int n = 2; System.IO.File.Exists(file); n++) file = Path.Combine(DiscussionsFolder, $"{title} {n}.json");
@@ -106,8 +105,7 @@ public static partial class Engine
     /// out) headed by who wrote it, its room when not the main one, and when.</summary>
     public static string? ShareText(string file, string title)
     {
-        if (file == File) SaveNow();
-        if (Load(file) is not { } s) return null;
+        if ((file == File ? Symposium : Load(file)) is not { } s) return null;
         var text = new System.Text.StringBuilder(title).Append('\n');
         foreach (var m in s.Messages.Where(m => m.Kind != MessageKind.Error))
             text.Append($"\n{(m.Kind == MessageKind.Sys ? "Note" : m.Speaker)}")
@@ -208,7 +206,7 @@ public static partial class Engine
             if (Board(from) is { } board) Board(to, board);
             return null;
         }
-        catch (Exception e) when (e is IOException or UnauthorizedAccessException or JsonException) { return e.Message; }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return e.Message; }
     }
 
     /// <summary>Takes the board kept for a discussion out (null: none), or with <paramref name="put"/> keeps that one for it.</summary>
@@ -217,7 +215,7 @@ public static partial class Engine
         bool trashed = Trashed(file);
         var path = trashed ? Path.Combine(Path.GetDirectoryName(file)!, "board.json") : BoardsFile;
         var key = trashed ? "board" : Path.GetFileNameWithoutExtension(file);
-        var all = System.IO.File.Exists(path) ? JsonNode.Parse(System.IO.File.ReadAllText(path)) as JsonObject ?? [] : [];
+        var all = Boards(path);
         if (!all.TryGetPropertyValue(key, out var board) && put is null) return null;
         all.Remove(key);
         if (put is not null) all[key] = put;

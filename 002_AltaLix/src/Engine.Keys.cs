@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 using SymposiumAI;
 
 namespace AltaLix;
@@ -102,7 +101,7 @@ public static partial class Engine
             : [.. AllVendors.Where(HasKey).Select(v => Kept(v.AiName, () => Make(v)))];
 
     /// <summary>The AI's Agent, made on that connector the first time; it takes part unless the user left it out.</summary>
-    static Agent Kept(string ai, Func<IAgentConnector> connector) => Made.TryGetValue(ai, out var a) ? a
+    static Agent Kept(string ai, Func<EitherConnector> connector) => Made.TryGetValue(ai, out var a) ? a
         : Made[ai] = new Agent(ai, connector()) { Enabled = !Preferences.Get(OffName(ai), false) };
 
     /// <summary>The free taste's AIs, asked through ZenrilioAI's taste server; its refusals reworded by their codes.</summary>
@@ -154,12 +153,8 @@ public static partial class Engine
     /// <summary>The display name of the model that wrote a message; null when it has none.</summary>
     public static string? ModelFor(ChatMessage message) => ApiConnector.ModelName(message.Speaker, message.Model);
 
-    static readonly ConditionalWeakTable<Agent, EitherConnector> Wrapped = new();
-
-    /// <summary>The AI's EitherConnector (its key's ApiConnector and its subscription). An AI reached some other way is
-    /// wrapped so that every call goes to its own connector.</summary>
-    public static EitherConnector Connection(Agent agent) => agent.Connector as EitherConnector
-        ?? Wrapped.GetValue(agent, a => new EitherConnector(new ApiConnector(a.Name, () => null), () => a.Connector, () => true));
+    /// <summary>The AI's EitherConnector (its key's ApiConnector and its subscription): every AI is made on one (Kept).</summary>
+    public static EitherConnector Connection(Agent agent) => (EitherConnector)agent.Connector;
 
     public static string SubscriptionPlan(Agent agent)
         => agent.Name == Anthropic.AiName ? "Claude" : agent.Name == OpenAi.AiName ? "ChatGPT" : agent.Name;

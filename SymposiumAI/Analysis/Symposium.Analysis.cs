@@ -27,7 +27,7 @@ public sealed partial class Symposium
     {
         var asked = _messages.Where(m => m.Kind == MessageKind.Human).GroupBy(m => m.Room).Select(g => g.Last()).ToList();
         if (asked.Count == 0) return [CurrentRoom];
-        var latest = asked.MaxBy(m => _messages.IndexOf(m))!.Text;
+        var latest = _messages.Last(m => m.Kind == MessageKind.Human).Text;
         return asked.Where(m => m.Text == latest).Select(m => m.Room).ToList();
     }
 
@@ -97,7 +97,7 @@ public sealed partial class Symposium
 
     /// <summary>Posts an Analysis into a room as a message (a shared card: Markdown after 📋).</summary>
     public void ShareInto(string roomId, AnalysisResult result)
-        => Add(new ChatMessage("", "📋 **Analysis** · " + AnalysisText.Format(result), MessageKind.Sys, OpenRoom(roomId).Id, DateTime.Now));
+        => Note("📋 **Analysis** · " + AnalysisText.Format(result), OpenRoom(roomId).Id);
 
     /// <summary>The answers to read and every message that goes into the prompt; null when fewer than two answers.
     /// FirstAnswers: in each room, the latest question and each AI's first answer to it.</summary>
@@ -117,7 +117,7 @@ public sealed partial class Symposium
             saw |= Speakers(said.Where(m => m.Kind == MessageKind.Chat)) > 1;
             read.AddRange(said);
         }
-        read.Sort((a, b) => _messages.IndexOf(a).CompareTo(_messages.IndexOf(b)));
+        read = [.. _messages.Where(read.ToHashSet().Contains)];
         var answers = read.Where(m => m.Kind == MessageKind.Chat).ToList();
         return answers.Count < 2 ? null : (new AnalysisSnapshot(saw, answers), read);
     }

@@ -29,7 +29,7 @@ public static class ZenrilioTaste
     /// <summary>Asks whether the key is still good, sending a one-way code of it.</summary>
     public static async Task<KeyAnswer> CheckKeyAsync(string key, string machineId)
     {
-        var code = Code(string.Concat(key.Where(c => !char.IsWhiteSpace(c))));
+        var code = Code(key);
         try
         {
             using var res = await Http.PostAsync(ApiConnector.Url(LicenceHost, "/v1/keys/check"), ApiConnector.Json(new() { ["key"] = code, ["machine"] = machineId }));

@@ -192,7 +192,7 @@ public sealed class ShareHost
         string code = "", name = "";
         try
         {
-            var j = await JsonDocument.ParseAsync(c.Request.InputStream);
+            using var j = await JsonDocument.ParseAsync(c.Request.InputStream);
             code = new string((j.RootElement.GetProperty("code").GetString() ?? "").Where(char.IsDigit).ToArray());
             name = (j.RootElement.GetProperty("name").GetString() ?? "").Trim();
         }
