@@ -1,7 +1,6 @@
 // Stand-in for Apple's CoreFoundation dispatch (not available on Linux): only the members ZenrilioAI calls.
 // The main queue is MAUI's main thread.
 using System.Diagnostics;
-using Microsoft.Maui.ApplicationModel;
 
 namespace CoreFoundation;
 
@@ -24,18 +23,13 @@ public class DispatchQueue
 
     public static DispatchQueue MainQueue { get; } = new();
 
-    /// <summary>Always queued, never run before this returns: from the main thread it is posted to the
-    /// main loop's context, from elsewhere handed to the main thread.</summary>
-    public void DispatchAsync(Action action)
-    {
-        if (MainThread.IsMainThread && SynchronizationContext.Current is { } loop) loop.Post(_ => action(), null);
-        else MainThread.BeginInvokeOnMainThread(action);
-    }
+    /// <summary>Always queued on the main loop, never run before this returns.</summary>
+    public void DispatchAsync(Action action) => Stubs.Headless.Loop.Dispatch(action);
 
     public void DispatchAfter(DispatchTime when, Action action)
     {
         var wait = when.FromNow;
         if (wait <= TimeSpan.Zero) { DispatchAsync(action); return; }
-        _ = Task.Delay(wait).ContinueWith(_ => DispatchAsync(action), TaskScheduler.Default);
+        Stubs.Headless.Loop.DispatchDelayed(wait, action);
     }
 }

@@ -54,7 +54,8 @@ public class CGContext : NSObject
     public void SetFillColor(nfloat red, nfloat green, nfloat blue, nfloat alpha) =>
         _fill = new SKColor(Byte(red), Byte(green), Byte(blue), Byte(alpha));
 
-    static byte Byte(nfloat v) => (byte)Math.Round(Math.Clamp((double)v, 0, 1) * 255);
+    /// <summary>A component from 0 to 1 as a byte from 0 to 255.</summary>
+    internal static byte Byte(nfloat v) => (byte)Math.Round(Math.Clamp((double)v, 0, 1) * 255);
 
     public void FillRect(CGRect rect)
     {

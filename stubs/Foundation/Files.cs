@@ -12,11 +12,9 @@ public class NSFileManager : NSObject
     {
         if (string.IsNullOrWhiteSpace(securityApplicationGroupIdentifier)
             || securityApplicationGroupIdentifier.IndexOfAny(['/', '\\']) >= 0) return null;
-        var home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-        if (string.IsNullOrEmpty(home)) return null;
         try
         {
-            var dir = Directory.CreateDirectory(Path.Combine(home, "Library", "Group Containers", securityApplicationGroupIdentifier));
+            var dir = Directory.CreateDirectory(Path.Combine(Stubs.Essentials.Library, "Group Containers", securityApplicationGroupIdentifier));
             return NSUrl.FromFilename(dir.FullName);
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return null; }
@@ -139,7 +137,7 @@ public class NSExtensionItem : NSObject
     public NSItemProvider[]? Attachments { get; set; }
 }
 
-/// <summary>What a share extension is handed, and what it answered: the completion and any URL it asked to open.</summary>
+/// <summary>What a share extension is handed, and whether it completed its request.</summary>
 public class NSExtensionContext : NSObject
 {
     public NSExtensionContext(params NSExtensionItem[] inputItems) => InputItems = inputItems;
@@ -149,19 +147,16 @@ public class NSExtensionContext : NSObject
     /// <summary>Decides whether a URL opens; none is registered to open anything unless a host sets this.</summary>
     public Func<NSUrl, bool>? UrlOpener { get; set; }
 
-    public List<NSUrl> OpenedUrls { get; } = [];
-    public NSExtensionItem[]? ReturnedItems { get; private set; }
-    public bool Completed => ReturnedItems != null;
+    public bool Completed { get; private set; }
 
     public void CompleteRequest(NSExtensionItem[] returningItems, Action<bool>? completionHandler)
     {
-        ReturnedItems = returningItems;
+        Completed = true;
         completionHandler?.Invoke(false);   // false: the request had not expired
     }
 
     public void OpenUrl(NSUrl url, Action<bool> completionHandler)
     {
-        lock (OpenedUrls) OpenedUrls.Add(url);
         completionHandler(UrlOpener?.Invoke(url) ?? false);
     }
 }

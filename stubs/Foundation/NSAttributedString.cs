@@ -41,9 +41,9 @@ public class NSAttributedString : NSObject
         using var font = new SKFont(SKTypeface.Default);
         foreach (var (text, attributes) in Runs)
         {
-            var pointSize = attributes["NSFont"] is UIKit.UIFont f ? (double)f.PointSize : 17;
+            var pointSize = attributes[UIKit.UIStringAttributeKey.Font] is UIKit.UIFont f ? (double)f.PointSize : 17;
             font.Size = (float)pointSize;
-            foreach (var piece in System.Text.RegularExpressions.Regex.Split(text, @"(\n|\s+)"))
+            foreach (var piece in System.Text.RegularExpressions.Regex.Split(text, @"(\n|[^\S\n]+)"))
             {
                 if (piece.Length == 0) continue;
                 if (piece == "\n") { widest = Math.Max(widest, lineWidth); height += lineHeight > 0 ? lineHeight : pointSize * 1.2; lineWidth = lineHeight = 0; continue; }

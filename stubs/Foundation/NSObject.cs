@@ -25,48 +25,51 @@ public class NSObservedChange
 {
 }
 
-/// <summary>The base of every platform object: a handle registered with <see cref="Runtime"/> until disposed.</summary>
+/// <summary>The base of every platform object: a handle from <see cref="Runtime"/>, zero once disposed.</summary>
 public class NSObject : IDisposable
 {
-    readonly Dictionary<string, List<Action<NSObservedChange>>> _observers = new();
+    Dictionary<string, List<Action<NSObservedChange>>>? _observers;
 
-    public NSObject() => Handle = Runtime.Register(this);
+    public NSObject() => Handle = Runtime.NextHandle();
 
     /// <summary>Stands for the object at an existing handle, or a fresh one when given zero.</summary>
-    public NSObject(NativeHandle handle) => Handle = Runtime.Register(this, handle);
+    public NSObject(NativeHandle handle) => Handle = handle != NativeHandle.Zero ? handle : Runtime.NextHandle();
 
     public NativeHandle Handle { get; private set; }
 
     /// <summary>Calls the method carrying [Export(selector)] on this object; its result if it is an NSObject.</summary>
     public NSObject PerformSelector(Selector sel)
     {
-        var m = GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
-            .FirstOrDefault(x => x.GetCustomAttribute<ExportAttribute>()?.Selector == sel.Name)
-            ?? throw new RuntimeException($"unrecognized selector sent to instance: {sel.Name}");
+        var m = ExportedMethod(sel.Name) ?? throw new RuntimeException($"unrecognized selector sent to instance: {sel.Name}");
         var args = m.GetParameters().Select(_ => (object?)null).ToArray();
         return m.Invoke(this, args) as NSObject;
     }
+
+    /// <summary>The method carrying [Export(selector)], public or not; null when there is none.</summary>
+    internal MethodInfo? ExportedMethod(string selector) =>
+        GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
+            .FirstOrDefault(m => m.GetCustomAttribute<ExportAttribute>()?.Selector == selector);
 
     /// <summary>Key-value observing: the callback runs each time <see cref="DidChangeValue"/> reports the key.
     /// Disposing the returned token stops it.</summary>
     public IDisposable AddObserver(string key, NSKeyValueObservingOptions options, Action<NSObservedChange> observer)
     {
-        lock (_observers)
+        var observers = LazyInitializer.EnsureInitialized(ref _observers);
+        lock (observers)
         {
-            if (!_observers.TryGetValue(key, out var list)) _observers[key] = list = [];
+            if (!observers.TryGetValue(key, out var list)) observers[key] = list = [];
             list.Add(observer);
         }
         if (options.HasFlag(NSKeyValueObservingOptions.Initial)) observer(new NSObservedChange());
-        return new Token(() => { lock (_observers) _observers.GetValueOrDefault(key)?.Remove(observer); });
+        return new Token(() => { lock (observers) observers.GetValueOrDefault(key)?.Remove(observer); });
     }
-
-    public virtual void WillChangeValue(string key) { }
 
     /// <summary>Tells the key's observers it changed (subclasses call this from their setters).</summary>
     public virtual void DidChangeValue(string key)
     {
+        if (_observers is not { } observers) return;
         Action<NSObservedChange>[] list;
-        lock (_observers) list = _observers.TryGetValue(key, out var l) ? [.. l] : [];
+        lock (observers) list = observers.TryGetValue(key, out var l) ? [.. l] : [];
         if (list.Length == 0) return;
         var change = new NSObservedChange();
         foreach (var o in list) o(change);
@@ -80,8 +83,6 @@ public class NSObject : IDisposable
 
     protected virtual void Dispose(bool disposing)
     {
-        if (Handle == NativeHandle.Zero) return;
-        Runtime.Forget(Handle);
         Handle = NativeHandle.Zero;
     }
 

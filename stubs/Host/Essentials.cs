@@ -1,6 +1,7 @@
 // Stand-in for MAUI Essentials' Mac Catalyst services (headless host): preferences and keychain in JSON
-// files under ~/Library (~ is HOME), launcher and browser that record what they open, an in-memory
-// clipboard, the app's and the device's identity. Installed through Essentials' internal setters.
+// files under ~/Library (~ is HOME), launcher and browser that record what they open, the clipboard
+// (UIPasteboard.General, as on iOS), the app's and the device's identity. Installed through Essentials'
+// internal setters.
 using System.Globalization;
 using System.Reflection;
 using System.Text.Json;
@@ -48,7 +49,7 @@ static class Essentials
         Set(typeof(FileSystem), "SetCurrent", new LibraryFileSystem());
         Set(typeof(Launcher), "SetDefault", new RecordingLauncher());
         Set(typeof(Browser), "SetDefault", new RecordingLauncher());
-        Set(typeof(Clipboard), "SetDefault", new MemoryClipboard());
+        Set(typeof(Clipboard), "SetDefault", new PasteboardClipboard());
         Set(typeof(AppInfo), "SetCurrent", new HostAppInfo(app.GetName().Version ?? new Version(1, 0)));
         Set(typeof(DeviceInfo), "SetCurrent", new MacDeviceInfo());
         Set(typeof(HapticFeedback), "SetDefault", new NoHaptics());
@@ -123,13 +124,12 @@ static class Essentials
         public Task<bool> OpenAsync(Uri uri, BrowserLaunchOptions options) => Open(uri.OriginalString);
     }
 
-    sealed class MemoryClipboard : IClipboard
+    sealed class PasteboardClipboard : IClipboard
     {
-        string? _text;
-        public bool HasText => !string.IsNullOrEmpty(_text);
+        public bool HasText => !string.IsNullOrEmpty(UIKit.UIPasteboard.General.String);
         public event EventHandler<EventArgs>? ClipboardContentChanged;
-        public Task SetTextAsync(string? text) { _text = text; ClipboardContentChanged?.Invoke(this, EventArgs.Empty); return Task.CompletedTask; }
-        public Task<string?> GetTextAsync() => Task.FromResult(_text);
+        public Task SetTextAsync(string? text) { UIKit.UIPasteboard.General.String = text; ClipboardContentChanged?.Invoke(this, EventArgs.Empty); return Task.CompletedTask; }
+        public Task<string?> GetTextAsync() => Task.FromResult(UIKit.UIPasteboard.General.String);
     }
 
     sealed class HostAppInfo(Version version) : IAppInfo

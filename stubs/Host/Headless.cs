@@ -145,8 +145,7 @@ public static class Headless
     {
         var target = MauiUIApplicationDelegate.Current!;
         if (!target.CanPerform(command.Action, command)) return false;
-        target.GetType().GetMethods().First(m => m.GetCustomAttribute<ExportAttribute>()?.Selector == command.Action.Name)
-            .Invoke(target, BindingFlags.DoNotWrapExceptions, null, [command], null);
+        target.ExportedMethod(command.Action.Name)!.Invoke(target, BindingFlags.DoNotWrapExceptions, null, [command], null);
         return true;
     });
 

@@ -85,9 +85,16 @@ sealed class LoopTimer(MainLoop loop) : IDispatcherTimer
 }
 
 /// <summary>The animation ticker: fires on the main thread, MaxFps times a second while running.</summary>
-sealed class LoopTicker(MainLoop loop) : ITicker
+sealed class LoopTicker : ITicker
 {
-    readonly LoopTimer _timer = new(loop);
+    readonly LoopTimer _timer;
+
+    public LoopTicker(MainLoop loop)
+    {
+        _timer = new(loop);
+        _timer.Tick += OnTick;
+    }
+
     public bool IsRunning => _timer.IsRunning;
     public bool SystemEnabled => true;
     public int MaxFps { get; set; } = 60;
@@ -97,8 +104,6 @@ sealed class LoopTicker(MainLoop loop) : ITicker
     {
         if (IsRunning) return;
         _timer.Interval = TimeSpan.FromSeconds(1.0 / MaxFps);
-        _timer.Tick -= OnTick;
-        _timer.Tick += OnTick;
         _timer.Start();
     }
 

@@ -28,7 +28,8 @@ public abstract class MauiUIApplicationDelegate : UIResponder
         var scope = mauiApp.Services.CreateScope();
         var context = new MauiContext(new HostServices(scope.ServiceProvider));
         var window = (Window)((IApplication)app).CreateWindow(new ActivationState(context));
-        window.DescendantAdded += (_, e) => HeadlessHandlers.Give(e.Element, context);
+        // Raised for each element of an added subtree, so each is given its own handler only.
+        window.DescendantAdded += (_, e) => HeadlessHandlers.Give(e.Element, context, descendants: false);
         HeadlessHandlers.Give(window, context);
         ((IWindow)window).Created();
         ((IWindow)window).Activated();
@@ -100,7 +101,8 @@ static class HeadlessHandlers
         },
     };
 
-    public static void Give(Element element, IMauiContext context)
+    /// <summary>Gives the element a handler, and its descendants too unless told not to.</summary>
+    public static void Give(Element element, IMauiContext context, bool descendants = true)
     {
         if (element.Handler == null)
         {
@@ -116,7 +118,8 @@ static class HeadlessHandlers
                 Fill(shell);
             }
         }
-        foreach (var child in ((IElementController)element).LogicalChildren.ToList()) Give(child, context);
+        if (descendants)
+            foreach (var child in ((IElementController)element).LogicalChildren.ToList()) Give(child, context);
     }
 
     static void Fill(Shell shell) => (shell.CurrentItem?.CurrentItem?.CurrentItem as IShellContentController)?.GetOrCreateContent();

@@ -21,17 +21,15 @@ public class CGImageDestinationOptions
 
 public class CGImageSource : NSObject
 {
-    readonly byte[] _data;
     readonly SKCodec _codec;
 
-    CGImageSource(byte[] data, SKCodec codec) { _data = data; _codec = codec; }
+    CGImageSource(SKCodec codec) => _codec = codec;
 
     /// <summary>A source over encoded picture bytes, or null when no decoder knows them.</summary>
     public static CGImageSource? FromData(NSData data)
     {
-        var bytes = data.ToArray();
-        var codec = SKCodec.Create(new SKMemoryStream(bytes));
-        return codec == null ? null : new CGImageSource(bytes, codec);
+        var codec = SKCodec.Create(new SKMemoryStream(data.ToArray()));
+        return codec == null ? null : new CGImageSource(codec);
     }
 
     public nint ImageCount => Math.Max(1, _codec.FrameCount);
@@ -58,7 +56,7 @@ public class CGImageSource : NSObject
         {
             canvas.Clear(SKColors.Transparent);
             canvas.Scale(tw / (float)w, th / (float)h);
-            canvas.SetMatrix(canvas.TotalMatrix.PreConcat(Orient(origin, decoded.Width, decoded.Height)));
+            canvas.Concat(Orient(origin, decoded.Width, decoded.Height));
             using var image = SKImage.FromBitmap(decoded);
             canvas.DrawImage(image, 0, 0, new SKSamplingOptions(SKFilterMode.Linear, SKMipmapMode.Linear));
         }
@@ -90,10 +88,9 @@ public class CGImageDestination : NSObject
 {
     readonly NSMutableData _data;
     readonly SKEncodedImageFormat _format;
-    readonly int _count;
     readonly List<(CGImage Image, float? Quality)> _images = [];
 
-    CGImageDestination(NSMutableData data, SKEncodedImageFormat format, int count) { _data = data; _format = format; _count = count; }
+    CGImageDestination(NSMutableData data, SKEncodedImageFormat format) { _data = data; _format = format; }
 
     /// <summary>Null for a type that can't be written: JPEG, PNG and WebP can, one image each.</summary>
     public static CGImageDestination? Create(NSMutableData data, string typeIdentifier, int imageCount, CGImageDestinationOptions? options = null)
@@ -105,7 +102,7 @@ public class CGImageDestination : NSObject
             "org.webmproject.webp" => SKEncodedImageFormat.Webp,
             _ => null,
         };
-        return format == null || imageCount != 1 ? null : new CGImageDestination(data, format.Value, imageCount);
+        return format == null || imageCount != 1 ? null : new CGImageDestination(data, format.Value);
     }
 
     public void AddImage(CGImage image, CGImageDestinationOptions? options = null) => _images.Add((image, options?.LossyCompressionQuality));
@@ -113,7 +110,7 @@ public class CGImageDestination : NSObject
     /// <summary>False when the images added don't match the count promised or encoding fails.</summary>
     public bool Close()
     {
-        if (_images.Count != _count) return false;
+        if (_images.Count != 1) return false;
         var (image, quality) = _images[0];
         var bytes = image.Encode(_format, (int)Math.Round(Math.Clamp(quality ?? 1f, 0f, 1f) * 100));
         if (bytes == null || bytes.Length == 0) return false;

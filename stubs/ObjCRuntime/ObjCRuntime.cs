@@ -54,7 +54,6 @@ public class RuntimeException : Exception
 
 public static class Runtime
 {
-    static readonly ConcurrentDictionary<nint, WeakReference<NSObject>> Objects = new();
     static long _next;
 
     /// <summary>Raised when a C# exception escapes a callback from the platform; the host raises it
@@ -67,18 +66,8 @@ public static class Runtime
     /// <summary>A number no object, class or selector has had yet: all come from one count, as addresses would.</summary>
     internal static nint NextHandle() => (nint)Interlocked.Increment(ref _next);
 
-    /// <summary>Ties an object to its handle, a new one when given zero.</summary>
-    internal static nint Register(NSObject o, nint handle = 0)
-    {
-        if (handle == 0) handle = NextHandle();
-        Objects[handle] = new WeakReference<NSObject>(o);
-        return handle;
-    }
-
-    internal static void Forget(nint handle) => Objects.TryRemove(handle, out _);
-
-    public static NSObject? GetNSObject(nint handle) =>
-        handle != 0 && Objects.TryGetValue(handle, out var w) && w.TryGetTarget(out var o) ? o : null;
+    /// <summary>Always null: no native runtime here makes objects at handles, so none is known by its handle.</summary>
+    public static NSObject? GetNSObject(nint handle) => null;
 
     public static T? GetNSObject<T>(nint handle) where T : NSObject => GetNSObject(handle) as T;
 

@@ -70,28 +70,22 @@ public class UIStringAttributes
 {
     public NSMutableDictionary Dictionary { get; } = new();
 
-    public UIFont? Font { get => Get<UIFont>(UIStringAttributeKey.Font); set => Set(UIStringAttributeKey.Font, value); }
-    public UIColor? ForegroundColor { get => Get<UIColor>(UIStringAttributeKey.ForegroundColor); set => Set(UIStringAttributeKey.ForegroundColor, value); }
-    public UIColor? BackgroundColor { get => Get<UIColor>(UIStringAttributeKey.BackgroundColor); set => Set(UIStringAttributeKey.BackgroundColor, value); }
-    public NSParagraphStyle? ParagraphStyle { get => Get<NSParagraphStyle>(UIStringAttributeKey.ParagraphStyle); set => Set(UIStringAttributeKey.ParagraphStyle, value); }
+    public UIFont? Font { get => Get<UIFont>(UIStringAttributeKey.Font); set => Dictionary[UIStringAttributeKey.Font] = value; }
+    public UIColor? ForegroundColor { get => Get<UIColor>(UIStringAttributeKey.ForegroundColor); set => Dictionary[UIStringAttributeKey.ForegroundColor] = value; }
+    public UIColor? BackgroundColor { get => Get<UIColor>(UIStringAttributeKey.BackgroundColor); set => Dictionary[UIStringAttributeKey.BackgroundColor] = value; }
+    public NSParagraphStyle? ParagraphStyle { get => Get<NSParagraphStyle>(UIStringAttributeKey.ParagraphStyle); set => Dictionary[UIStringAttributeKey.ParagraphStyle] = value; }
 
     public NSUnderlineStyle? StrikethroughStyle
     {
         get => Get<NSNumber>(UIStringAttributeKey.StrikethroughStyle) is { } n ? (NSUnderlineStyle)n.Int64Value : null;
-        set => Set(UIStringAttributeKey.StrikethroughStyle, value is { } v ? new NSNumber((long)v) : null);
+        set => Dictionary[UIStringAttributeKey.StrikethroughStyle] = value is { } v ? new NSNumber((long)v) : null;
     }
 
     public NSUnderlineStyle? UnderlineStyle
     {
         get => Get<NSNumber>(UIStringAttributeKey.UnderlineStyle) is { } n ? (NSUnderlineStyle)n.Int64Value : null;
-        set => Set(UIStringAttributeKey.UnderlineStyle, value is { } v ? new NSNumber((long)v) : null);
+        set => Dictionary[UIStringAttributeKey.UnderlineStyle] = value is { } v ? new NSNumber((long)v) : null;
     }
 
     T? Get<T>(NSString key) where T : NSObject => Dictionary[key] as T;
-
-    void Set(NSString key, NSObject? value)
-    {
-        if (value == null) Dictionary.Remove(key);
-        else Dictionary[key] = value;
-    }
 }

@@ -46,10 +46,10 @@ public class UIImage : NSObject
     public static UIImage FromImage(CGImage image) => new(image, 1, UIImageOrientation.Up, 0);
     public static UIImage FromImage(CGImage image, nfloat scale, UIImageOrientation orientation) => new(image, scale, orientation, 0);
 
-    /// <summary>The picture in encoded bytes (PNG, JPEG, …), or null when they can't be decoded.</summary>
     /// <summary>What an item provider can load as a UIImage (NSItemProviderReading).</summary>
     public static string[] ReadableTypeIdentifiers => ["public.image"];
 
+    /// <summary>The picture in encoded bytes (PNG, JPEG, …), or null when they can't be decoded.</summary>
     public static UIImage? LoadFromData(NSData data)
     {
         var bytes = data.ToArray();
@@ -194,8 +194,7 @@ public class UIColor : NSObject
     internal SKColor ToSkia()
     {
         GetRGBA(out var r, out var g, out var b, out var a);
-        static byte B(nfloat v) => (byte)Math.Round(Math.Clamp((double)v, 0, 1) * 255);
-        return new SKColor(B(r), B(g), B(b), B(a));
+        return new SKColor(CGContext.Byte(r), CGContext.Byte(g), CGContext.Byte(b), CGContext.Byte(a));
     }
 }
 
@@ -204,25 +203,14 @@ public class UIPasteConfiguration(string[] acceptableTypeIdentifiers) : NSObject
     public string[] AcceptableTypeIdentifiers { get; } = acceptableTypeIdentifiers;
 }
 
-/// <summary>The pasteboard, in memory: items are strings and images; setting one replaces what it held.</summary>
+/// <summary>The pasteboard, in memory: it holds one item, a string or an image; setting one replaces it.</summary>
 public class UIPasteboard : NSObject
 {
-    readonly List<object> _items = [];
+    volatile object? _item;
 
     public static UIPasteboard General { get; } = new();
 
-    public string? String { get => Strings.FirstOrDefault(); set => Replace(value); }
-    public UIImage? Image => Images.FirstOrDefault();
-    public string[] Strings { get { lock (_items) return [.. _items.OfType<string>()]; } }
-    public UIImage[] Images { get { lock (_items) return [.. _items.OfType<UIImage>()]; } }
-    public bool HasImages => Images.Length > 0;
-
-    void Replace(object? item)
-    {
-        lock (_items)
-        {
-            _items.Clear();
-            if (item != null) _items.Add(item);
-        }
-    }
+    public string? String { get => _item as string; set => _item = value; }
+    public UIImage? Image => _item as UIImage;
+    public bool HasImages => _item is UIImage;
 }

@@ -1,6 +1,5 @@
 // Stand-in for Apple's UIKit (not available on Linux): only the members ZenrilioAI calls.
 // Responders, the application object and keyboard notifications.
-using System.Reflection;
 using CoreGraphics;
 using Foundation;
 using ObjCRuntime;
@@ -30,14 +29,11 @@ public class UIResponder : NSObject
     public virtual void BuildMenu(IUIMenuBuilder builder) { }
 
     /// <summary>True when this responder has a method exported under the action's selector.</summary>
-    public virtual bool CanPerform(Selector action, NSObject? withSender) =>
-        GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
-            .Any(m => m.GetCustomAttribute<ExportAttribute>()?.Selector == action.Name);
+    public virtual bool CanPerform(Selector action, NSObject? withSender) => ExportedMethod(action.Name) != null;
 }
 
 public class UIApplicationOpenUrlOptions : NSObject
 {
-    public bool UniversalLinksOnly { get; }
 }
 
 /// <summary>The running application. UIApplication.Main is the host's (another part of this class).</summary>
@@ -59,8 +55,7 @@ public partial class UIApplication : UIResponder
 
     public void OpenUrl(NSUrl url, UIApplicationOpenUrlOptions options, Action<bool>? completion)
     {
-        var opened = !options.UniversalLinksOnly && UrlOpener?.Invoke(url) == true;
-        completion?.Invoke(opened);
+        completion?.Invoke(UrlOpener?.Invoke(url) == true);
     }
 
     /// <summary>Starts a background task: a new id. Nothing here takes the time back, so the expiry handler never runs.</summary>

@@ -163,7 +163,7 @@ public class UIScrollView : UIView
     public CGPoint ContentOffset
     {
         get => field;
-        set { WillChangeValue("contentOffset"); field = value; DidChangeValue("contentOffset"); }
+        set { field = value; DidChangeValue("contentOffset"); }
     }
 
     public CGSize ContentSize { get; }

@@ -17,16 +17,14 @@ public class UIViewController : UIResponder
     public UIViewController() { }
     public UIViewController(NativeHandle handle) : base(handle) { }
 
-    /// <summary>The root view, loaded (<see cref="LoadView"/>, then <see cref="ViewDidLoad"/>) on first use.</summary>
+    /// <summary>The root view, made (then <see cref="ViewDidLoad"/>) on first use.</summary>
     public UIView View
     {
         get
         {
             if (_view == null)
             {
-                LoadView();
-                _view ??= new UIView();
-                _view.ViewController = this;
+                View = new UIView();
                 ViewDidLoad();
             }
             return _view;
@@ -41,12 +39,8 @@ public class UIViewController : UIResponder
 
     public bool IsViewLoaded => _view != null;
 
-    public virtual void LoadView() => View = new UIView();
     public virtual void ViewDidLoad() { }
-    public virtual void ViewWillAppear(bool animated) { }
     public virtual void ViewDidAppear(bool animated) { }
-    public virtual void ViewWillDisappear(bool animated) { }
-    public virtual void ViewDidDisappear(bool animated) { }
 
     /// <summary>The superview of the root view, else the controller that presents or contains this one.</summary>
     public override UIResponder? NextResponder =>
@@ -73,7 +67,6 @@ public class UIViewController : UIResponder
     public void AddChildViewController(UIViewController childController)
     {
         childController.RemoveFromParentViewController();
-        childController.WillMoveToParentViewController(this);
         lock (_children) _children.Add(childController);
         childController.ParentViewController = this;
     }
@@ -86,7 +79,6 @@ public class UIViewController : UIResponder
         DidMoveToParentViewController(null);
     }
 
-    public virtual void WillMoveToParentViewController(UIViewController? parent) { }
     public virtual void DidMoveToParentViewController(UIViewController? parent) { }
 
     public UIViewController? PresentedViewController { get; private set; }
@@ -100,7 +92,6 @@ public class UIViewController : UIResponder
         PresentedViewController = viewControllerToPresent;
         viewControllerToPresent.PresentingViewController = this;
         _ = viewControllerToPresent.View;
-        viewControllerToPresent.ViewWillAppear(animated);
         viewControllerToPresent.ViewDidAppear(animated);
         completionHandler?.Invoke();
     }
@@ -112,10 +103,8 @@ public class UIViewController : UIResponder
         if (presenter?.PresentedViewController is { } shown)
         {
             if (shown.PresentedViewController != null) shown.DismissViewController(animated, null);
-            shown.ViewWillDisappear(animated);
             presenter.PresentedViewController = null;
             shown.PresentingViewController = null;
-            shown.ViewDidDisappear(animated);
         }
         completionHandler?.Invoke();
     }
@@ -144,7 +133,6 @@ public class UISheetPresentationController : NSObject
 
 public class UIAlertAction : NSObject
 {
-    public bool Enabled { get; } = true;
     public Action<UIAlertAction>? Handler { get; private init; }
 
     public static UIAlertAction Create(string? title, UIAlertActionStyle style, Action<UIAlertAction>? handler) =>
@@ -166,7 +154,7 @@ public class UIAlertController : UIViewController
     /// <summary>What tapping a button does: the alert is dismissed, then the action's handler runs.</summary>
     public void Tap(UIAlertAction action)
     {
-        if (!action.Enabled || !_actions.Contains(action)) return;
+        if (!_actions.Contains(action)) return;
         DismissViewController(false, null);
         action.Handler?.Invoke(action);
     }

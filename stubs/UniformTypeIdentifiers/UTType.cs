@@ -67,8 +67,8 @@ public class UTType : NSObject
         ("public.epub", ["public.zip-archive", "public.composite-content"], ["epub"]),
     ];
 
-    static readonly Dictionary<string, (string[] Parents, string[] Extensions)> ById =
-        Known.ToDictionary(k => k.Id, k => (k.Parents, k.Extensions), StringComparer.OrdinalIgnoreCase);
+    static readonly Dictionary<string, (string Id, string[] Parents, string[] Extensions)> ById =
+        Known.ToDictionary(k => k.Id, StringComparer.OrdinalIgnoreCase);
 
     UTType(string identifier) => Identifier = identifier;
 
@@ -76,7 +76,7 @@ public class UTType : NSObject
     public string? PreferredFilenameExtension => ById.TryGetValue(Identifier, out var k) && k.Extensions.Length > 0 ? k.Extensions[0] : null;
 
     public static UTType? CreateFromIdentifier(string identifier) =>
-        Known.FirstOrDefault(k => k.Id.Equals(identifier, StringComparison.OrdinalIgnoreCase)).Id is { } id ? new UTType(id)
+        ById.TryGetValue(identifier, out var k) ? new UTType(k.Id)
         : identifier.StartsWith("dyn.", StringComparison.Ordinal) ? new UTType(identifier) : null;
 
     /// <summary>The known type of an extension; an unknown one gets a dynamic type that is only data, as on Apple's systems.</summary>
