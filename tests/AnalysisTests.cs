@@ -17,11 +17,8 @@ public sealed class AnalysisTests
     /// <summary>Opens the page from the discussion's toolbar.</summary>
     static async Task<AnalysisPage> Open()
     {
-        await TheApp.Run(async () =>
-        {
-            await Shell.Current.GoToAsync("//discussion");
-            ((IMenuItemController)Shell.Current.CurrentPage.ToolbarItems.First(t => t.Text == "Analysis")).Activate();
-        });
+        var discussion = await TheApp.Discussion();
+        await TheApp.Run(() => TheApp.Toolbar(discussion, "Analysis"));
         await TheApp.Settle();
         return await TheApp.Run(() => (AnalysisPage)Shell.Current.CurrentPage);
     }

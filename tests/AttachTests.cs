@@ -128,15 +128,11 @@ public sealed class AttachTests
     static IEnumerable<Border> Removers(Page page) =>
         TheApp.All<Border>(page).Where(b => SemanticProperties.GetDescription(b)?.StartsWith("Remove ") == true);
 
-    /// <summary>The names in the tray, once it holds <paramref name="count"/> (or after 10 s): saves run off the main thread.</summary>
+    /// <summary>The names in the tray, once it holds <paramref name="count"/> (saves run off the main thread).</summary>
     static async Task<List<string>> Tray(Page page, int count = 0)
     {
-        for (var waited = 0; ; waited += 100)
-        {
-            var names = await TheApp.Run(() => Removers(page).Select(b => SemanticProperties.GetDescription(b)![7..]).ToList());
-            if (names.Count >= count || waited > 10000) return names;
-            await TheApp.Settle(100);
-        }
+        if (count > 0) await TheApp.Until(() => Removers(page).Count() >= count, $"{count} in the tray");
+        return await TheApp.Run(() => Removers(page).Select(b => SemanticProperties.GetDescription(b)![7..]).ToList());
     }
 
     /// <summary>Picks the source from the paperclip's sheet, then answers the picker it shows.</summary>

@@ -12,8 +12,8 @@ public sealed class BoardTests
     /// <summary>Opens the board from the discussion's Board icon, as the user does, and gives its view.</summary>
     static async Task<BoardView> Open()
     {
-        await TheApp.Run(() => Shell.Current.GoToAsync("//discussion"));
-        await TheApp.Run(() => ((IMenuItemController)Shell.Current.CurrentPage.ToolbarItems.Single(t => t.Text == "Board")).Activate());
+        var discussion = await TheApp.Discussion();
+        await TheApp.Run(() => TheApp.Toolbar(discussion, "Board"));
         await TheApp.Settle();
         return await TheApp.Run(() => TheApp.All<BoardView>(Shell.Current.CurrentPage).Single(v => v.IsVisible));
     }
@@ -24,12 +24,10 @@ public sealed class BoardTests
         await TheApp.Run(async () =>
         {
             if (Shell.Current.CurrentPage is BoardPage) await Shell.Current.Navigation.PopAsync();
-            else ((IMenuItemController)Shell.Current.CurrentPage.ToolbarItems.Single(t => t.Text == "Board")).Activate();
+            else TheApp.Toolbar(Shell.Current.CurrentPage, "Board");
         });
         await TheApp.Settle();
     }
-
-    static Task Press(Element e, string text) => TheApp.Run(() => TheApp.All<Button>(e).First(b => b.Text == text).SendClicked());
 
     [Fact]
     public async Task RefereeSumsUpEachRoundOnTheBoardSeenWhenShownAndRefreshed()
@@ -68,7 +66,7 @@ public sealed class BoardTests
 
         // Refresh asks the referee again.
         var before = await TheApp.Run(() => Engine.Symposium.Board);
-        await Press(board, "Refresh");
+        await TheApp.Press(board, "Refresh");
         await TheApp.Until(() => Engine.Symposium.Board != before, "a refreshed board");
         await Close();
     }
@@ -88,13 +86,13 @@ public sealed class BoardTests
         var board = await Open();
         Assert.Contains("📋 Brew tea  · 0 of 3 done", await TheApp.TextsOf(board));
         Assert.Contains("two spoons", await TheApp.TextsOf(board));
-        await Press(board, "☐");
+        await TheApp.Press(board, "☐");
         Assert.Contains("📋 Brew tea  · 1 of 3 done", await TheApp.TextsOf(board));
         // Kept with the discussion, ticks and all.
         var saved = SymposiumAI.Symposium.FromJson(JsonNode.Parse(File.ReadAllText(await TheApp.Run(() => Engine.File!)))!.AsObject(), null);
         Assert.Equal([true, false, false], saved.StepLists.Single().Steps.Select(s => s.Done));
 
-        await Press(board, "Show again");
+        await TheApp.Press(board, "Show again");
         var again = await TheApp.Run(() => Engine.Symposium.Messages[^1]);
         Assert.Equal(MessageKind.Sys, again.Kind);
         Assert.Equal("📋 **Brew tea**\n\n1. ~~Warm the pot~~ ✓\n2. Add two spoons of leaves\n   ```\n   two spoons\n   ```\n3. Pour boiling water", again.Text);
@@ -102,14 +100,14 @@ public sealed class BoardTests
         int shown = -1;
         Action<int> show = n => shown = n;
         await TheApp.Run(() => Engine.ShowMessage += show);
-        await Press(board, "Claude ↗");
+        await TheApp.Press(board, "Claude ↗");
         await TheApp.Settle();
         await TheApp.Run(() => Engine.ShowMessage -= show);
         Assert.Equal(1, shown);
         Assert.IsNotType<BoardPage>(await TheApp.Run(() => Shell.Current.CurrentPage));
 
         board = await TheApp.Run(() => TheApp.All<BoardView>(Shell.Current.CurrentPage).SingleOrDefault(v => v.IsVisible)) ?? await Open();
-        await Press(board, "Clear");
+        await TheApp.Press(board, "Clear");
         Assert.Empty(await TheApp.Run(() => Engine.Symposium.StepLists));
         Assert.DoesNotContain(await TheApp.TextsOf(board), t => t.StartsWith("📋"));
         await Close();

@@ -15,13 +15,10 @@ public sealed class ContextTests
 
     static async Task<ContextPage> Open(DiscussionPage page)
     {
-        await TheApp.Run(() => ((IMenuItemController)Icon(page)).Activate());
+        await TheApp.Run(() => TheApp.Toolbar(page, "Context"));
         await TheApp.Settle();
         return await TheApp.Run(() => (ContextPage)Shell.Current.CurrentPage);
     }
-
-    static Task Press(ContextPage page, string button, int which = 0) =>
-        TheApp.Run(() => TheApp.All<Button>(page).Where(b => b.Text == button).ElementAt(which).SendClicked());
 
     static Task<List<Editor>> Editors(ContextPage page) => TheApp.Run(() => TheApp.All<Editor>(page).ToList());
 
@@ -56,7 +53,7 @@ public sealed class ContextTests
             context = await Open(page);
             var note = (await Editors(context))[0];
             await TheApp.Run(() => note.Text = "I'm Ada; our bakery sells rye.\n");
-            await Press(context, "Save");
+            await TheApp.Press(context, "Save");
             await TheApp.Settle();
             Assert.Same(page, await TheApp.Run(() => Shell.Current.CurrentPage));
             Assert.Equal("I'm Ada; our bakery sells rye.", File.ReadAllText(NoteFile));
@@ -67,7 +64,7 @@ public sealed class ContextTests
             var editors = await Editors(context);
             Assert.Equal(2, editors.Count);
             await TheApp.Run(() => editors[1].Text = "Here the fair is on Sunday.");
-            await Press(context, "Save");
+            await TheApp.Press(context, "Save");
             await TheApp.Settle();
             var saved = JsonNode.Parse(File.ReadAllText((await TheApp.Run(() => Engine.File))!))!;
             Assert.Equal("Here the fair is on Sunday.", (string?)saved["Context"]);
@@ -94,8 +91,8 @@ public sealed class ContextTests
 
             var context = await Open(page);
             Assert.Contains("Suggestions from the AIs · 2 to review", await TheApp.TextsOf(context));
-            await Press(context, "Approve");
-            await Press(context, "Reject", 1);
+            await TheApp.Press(context, "Approve");
+            await TheApp.Press(context, "Reject", 1);
             Assert.Equal("I run a flower shop in York.\n", (await Editors(context))[0].Text);
             // Leaving with changes asks first; without an answer it stays.
             await TheApp.Run(() => Shell.GetBackButtonBehavior(context).Command.Execute(null));
@@ -104,7 +101,7 @@ public sealed class ContextTests
             Assert.Same(context, await TheApp.Run(() => Shell.Current.CurrentPage));
             Assert.Equal(2, await TheApp.Run(() => Engine.Symposium.Context!.Pending.Count));
 
-            await Press(context, "Save");
+            await TheApp.Press(context, "Save");
             await TheApp.Settle();
             Assert.Equal("I run a flower shop in York.", File.ReadAllText(NoteFile));
             Assert.Empty(await TheApp.Run(() => Engine.Symposium.Context!.Pending));

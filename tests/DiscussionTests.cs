@@ -23,8 +23,7 @@ public sealed class DiscussionTests
         await TheApp.Run(() => Engine.SetRotateFirst(true));
         var page = await TheApp.Discussion();
         var rows = await TheApp.Rows(page);
-        TheApp.Server.PieceDelayMs = 20;
-        try
+        using (TheApp.Slow(20))
         {
             await TheApp.Run(() =>
             {
@@ -36,7 +35,6 @@ public sealed class DiscussionTests
             await TheApp.Until(() => TheApp.Texts(page).Contains("GPT is writing…") && rows.Any(r => r is { Live: true, Who: "GPT", Text.Length: > 0 }), "GPT writing");
             await TheApp.Until(() => !Engine.Symposium.Busy && rows.Count == 3 && !rows.Any(r => r.Live), "the end of the round");
         }
-        finally { TheApp.Server.PieceDelayMs = 5; }
         Assert.Equal([await TheApp.Run(() => Engine.Symposium.UserName), "Claude", "GPT"], rows.Select(r => r.Who));
         Assert.Equal([MessageKind.Human, MessageKind.Chat, MessageKind.Chat], rows.Select(r => r.Kind));
         Assert.StartsWith("[GPT · ", rows[2].Text);
@@ -100,8 +98,7 @@ public sealed class DiscussionTests
         await TheApp.Ready("Claude", "GPT");
         await TheApp.Run(() => Engine.SetRotateFirst(false));
         var page = await TheApp.Discussion();
-        TheApp.Server.PieceDelayMs = 30;
-        try
+        using (TheApp.Slow(30))
         {
             var sending = TheApp.Run(() => Engine.SendAsync("What is a fair way to split chores?", false));
             await TheApp.Until(() => Engine.Live is { Agent.Name: "Claude" }, "Claude writing");
@@ -122,7 +119,6 @@ public sealed class DiscussionTests
             Assert.DoesNotContain("weekdays, cooks.", log[^2].Text);
             Assert.False(await TheApp.Run(() => Engine.Symposium.Busy));
         }
-        finally { TheApp.Server.PieceDelayMs = 5; }
     }
 
     [Fact]

@@ -67,14 +67,13 @@ public sealed class KeysTests
         await TheApp.Settle();
 
         // Settings: Remove, confirmed, forgets the key and Claude leaves.
-        await TheApp.Run(() => Shell.Current.GoToAsync("//settings"));
+        var settings = await TheApp.Tab("settings");
         await TheApp.Settle();
-        var settings = await TheApp.Run(() => Shell.Current.CurrentPage);
         Stubs.Headless.Answer("Remove");
         await TheApp.Run(() => TheApp.All<Button>(settings).First(b => b.Text == "Remove" && b.IsVisible).SendClicked());
         await TheApp.Settle();
         Assert.False(await TheApp.Run(() => Engine.HasKey(Engine.Anthropic)));
         Assert.Empty(await TheApp.Run(() => Engine.ShownNames.ToList()));
-        await TheApp.Run(() => Shell.Current.GoToAsync("//discussion"));
+        await TheApp.Tab("discussion");
     }
 }

@@ -2,7 +2,6 @@ using System.Text;
 using AltaLix;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Storage;
-using Stubs;
 using Stubs.Server;
 using SymposiumAI;
 
@@ -11,12 +10,6 @@ namespace Tests;
 /// <summary>J13: the licence key, the trial and the free taste.</summary>
 public sealed class LicenceTests
 {
-    static Task<Page> Tab(string route) => Headless.RunAsync(async () =>
-    {
-        await Shell.Current.GoToAsync("//" + route);
-        return Shell.Current.CurrentPage;
-    });
-
     /// <summary>Waits until the discussion holds <paramref name="n"/> answers or failed answers.</summary>
     static async Task Answered(int n)
     {
@@ -36,7 +29,7 @@ public sealed class LicenceTests
     public async Task KeysMalformedBadlySignedOrForAnotherProductAreRefusedAndNothingIsKept()
     {
         await TheApp.Ready("Claude");
-        var settings = await Tab("settings");
+        var settings = await TheApp.Tab("settings");
         await TheApp.Run(() => TheApp.All<Button>(settings).First(b => b.Text == "Enter key…").SendClicked());
         await TheApp.Settle();
         var sheet = await TheApp.Run(() => ((NavigationPage)Shell.Current.Navigation.ModalStack[^1]).CurrentPage as LicenceKeyPage);
@@ -58,11 +51,11 @@ public sealed class LicenceTests
             Assert.Null(await SecureStorage.Default.GetAsync("zenrilio_licence_key"));
             Assert.Null(Licence.Current);
         }
-        await TheApp.Run(() => ((IMenuItemController)sheet.ToolbarItems.Single(t => t.Text == "Cancel")).Activate());
+        await TheApp.Run(() => TheApp.Toolbar(sheet, "Cancel"));
         await TheApp.Settle();
         Assert.Null(await sheet.Entered);
         Assert.Contains("Trial", await TheApp.TextsOf(settings));
-        await Tab("discussion");
+        await TheApp.Tab("discussion");
     }
 
     [Fact]
@@ -78,11 +71,11 @@ public sealed class LicenceTests
         Assert.Equal(3, most);
         Assert.Contains(said, t => t.EndsWith("The trial allows up to 3. More comes with buying ZenrilioAI."));
 
-        Assert.Contains("5 left", await TheApp.TextsOf(await Tab("settings")));
+        Assert.Contains("5 left", await TheApp.TextsOf(await TheApp.Tab("settings")));
         string? fifth = null;
         for (int i = 1; i <= 6; i++)
         {
-            var page = await Tab("discussion");
+            var page = await TheApp.Tab("discussion");
             await TheApp.Run(() =>
             {
                 if (i > 1) Engine.NewDiscussion();
@@ -99,7 +92,7 @@ public sealed class LicenceTests
             }
             Assert.Contains(log, m => m.Kind == MessageKind.Chat);
             fifth = await TheApp.Run(() => Engine.File);
-            Assert.Contains(i < 5 ? $"{5 - i} left" : "Used", await TheApp.TextsOf(await Tab("settings")));
+            Assert.Contains(i < 5 ? $"{5 - i} left" : "Used", await TheApp.TextsOf(await TheApp.Tab("settings")));
         }
         // The fifth discussion, counted, may carry on.
         Assert.Null(await TheApp.Run(() => Licence.Blocked(fifth)));
@@ -131,13 +124,13 @@ public sealed class LicenceTests
             Assert.Equal(2, log.Count(m => m.Kind == MessageKind.Chat && m.Text.StartsWith($"[{m.Speaker} · ")));
             Assert.Contains(log, m => m.Kind == MessageKind.Error && m.Text.StartsWith("That's the free taste's 60 replies on this device."));
             Assert.Equal([Path.GetFileNameWithoutExtension(await TheApp.Run(() => Engine.File))], Licence.TasteDiscussions);
-            Assert.Contains(await TheApp.TextsOf(await Tab("settings")), t => t.Contains("60 replies on this Mac: 0 replies left."));
+            Assert.Contains(await TheApp.TextsOf(await TheApp.Tab("settings")), t => t.Contains("60 replies on this Mac: 0 replies left."));
         }
         finally
         {
             await TheApp.Run(() => Licence.Uncount(Engine.File));
             await Taste(false);
-            await Tab("discussion");
+            await TheApp.Tab("discussion");
         }
     }
 }

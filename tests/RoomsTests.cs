@@ -149,8 +149,7 @@ public sealed class RoomsTests
     {
         await TheApp.Ready("Claude", "GPT");
         var page = await TheApp.Discussion();
-        TheApp.Server.PieceDelayMs = 50;
-        try
+        using (TheApp.Slow(50))
         {
             var sending = TheApp.Run(() => Engine.SendAsync("What makes a good museum?", false));
             var sheet = await Sheet(page);
@@ -160,7 +159,6 @@ public sealed class RoomsTests
             await TheApp.Run(() => sheet.Navigation.PopModalAsync());
             await sending;
         }
-        finally { TheApp.Server.PieceDelayMs = 5; }
         Assert.Equal("The main room stays open.", await TheApp.Run(() => Engine.ChangeRooms(() => Engine.Symposium.CloseRoom(Symposium.MainRoom))));
     }
 }

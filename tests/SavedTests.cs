@@ -47,8 +47,7 @@ public sealed class SavedTests
         File.WriteAllText(Path.Combine(AppData.Folder, "analyses", tea + ".json"), "[]");
         File.WriteAllText(boards, new JsonObject { [tea] = new JsonObject { ["OnTheTable"] = "tea" } }.ToJsonString());
 
-        await TheApp.Run(() => Shell.Current.GoToAsync("//discussions"));
-        var page = await TheApp.Run(() => Shell.Current.CurrentPage);
+        var page = await TheApp.Tab("discussions");
         Assert.Superset(new HashSet<string> { tea, bikes }, (await Rows(page)).Select(r => r.Item.Title).ToHashSet());
 
         // A word of the text only finds that discussion, with the words around it.
@@ -112,13 +111,13 @@ public sealed class SavedTests
         await TheApp.Settle();
         Assert.Single(await TheApp.Run(Engine.RecentlyDeleted));
         Headless.Answer("Empty");
-        await TheApp.Run(() => ((IMenuItemController)deleted.ToolbarItems.Single(t => t.Text == "Empty")).Activate());
+        await TheApp.Run(() => TheApp.Toolbar(deleted, "Empty"));
         await TheApp.Settle();
         Assert.Contains("Nothing here.", await TheApp.TextsOf(deleted));
         Assert.Equal(["index.json"], Directory.GetFileSystemEntries(Path.Combine(AppData.Folder, "Deleted")).Select(Path.GetFileName));
         Assert.DoesNotContain(await TheApp.Run(Engine.SavedDiscussions), d => d.Title is "Morning tea" || d.Title == bikes);
         await TheApp.Run(() => Shell.Current.Navigation.PopAsync());
-        await TheApp.Run(() => Shell.Current.GoToAsync("//discussion"));
+        await TheApp.Tab("discussion");
     }
 
     [Fact]

@@ -24,7 +24,7 @@ public sealed class SubscriptionTests : IAsyncLifetime
     {
         Environment.SetEnvironmentVariable("PATH", Programs + Path.PathSeparator + _path);
         await TheApp.Ready("Claude", "GPT");
-        await TheApp.Run(() => Shell.Current.GoToAsync("//settings"));
+        await TheApp.Tab("settings");
     }
 
     public async Task DisposeAsync()
@@ -44,7 +44,7 @@ public sealed class SubscriptionTests : IAsyncLifetime
             return ((Switch)toggle.Children[0], (Label)((Layout)toggle.Parent).Children[1]);
         });
         await TheApp.Run(() => { on.IsToggled = false; on.IsToggled = true; });
-        for (var i = 0; i < 100 && (await TheApp.Run(() => status.Text)).StartsWith("Checking"); i++) await Task.Delay(100);
+        await TheApp.Until(() => !status.Text.StartsWith("Checking"), ai + " checked");
         return await TheApp.Run(() => status.Text);
     }
 

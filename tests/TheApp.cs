@@ -82,12 +82,32 @@ public static class TheApp
         await Settle();
     }
 
-    /// <summary>The Discussion tab's page.</summary>
-    public static async Task<DiscussionPage> Discussion()
+    /// <summary>The page of the tab at <paramref name="route"/>, gone to.</summary>
+    public static Task<Page> Tab(string route) => Headless.RunAsync(async () =>
     {
-        await Run(() => Shell.Current.GoToAsync("//discussion"));
-        return await Run(() => (DiscussionPage)Shell.Current.CurrentPage);
+        await Shell.Current.GoToAsync("//" + route);
+        return Shell.Current.CurrentPage;
+    });
+
+    /// <summary>The Discussion tab's page.</summary>
+    public static async Task<DiscussionPage> Discussion() => (DiscussionPage)await Tab("discussion");
+
+    /// <summary>Activates the page's toolbar item named <paramref name="text"/> (on the main thread).</summary>
+    public static void Toolbar(Page page, string text) => ((IMenuItemController)page.ToolbarItems.Single(t => t.Text == text)).Activate();
+
+    /// <summary>Presses the button with this text under <paramref name="root"/> (the first, or the one at <paramref name="which"/>).</summary>
+    public static Task Press(Element root, string text, int which = 0) =>
+        Run(() => All<Button>(root).Where(b => b.Text == text).ElementAt(which).SendClicked());
+
+    /// <summary>The stand-in's replies streamed with <paramref name="ms"/> between pieces until disposed, then as before.</summary>
+    public static IDisposable Slow(int ms)
+    {
+        var before = Server.PieceDelayMs;
+        Server.PieceDelayMs = ms;
+        return new Undo(() => Server.PieceDelayMs = before);
     }
+
+    sealed class Undo(Action undo) : IDisposable { public void Dispose() => undo(); }
 
     /// <summary>The rows the discussion's list shows (headless, a CollectionView makes no item views).</summary>
     public static Task<ObservableCollection<MessageRow>> Rows(DiscussionPage page) => Run(() =>

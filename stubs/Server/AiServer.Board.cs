@@ -48,7 +48,6 @@ public sealed partial class AiServer
         static string Cap(string t) => t.Length > 0 ? char.ToUpper(t[0]) + t[1..] : t;
         var list = string.Concat((parts.Count > 0 ? parts : ["Read the question again", "Try it", "Check the result"]).Select((p, i) =>
             $"{i + 1}. {Cap(p.Replace("`", ""))}" + (Regex.Match(p, "`([^`]+)`") is { Success: true } c ? $":\n   ```\n   {c.Groups[1].Value}\n   ```\n" : "\n")));
-        var reply = Context(ai, model, system, messages) ?? Discussion(ai, model, system, messages);
-        return $"{reply}\n\n[STEPS for {last!.Groups[1].Value}] {(title.Length > 0 ? Cap(title) : "Steps")}\n{list}[/STEPS]";
+        return $"{Discussion(ai, model, system, messages)}\n\n[STEPS for {last!.Groups[1].Value}] {(title.Length > 0 ? Cap(title) : "Steps")}\n{list}[/STEPS]";
     }
 }

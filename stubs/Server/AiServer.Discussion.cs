@@ -10,7 +10,8 @@ public sealed partial class AiServer
     /// <summary>
     /// The reply to a discussion prompt, or null for any other request. "Nothing to add." when the prompt asks for it and
     /// an answer given before the latest message has every key word of that message; else the usual reply on that message,
-    /// ending "@NAME" when the prompt offers hand-offs and the message asks to bring in, pass or hand to another AI.
+    /// bearing the context notes in mind (see Context), ending "@NAME" when the prompt offers hand-offs and the message asks
+    /// to bring in, pass or hand to another AI.
     /// </summary>
     static string? Discussion(string ai, string model, string system, IReadOnlyList<(string Role, string Text)> messages)
     {
@@ -22,7 +23,7 @@ public sealed partial class AiServer
         if (prompt.Contains("reply only \"Nothing to add.\"") && words.Count > 0 && entries.Any(e =>
                 e.Index < last.Index && e.Groups[2].Value == "AI" && words.All(e.Groups[3].Value.ToLowerInvariant().Contains)))
             return "Nothing to add.";
-        var reply = Reply(ai, model, "", [("user", asked)]);
+        var reply = Plain(ai, model, "", [("user", asked)]) + Context(prompt);
         var to = Regex.Matches(asked, @"\b(?:bring in|(?:hand|pass) (?:it |the floor )?(?:over )?to)\s+@?([\w-]+)", RegexOptions.IgnoreCase)
             .Select(m => m.Groups[1].Value).FirstOrDefault(n => !n.Equals(ai, StringComparison.OrdinalIgnoreCase));
         return to is not null && prompt.Contains("end your reply with @Name") ? $"{reply}\n\n@{to}" : reply;

@@ -16,12 +16,12 @@ public sealed class TasteServer : IDisposable
     public const string LicenceHost = "licence.distillai.com", TasteHost = "taste.zenrilioai.com";
     public const int Replies = 60, Discussions = 3, Biggest = 100_000;
 
-    /// <summary>The model each taste AI is asked on, and its host at the companies' stand-in.</summary>
-    static readonly Dictionary<string, (string Model, string Host, string Path)> Ais = new()
+    /// <summary>The model each taste AI is asked on (its host and chat path: the companies' stand-in's own).</summary>
+    static readonly Dictionary<string, string> Ais = new()
     {
-        ["GPT"] = ("gpt-5-mini", "api.openai.com", "/v1/chat/completions"),
-        ["Gemini"] = ("gemini-2.5-flash", "generativelanguage.googleapis.com", "/v1beta/models/gemini-2.5-flash:generateContent"),
-        ["Mistral"] = ("mistral-small-latest", "api.mistral.ai", "/v1/chat/completions"),
+        ["GPT"] = "gpt-5-mini",
+        ["Gemini"] = "gemini-2.5-flash",
+        ["Mistral"] = "mistral-small-latest",
     };
 
     readonly HttpListener _http = new();
@@ -87,14 +87,15 @@ public sealed class TasteServer : IDisposable
     HashSet<string> Taken(string device) => _discussions.TryGetValue(device, out var s) ? s : _discussions[device] = [];
 
     /// <summary>Asks the companies' stand-in in its own request shape; the answer's text and model, or nulls.</summary>
-    async Task<(string?, string?)> ForwardAsync(string ai, (string Model, string Host, string Path) to, string prompt)
+    async Task<(string?, string?)> ForwardAsync(string ai, string model, string prompt)
     {
         var gemini = ai == "Gemini";
-        using var req = new HttpRequestMessage(HttpMethod.Post, $"{_aiBase}/{to.Host}{to.Path}")
+        var to = AiServer.Apis.First(a => a.Ai == ai);
+        using var req = new HttpRequestMessage(HttpMethod.Post, $"{_aiBase}/{to.Host}{to.Chat}{(gemini ? model + ":generateContent" : "")}")
         {
             Content = JsonContent.Create(gemini
                 ? new { contents = new[] { new { role = "user", parts = new[] { new { text = prompt } } } } }
-                : (object)new { model = to.Model, messages = new[] { new { role = "user", content = prompt } } }),
+                : (object)new { model, messages = new[] { new { role = "user", content = prompt } } }),
         };
         if (gemini) req.Headers.Add("x-goog-api-key", _aiKey);
         else req.Headers.Authorization = new("Bearer", _aiKey);
