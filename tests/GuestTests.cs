@@ -121,6 +121,38 @@ public sealed class GuestTests
         await TheApp.Settle();
     }
 
+    /// <summary>A guest writes to the main room, the one guests read, and only where the licence lets the user write.</summary>
+    [Fact]
+    public async Task AGuestsMessageGoesToTheMainRoomAndNotPastTheLicence()
+    {
+        await TheApp.Ready("Claude", "GPT");
+        var (_, invite) = await OpenInviteAsync();
+        var ana = await JoinAsync(Engine.Host!.Code);
+        var notes = await TheApp.Run(() => Engine.Symposium.CurrentRoom = Engine.Symposium.OpenBreakout(Engine.Agents.Where(a => a.Name == "GPT"), "Notes").Id);
+        Assert.True((await ana.PostAsync("/say", new StringContent("Which shelf layout suits a small shop?"))).IsSuccessStatusCode);
+        await TheApp.Until(() => Engine.Symposium.Messages.SkipWhile(m => m.Speaker != "Ana").Any(m => m.Speaker == "Claude"), "Ana answered");
+        var log = await TheApp.Run(() => Engine.Symposium.Messages.ToList());
+        Assert.Equal(Symposium.MainRoom, log.Single(m => m.Speaker == "Ana").Room);
+        Assert.DoesNotContain(log, m => m.Room == notes);
+
+        // Five trial discussions used: a new one refuses Ana's message and file with the licence's reason, and no AI is asked.
+        var used = Enumerable.Range(1, 5).Select(i => $"guest-trial-{i}.json").ToList();
+        await TheApp.Run(() => { used.ForEach(Licence.Count); Engine.NewDiscussion(); });
+        try
+        {
+            var said = await ana.PostAsync("/say", new StringContent("And for a bakery?"));
+            Assert.Equal(HttpStatusCode.Conflict, said.StatusCode);
+            Assert.StartsWith("That's the 5 trial discussions.", await said.Content.ReadAsStringAsync());
+            var sent = await ana.PostAsync("/file?name=notes.txt", new ByteArrayContent("Opening hours: 9-5"u8.ToArray()));
+            Assert.StartsWith("That's the 5 trial discussions.", await sent.Content.ReadAsStringAsync());
+            await TheApp.Settle();
+            Assert.Empty(await TheApp.Run(() => Engine.Symposium.Messages.ToList()));
+        }
+        finally { await TheApp.Run(() => used.ForEach(Licence.Uncount)); }
+        await TapAsync(invite, "Stop sharing");
+        await TheApp.Settle();
+    }
+
     /// <summary>Report.cs: a guest's message is reported by e-mail, and "Report and remove" removes the guest.</summary>
     [Fact]
     public async Task ReportAndRemoveMailsTheMessageAndRemovesTheGuest()

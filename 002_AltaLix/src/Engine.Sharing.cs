@@ -67,15 +67,17 @@ public static partial class Engine
             IsMine(name) || Agents.Any(a => string.Equals(a.Name, name, StringComparison.OrdinalIgnoreCase))
                 ? $"{name} is taken here. Choose another name." : null);
 
-        // Joins after any round already going; the page learns of it from the log.
-        public Task<string?> SayAsync(string guest, string text)
+        // Joins after any round already going, unless the licence refuses the discussion; the page learns of it from the log.
+        public Task<string?> SayAsync(string guest, string text) => MainThread.InvokeOnMainThreadAsync(() =>
         {
+            if (Licence.Blocked(File) is { } why) return why;
             _ = SendAsync(text, false, guest);
-            return Task.FromResult<string?>(null);
-        }
+            return (string?)null;
+        });
 
         public Task<string?> FileAsync(string guest, string file, byte[] bytes) => MainThread.InvokeOnMainThreadAsync(() =>
         {
+            if (Licence.Blocked(File) is { } why) return why;
             if (GuestFile is not { } offer) return "The host can't take files now.";
             _ = offer(guest, file, bytes);
             return (string?)null;

@@ -74,8 +74,8 @@ public static partial class Engine
     /// <summary>Sends the user's message to the current room, or to each open room of its group.</summary>
     public static Task SendAsync(string text, bool each) => SendAsync(text, each, Symposium.UserName);
 
-    /// <summary>Sends a message from <paramref name="who"/> (the user, or a guest by name) as the user's is sent; the
-    /// AIs answer it after any round already going.</summary>
+    /// <summary>Sends a message from <paramref name="who"/> (the user, or a guest by name) as the user's is sent, a
+    /// guest's to the main room that guests read; the AIs answer it after any round already going.</summary>
     internal static async Task SendAsync(string text, bool each, string who)
     {
         if (!MainThread.IsMainThread) { await MainThread.InvokeOnMainThreadAsync(() => SendAsync(text, each, who)); return; }
@@ -85,7 +85,7 @@ public static partial class Engine
         s.RotateFirst = RotateFirst;
         s.NothingToAdd = NothingToAdd;
         s.HandOffs = Licence.HandOffs(HandOffLimit);
-        var room = s.GetRoom(s.CurrentRoom)!;
+        var room = s.GetRoom(IsMine(who) ? s.CurrentRoom : Symposium.MainRoom)!;
         // The answers go on while the app is in the background, until the system takes its time back.
         using var guard = new BackgroundGuard(s.Stop);
         await s.SendAsync(text, who, each && room.Group is { } group
