@@ -50,19 +50,21 @@ public sealed class BoardTests
         Assert.Contains(texts, t => t.StartsWith("Claude: [Claude · ") && t.EndsWith("  #1"));
         Assert.Contains(texts, t => t.StartsWith("GPT: [GPT · ") && t.EndsWith("  #2"));
         Assert.Contains("Should the bookshop use Postgres or SQLite?\n   → Postgres  (mostly suggested)\n   – SQLite  #0 #1 #2", texts);
+        Assert.Contains("• Postgres: every AI  #1 #2", texts);
         Assert.False(await TheApp.Run(() => Engine.BoardUnseen));
         var title = Path.GetFileNameWithoutExtension(await TheApp.Run(() => Engine.File!));
         Assert.Equal("Should the bookshop use Postgres or SQLite?",
             (string?)JsonNode.Parse(File.ReadAllText(Path.Combine(AppData.Folder, "referee-boards.json")))![title]!["waiting"]![0]!["question"]);
 
-        // A board made while the board is away stays unseen until it is shown.
+        // A board made while the board is away stays unseen until it is shown; an option one AI names alone is disputed.
         await Close();
-        await TheApp.Run(() => Engine.SendAsync("What about backups?", false));
-        await TheApp.Until(() => Engine.Symposium.Board!.UpTo == 6, "the second board");
+        await TheApp.Run(() => Engine.SendAsync("@GPT what about SQLite backups?", false));
+        await TheApp.Until(() => Engine.Symposium.Board!.UpTo == 5, "the second board");
         await TheApp.Settle();
         Assert.True(await TheApp.Run(() => Engine.BoardUnseen));
         board = await Open();
         Assert.False(await TheApp.Run(() => Engine.BoardUnseen));
+        Assert.Contains("• SQLite: GPT only  #4", await TheApp.TextsOf(board));
 
         // Refresh asks the referee again.
         var before = await TheApp.Run(() => Engine.Symposium.Board);
@@ -75,11 +77,13 @@ public sealed class BoardTests
     public async Task StepsInAReplyBecomeAListThatTicksShowsAgainLinksAndClears()
     {
         await TheApp.Ready("Claude", "GPT");
+        // Asked after a first exchange, which names no steps and gives no list.
+        await TheApp.Run(() => Engine.SendAsync("What steps does good tea take?", false));
         await TheApp.Run(() => Engine.SendAsync("@Claude give me the steps to brew tea: warm the pot, add `two spoons` of leaves, then pour boiling water", false));
         var list = await TheApp.Run(() => Assert.Single(Engine.Symposium.StepLists));
-        Assert.Equal(("Brew tea", "Claude", 1), (list.Title, list.By, list.Source));
+        Assert.Equal(("Brew tea", "Claude", "You", 4), (list.Title, list.By, list.For, list.Source));
         Assert.Equal(["Warm the pot", "Add two spoons of leaves", "Pour boiling water"], list.Steps.Select(s => s.Do));
-        var reply = await TheApp.Run(() => Engine.Symposium.Messages[1].Text);
+        var reply = await TheApp.Run(() => Engine.Symposium.Messages[4].Text);
         Assert.Contains("\n\n📋 **Brew tea**\n\n1. Warm the pot\n", Steps.ForChat(reply, list.For));
         Assert.DoesNotContain("STEPS", Steps.ForChat(reply, list.For));
 
@@ -103,7 +107,7 @@ public sealed class BoardTests
         await TheApp.Press(board, "Claude ↗");
         await TheApp.Settle();
         await TheApp.Run(() => Engine.ShowMessage -= show);
-        Assert.Equal(1, shown);
+        Assert.Equal(4, shown);
         Assert.IsNotType<BoardPage>(await TheApp.Run(() => Shell.Current.CurrentPage));
 
         board = await TheApp.Run(() => TheApp.All<BoardView>(Shell.Current.CurrentPage).SingleOrDefault(v => v.IsVisible)) ?? await Open();

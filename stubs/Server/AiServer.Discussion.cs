@@ -16,7 +16,7 @@ public sealed partial class AiServer
     static string? Discussion(string ai, string model, string system, IReadOnlyList<(string Role, string Text)> messages)
     {
         var prompt = Asked(messages);
-        var entries = Regex.Matches(prompt, @"^### (.+?) \((person|AI)\)\n(.*?)(?=^### |\z)", RegexOptions.Multiline | RegexOptions.Singleline);
+        var entries = Regex.Matches(prompt, @"^### ([^\n]+?) \((person|AI)\)\n(.*?)(?=^### |\z)", RegexOptions.Multiline | RegexOptions.Singleline);
         if (entries.LastOrDefault(e => e.Groups[2].Value == "person") is not { } last) return null;
         var asked = last.Groups[3].Value.Trim();
         var words = KeyWords(asked).ToList();
@@ -31,5 +31,5 @@ public sealed partial class AiServer
 
     /// <summary>The prompt's latest "### NAME (person)" entry (group 1 NAME, group 2 its text), or null.</summary>
     static Match? LastPerson(string prompt)
-        => Regex.Matches(prompt, @"^### (.+?) \(person\)\n(.*?)(?=^### |\z)", RegexOptions.Multiline | RegexOptions.Singleline).LastOrDefault();
+        => Regex.Matches(prompt, @"^### ([^\n]+?) \(person\)\n(.*?)(?=^### |\z)", RegexOptions.Multiline | RegexOptions.Singleline).LastOrDefault();
 }
