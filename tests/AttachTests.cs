@@ -22,9 +22,9 @@ public sealed class AttachTests
         var page = await Page();
         await Choose(page, "Photo Library", Photos(Temp("holiday.png", Png(3000, 2000))));
         await Tray(page, 1);
-        await Choose(page, "Choose File", Files(Temp("notes.pdf", Pdf), Temp("plan.txt", "step one"u8.ToArray())));
+        await Choose(page, "Choose File", Files(Temp("plan.txt", "photosynthesis"u8.ToArray()), Temp("notes.pdf", Pdf)));
         // The library names the photo without extension: it is saved as a JPEG all the same.
-        Assert.Equal(["holiday.jpg", "notes.pdf", "plan.txt"], await Tray(page, 3));
+        Assert.Equal(["holiday.jpg", "plan.txt", "notes.pdf"], await Tray(page, 3));
 
         await TheApp.Run(() =>
         {
@@ -35,14 +35,15 @@ public sealed class AttachTests
         await TheApp.Until(() => !Engine.Symposium.Busy, "the answers");
         Assert.Empty(await Tray(page));
         var log = await TheApp.Run(() => Engine.Symposium.Messages.ToList());
-        Assert.Equal("What do you see?\n\n![picture 1](attachments/holiday.jpg)\n[📎 notes.pdf](attachments/notes.pdf)\n"
-            + "[📎 plan.txt](attachments/plan.txt)", log.Single(m => m.Kind == MessageKind.Human).Text);
+        Assert.Equal("What do you see?\n\n![picture 1](attachments/holiday.jpg)\n[📎 plan.txt](attachments/plan.txt)\n"
+            + "[📎 notes.pdf](attachments/notes.pdf)", log.Single(m => m.Kind == MessageKind.Human).Text);
         // Each AI got the picture as an image (re-encoded: JPEG, longest side 1568), the PDF as a document and the text
-        // file as text.
+        // file as text, each once: GPT too, though Claude's reply before its own quotes the PDF's link.
         foreach (var reply in new[] { "Claude", "GPT" }.Select(ai => log.Single(m => m.Speaker == ai).Text))
         {
-            Assert.Contains("--- plan.txt --- step one --- end of plan.txt ---", reply);
+            Assert.Contains("what matters most here is photosynthesis", reply);
             Assert.Contains("Received: image/jpeg (JPEG 1568×1045); application/pdf", reply);
+            Assert.Equal(2, reply[reply.IndexOf("Received: ")..].Split(';').Length);
         }
     }
 

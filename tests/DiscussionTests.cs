@@ -1,5 +1,6 @@
 using AltaLix;
 using Microsoft.Maui.Controls;
+using Stubs;
 using SymposiumAI;
 
 namespace Tests;
@@ -47,6 +48,22 @@ public sealed class DiscussionTests
         var saved = await TheApp.Run(() => Engine.SavedDiscussions().Single(d => d.File == file));
         Assert.Equal(3, saved.Messages);
         Assert.Contains(rows[2].Text, saved.All);
+    }
+
+    /// <summary>The controls mark and change the open discussion's posture, the one its AIs are asked with.</summary>
+    [Fact]
+    public async Task TheControlsShowAndChangeTheOpenDiscussionsPosture()
+    {
+        await TheApp.Ready("Claude");
+        await TheApp.Run(() => Engine.SetPosture("balanced"));
+        await Send("Is tea better than coffee?");
+        var file = await TheApp.Run(() => Engine.File);
+        await TheApp.Run(() => { Engine.NewDiscussion(); Engine.SetPosture("critical"); Engine.Reopen(file); });
+        var controls = await TheApp.Run(() => new ControlsPage());
+        var critical = await TheApp.Run(() => TheApp.All<Border>(controls).Single(b => SemanticProperties.GetDescription(b) == "Critical"));
+        Assert.True(await TheApp.Run(() => TheApp.All<Border>(controls).Any(b => SemanticProperties.GetDescription(b) == "Balanced, chosen")));
+        await TheApp.Run(() => Headless.Tap(critical));
+        Assert.Equal("critical", await TheApp.Run(() => Engine.Symposium.Posture));
     }
 
     [Fact]

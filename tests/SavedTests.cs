@@ -121,6 +121,28 @@ public sealed class SavedTests
     }
 
     [Fact]
+    public async Task AnotherDiscussionWontOpenWhileTheAIsAnswerSoTheAnswerIsKept()
+    {
+        await TheApp.Ready("Claude");
+        await TheApp.Run(() => Engine.SendAsync("Where do swallows spend the winter?", false));
+        var swallows = new DiscussionsView.Row(await TheApp.Run(() => Engine.SavedDiscussions().Single(d => d.File == Engine.File)), null);
+        await TheApp.Run(Engine.NewDiscussion);
+        var page = await TheApp.Tab("discussions");
+        using (TheApp.Slow(20))
+        {
+            var asked = TheApp.Run(() => Engine.SendAsync("How do bees find their way home?", false));
+            await TheApp.Until(() => Engine.Symposium.Busy, "Claude answering");
+            await TheApp.Run(() => Headless.Tap(TheApp.All<VerticalStackLayout>(Cell(page, swallows)).First()));
+            await asked;
+        }
+        await TheApp.Settle();
+        Assert.Contains("ZenrilioAI\nThat discussion couldn't be opened: wait for the AIs to finish, or Stop, first.\n[OK]", Headless.Shown);
+        var bees = await TheApp.Run(() => Engine.SavedDiscussions().Single(d => d.File == Engine.File));
+        Assert.Equal(("How do bees find their way home?", 2), (bees.Title, bees.Messages));
+        await TheApp.Tab("discussion");
+    }
+
+    [Fact]
     public async Task DeletingTheOpenOneStartsAfreshRestoreWontTakeANameInUseAndOldOnesGo()
     {
         await TheApp.Ready("Claude");

@@ -7,8 +7,9 @@ public static partial class Engine
 {
     public static event Action? ControlsChanged;
 
-    public static string Posture => Valid(Preferences.Get("controls_posture", ""), DiscussionControls.Postures);
-    /// <summary>The app's posture, which the open discussion takes too.</summary>
+    /// <summary>The open discussion's posture, the one its AIs are asked with; the app's while it has none yet.</summary>
+    public static string Posture => Valid(Symposium?.Posture ?? Preferences.Get("controls_posture", ""), DiscussionControls.Postures);
+    /// <summary>Sets the app's posture, which the open discussion takes too.</summary>
     public static void SetPosture(string id)
     {
         Preferences.Set("controls_posture", Symposium.Posture = Valid(id, DiscussionControls.Postures));

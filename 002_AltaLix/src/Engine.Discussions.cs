@@ -81,6 +81,7 @@ public static partial class Engine
     public static string? Reopen(string file)
     {
         if (file == File) return null;
+        if (Symposium.Busy) return "wait for the AIs to finish, or Stop, first.";
         if (Load(file) is not { } s) return "it couldn't be read.";
         SaveNow();
         Use(s, file);

@@ -107,12 +107,9 @@ public static partial class Engine
     /// <summary>The free taste's AIs, asked through ZenrilioAI's taste server; its refusals reworded by their codes.</summary>
     static readonly string[] TasteAis = ["GPT", "Gemini", "Mistral"];
 
-    static EitherConnector MakeTaste(string ai)
-    {
-        var taste = new TasteConnector(ai, () => Licence.TasteBearer, () => Path.GetFileNameWithoutExtension(File), Licence.TasteHeaders,
-            () => _ = Licence.RefreshTasteAsync());
-        return new EitherConnector(new ApiConnector(ai, () => null), () => taste, () => true, e => StoreTaste.Reword(e, ai));
-    }
+    static EitherConnector MakeTaste(string ai) => new(new TasteConnector(ai, () => Licence.TasteBearer,
+        () => Path.GetFileNameWithoutExtension(File), Licence.TasteHeaders, () => _ = Licence.RefreshTasteAsync()), () => null, () => false,
+        e => StoreTaste.Reword(e, ai));
 
     static EitherConnector Make(Vendor v)
     {

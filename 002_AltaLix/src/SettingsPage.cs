@@ -284,6 +284,8 @@ namespace AltaLix
                 remove.IsVisible = has;
             }
             Refresh();
+            // A key added or removed elsewhere (the keys sheet) while this page was hidden shows when it appears again.
+            Appearing += (_, _) => Refresh();
 
             save.Clicked += async (_, _) =>
             {

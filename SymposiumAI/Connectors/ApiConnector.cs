@@ -10,8 +10,9 @@ namespace SymposiumAI;
 /// Completions, Gemini streamGenerateContent, and the OpenAI-compatible APIs of xAI, Perplexity, Mistral and DeepSeek.
 /// With the environment variable ZENRILIO_API_BASE set (e.g. http://127.0.0.1:5199), every request goes to
 /// {ZENRILIO_API_BASE}/{host}{path} instead of https://{host}{path}: that is how the stand-in server is used.
+/// The free taste's AIs are asked another way (TasteConnector).
 /// </summary>
-public sealed class ApiConnector : IAgentConnector
+public class ApiConnector : IAgentConnector
 {
     enum Shape { Anthropic, OpenAi, Gemini }
 
@@ -88,13 +89,13 @@ public sealed class ApiConnector : IAgentConnector
     public static IReadOnlyList<string> Ais { get; } = [.. Companies.Select(c => c.Ai)];
 
     public string Ai => _c.Ai;
-    public IEnumerable<ModelChoice> Choices => _c.Choices;
+    public virtual IEnumerable<ModelChoice> Choices => _c.Choices;
 
     /// <summary>The model asked now: the chosen one when it is still offered, else the first choice.</summary>
-    public string Model => _model() is { } m && _c.Choices.Any(c => c.Id == m) ? m : _c.Choices[0].Id;
+    public virtual string? Model => _model() is { } m && _c.Choices.Any(c => c.Id == m) ? m : _c.Choices[0].Id;
 
     /// <summary>The same AI and key asked on the cheapest model (for the referee's board).</summary>
-    public ApiConnector Quick => new(_c.Ai, _key, () => _c.Quick);
+    public virtual ApiConnector Quick => new(_c.Ai, _key, () => _c.Quick);
 
     /// <summary>A model id's display name ("claude-sonnet-4-5-20250929" → "Claude Sonnet 4.5"): the choice whose id is
     /// the longest start of it. An id no choice covers is shown as it is.</summary>
@@ -102,7 +103,7 @@ public sealed class ApiConnector : IAgentConnector
         : Companies.FirstOrDefault(c => c.Ai == ai)?.Choices.Where(c => id.StartsWith(c.Id, StringComparison.OrdinalIgnoreCase))
             .MaxBy(c => c.Id.Length)?.Name ?? id;
 
-    public string? Problem
+    public virtual string? Problem
         => string.IsNullOrWhiteSpace(_key()) ? $"There's no {_c.Name} key{For(_c)} yet. Add one in Settings → API keys." : null;
 
     public bool CanEdit => false;
@@ -113,7 +114,7 @@ public sealed class ApiConnector : IAgentConnector
     public (string Exe, string Args)? SignInCommand => null;
     public Task<bool?> SignedInAsync(CancellationToken cancel) => Task.FromResult<bool?>(null);
 
-    public async Task<AgentReply> AskAsync(string prompt, string folder, AgentAccess access, CancellationToken cancel)
+    public virtual async Task<AgentReply> AskAsync(string prompt, string folder, AgentAccess access, CancellationToken cancel)
     {
         if (Problem is { } problem) throw new AgentException(problem);
         var model = Model;
@@ -193,15 +194,19 @@ public sealed class ApiConnector : IAgentConnector
     /// <summary>An attachment link as Attach.Compose writes it: a picture (group 1 FILE) or a file (group 2 NAME, 3 FILE).</summary>
     static readonly Regex Link = new($"{Symposium.PictureLink}|{Attachments.FileLink}", RegexOptions.Compiled);
 
+    /// <summary>A message's heading in the app's prompts (the discussion's, the board's, the analyses'); group p: a person's.</summary>
+    static readonly Regex Heading = new(@"^(?:(?<p>### .*\(person\)|=== .* asked ===)|### .*|=== .* ===)$", RegexOptions.Multiline | RegexOptions.Compiled);
+
     /// <summary>The prompt as the parts its company's API takes, each attachment (read from attachments/FILE under the
-    /// folder) just after its link: pictures as images, PDFs as documents, text files as text in the words. Null when
-    /// nothing linked is there to send. DeepSeek reads words only; of the OpenAI-shaped APIs only OpenAI's takes PDFs.</summary>
+    /// folder) just after its link in a person's message, once: pictures as images, PDFs as documents, text files as text in
+    /// the words; a link an AI quoted stays words. Null when nothing linked is there to send. DeepSeek reads words only; of
+    /// the OpenAI-shaped APIs only OpenAI's takes PDFs.</summary>
     static JsonArray? Parts(Company c, string prompt, string? folder)
     {
         if (folder is null || !prompt.Contains("](attachments/")) return null;
         var parts = new JsonArray();
         var words = new StringBuilder();
-        var (at, any) = (0, false);
+        var (at, any, heads, sent) = (0, false, Heading.Matches(prompt), new HashSet<string>());
         void Words() { if (words.Length > 0) parts.Add(c.Shape == Shape.Gemini ? new JsonObject { ["text"] = words.ToString() }
             : new JsonObject { ["type"] = "text", ["text"] = words.ToString() }); words.Clear(); }
         foreach (Match m in Link.Matches(prompt))
@@ -210,7 +215,8 @@ public sealed class ApiConnector : IAgentConnector
             at = m.Index + m.Length;
             var (file, name) = m.Groups[1].Success ? (m.Groups[1].Value, "") : (m.Groups[3].Value, m.Groups[2].Value);
             var path = Path.Combine(folder, "attachments", file);
-            if (Path.GetFileName(file) != file || !File.Exists(path)) continue;
+            if (heads.LastOrDefault(h => h.Index < m.Index)?.Groups["p"].Success != true || !sent.Add(file)
+                || Path.GetFileName(file) != file || !File.Exists(path)) continue;
             var kind = Attachments.Of(file);
             if (kind == Attachments.Kind.Text)
             {

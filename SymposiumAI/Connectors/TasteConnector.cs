@@ -4,27 +4,24 @@ namespace SymposiumAI;
 
 /// <summary>
 /// The free taste: GPT, Gemini or Mistral asked through ZenrilioAI's taste server, which answers with its own keys and
-/// counts replies and discussions per device (<paramref name="bearer"/>). A refusal keeps the server's code in
+/// models (so there is no key and no model to choose, and the referee asks it too) and counts replies and discussions per
+/// device (<paramref name="bearer"/>). A refusal keeps the server's code in
 /// <see cref="AgentException.Code"/> for the app to reword. <paramref name="discussion"/> names the open discussion; only
 /// a one-way code of it is sent. <paramref name="answered"/> runs after each reply (the count left has changed).
 /// </summary>
 public sealed class TasteConnector(string ai, Func<string> bearer, Func<string?> discussion,
-    Func<IReadOnlyDictionary<string, string>?>? headers = null, Action? answered = null) : IAgentConnector
+    Func<IReadOnlyDictionary<string, string>?>? headers = null, Action? answered = null) : ApiConnector(ai, () => null)
 {
-    public string Ai => ai;
-    public string? Problem => null;
-    public bool CanEdit => false;
-    public bool HasTools => false;
-    public bool KeepsSessions => false;
-    public string NoToolsGap => ApiConnector.NoTools;
-    public (string Exe, string Args)? SignInCommand => null;
-    public Task<bool?> SignedInAsync(CancellationToken cancel) => Task.FromResult<bool?>(null);
+    public override string? Problem => null;
+    public override IEnumerable<ModelChoice> Choices => [];
+    public override string? Model => null;
+    public override ApiConnector Quick => this;
 
-    public async Task<AgentReply> AskAsync(string prompt, string folder, AgentAccess access, CancellationToken cancel)
+    public override async Task<AgentReply> AskAsync(string prompt, string folder, AgentAccess access, CancellationToken cancel)
     {
         var code = discussion() is { Length: > 0 } d ? ZenrilioTaste.Code(d)[..32] : "";
         using var req = ZenrilioTaste.Request(HttpMethod.Post, "/v1/ask", bearer(), headers);
-        req.Content = ApiConnector.Json(new() { ["ai"] = ai, ["prompt"] = prompt, ["discussion"] = code });
+        req.Content = ApiConnector.Json(new() { ["ai"] = Ai, ["prompt"] = prompt, ["discussion"] = code });
         try
         {
             using var res = await ZenrilioTaste.Http.SendAsync(req, cancel);
