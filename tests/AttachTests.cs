@@ -86,10 +86,12 @@ public sealed class AttachTests
         Assert.Equal(["beach.jpg", "ticket.pdf"], await Tray(page, 2));
         Assert.False(Directory.Exists(Path.GetDirectoryName(written[0])));
 
-        // The app opens (zenrilioai://share) and takes the batch at once; it confirms by showing it.
+        // The app opens (zenrilioai://share) and takes the batch at once; it confirms by showing it, over Settings too.
+        await TheApp.Tab("settings");
         (said, written) = await Sheet.ShareAsync([Temp("sunset.png", Png(40, 30))]);
         Assert.Null(said);
         await TheApp.Settle();
+        Assert.Same(page, await TheApp.Run(() => Shell.Current.CurrentPage));
         Assert.Equal(["beach.jpg", "ticket.pdf", "sunset.jpg"], await Tray(page, 3));
         await Empty(page);
     }

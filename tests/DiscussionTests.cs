@@ -146,16 +146,16 @@ public sealed class DiscussionTests
         var server = Environment.GetEnvironmentVariable("ZENRILIO_API_BASE");
         Environment.SetEnvironmentVariable("ZENRILIO_API_BASE", "http://127.0.0.1:1");
         List<string> replies;
-        try { replies = await Send("@Claude what should I read next?"); }
+        try { replies = await Send("@Claude what should I read next, as @GPT said?"); }
         finally { Environment.SetEnvironmentVariable("ZENRILIO_API_BASE", server); }
         Assert.StartsWith("Error:Couldn't reach Anthropic (api.anthropic.com)", Assert.Single(replies));
 
-        // "Ask Claude again" from the failed row's menu.
+        // "Ask Claude again" from the failed row's menu: only the tags at the front are swapped.
         var rows = await TheApp.Rows(page);
         await TheApp.Until(() => rows.Any(r => r.Kind == MessageKind.Error), "the error row");
         await TheApp.Run(() => MessageCell.Act!(rows.Last(r => r.Kind == MessageKind.Error), "again"));
         var log = await TheApp.Run(() => Engine.Symposium.Messages.ToList());
-        Assert.Equal("@Claude what should I read next?", log[^2].Text);
+        Assert.Equal("@Claude what should I read next, as @GPT said?", log[^2].Text);
         Assert.Equal(("Claude", MessageKind.Chat), (log[^1].Speaker, log[^1].Kind));
     }
 }

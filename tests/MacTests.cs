@@ -84,12 +84,13 @@ public sealed class MacTests
             row.Update();
             Assert.Equal(["Plan", "•", "one", "•", "two", "First step."], TheApp.Texts((Element)body));
             Assert.Same(heading, body.Children[0]);         // the unchanged heading wasn't rebuilt
-            row.Text = start + table + "\nDone.";
+            row.Text = start + table + "\nDone [draft.";
             row.Live = false;
             row.Update();
             Assert.Same(live, cell.Content);
             Assert.Equal(TheApp.Texts((Element)MarkdownView.Render(row.Text, Theme.Text)), TheApp.Texts((Element)body));
             Assert.Equal(5, body.Children.Count);
+            Assert.Equal("Done [draft.", TheApp.Texts((Element)body)[^1]);
         });
     }
 

@@ -67,7 +67,7 @@ public sealed partial class DiscussionPage : ContentPage
     ];
 
     /// <summary>The @name tags at the front of a message.</summary>
-    private static readonly Regex MentionTag = new(@"@\w+\s*", RegexOptions.Compiled);
+    private static readonly Regex MentionTag = new(@"^(@\w+\s*)+", RegexOptions.Compiled);
 
     /// <summary>That many of the suggestions, in random order.</summary>
     private static IEnumerable<string> PickExamples(int count) =>
@@ -1278,8 +1278,7 @@ public sealed partial class DiscussionPage : ContentPage
             if (shellItem is not null)
             {
                 // Bringing this page forward means bringing its tab.
-                var tab = shellItem.Items.FirstOrDefault(i => i.CurrentItem?.Content is DiscussionPage
-                    || i.Items.Any(s => s.Content is DiscussionPage));
+                var tab = shellItem.Items.FirstOrDefault(i => i.Items.Any(s => ((IShellContentController)s).Page == this));
                 if (tab is not null && !ReferenceEquals(shellItem.CurrentItem, tab)) shellItem.CurrentItem = tab;
             }
             // Pages pushed over the discussion are left so the attachments are seen.

@@ -443,6 +443,11 @@ public static class MarkdownView
                 case HtmlInline html:
                     Add(into, html.Tag, color, style, size, url);
                     break;
+                // A "[" that opened no link is shown as written, then what follows it.
+                case DelimiterInline delimiter:
+                    Add(into, delimiter.ToLiteral(), color, style, size, url);
+                    Inlines(delimiter, into, color, style, size, url);
+                    break;
                 // Emphasis and links are ContainerInlines too, so this catch-all must stay last.
                 case ContainerInline other:
                     Inlines(other, into, color, style, size, url);
