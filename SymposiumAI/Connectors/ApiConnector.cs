@@ -10,7 +10,7 @@ namespace SymposiumAI;
 /// Completions, Gemini streamGenerateContent, and the OpenAI-compatible APIs of xAI, Perplexity, Mistral and DeepSeek.
 /// With the environment variable ZENRILIO_API_BASE set (e.g. http://127.0.0.1:5199), every request goes to
 /// {ZENRILIO_API_BASE}/{host}{path} instead of https://{host}{path}: that is how the stand-in server is used.
-/// The free taste's AIs are asked another way (TasteConnector).
+/// TasteConnector is the free taste's kind: asked through the taste server, with no key and no model to choose.
 /// </summary>
 public class ApiConnector : IAgentConnector
 {

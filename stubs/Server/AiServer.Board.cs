@@ -23,23 +23,24 @@ public sealed partial class AiServer
         {
             var said = Regex.Matches(prompt, @"^### #(\d+) (.+?) \((person|AI)\)\n(.*?)(?=^### #|\z)", Ms)
                 .Select(m => (N: int.Parse(m.Groups[1].Value), Who: m.Groups[2].Value, Ai: m.Groups[3].Value == "AI", Text: m.Groups[4].Value.Trim())).ToList();
-            static bool Names(string answer, string option) => Regex.Replace(answer, "“[^”]*”", "").Contains(option, StringComparison.OrdinalIgnoreCase);
             List<(string Text, int[] Refs, bool All)> points = [];
             var people = said.Where(e => !e.Ai).Reverse().ToList();
             var waiting = people.SelectMany(p => Regex.Matches(p.Text, @"[^.!?\n]+\?").Select(q => (p.N, Q: q.Value.Trim()))).Take(3).Select(q =>
             {
                 var or = Regex.Match(q.Q, @"([\w+#.-]+)(?:,?\s+or\s+([\w+#.-]+))+");
                 List<string> options = or.Success ? [or.Groups[1].Value, .. or.Groups[2].Captures.Select(c => c.Value)] : [];
-                var later = said.Where(e => e.Ai && e.N > q.N).ToList();
-                int Mentions(string o) => later.Count(e => Names(e.Text, o));
+                // The later answers in their own words: the “quoted” question left out.
+                var later = said.Where(e => e.Ai && e.N > q.N).Select(e => e with { Text = Regex.Replace(e.Text, "“[^”]*”", "") }).ToList();
+                int Mentions(string o) => later.Count(e => e.Text.Contains(o, StringComparison.OrdinalIgnoreCase));
                 foreach (var o in options.Where(o => Mentions(o) > 0))
                 {
-                    var by = later.Where(e => Names(e.Text, o)).ToList();
-                    var all = later.Select(e => e.Who).Distinct().All(by.Select(e => e.Who).Contains);
-                    points.Add(($"{o}: {(all ? "every AI" : string.Join(", ", by.Select(e => e.Who).Distinct()) + " only")}", [.. by.Select(e => e.N)], all));
+                    var by = later.Where(e => e.Text.Contains(o, StringComparison.OrdinalIgnoreCase)).ToList();
+                    var who = by.Select(e => e.Who).Distinct().ToList();
+                    var all = later.All(e => who.Contains(e.Who));
+                    points.Add(($"{o}: {(all ? "every AI" : string.Join(", ", who) + " only")}", [.. by.Select(e => e.N)], all));
                 }
                 return new { question = q.Q, options, suggested = options.Where(o => Mentions(o) > 0).MaxBy(Mentions) ?? "",
-                    refs = (int[])[q.N, .. later.Where(e => options.Any(o => Names(e.Text, o))).Select(e => e.N)] };
+                    refs = (int[])[q.N, .. later.Where(e => options.Any(o => e.Text.Contains(o, StringComparison.OrdinalIgnoreCase))).Select(e => e.N)] };
             }).ToList();
             return JsonSerializer.Serialize(new
             {
