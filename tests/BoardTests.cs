@@ -70,6 +70,17 @@ public sealed class BoardTests
         var before = await TheApp.Run(() => Engine.Symposium.Board);
         await TheApp.Press(board, "Refresh");
         await TheApp.Until(() => Engine.Symposium.Board != before, "a refreshed board");
+
+        // A referee whose connection has a problem: the board says why.
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", Directory.CreateTempSubdirectory("no-programs-").FullName);
+        await TheApp.Run(() => Engine.SetUsesSubscription(Engine.AgentNamed("Claude")!, true));
+        Headless.Answer("Claude");
+        await TheApp.Run(() => Headless.Tap(TheApp.All<SheetPicker>(board).Single()));
+        texts = await TheApp.TextsOf(board);
+        await TheApp.Run(() => Engine.SetUsesSubscription(Engine.AgentNamed("Claude")!, false));
+        Environment.SetEnvironmentVariable("PATH", path);
+        Assert.Contains(texts, t => t.StartsWith("Claude Code isn't installed on this Mac."));
         await Close();
     }
 

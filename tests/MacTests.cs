@@ -91,6 +91,10 @@ public sealed class MacTests
             Assert.Equal(TheApp.Texts((Element)MarkdownView.Render(row.Text, Theme.Text)), TheApp.Texts((Element)body));
             Assert.Equal(5, body.Children.Count);
             Assert.Equal("Done [draft.", TheApp.Texts((Element)body)[^1]);
+            // The heading and the table's header cells are bold down to their words.
+            Assert.Equal(["Plan", "a", "b"], TheApp.All<Label>((Element)body)
+                .Where(l => l.FormattedText is { Spans.Count: > 0 } f && f.Spans.All(s => s.FontAttributes.HasFlag(FontAttributes.Bold)))
+                .Select(l => TheApp.Texts(l).Single()));
         });
     }
 
@@ -126,5 +130,19 @@ public sealed class MacTests
         MainThread.BeginInvokeOnMainThread(() => throw new InvalidOperationException("escaped"));
         await TheApp.Settle();
         Assert.Contains("InvalidOperationException: escaped", File.ReadAllText(Path.Combine(AppData.Folder, "last-crash.txt")));
+
+        // A guarded view that leaves, comes back and leaves again gets a fresh second before it is emptied.
+        var (parent, view) = await TheApp.Run(() =>
+        {
+            var (parent, view) = (new UIView(), new SafeLayoutView());
+            view.AddSubview(new UIView());
+            parent.AddSubview(view);
+            view.RemoveFromSuperview();
+            return (parent, view);
+        });
+        await Task.Delay(500);
+        await TheApp.Run(() => { parent.AddSubview(view); view.RemoveFromSuperview(); });
+        await Task.Delay(700);
+        Assert.Single(await TheApp.Run(() => view.Subviews));
     }
 }

@@ -345,7 +345,8 @@ public sealed class AnalysisPage : ContentPage
             _running = null;
             _stop.IsVisible = false;
             _run.IsVisible = true;
-            _run.IsEnabled = true;
+            // The plan decides again, since rooms or answers may have changed during the run.
+            ShowPlan();
             _again.IsVisible = _shareInto.IsVisible = _results.Count > 0;
             _again.IsEnabled = _shareInto.IsEnabled = true;
             cts.Dispose();

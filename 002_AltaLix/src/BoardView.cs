@@ -157,13 +157,13 @@ public sealed class BoardView : ContentView
             _filling = false;
             return;
         }
+        Show(Engine.Symposium.Board);
         // A referee whose connection has a problem: say why, instead of the
-        // board quietly never appearing.
+        // board quietly never appearing. Shown after the board, whose status would replace it.
         if (r?.Connector.Problem is { } problem)
             _status.Text = problem;
         else if (r is not null)
             Engine.Symposium.UpdateBoardAsync(manual: false);
-        Show(Engine.Symposium.Board);
     }
 
     void Show(RefereeBoard? b)

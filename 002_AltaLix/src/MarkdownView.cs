@@ -202,6 +202,8 @@ public static class MarkdownView
                 // Level 1 gives 22, level 2 gives 19, and level 3 or deeper gives 17.
                 var heading = Paragraph(h.Inline, color, h.Level <= 1 ? 22 : h.Level == 2 ? 19 : 17);
                 heading.FontAttributes = FontAttributes.Bold;
+                // Each span carries its own attributes, which hide the label's.
+                foreach (var s in heading.FormattedText.Spans) s.FontAttributes |= FontAttributes.Bold;
                 heading.Margin = new Thickness(0, 4, 0, 0);
                 return heading;
             case ParagraphBlock p:
@@ -358,8 +360,12 @@ public static class MarkdownView
                     if (Block(inner, color, 1) is { } v)
                     {
                         // Bold applies only when a cell block renders as a Label, which a
-                        // paragraph does.
-                        if (r.IsHeader && v is Label h) h.FontAttributes = FontAttributes.Bold;
+                        // paragraph does; as with headings, it goes on each span.
+                        if (r.IsHeader && v is Label h)
+                        {
+                            h.FontAttributes = FontAttributes.Bold;
+                            foreach (var s in h.FormattedText.Spans) s.FontAttributes |= FontAttributes.Bold;
+                        }
                         cellStack.Children.Add(v);
                     }
                 // Columns past the definitions have no alignment and default to start.

@@ -44,9 +44,9 @@ public sealed partial class MessageCell
                            null, g.LocationInView(native))); })
             { ButtonMaskRequired = UIEventButtonMask.Secondary, CancelsTouchesInView = false,
               Delegate = menu.Gestures };
-        // Long-press on the trackpad / by finger.
+        // Long-press on the trackpad / by finger: shown once it is recognised, not again on lifting.
         var press = new UILongPressGestureRecognizer(
-            g => { if (g.State is UIGestureRecognizerState.Began or UIGestureRecognizerState.Ended)
+            g => { if (g.State is UIGestureRecognizerState.Began)
                        show.PresentEditMenu(UIEditMenuConfiguration.Create(
                            null, g.LocationInView(native))); })
         { MinimumPressDuration = 0.6, CancelsTouchesInView = false,

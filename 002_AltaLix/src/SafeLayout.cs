@@ -13,20 +13,25 @@ internal static class SafeLayout
     /// </summary>
     public static void Detached(UIView view)
     {
-        // Add returns false while a view already waits for its second, so repeated detaches
-        // schedule one timer, not several. With Enabled off nothing is held or emptied.
-        if (!Enabled || !Held.Add(view))
+        // Each detach is counted and waits its own second; only the last one's check runs, so a
+        // view that came back and left again gets a fresh second. With Enabled off nothing is held
+        // or emptied.
+        if (!Enabled)
         {
             return;
         }
+        Held[view] = Held.GetValueOrDefault(view) + 1;
 
         CoreFoundation.DispatchQueue.MainQueue.DispatchAfter(
             new CoreFoundation.DispatchTime(CoreFoundation.DispatchTime.Now,
                 TimeSpan.FromSeconds(1)),
             () =>
             {
-                // Removed before the checks, so a view that comes back and later leaves again gets
-                // a fresh second.
+                // A later detach is still waiting for its own second.
+                if (--Held[view] > 0)
+                {
+                    return;
+                }
                 Held.Remove(view);
 
                 // Only release one that genuinely stayed away. A parked page that
@@ -49,10 +54,10 @@ internal static class SafeLayout
             });
     }
     /// <summary>
-    /// The set holds a strong reference, so a waiting view cannot be collected before its check
-    /// runs.
+    /// The table holds a strong reference, so a waiting view cannot be collected before its check
+    /// runs; the count is its detaches still waiting.
     /// </summary>
-    private static readonly HashSet<UIView> Held = [];
+    private static readonly Dictionary<UIView, int> Held = [];
 
     public static bool Enabled { get; set; } = true;
     public static int Skipped { get; private set; }

@@ -199,7 +199,7 @@ namespace AltaLix
             return row;
         }
 
-        static View SubscriptionRow(Agent a, View picker, Label tip)
+        static View SubscriptionRow(Agent a, SheetPicker picker, Label tip)
         {
             string plan = $"your {Engine.SubscriptionPlan(a)} plan";
             // The switch starts from the stored choice for this AI's name.
@@ -210,7 +210,9 @@ namespace AltaLix
             async void Refresh()
             {
                 bool adviser = on.IsToggled;
-                picker.IsVisible = !adviser;          // the model picker is the key's, and neither is read
+                if (tip.IsVisible) modelTip = tip.Text;   // the advice of the model picked last
+                // The model picker is the key's (hidden with one choice or none), and neither is read
+                picker.IsVisible = !adviser && picker.ItemsSource.Count > 1;
                 tip.Text = adviser ? "" : modelTip;   // now, so no advice about either is shown either
                 tip.IsVisible = !adviser;
                 status.IsVisible = adviser;
