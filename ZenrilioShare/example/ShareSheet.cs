@@ -11,7 +11,7 @@ public static class ShareSheet
     {
         if (args.Length == 0)
         {
-            Console.Error.WriteLine("usage: dotnet run --project 001_ZenrilioShare/example -- FILE...");
+            Console.Error.WriteLine("usage: dotnet run --project ZenrilioShare/example -- FILE...");
             return 2;
         }
         var (said, written) = await ShareAsync(args);
