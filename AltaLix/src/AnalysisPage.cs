@@ -111,8 +111,8 @@ public sealed class AnalysisPage : ContentPage
         _run.Clicked += async (_, _) => await RunAsync(null);
         _again.Clicked += async (_, _) =>
         {
-            if (_results.ElementAtOrDefault(_earlier.SelectedIndex) is { } latest)
-                await RunAsync(latest);
+            if (_results.ElementAtOrDefault(_earlier.SelectedIndex) is { } selected)
+                await RunAsync(selected);
         };
         // Cancelling ends RunAsync through its OperationCanceledException handler, which reports
         // "Cancelled.".
@@ -190,12 +190,12 @@ public sealed class AnalysisPage : ContentPage
             _rooms.Children.Add(pill);
         }
         // One room can't overlap with another, so this is only asked when at least two are picked.
-        IReadOnlyList<string> both = _picked.Count > 1 ? symposium.RoomsWhereAisSawEachOther(_picked) : Array.Empty<string>();
-        _roomsHint.Text = both.Count switch
+        IReadOnlyList<string> sawEachOther = _picked.Count > 1 ? symposium.RoomsWhereAisSawEachOther(_picked) : Array.Empty<string>();
+        _roomsHint.Text = sawEachOther.Count switch
         {
             0 => "",
-            1 => "In " + both[0] + " the AIs saw each other's answers, so agreement there may not be separate.",
-            _ => "In " + string.Join(" and ", both) + " the AIs saw each other's answers, so agreement there may not be separate.",
+            1 => "In " + sawEachOther[0] + " the AIs saw each other's answers, so agreement there may not be separate.",
+            _ => "In " + string.Join(" and ", sawEachOther) + " the AIs saw each other's answers, so agreement there may not be separate.",
         };
         _roomsHint.IsVisible = _roomsHint.Text.Length > 0;
     }

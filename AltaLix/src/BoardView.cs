@@ -261,10 +261,10 @@ public sealed class BoardView : ContentView
         var head = new FormattedString();
         head.Spans.Add(Theme.Color(new Span { Text = "📋 " + list.Title, FontAttributes = FontAttributes.Bold, FontSize = 15 }, Span.TextColorProperty, Theme.Text));
         // The "for …" note appears only when Engine.IsMine says the list is not for this user.
-        var mine = !Engine.IsMine(list.For);
+        var forSomeoneElse = !Engine.IsMine(list.For);
         head.Spans.Add(Theme.Color(new Span
         {
-            Text = $"  · {list.DoneCount} of {list.Steps.Count} done" + (mine ? $" · for {list.For}" : ""),
+            Text = $"  · {list.DoneCount} of {list.Steps.Count} done" + (forSomeoneElse ? $" · for {list.For}" : ""),
             FontSize = 13
         }, Span.TextColorProperty, Theme.Muted));
 

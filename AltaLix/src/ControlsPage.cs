@@ -41,11 +41,11 @@ public sealed class ControlsPage : ContentPage
 
         _body.Children.Add(Section("Posture"));
         var posture = Engine.Posture;
-        var ai = new Grid { ColumnSpacing = 2, Padding = 2 };
+        var segments = new Grid { ColumnSpacing = 2, Padding = 2 };
         var col = 0;
         foreach (var p in DiscussionControls.Postures)
         {
-            ai.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Star));
+            segments.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Star));
             var on = p.Id == posture;
             var cell = new Border
             {
@@ -72,13 +72,13 @@ public sealed class ControlsPage : ContentPage
             // The chosen cell differs only by colour and weight, so screen readers hear ", chosen"
             // instead.
             SemanticProperties.SetDescription(cell, on ? p.Name + ", chosen" : p.Name);
-            ai.Add(cell, col++, 0);
+            segments.Add(cell, col++, 0);
         }
         _body.Children.Add(Theme.Bg(new Border
         {
             StrokeThickness = 0,
             StrokeShape = new RoundRectangle { CornerRadius = 10 },
-            Content = ai,
+            Content = segments,
         }, Theme.Card));
         // First throws if Engine.Posture is not one of the listed ids, so the stored posture must
         // always come from this list.

@@ -439,12 +439,12 @@ public sealed partial class DiscussionPage : ContentPage
         MacCommands.Board = () => _ = OpenBoardAsync();
         MacCommands.Settings = () =>
         {
-            var shell = Shell.Current?.CurrentItem;
-            if (shell is null) return;
-            var settings = shell.Items.FirstOrDefault(i => i.Route == "settings" || i.Items.Any(s => s.Route == "settings"));
+            var shellItem = Shell.Current?.CurrentItem;
+            if (shellItem is null) return;
+            var settings = shellItem.Items.FirstOrDefault(i => i.Route == "settings" || i.Items.Any(s => s.Route == "settings"));
             // Only when it isn't showing already.
-            if (settings is not null && shell.CurrentItem != settings)
-                shell.CurrentItem = settings;
+            if (settings is not null && shellItem.CurrentItem != settings)
+                shellItem.CurrentItem = settings;
         };
         return grid;
     }
@@ -647,10 +647,10 @@ public sealed partial class DiscussionPage : ContentPage
 
     private void UpdateContextIcon()
     {
-        bool keep = (Engine.Symposium.Context?.Pending?.Count ?? 0) > 0;
-        if (keep == _contextWaiting) return;
-        _contextWaiting = keep;
-        if (keep)
+        bool waiting = (Engine.Symposium.Context?.Pending?.Count ?? 0) > 0;
+        if (waiting == _contextWaiting) return;
+        _contextWaiting = waiting;
+        if (waiting)
         {
             Icons.Colored(_contextItem, "note.text", 20, Theme.Accent, true);
             KeepOwnColours();
@@ -660,7 +660,7 @@ public sealed partial class DiscussionPage : ContentPage
             _contextItem.RemoveBinding(MenuItem.IconImageSourceProperty);
             _contextItem.IconImageSource = Icons.Sf("note.text", 20);
         }
-        SemanticProperties.SetDescription(_contextItem, keep ? "Context, suggestions waiting" : "Context");
+        SemanticProperties.SetDescription(_contextItem, waiting ? "Context, suggestions waiting" : "Context");
         PlaceNewOnLeft();
     }
 
@@ -803,8 +803,8 @@ public sealed partial class DiscussionPage : ContentPage
         // "all" comes first, and only when more than one AI of the room is switched on.
         foreach (var name in (names.Count(n => !IsOff(n)) > 1 ? new[] { "all" } : []).Concat(names))
         {
-            var dot = name == "all" ? Theme.Accent : Theme.For(name, MessageKind.Chat);
-            var tag = Theme.Fg(new Label { Text = $"@{name}", FontSize = 13, FontFamily = null, VerticalTextAlignment = TextAlignment.Center }, dot);
+            var color = name == "all" ? Theme.Accent : Theme.For(name, MessageKind.Chat);
+            var tag = Theme.Fg(new Label { Text = $"@{name}", FontSize = 13, FontFamily = null, VerticalTextAlignment = TextAlignment.Center }, color);
             var pill = new Border
             {
                 StrokeThickness = 1, Padding = new Thickness(name == "all" ? 12 : 6, 4, 12, 4),
@@ -812,7 +812,7 @@ public sealed partial class DiscussionPage : ContentPage
                 MinimumHeightRequest = 30, BackgroundColor = Colors.Transparent,
                 Content = Logos.With(name, tag, 20, 5),
             };
-            Theme.Color(pill, Border.StrokeProperty, dot);
+            Theme.Color(pill, Border.StrokeProperty, color);
             bool off = name != "all" && IsOff(name);
             if (off)
             {

@@ -17,11 +17,11 @@ public sealed class EitherConnector : IAgentConnector
 	/// </summary>
 	bool _made;
 
-	public EitherConnector(ApiConnector api, Func<IAgentConnector?> subscription, Func<bool> useSubscription,
+	public EitherConnector(ApiConnector api, Func<IAgentConnector?> makeSubscription, Func<bool> useSubscription,
 		Func<AgentException, AgentException>? reword = null)
 	{
 		_api = api;
-		_makeSubscription = subscription;
+		_makeSubscription = makeSubscription;
 		_useSubscription = useSubscription;
 		_reword = reword;
 	}
@@ -80,9 +80,9 @@ public sealed class EitherConnector : IAgentConnector
 		{
 			return await Now.AskAsync(prompt, folder, access, cancel);
 		}
-		catch (AgentException p) when (_reword is not null)
+		catch (AgentException error) when (_reword is not null)
 		{
-			throw _reword(p);
+			throw _reword(error);
 		}
 	}
 

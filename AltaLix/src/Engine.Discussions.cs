@@ -167,14 +167,14 @@ public static partial class Engine
 
     static List<DeletedItem> Deleted()
     {
-        try { return JsonSerializer.Deserialize(System.IO.File.ReadAllText(DeletedIndex), PhoneJson.Default.ListDeletedItem) ?? []; }
+        try { return JsonSerializer.Deserialize(System.IO.File.ReadAllText(DeletedIndex), DeletedItemsJson.Default.ListDeletedItem) ?? []; }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or JsonException) { return []; }
     }
 
     static void WriteDeleted(IEnumerable<DeletedItem> items)
     {
         Directory.CreateDirectory(DeletedFolder);
-        System.IO.File.WriteAllText(DeletedIndex, JsonSerializer.Serialize(items.ToList(), PhoneJson.Default.ListDeletedItem));
+        System.IO.File.WriteAllText(DeletedIndex, JsonSerializer.Serialize(items.ToList(), DeletedItemsJson.Default.ListDeletedItem));
     }
 
     /// <summary>Removes them, and all kept with them, for good.</summary>

@@ -196,15 +196,15 @@ public static class LicenceViews
     /// <summary>"Mac" on Catalyst, "device" elsewhere.</summary>
     static string Device => DeviceInfo.Current.Platform == DevicePlatform.MacCatalyst ? "Mac" : "device";
 
-    sealed record Action2(string Text, Func<Task> Run);
-    static Action2 Act(string text, Func<Task> run) => new(text, run);
+    sealed record CardAction(string Text, Func<Task> Run);
+    static CardAction Act(string text, Func<Task> run) => new(text, run);
     /// <summary>
     /// A synchronous action is wrapped in an already completed Task so that Card can await every
     /// action the same way.
     /// </summary>
-    static Action2 Act(string text, Action run) => new(text, () => { run(); return Task.CompletedTask; });
+    static CardAction Act(string text, Action run) => new(text, () => { run(); return Task.CompletedTask; });
 
-    static View Card(string title, string text, string state, bool warn, params Action2[] actions)
+    static View Card(string title, string text, string state, bool warn, params CardAction[] actions)
     {
         var row = new Grid { ColumnDefinitions = { new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Auto) }, ColumnSpacing = 8 };
         row.Add(Theme.Fg(new Label { Text = title, FontSize = 17, FontAttributes = FontAttributes.Bold }, Theme.Text), 0, 0);

@@ -15,7 +15,7 @@ namespace AltaLix;
 public sealed partial class MessageCell : ContentView
 {
     /// <summary>
-    /// _growing and _meta are set only while a live guest answer is streaming into this cell.
+    /// _growing and _meta are set only while a live AI answer is streaming into this cell.
     /// </summary>
     MessageRow? _row;
     MarkdownView.Growing? _growing;
@@ -66,7 +66,7 @@ public sealed partial class MessageCell : ContentView
     {
         var r = _row;
         if (r is null) return;
-        // The in-place path needs the live view and a Guest row. A finished answer that says
+        // The in-place path needs the live view and a Chat row. A finished answer that says
         // nothing new falls through to a full rebuild, which gives it the folded form.
         if (_growing is not null && _meta is not null && r.Kind == MessageKind.Chat)
             if (r.Live || !Symposium.NothingNew(r.Text))
@@ -163,20 +163,20 @@ public sealed partial class MessageCell : ContentView
                 break;
 
             case MessageKind.Human:
-                var answer = new VerticalStackLayout
+                var column = new VerticalStackLayout
                 {
                     Spacing = 6, HorizontalOptions = LayoutOptions.End,
                 };
-                var (mine, pics) = Attach.Links(r.Text);
-                if (mine.Count > 0)
-                    answer.Children.Add(Pictures(mine));
-                foreach (var (name, file) in pics)
-                    answer.Children.Add(FileChip(name, file));
+                var (pictures, files) = Attach.Links(r.Text);
+                if (pictures.Count > 0)
+                    column.Children.Add(Pictures(pictures));
+                foreach (var (name, file) in files)
+                    column.Children.Add(FileChip(name, file));
                 var words = Attach.Words(r.Text);
                 // With no words and no attachments, an empty bubble is still added, so the row
                 // never renders empty.
-                if (words.Length > 0 || answer.Children.Count == 0)
-                    answer.Children.Add(new Border
+                if (words.Length > 0 || column.Children.Count == 0)
+                    column.Children.Add(new Border
                     {
                         HorizontalOptions = LayoutOptions.End,
                         StrokeThickness = 0, Padding = new Thickness(14, 9),
@@ -194,18 +194,18 @@ public sealed partial class MessageCell : ContentView
                     },
                     Padding = new Thickness(16, 14, 16, 4),
                 };
-                shown.Add(answer, 1, 0);
+                shown.Add(column, 1, 0);
                 view = shown;
                 break;
 
             default:
-                var w = Theme.For(r.Who, r.Kind);
+                var nameColor = Theme.For(r.Who, r.Kind);
                 var meta = Meta(r);
                 var header = new FormattedString();
                 header.Spans.Add(Theme.Color(
                     new Span { Text = r.Who, FontAttributes = FontAttributes.Bold,
                                FontSize = 15 },
-                    Span.TextColorProperty, w));
+                    Span.TextColorProperty, nameColor));
                 header.Spans.Add(Theme.Color(
                     new Span { Text = "  " + meta, FontSize = 13 },
                     Span.TextColorProperty, Theme.Muted));
@@ -218,9 +218,9 @@ public sealed partial class MessageCell : ContentView
                     header.Spans[0].FontSize = 13;
                     header.Spans[1].FontSize = 11;
                     var hdr = new Label { FormattedText = header, FontFamily = null };
-                    var qLabel = new Label { Text = r.Text.Trim(), FontSize = 14,
+                    var textLabel = new Label { Text = r.Text.Trim(), FontSize = 14,
                             FontFamily = null, LineBreakMode = LineBreakMode.WordWrap };
-                    var bodyView = Theme.Fg(qLabel, Theme.Text);
+                    var bodyView = Theme.Fg(textLabel, Theme.Text);
                     var folded = new VerticalStackLayout
                     {
                         Padding = new Thickness(16, 8, 16, 4), Spacing = 2, Opacity = 0.55,
@@ -253,7 +253,7 @@ public sealed partial class MessageCell : ContentView
     /// </summary>
     static View GuestMessage(MessageRow r)
     {
-        var answer = new VerticalStackLayout
+        var column = new VerticalStackLayout
         {
             Spacing = 6, HorizontalOptions = LayoutOptions.Start,
             Children =
@@ -264,16 +264,16 @@ public sealed partial class MessageCell : ContentView
                          Theme.Muted),
             },
         };
-        var (mine, pics) = Attach.Links(r.Text);
-        if (mine.Count > 0)
-            answer.Children.Add(Pictures(mine, LayoutOptions.Start));
-        foreach (var (name, file) in pics)
-            answer.Children.Add(FileChip(name, file, LayoutOptions.Start));
+        var (pictures, files) = Attach.Links(r.Text);
+        if (pictures.Count > 0)
+            column.Children.Add(Pictures(pictures, LayoutOptions.Start));
+        foreach (var (name, file) in files)
+            column.Children.Add(FileChip(name, file, LayoutOptions.Start));
         var text = Attach.Words(r.Text);
         // The placeholder caption is dropped when the attachments it announces are drawn above it.
-        if (text == "Shared a file:" && (mine.Count > 0 || pics.Count > 0)) text = "";
+        if (text == "Shared a file:" && (pictures.Count > 0 || files.Count > 0)) text = "";
         if (text.Length > 0)
-            answer.Children.Add(new Border
+            column.Children.Add(new Border
             {
                 HorizontalOptions = LayoutOptions.Start,
                 StrokeThickness = 0, Padding = new Thickness(14, 9),
@@ -292,7 +292,7 @@ public sealed partial class MessageCell : ContentView
             },
             Padding = new Thickness(16, 14, 16, 4),
         };
-        guest.Add(answer, 0, 0);
+        guest.Add(column, 0, 0);
         return guest;
     }
 

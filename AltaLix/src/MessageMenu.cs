@@ -67,7 +67,7 @@ public sealed partial class MessageCell
     }
 
     /// <summary>The shared handler for this bubble's gestures.</summary>
-    internal sealed class MessageMenu(MessageRow r, UIView row)
+    internal sealed class MessageMenu(MessageRow r, UIView bubble)
         : UIContextMenuInteractionDelegate, IUIEditMenuInteractionDelegate
     {
         /// <summary>
@@ -134,7 +134,7 @@ public sealed partial class MessageCell
             // Depth-first, with each view listed before its subviews. The first text view that has
             // a selection wins.
             IEnumerable<UIView> Every(UIView v) => v.Subviews.SelectMany(Every).Prepend(v);
-            foreach (var t in Every(row).OfType<UITextView>())
+            foreach (var t in Every(bubble).OfType<UITextView>())
             {
                 if (t.SelectedRange.Length <= 0) continue;
                 var text = t.Text;

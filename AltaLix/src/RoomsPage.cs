@@ -204,8 +204,8 @@ public sealed class RoomsPage : ContentPage
         foreach (var a in S.Agents.Where(a => a != S.Referee && Engine.Shown(a)))
         {
             // An AI already in a breakout shows that room.
-            var br = S.Rooms.BreakoutOf(a.Name);
-            var where = br != null ? $"now in \"{br.Name}\"" : "now in the main room";
+            var breakout = S.Rooms.BreakoutOf(a.Name);
+            var where = breakout != null ? $"now in \"{breakout.Name}\"" : "now in the main room";
             var pick = new AiPick(a.Name, where, false);
             _body.Children.Add(pick);
             picks.Add((a, pick));

@@ -209,14 +209,14 @@ namespace AltaLix
             string modelTip = tip.Text;
             async void Refresh()
             {
-                bool adviser = on.IsToggled;
+                bool onPlan = on.IsToggled;
                 if (tip.IsVisible) modelTip = tip.Text;   // the advice of the model picked last
                 // The model picker is the key's (hidden with one choice or none), and neither is read
-                picker.IsVisible = !adviser && picker.ItemsSource.Count > 1;
-                tip.Text = adviser ? "" : modelTip;   // now, so no advice about either is shown either
-                tip.IsVisible = !adviser;
-                status.IsVisible = adviser;
-                if (!adviser) return;
+                picker.IsVisible = !onPlan && picker.ItemsSource.Count > 1;
+                tip.Text = onPlan ? "" : modelTip;   // now, so no advice about either is shown either
+                tip.IsVisible = !onPlan;
+                status.IsVisible = onPlan;
+                if (!onPlan) return;
                 status.Text = "Checking " + plan + "…";
                 Theme.Fg(status, Theme.Muted);
                 var e = Engine.Connection(a);

@@ -20,9 +20,9 @@ public static class ShareSheet
         {
             // Only a view already in a window is used as the anchor; otherwise the sheet points at
             // the screen centre.
-            if (anchor?.Handler?.PlatformView is UIView { Window: not null } cell)
+            if (anchor?.Handler?.PlatformView is UIView { Window: not null } anchorView)
             {
-                popover.SourceView = cell; popover.SourceRect = cell.Bounds;
+                popover.SourceView = anchorView; popover.SourceRect = anchorView.Bounds;
             }
             else
             {

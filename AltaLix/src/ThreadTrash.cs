@@ -12,4 +12,4 @@ public sealed record DeletedItem(string Id, string Name, string Title, DateTime 
 }
 
 [System.Text.Json.Serialization.JsonSerializable(typeof(List<DeletedItem>))]
-internal sealed partial class PhoneJson : System.Text.Json.Serialization.JsonSerializerContext { }
+internal sealed partial class DeletedItemsJson : System.Text.Json.Serialization.JsonSerializerContext { }

@@ -81,9 +81,9 @@ public sealed class ShareViewController : UIViewController
         Directory.CreateDirectory(folder);
 
         var count = 0;
-        foreach (var extension in ExtensionContext?.InputItems
+        foreach (var item in ExtensionContext?.InputItems
             ?? Array.Empty<NSExtensionItem>())
-        foreach (var provider in extension.Attachments ?? Array.Empty<NSItemProvider>())
+        foreach (var provider in item.Attachments ?? Array.Empty<NSItemProvider>())
         {
             // PDF is tested first, so an item offering both is taken as a PDF.
             var type = provider.HasItemConformingTo(UTTypes.Pdf.Identifier) ? UTTypes.Pdf
