@@ -151,8 +151,7 @@ public sealed class AnalysisPage : ContentPage
     {
         Symposium symposium = Engine.Symposium;
         _rooms.Children.Clear();
-        var all = symposium.Rooms.All(Engine.ShownNames);
-        foreach (Room room in all)
+        foreach (Room room in symposium.Rooms.All(Engine.ShownNames))
         {
             bool on = _picked.Contains(room.Id);
             var label = new Label

@@ -614,7 +614,7 @@ public sealed partial class DiscussionPage : ContentPage
                                 var light = Microsoft.Maui.Platform.ColorExtensions.ToPlatform(Theme.Accent.Light);
                                 var dark = Microsoft.Maui.Platform.ColorExtensions.ToPlatform(Theme.Accent.Dark);
                                 navItem.LeftBarButtonItem = new UIBarButtonItem(
-                                    UIImage.GetSystemImage("plus.bubble", UIImageSymbolConfiguration.Create((nfloat)20, UIImageSymbolWeight.Semibold))!,
+                                    UIImage.GetSystemImage("plus.bubble", UIImageSymbolConfiguration.Create(20, UIImageSymbolWeight.Semibold))!,
                                     UIBarButtonItemStyle.Plain, (_, _) => NewDiscussion())
                                 {
                                     AccessibilityIdentifier = NewButtonId, AccessibilityLabel = "New discussion",
@@ -712,7 +712,6 @@ public sealed partial class DiscussionPage : ContentPage
         }, Theme.Muted));
         foreach (string example in PickExamples(3))
         {
-            string sentence = example;
             var starter = new Border
             {
                 StrokeThickness = 1, Padding = new Thickness(14, 9),
@@ -729,7 +728,7 @@ public sealed partial class DiscussionPage : ContentPage
             var drop = new TapGestureRecognizer();
             drop.Tapped += (_, _) =>
             {
-                _input.Text = sentence;
+                _input.Text = example;
                 PutCursorAtEnd();
             };
             starter.GestureRecognizers.Add(drop);
@@ -1223,7 +1222,7 @@ public sealed partial class DiscussionPage : ContentPage
         if (_attach.Handler?.PlatformView is not UIButton button) return;
         var icons = new Dictionary<string, string>
             { [FromLibrary] = "photo.on.rectangle", [FromCamera] = "camera", [FromFiles] = "folder", [FromClipboard] = "doc.on.clipboard" };
-        button.Menu = UIMenu.Create([.. Sources().Select(s => (UIMenuElement)UIAction.Create(s,
+        button.Menu = UIMenu.Create([.. Sources().Select(s => UIAction.Create(s,
             UIImage.GetSystemImage(icons[s])!, null, _ => MainThread.BeginInvokeOnMainThread(async () =>
             {
                 // The choice is acted on, on the main thread, 300 ms after it is made.

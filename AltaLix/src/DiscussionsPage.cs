@@ -79,7 +79,7 @@ public sealed class DiscussionsView : ContentView
                 swipe.Invoked += async (_, _) => await act();
                 return swipe;
             }
-            var view = new SwipeView
+            return new SwipeView
             {
                 Content = body,
                 RightItems = new SwipeItems
@@ -89,7 +89,6 @@ public sealed class DiscussionsView : ContentView
                     Item("Rename", "pencil", Theme.Muted, () => _page.ActAsync(item, "rename")),
                 }
             };
-            return view;
         }
 
         private void AttachMenu(View view, Engine.SavedItem item)

@@ -29,7 +29,7 @@ public static partial class Icons
         var symbol = UIImage.GetSystemImage(name, style);
         // An unknown symbol falls back to the plain path, so the badge dot is dropped.
         if (symbol == null) return Draw(name, size, color);
-        symbol = symbol.ApplyTintColor(UIColor.FromRGBA((nfloat)color.Red, (nfloat)color.Green, (nfloat)color.Blue, (nfloat)color.Alpha),
+        symbol = symbol.ApplyTintColor(UIColor.FromRGBA(color.Red, color.Green, color.Blue, color.Alpha),
             UIImageRenderingMode.AlwaysOriginal);
         // The dot is 42% of the icon size, and the canvas grows by half a dot each way so the dot
         // overhangs the top-right corner. At size 20 the dot is 8.4 and the canvas gains 4.2.
@@ -52,7 +52,7 @@ public static partial class Icons
         if (image == null) return new FontImageSource { Glyph = "?", Size = size };
         image = color == null
             ? image.ImageWithRenderingMode(UIImageRenderingMode.AlwaysTemplate)
-            : image.ApplyTintColor(UIColor.FromRGBA((nfloat)color.Red, (nfloat)color.Green, (nfloat)color.Blue, (nfloat)color.Alpha), UIImageRenderingMode.AlwaysOriginal);
+            : image.ApplyTintColor(UIColor.FromRGBA(color.Red, color.Green, color.Blue, color.Alpha), UIImageRenderingMode.AlwaysOriginal);
         var drawn = new UIGraphicsImageRenderer(image.Size).CreateImage(_ => image.Draw(CGPoint.Empty));
         // The rendered copy is a new image, so template mode is set again to keep it tintable.
         if (color == null) drawn = drawn.ImageWithRenderingMode(UIImageRenderingMode.AlwaysTemplate);

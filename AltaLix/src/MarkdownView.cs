@@ -304,13 +304,12 @@ public static class MarkdownView
                     FontSize = 13,
                     LineBreakMode = LineBreakMode.NoWrap,
                 }, Theme.Text));
-            var lines = column;
             return Theme.Bg(new Border
             {
                 StrokeThickness = 0,
                 StrokeShape = new RoundRectangle { CornerRadius = 8 },
                 Padding = new Thickness(12, 10),
-                Content = new ScrollView { Orientation = ScrollOrientation.Horizontal, Content = lines },
+                Content = new ScrollView { Orientation = ScrollOrientation.Horizontal, Content = column },
             }, Theme.Code);
         }
         // One label holds the whole block, so a selection can cross lines.

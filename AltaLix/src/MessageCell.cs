@@ -233,12 +233,11 @@ public sealed partial class MessageCell : ContentView
                 View body = r.Kind == MessageKind.Error
                     ? MarkdownView.Text(r.Text, Theme.Error, 16)
                     : MarkdownView.Render(Steps.ForChat(r.Text, Engine.Symposium.UserName), Theme.Text);
-                var v = new VerticalStackLayout
+                view = new VerticalStackLayout
                 {
                     Padding = new Thickness(16, 20, 16, 8), Spacing = 6,
                     Children = { new Label { FormattedText = header, FontFamily = null }, body },
                 };
-                view = v;
                 break;
         }
         // Only a message at rest gets the menu, once its native view exists.

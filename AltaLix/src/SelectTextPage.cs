@@ -3,7 +3,6 @@ using SymposiumAI;
 
 namespace AltaLix;
 
-using THICKNESS = Microsoft.Maui.Thickness;
 
 /// <summary>A reply, in the same markdown rendering but with the system's own copying.</summary>
 public sealed class SelectTextPage : ContentPage
@@ -28,7 +27,7 @@ public sealed class SelectTextPage : ContentPage
         {
             Content = new VerticalStackLayout
             {
-                Padding = new THICKNESS(16, 14, 16, 28),
+                Padding = new Thickness(16, 14, 16, 28),
                 Spacing = 8,
                 Children =
                 {
