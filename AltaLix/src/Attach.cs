@@ -10,7 +10,7 @@ using SymposiumAI;
 
 namespace AltaLix;
 
-public static class Attach  // MobileApp/Attach.cs
+public static class Attach
 {
     // Longest side of a saved picture, in pixels.
     const int LongEdge = 1568;
@@ -174,10 +174,10 @@ public static class Attach  // MobileApp/Attach.cs
         // one extension to ask for.
         [DevicePlatform.iOS] = Attachments.Accepted
             .Select(ext => UniformTypeIdentifiers.UTType.CreateFromExtension(ext.TrimStart('.'))?.Identifier)
-            .Where(id => id != null).Select(id => id).Append("public.plain-text").Distinct().ToArray(),
+            .Where(id => id != null).Append("public.plain-text").Distinct().ToArray(),
         [DevicePlatform.MacCatalyst] = Attachments.Accepted
             .Select(ext => UniformTypeIdentifiers.UTType.CreateFromExtension(ext.TrimStart('.'))?.Identifier)
-            .Where(id => id != null).Select(id => id).Append("public.plain-text").Distinct().ToArray()
+            .Where(id => id != null).Append("public.plain-text").Distinct().ToArray()
     });
 
     // The Mac's own pickers, reached through Mac Catalyst's iOS API so they're native sheets.
@@ -263,7 +263,7 @@ public static class Attach  // MobileApp/Attach.cs
         {
             // PHPicker is embedded, so its own dismissal has to target the panel — the thing
             // presenting it — or the picker is handed back to a window that has already gone.
-            (picker.ParentViewController ?? (UIKit.UIViewController)picker).DismissViewController(true, null);
+            (picker.ParentViewController ?? picker).DismissViewController(true, null);
 
             var photos = new List<(string, byte[])>();
             var image = UniformTypeIdentifiers.UTTypes.Image.Identifier;

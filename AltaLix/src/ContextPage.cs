@@ -49,8 +49,8 @@ public sealed class ContextPage : ContentPage
 
         var stack = new VerticalStackLayout
         {
-            Padding = new Thickness(16, 8, 16, 28),
-            Spacing = 8,
+            Padding = new Thickness(Theme.Gutter, Theme.Gap, Theme.Gutter, 28),
+            Spacing = Theme.Gap,
             MaximumWidthRequest = 900,
         };
 

@@ -14,7 +14,7 @@ public sealed class ControlsPage : ContentPage
 
     public ControlsPage()
     {
-        _body = new VerticalStackLayout { Spacing = 8, Padding = new Thickness(16, 14, 16, 32) };
+        _body = new VerticalStackLayout { Spacing = Theme.Gap, Padding = new Thickness(Theme.Gutter, Theme.Space, Theme.Gutter, 32) };
         Title = "Discussion controls";
         Theme.Bg(this, Theme.Page);
         Content = new ScrollView { Content = _body };

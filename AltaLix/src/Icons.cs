@@ -16,8 +16,8 @@ public static partial class Icons
     public const string Context = "note.text";
     public const string Discussion = "bubble.left.and.bubble.right";
     public const string Discussions = "clock.arrow.circlepath";
-    // Per-message actions (dot menu)
     public const string Settings = "gearshape";
+    // Per-message actions (dot menu)
     public const string Copy = "doc.on.doc";
     public const string Share = "square.and.arrow.up";
     public const string AskAgain = "arrow.clockwise";

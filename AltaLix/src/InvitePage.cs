@@ -22,7 +22,7 @@ namespace AltaLix;
 /// </summary>
 public sealed class InvitePage : ContentPage
 {
-    readonly VerticalStackLayout _body = new() { Spacing = 8, Padding = new Thickness(16, 14, 16, 32) };
+    readonly VerticalStackLayout _body = new() { Spacing = Theme.Gap, Padding = new Thickness(Theme.Gutter, Theme.Space, Theme.Gutter, 32) };
 
     public InvitePage()
     {

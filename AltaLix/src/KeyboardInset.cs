@@ -1,4 +1,4 @@
-// KeyboardInset.cs - keeps a page clear of the keyboard (#406).
+// KeyboardInset.cs - keeps a page clear of the keyboard.
 using System;
 using Foundation;
 using Microsoft.Maui;
@@ -10,7 +10,7 @@ namespace AltaLix;
 public static class KeyboardInset
 {
     // Lift a page's bottom while the keyboard shows, so it no longer covers the
-    // Send button (#406). iOS does not resize the page for the keyboard by itself,
+    // Send button. iOS does not resize the page for the keyboard by itself,
     // so inset the page by the part the keyboard hides while it shows.
     public static void Attach(ContentPage page)
     {

@@ -1,4 +1,4 @@
-// KeysPage.cs - paste each AI's own API key (#113).
+// KeysPage.cs - paste each AI's own API key.
 //
 // A ChatGPT Plus account is not a GPT key - that is the
 // confusion this screen has to answer up front.
@@ -25,7 +25,7 @@ public sealed class KeysPage : ContentPage
         this.Bg(Theme.Page);
         KeyboardInset.Attach(this);
 
-        var stack = new VerticalStackLayout { Padding = new(16, 28), Spacing = 8, MaximumWidthRequest = 640 };
+        var stack = new VerticalStackLayout { Padding = new(Theme.Gutter, 28), Spacing = Theme.Gap, MaximumWidthRequest = 640 };
         (stack.Children).Add(new Label { Text = firstRun ? "Welcome to ZenrilioAI" : "Your AI keys", FontSize = 26, FontAttributes = FontAttributes.Bold }.Fg(Theme.Text));
         (stack.Children).Add(new Label { Text = "ZenrilioAI uses your own AI accounts. Add a key from at least one of these. Usage is billed by them, not us.", FontSize = 17 }.Fg(Theme.Text));
         (stack.Children).Add(new Label { Text = $"A key is a long code you make on the company's site. It stays in this {Engine.DeviceName}'s Keychain and is sent only to that company. ZenrilioAI never shows it again.", FontSize = 13, Margin = new(0, 0, 0, 8) }.Fg(Theme.Muted));
@@ -65,7 +65,7 @@ public sealed class KeysPage : ContentPage
 
     private readonly Button _start;
 
-    // Start opens only once someone can actually answer (#131).
+    // Start opens only once someone can actually answer.
     private void ShowStart()
     {
         // The button is held back only on first run. From Settings, Done is always enabled, so the
@@ -122,7 +122,7 @@ public sealed class KeysPage : ContentPage
         add.Clicked += async (_, _) => await Save();
         // The keyboard's own Go/Return saves it too: a paste is usually followed
         // by Enter, and a screen reader user should not have to find Add once a
-        // key is pasted in (#131).
+        // key is pasted in.
         entry.Completed += async (_, _) => await Save();
 
         Refresh();

@@ -181,7 +181,7 @@ public sealed partial class MessageCell : ContentView
                         HorizontalOptions = LayoutOptions.End,
                         StrokeThickness = 0, Padding = new Thickness(14, 9),
                         StrokeShape = new RoundRectangle { CornerRadius = 18 },
-                        Content = MarkdownView.Text(words, Theme.OnAccent, 16),
+                        Content = MarkdownView.Text(words, Theme.OnAccent, MarkdownView.BodySize),
                     }.Bg(Theme.Bubble));
                 // Star columns 1:4 keep own messages in the right four-fifths; GuestMessage
                 // mirrors this at 4:1.
@@ -231,7 +231,7 @@ public sealed partial class MessageCell : ContentView
                 }
                 // Error text skips Steps.ForChat and is drawn in the error color.
                 View body = r.Kind == MessageKind.Error
-                    ? MarkdownView.Text(r.Text, Theme.Error, 16)
+                    ? MarkdownView.Text(r.Text, Theme.Error, MarkdownView.BodySize)
                     : MarkdownView.Render(Steps.ForChat(r.Text, Engine.Symposium.UserName), Theme.Text);
                 view = new VerticalStackLayout
                 {
@@ -277,7 +277,7 @@ public sealed partial class MessageCell : ContentView
                 HorizontalOptions = LayoutOptions.Start,
                 StrokeThickness = 0, Padding = new Thickness(14, 9),
                 StrokeShape = new RoundRectangle { CornerRadius = 18 },
-                Content = Theme.Fg(new Label { Text = text, FontSize = 16,
+                Content = Theme.Fg(new Label { Text = text, FontSize = MarkdownView.BodySize,
                                                 FontFamily = null,
                                                 LineBreakMode = LineBreakMode.WordWrap },
                                    Theme.Text),

@@ -9,7 +9,7 @@ namespace AltaLix;
 // Deleted discussions, each with Restore and Delete now; Empty removes them all for good.
 public sealed class RecentlyDeletedPage : ContentPage
 {
-	readonly VerticalStackLayout _body = new() { Spacing = 8, Padding = new Thickness(16, 14, 16, 32) };
+	readonly VerticalStackLayout _body = new() { Spacing = Theme.Gap, Padding = new Thickness(Theme.Gutter, Theme.Space, Theme.Gutter, 32) };
 	readonly ToolbarItem _empty;
 
 	public RecentlyDeletedPage()

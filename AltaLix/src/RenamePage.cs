@@ -48,7 +48,7 @@ public sealed class RenamePage : ContentPage
 
 		Content = new VerticalStackLayout
 		{
-			Spacing = 8, Padding = new Thickness(16, 14, 16, 32),
+			Spacing = Theme.Gap, Padding = new Thickness(Theme.Gutter, Theme.Space, Theme.Gutter, 32),
 			Children =
 			{
 				heading,

@@ -22,7 +22,7 @@ public sealed class RoomsPage : ContentPage
 
         Title = "Rooms";
         Theme.Bg(this, Theme.Page);
-        _body = new VerticalStackLayout { Spacing = 8, Padding = new Thickness(16, 14, 16, 32) };
+        _body = new VerticalStackLayout { Spacing = Theme.Gap, Padding = new Thickness(Theme.Gutter, Theme.Space, Theme.Gutter, 32) };
         Content = new ScrollView { Content = _body };
 
         ShowRooms();

@@ -27,8 +27,8 @@ public sealed class SelectTextPage : ContentPage
         {
             Content = new VerticalStackLayout
             {
-                Padding = new Thickness(16, 14, 16, 28),
-                Spacing = 8,
+                Padding = new Thickness(Theme.Gutter, Theme.Space, Theme.Gutter, 28),
+                Spacing = Theme.Gap,
                 Children =
                 {
                     Theme.Fg(new Label { Text = "Press on a word, then drag the handles to choose what to copy.", FontSize = 13, FontFamily = null }, Theme.Muted),

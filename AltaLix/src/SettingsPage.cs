@@ -31,7 +31,7 @@ namespace AltaLix
             // `Build` runs again when the switch moves. The live rows must leave their old parent
             // before they join a new page's Children, or the renderer throws.
             (_ais.Parent as Layout)?.Children.Remove(_ais);
-            var stack = new VerticalStackLayout { Padding = new Thickness(16, 8, 16, 28), Spacing = 8 };
+            var stack = new VerticalStackLayout { Padding = new Thickness(Theme.Gutter, Theme.Gap, Theme.Gutter, 28), Spacing = Theme.Gap };
             if (Licence.Taste)
             {
                 stack.Children.Add(Heading("Free taste"));
