@@ -3,7 +3,6 @@ using SymposiumAI;
 
 namespace AltaLix;
 
-
 /// <summary>A reply, in the same markdown rendering but with the system's own copying.</summary>
 public sealed class SelectTextPage : ContentPage
 {
